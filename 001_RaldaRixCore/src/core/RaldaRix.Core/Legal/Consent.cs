@@ -1,0 +1,3 @@
+namespace RaldaRix.Core.Legal;
+
+public enum NoticeKind { Package, Data, Model }

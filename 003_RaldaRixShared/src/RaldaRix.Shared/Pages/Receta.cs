@@ -1,0 +1,140 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Components;
+using RaldaRix.Core.Clinical;
+using RaldaRix.Core.Documents;
+using RaldaRix.Core.Signing;
+using RaldaRix.Shared.Services;
+
+namespace RaldaRix.Shared.Pages
+{
+    /// <summary>
+    /// La receta, en el chat: una secuencia de pasos conversacionales sobre el
+    /// MISMO motor de firma que las demás herramientas. Un paso a la vez; el
+    /// doctor escribe o ELIGE (una clase calma no debería teclear dieciocho
+    /// medicamentos cuando puede tocar). No hay formulario ni wizard de seis
+    /// pasos: es una conversación que termina en una receta.
+    /// </summary>
+    public partial class Receta : ComponentBase, IDisposable
+    {
+        private enum QKind
+        {
+            Doctor,
+            Text,
+            Number,
+            Choice,
+            Meds,
+            Review
+        }
+
+        private async Task Issue()
+        {
+            _busy = true;
+            try
+            {
+                var key = Session.RequireKey();
+                var p = Profiles.Current;
+                var id = VerificationIds.New();
+                var sw = System.Diagnostics.Stopwatch.StartNew();
+                RegistryEntry? reg = null;
+                var rx = BuildPrescription(id, p);
+                var design = await Profiles.CurrentPdfDesignAsync() with { DigitalSignature = true };
+                byte[]? signedPdf = null;
+                var signedName = "";
+                var outcome = await Task.Run(() =>
+                {
+                    var bytes = ClinicalPdf.Render(rx, p.VerificationBaseUrl, design);
+                    var signedBytes = _engine.Sign(bytes, key, p.ToSignOptions("Prescripción médica", null) with
+                    {
+                        Stamp = new VisibleStamp
+                        {
+                            Position = StampPosition.RightBottom, Page = 1,
+                            Rect = ClinicalPdf.SignatureRect(true, design),
+                            Subtitle = $"{p.CollegeAcronym} {p.Cmp}"
+                        }
+                    });
+                    reg = RegistryEntry.ForSigned(id, "receta", signedBytes, key.Certificate, p);
+                    var name = $"Receta_{F.Doc.Trim()}_{DateTime.Now:yyyyMMdd-HHmm}_{id}.pdf";
+                    signedPdf = signedBytes;
+                    signedName = name;
+                    // En el navegador queda una vía para recuperarlo sin consumir el gesto.
+                    if (InBrowser)
+                        _webPdf = Handoff.Offer(name, signedBytes);
+                    return Host.SaveOutputAsync(name, signedBytes);
+                });
+                var p2 = F.Patient;
+                var d2 = F.Doc;
+                var send = _sendToPatient && F.InCall && signedPdf != null;
+                if (send)
+                    _delivery.Prepare(signedPdf!, signedName, true, VerificationIds.Url(p.VerificationBaseUrl, id), F.StartedAt, true, F.Method);
+                Memory.Remember(F, DateTime.Now);   // lo de hoy sirve para la PRÓXIMA vez
+                Done((id, outcome,
+                    sw.ElapsedMilliseconds), Signed: true,
+                    reg);
+                await Record(HistoryDocKind.Receta, signed: true, p2, d2, id, outcome);
+                if (send)
+                    await _delivery.SendAsync(Tele, () => InvokeAsync(StateHasChanged));
+            }
+            catch (SigningException ex) { _error = ex.Message; }
+            catch (Exception ex) { _error = $"No se pudo emitir la receta: {ex.Message}"; }
+            finally { _busy = false; }
+        }
+
+        private async Task IssueUnsigned()
+        {
+            _busy = true;
+            try
+            {
+                var p = Profiles.Current;
+                var id = VerificationIds.New();
+                var sw = System.Diagnostics.Stopwatch.StartNew();
+                var design = await Profiles.CurrentPdfDesignAsync() with { DigitalSignature = false };
+                var rx = BuildPrescription(id, p);
+                var bytes = await Task.Run(() => ClinicalPdf.Render(rx, p.VerificationBaseUrl, design));
+                var name = $"Receta_{F.Doc.Trim()}_{DateTime.Now:yyyyMMdd-HHmm}_{id}.pdf";
+                var where = Host.CanSignLocally ? await Host.SaveOutputAsync(name, bytes) : name;
+                if (InBrowser) _webPdf = Handoff.Offer(name, bytes);
+                var p2 = F.Patient;
+                var d2 = F.Doc;
+                var send = _sendToPatient && F.InCall;
+                if (send)
+                    _delivery.Prepare(bytes, name, true, null, F.StartedAt, false, F.Method);
+                Memory.Remember(F, DateTime.Now);
+                Done((id, where, sw.ElapsedMilliseconds), Signed: false, null);
+                // También ésta queda en el registro.
+                await Record(HistoryDocKind.Receta, signed: false, p2, d2, id, where);
+                if (send)
+                    await _delivery.SendAsync(Tele, () => InvokeAsync(StateHasChanged));
+            }
+            catch (Exception ex) { _error = $"No se pudo generar la receta: {ex.Message}"; }
+            finally { _busy = false; }
+        }
+
+        private Prescription BuildPrescription(string id, Profile p) => new()
+        {
+            DoctorName = p.FullName.Trim(),
+            CollegeAcronym = p.CollegeAcronym.Trim(),
+            MPAC = p.Cmp.Trim(), RNE = p.Rne.Trim(),
+            SanitaryOversight = p.SanitaryOversight.Trim(),
+            Specialty = p.Specialty.Trim(),
+            FacilityName = p.Facility.Trim(),
+            FacilityAddress = p.FacilityAddress.Trim(),
+            HealthcareId = p.HealthcareId.Trim(), RENAE = p.Renae.Trim(),
+            PatientName = F.Patient.Trim(), PatientDocument = F.Doc.Trim(),
+            PatientAge = age(), PatientSex = F.Sex.Trim(),
+            PatientInsurance = F.Insurance.Trim(),
+            Date = DateOnly.FromDateTime(DateTime.Today),
+            Logo = p.Logo,
+            Lines = F.Meds.Select(i => new PrescriptionItem(
+                i.Dci.Trim(), i.Concentration.Trim(), i.Form.Trim(), i.Quantity.Trim(),
+                i.Dose.Trim(), i.Frequency.Trim(), i.Duration.Trim(),
+                NullIfEmpty(i.Route), NullIfEmpty(i.Brand))).ToList(),
+            DirectionsText = F.Rec.Trim(),
+            VerificationId = id,
+            VerificationUrl = VerificationIds.Url(p.VerificationBaseUrl, id)
+        };
+
+        private static string? NullIfEmpty(string s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+    }
+}

@@ -1,0 +1,3 @@
+namespace RaldaRix.Shared.Services;
+
+public sealed record ClinicPcPlan(PlanService Plans);
