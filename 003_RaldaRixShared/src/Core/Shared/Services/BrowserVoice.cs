@@ -30,7 +30,7 @@ public sealed class BrowserVoiceOutput(IJSRuntime js) : IVoiceOutput
                 .Where(v => !string.IsNullOrEmpty(v.Id))
                 .Select(v => new VoiceOption(v.Id!,
                     string.IsNullOrWhiteSpace(v.Name) ? v.Lang ?? v.Id! : v.Name!.Trim(),
-                    VoicePicker.Tag(v.Lang, service: null)))
+                    VoicePicker.Tag(v.Lang, country: null)))
                 .ToList();
         }
         catch (JSException) { return []; }

@@ -179,7 +179,7 @@ public sealed class ClinicDocuments(
         {
             var ruta = await clinic.Store.GetDocumentPathAsync(clinic.Actor, doc.Id);
             await history.AddAsync(HistoryLogic.Emitted(
-                prescription ? HistoryDocKind.Prescription : HistoryDocKind.Leave,
+                prescription ? HistoryDocKind.Receta : HistoryDocKind.Descanso,
                 sign, patient.FullName, patient.DocumentNumber, id, ruta,
                 p.PdfStyle.ToString(), DateTime.Now));
         }

@@ -60,7 +60,7 @@ public sealed class BrowserHistoryStore(IJSRuntime js) : IHistoryStore
             VerificationId = entry.VerificationId,
             Design = entry.Design,
             FileName = string.IsNullOrEmpty(entry.SavedPath) ? null : Path.GetFileName(entry.SavedPath),
-            Detail = entry.Doc is HistoryDocKind.Recipe or HistoryDocKind.LabIndication ? entry.Detail : null,
+            Detail = entry.Doc is HistoryDocKind.Receta ? entry.Detail : null,
             Codes = entry.Codes
         };
         try { await js.InvokeAsync<bool>("dfHistory.save", meta, "pdf/" + webPdfToken); }
