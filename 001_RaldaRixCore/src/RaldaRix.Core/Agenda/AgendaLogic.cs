@@ -214,7 +214,7 @@ public static class AgendaLogic
             Start = start,
             DurationMinutes = minutes,
             Revision = a.Revision + 1,
-            Status = a.Status == AppointmentStatus.Atendida ? a.Status : AppointmentStatus.Agendada
+            Status = a.Status == AppointmentStatus.Atendida ? a.Status : AppointmentStatus.Programada
         };
     }
 }

@@ -73,7 +73,7 @@ public sealed record BillingConfig
     public PlanOffer OfferOf(string id) => Plans is not null && Plans.TryGetValue(id, out var o) && o is not null
         ? o
         : BillingPlans.LaunchPrices.TryGetValue(id, out var lp)
-            ? new PlanOffer { PriceMonth = lp.month, PriceYear = lp.year, Note = BillingPlans.LaunchNotes.GetValueOrDefault(id) }
+            ? new PlanOffer { PriceMonth = lp.Monthly, PriceYear = lp.Annual, Note = BillingPlans.LaunchNotes.GetValueOrDefault(id) }
             : new PlanOffer { Visible = id == "gratis" };
 
     public PlanInfo InfoOf(string id)

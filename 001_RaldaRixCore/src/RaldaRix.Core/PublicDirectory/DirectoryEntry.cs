@@ -34,6 +34,10 @@ public sealed record DirectoryEntry
     [JsonPropertyName("consentVersion")]
     public string ConsentVersion { get; init; } = "";
 
+    /// <summary>Lo ve el público: publicado (no pendiente, oculto ni quitado).</summary>
+    [JsonIgnore]
+    public bool IsPublic => State == ProfileState.Published;
+
     public DirectoryListing ToListing() =>
         new(Slug, Profile, State, CreatedAt, UpdatedAt, VerifiedAt);
 }

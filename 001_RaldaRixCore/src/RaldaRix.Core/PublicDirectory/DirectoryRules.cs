@@ -257,7 +257,7 @@ public static class DirectoryRules
         {
             issues.Add("Escriba la ciudad donde atiende.");
         }
-        else if (!PlainText.Only(city, allowDigits: false, punctuation: ".-'’"))
+        else if (!PlainText.Only(city, digits: false, signs: ".-'’"))
         {
             issues.Add("La ciudad solo puede llevar letras, espacios, puntos y guiones.");
         }
@@ -276,7 +276,7 @@ public static class DirectoryRules
         {
             issues.Add($"Escriba los días y horarios en que atiende (hasta {HoursMax} letras). Ejemplo: Lunes a viernes, de 4 a 8 p. m.");
         }
-        else if (!PlainText.Only(hours, allowDigits: true, punctuation: ".,:;-()/")
+        else if (!PlainText.Only(hours, digits: true, signs: ".,:;-()/")
             || HasLongNumber(hours, 6) || LooksLikePhone(hours) || LooksLikeLink(hours))
         {
             issues.Add("En días y horarios use solo letras, números y signos simples (sin teléfonos, enlaces ni símbolos). Escriba las horas así: de 4 a 8 p. m. o 16:00-20:00.");

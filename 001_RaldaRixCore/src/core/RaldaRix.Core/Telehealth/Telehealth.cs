@@ -35,7 +35,7 @@ public enum RoomRole
 
 public enum TurnProvider
 {
-    None,
+    Stun,
     Coturn,
     Cloudflare,
 }
