@@ -552,11 +552,19 @@ public sealed class DrugIndex
 
     /// <summary>
     /// The longest brand name starting at this word, matched forward, or
-    /// <c>null</c>.
+    /// <c>null</c>. With <paramref name="requireConcentration"/>, the name must be followed by
+    /// (or end with) a number, its strength.
     /// </summary>
     public BrandMention MatchBrand(IReadOnlyList<Token> tokens, int i,
-        Func<string, bool> isCommon = null, bool allowCorrection = true)
+        Func<string, bool> isCommon = null, bool allowCorrection = true, bool requireConcentration = false)
     {
+        if (requireConcentration)
+        {
+            BrandMention m = MatchBrand(tokens, i, isCommon, allowCorrection);
+            int after = m is null ? -1 : i + m.Length;
+            return m is not null && (after < tokens.Count && tokens[after].Kind == TokenKind.Number
+                                     || tokens[after - 1].Kind == TokenKind.Number) ? m : null;
+        }
         bool common(string w) => SpanishText.CommonWords.Contains(w) || (isCommon is not null && isCommon(w));
         BrandMention here = MatchAt(tokens, i, common, allowCorrection);
         if (here is { Complete: true }) return here;

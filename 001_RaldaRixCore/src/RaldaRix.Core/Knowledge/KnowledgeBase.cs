@@ -7,8 +7,8 @@ public sealed record KnowledgeSource(
     string Name,
     string Credit,
     string License,
-    string Url,
-    bool Own)
+    string? Url = null,
+    bool Own = false)
 {
     public DateTime UpdatedAt { get; init; }   // when the firm's copy was last refreshed
     public int Documents { get; init; }        // how many documents it contributed

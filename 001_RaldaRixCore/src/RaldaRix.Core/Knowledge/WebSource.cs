@@ -311,7 +311,8 @@ internal static partial class WebSource
     /// sin las líneas de atribución a terceros y, si no se piden, sin las dosis.
     /// </summary>
     /// <param name="dropHeading">Las cabeceras cuya sección se descarta entera, con las de nivel inferior que la siguen.</param>
-    public static string MainText(string html, Func<string, string, bool> dropElement, Func<string, bool> dropHeading, bool keepDoses, Func<string, string>? cleanLine = null)
+    /// <param name="dedupeHeadings">Una cabecera repetida descarta su sección, para que la misma no cuente dos veces.</param>
+    public static string MainText(string html, Func<string, string, bool> dropElement, Func<string, bool> dropHeading, bool keepDoses, Func<string, string>? cleanLine = null, bool dedupeHeadings = false)
     {
         if (string.IsNullOrWhiteSpace(html))
         {
@@ -354,12 +355,13 @@ internal static partial class WebSource
         // Una cabecera descartada se lleva consigo las de nivel inferior que la siguen.
         var outline = new List<(int Level, string Heading, string Body)>();
         var dropBelow = int.MaxValue;
+        var seen = new HashSet<string>(StringComparer.Ordinal);
         foreach (var (level, heading, headingLines) in sections)
         {
             if (level <= dropBelow)
             {
                 dropBelow = int.MaxValue;
-                if (level > 0 && heading.Length > 0 && dropHeading(heading))
+                if (level > 0 && heading.Length > 0 && (dropHeading(heading) || dedupeHeadings && !seen.Add(Clinical.SpanishText.Normalize(heading))))
                 {
                     dropBelow = level;
                     continue;

@@ -112,7 +112,7 @@ public static partial class CdcSpanish
 
     /// <summary>The prose of a topic page, or "" when the page holds none.</summary>
     /// <remarks>Repeated headings are dropped so the same section is not counted twice.</remarks>
-    public static string MainText(string html) => WebSource.MainText(html, DropElement, heading => DropHeading().IsMatch(SpanishText.Normalize(heading)), dedupeHeadings: true, keepLine: line => NotText().IsMatch(line) ? "" : line);
+    public static string MainText(string html) => WebSource.MainText(html, DropElement, heading => DropHeading().IsMatch(SpanishText.Normalize(heading)), keepDoses: true, dedupeHeadings: true, cleanLine: line => NotText().IsMatch(line) ? "" : line);
 
     /// <summary>CDC chrome and outbound-link blocks: page title, asides, tables, navigation, media, forms, the attribution block and the page-template classes matched by <see cref="DropClass"/>.</summary>
     private static bool DropElement(string tag, string attributes) => tag is "h1" or "aside" or "table"

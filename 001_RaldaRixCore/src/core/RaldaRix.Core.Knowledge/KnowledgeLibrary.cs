@@ -96,8 +96,8 @@ public sealed class KnowledgeLibrary : IDisposable
             {
                 ct.ThrowIfCancellationRequested();
                 var chunks = doc.Sections is { } sections
-                    ? sections.SelectMany(s => KnowledgeText.Chunk(s.Text, maxWords: 1400, overlapWords: 150).Select(c => (Page: (int?)s.Page, Text: c))).ToList()
-                    : KnowledgeText.Chunk(doc.Text, maxWords: 1400, overlapWords: 150).Select(c => (doc.Page, Text: c)).ToList();
+                    ? sections.SelectMany(s => KnowledgeText.Chunk(s.Text, size: 1400, overlap: 150).Select(c => (Page: (int?)s.Page, Text: c))).ToList()
+                    : KnowledgeText.Chunk(doc.Text, size: 1400, overlap: 150).Select(c => (doc.Page, Text: c)).ToList();
                 if (chunks.Count == 0 || string.IsNullOrWhiteSpace(doc.Title)) continue;
 
                 var docId = Insert(tx, "INSERT INTO doc(source_id, title, url) VALUES ($s, $t, $u)",
@@ -133,7 +133,7 @@ public sealed class KnowledgeLibrary : IDisposable
 
     public IReadOnlyList<Passage> Search(string question, int max = 4, int perDocument = 2, int maxChars = 6000)
     {
-        var match = KnowledgeText.FtsQuery(question, limit: 14);
+        var match = KnowledgeText.FtsQuery(question, maxTerms: 14);
         if (match is null || max <= 0) return [];
 
         lock (_gate)
@@ -143,7 +143,7 @@ public sealed class KnowledgeLibrary : IDisposable
             var perDoc = new Dictionary<long, int>();
             var chars = 0;
 
-            if (KnowledgeText.TitleQuery(question, limit: 14) is { } subjects)
+            if (KnowledgeText.TitleQuery(question, maxTerms: 14) is { } subjects)
             {
                 var defs = new List<(long Id, double Coverage, int Token, bool Senior, int Length)>();
                 using (var cmd = Command(

@@ -53,15 +53,15 @@ public static partial class OrphanetDefinitions
 
     public static KnowledgeSource SourceFor(DateOnly? dataVersion) => new(
         Id: SourceId,
-        Title: "Orphanet · definiciones de enfermedades raras",
-        Attribution:
+        Name: "Orphanet · definiciones de enfermedades raras",
+        Credit:
             $"Fuente: Orphadata Science, datos de libre acceso de Orphanet. © INSERM 1999. "
             + $"Disponible en {SciencePage} · "
             + $"Versión de los datos: {dataVersion?.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) ?? "la que indica el archivo al descargarlo"}. "
             + "Licencia CC BY 4.0. Con cambios: se quitó el formato del texto y se cortó en pasajes. "
             + AiNotice,
-        Licence: "Creative Commons Atribución 4.0 Internacional (CC BY 4.0); se cita la fuente y se indican los cambios",
-        SourceUrl: SciencePage);
+        License: "Creative Commons Atribución 4.0 Internacional (CC BY 4.0); se cita la fuente y se indican los cambios",
+        Url: SciencePage);
 
     // ── Mensajes para la pantalla ──
     private const string ChangedFormat =
@@ -310,10 +310,10 @@ public static partial class OrphanetDefinitions
             .ToList();
         return new KnowledgeDocument(
             Title: name,
-            Content: definition,
+            Text: definition,
             // El enlace a la ficha solo si se pide.
-            SourceUrl: withOrphanetLinks ? PageUrl(uri, code) : null,
-            Extra: alternative.Count > 0 ? string.Join(", ", alternative) : null);
+            Url: withOrphanetLinks ? PageUrl(uri, code) : null,
+            AlsoCalled: alternative.Count > 0 ? string.Join(", ", alternative) : null);
     }
 
     /// <summary>

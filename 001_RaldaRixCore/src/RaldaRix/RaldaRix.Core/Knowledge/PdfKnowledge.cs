@@ -30,7 +30,7 @@ public static partial class PdfKnowledge
         return new KnowledgeSource("pdf-" + Convert.ToHexString(SHA256.HashData(content))[..16].ToLowerInvariant(),
             name,
             "Documento propio de la clínica: " + name,
-            "Documento propio; se usa solo en esta computadora");
+            "Documento propio; se usa solo en esta computadora", Own: true);
     }
 
     public static PdfRead Read(byte[] pdf, string fileName)
