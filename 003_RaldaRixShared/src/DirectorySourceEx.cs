@@ -22,7 +22,7 @@ public sealed record DirectoryReply(DirectoryListing? Listing, DirectoryFailure 
     {
         DirectoryProblem.None => new(r.Entry?.ToListing()),
         DirectoryProblem.NotFound => new(null, DirectoryFailure.NotFound, r.Message),
-        DirectoryProblem.Refused => new(null, DirectoryFailure.Refused, r.Message),
+        DirectoryProblem.NotOwner => new(null, DirectoryFailure.Refused, r.Message),
         _ => new(null, DirectoryFailure.Invalid, r.Message),
     };
 

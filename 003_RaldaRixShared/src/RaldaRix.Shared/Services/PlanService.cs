@@ -189,7 +189,7 @@ public sealed class PlanService
     /// Si estos planes se venden — la compuerta de las dos anteriores (el plan de pago y Doki). En el
     /// PC de la clínica manda su archivo, no la bandera de este equipo.
     /// </summary>
-    public bool OnSale => _pc?.OnSale ?? _flags.StateOf("planes") is FeatureState.Live or FeatureState.Preview;
+    public bool OnSale => _pc?.OnSale ?? _flags.StateOf("planes") is FeatureState.Encendida or FeatureState.Prueba;
     /// <summary>
     /// Doki responde en este equipo: si los planes no se venden todavía, para el superadministrador, o
     /// si el plan lo incluye.

@@ -1,5 +1,4 @@
 using RaldaRix.Core.Clinical;
-using RaldaRix.Core.RxExport;
 
 namespace RaldaRix.Shared.Services;
 
