@@ -67,7 +67,7 @@ public abstract class AgendaStoreBase : IAgendaStore
 
     public string Template(MessageKind kind)
     {
-        if (kind == MessageKind.ConsentRequest) return ConsentTemplate;
+        if (kind == MessageKind.Consentimiento) return ConsentTemplate;
         lock (_gate)
             // Una casilla en blanco (archivo editado a mano) no manda un mensaje vacío: vuelve el texto de fábrica
             return Data.Templates.TryGetValue(kind.ToString(), out var custom) && !string.IsNullOrWhiteSpace(custom)
@@ -81,7 +81,7 @@ public abstract class AgendaStoreBase : IAgendaStore
 
     public bool SaveTemplate(MessageKind kind, string text)
     {
-        if (kind == MessageKind.ConsentRequest) return false;
+        if (kind == MessageKind.Consentimiento) return false;
         return Change(d =>
         {
             // Los saltos de línea de Windows (\r\n) se guardan como \n: así un texto igual al
@@ -266,56 +266,56 @@ public sealed class MemoryAgendaStore(AgendaFile? data = null) : AgendaStoreBase
         var today = now.Date;
 
         // Un recordatorio ya enviado y marcado como hecho: la bitácora no empieza vacía.
-        var recordada = AgendaLogic.Log(M("Rosa Prueba", today.AddHours(10).AddMinutes(30), AppointmentMode.InPerson,
-                AppointmentStatus.Confirmed, phone: "+51900000001", dni: "00000001"),
-            MessageKind.PreAppointment, MessageChannel.WhatsApp, today.AddHours(8).AddMinutes(2));
+        var recordada = AgendaLogic.Log(M("Rosa Prueba", today.AddHours(10).AddMinutes(30), AppointmentMode.Consultorio,
+                AppointmentStatus.Confirmada, phone: "+51900000001", dni: "00000001"),
+            MessageKind.Recordatorio, MessageChannel.WhatsApp, today.AddHours(8).AddMinutes(2));
         recordada = AgendaLogic.MarkDone(recordada, recordada.Reminders[^1], today.AddHours(8).AddMinutes(3));
 
         var solicitud = AgendaLogic.ConsentRequested(
-            M("Paciente Demo", today.AddHours(16), AppointmentMode.Teleconsulta, AppointmentStatus.Requested,
+            M("Paciente Demo", today.AddHours(16), AppointmentMode.Teleconsulta, AppointmentStatus.Programada,
               phone: "+51900000003", email: "paciente.demo@example.com", minutes: 20, dni: "00000003")
                 with { VideoLink = "https://meet.google.com/abc-defg-hij" },
             MessageChannel.WhatsApp, ConsentTemplate, today.AddHours(8).AddMinutes(10));
 
-        var avisada = AgendaLogic.Log(M("Carlos Ejemplo", today.AddDays(1).AddHours(9), AppointmentMode.InPerson,
-                AppointmentStatus.Requested, phone: "+51900000004"),
-            MessageKind.InPersonUpdateRequest, MessageChannel.WhatsApp, now.AddDays(-2));
+        var avisada = AgendaLogic.Log(M("Carlos Ejemplo", today.AddDays(1).AddHours(9), AppointmentMode.Consultorio,
+                AppointmentStatus.Programada, phone: "+51900000004"),
+            MessageKind.Reprogramacion, MessageChannel.WhatsApp, now.AddDays(-2));
 
         var aceptada = AgendaLogic.ConsentReceived(
             M("Lucía Demo", today.AddDays(1).AddHours(11).AddMinutes(30), AppointmentMode.Teleconsulta,
-              AppointmentStatus.Requested, phone: "+51900000008", email: "lucia.demo@example.com", dni: "00000008")
-                with { Call = CallChannel.Video },
-            ConsentMethod.ToldByPhone, null, now.AddDays(-2));
+              AppointmentStatus.Programada, phone: "+51900000008", email: "lucia.demo@example.com", dni: "00000008")
+                with { Call = CallChannel.RaldaRix },
+            ConsentMethod.Manual, null, now.AddDays(-2));
 
         var citas = new List<Appointment>
         {
-            M("Juan Ejemplo", today.AddDays(-1).AddHours(9), AppointmentMode.InPerson,
-              AppointmentStatus.Attended, phone: "+51900000002"),
-            M("Ana Demo", today.AddDays(-1).AddHours(11), AppointmentMode.InPerson,
-              AppointmentStatus.DidNotAttend),
+            M("Juan Ejemplo", today.AddDays(-1).AddHours(9), AppointmentMode.Consultorio,
+              AppointmentStatus.Atendida, phone: "+51900000002"),
+            M("Ana Demo", today.AddDays(-1).AddHours(11), AppointmentMode.Consultorio,
+              AppointmentStatus.NoAsistio),
             recordada with { PrivateNote = "Nota de ejemplo: solo la ve el médico." },
             solicitud,
             avisada,
             aceptada,
             M("Elena Prueba", today.AddDays(1).AddHours(15), AppointmentMode.Teleconsulta,
-              AppointmentStatus.Requested, phone: "+51900000009", minutes: 20) with { Call = CallChannel.Phone },
-            M("Pedro Prueba", today.AddDays(1).AddHours(11).AddMinutes(45), AppointmentMode.InPerson,
-              AppointmentStatus.Requested, phone: "+51900000005", minutes: 15, optIn: false),
-            M("Marta Ejemplo", today.AddDays(3).AddHours(17), AppointmentMode.InPerson,
-              AppointmentStatus.Cancelled, phone: "+51900000006"),
-            M("Jorge Demo", today.AddDays(5).AddHours(10), AppointmentMode.InPerson,
-              AppointmentStatus.Requested, phone: "+51900000007", minutes: 45),
+              AppointmentStatus.Programada, phone: "+51900000009", minutes: 20) with { Call = CallChannel.WhatsApp },
+            M("Pedro Prueba", today.AddDays(1).AddHours(11).AddMinutes(45), AppointmentMode.Consultorio,
+              AppointmentStatus.Programada, phone: "+51900000005", minutes: 15, optIn: false),
+            M("Marta Ejemplo", today.AddDays(3).AddHours(17), AppointmentMode.Consultorio,
+              AppointmentStatus.Cancelada, phone: "+51900000006"),
+            M("Jorge Demo", today.AddDays(5).AddHours(10), AppointmentMode.Consultorio,
+              AppointmentStatus.Programada, phone: "+51900000007", minutes: 45),
         };
 
         return new MemoryAgendaStore(new AgendaFile { Appointments = citas, TeleconsultPrice = "S/ 50, por Yape o transferencia" });
 
-        Appointment M(string name, DateTime start, AppointmentMode mode = AppointmentMode.InPerson,
-            AppointmentStatus status = AppointmentStatus.Requested, string? phone = null, string? email = null,
+        Appointment M(string name, DateTime start, AppointmentMode mode = AppointmentMode.Consultorio,
+            AppointmentStatus status = AppointmentStatus.Programada, string? phone = null, string? email = null,
             int minutes = 30, bool optIn = true, string? dni = null) => new()
         {
             Id = Appointment.NewId(), PatientName = name, Start = start, DurationMinutes = minutes,
             Mode = mode, Status = status, Phone = phone, Email = email, Dni = dni,
-            Place = mode == AppointmentMode.InPerson ? "Consultorio Demo, Jr. Ejemplo 123" : null,
+            Place = mode == AppointmentMode.Consultorio ? "Consultorio Demo, Jr. Ejemplo 123" : null,
             CreatedAt = now.AddDays(-2), RemindersOptIn = optIn, RemindersOptInAt = optIn ? now.AddDays(-2) : null,
             Consent = mode == AppointmentMode.Teleconsulta ? ConsentRecord.New() : null,
         };

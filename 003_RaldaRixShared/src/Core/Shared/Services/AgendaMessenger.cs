@@ -49,7 +49,7 @@ public sealed class AgendaMessenger(IAgendaStore store, ProfileStore profiles,
     /// <summary>El pedido de autorización siempre se puede mandar; los demás
     /// solo si el paciente pidió ese servicio.</summary>
     public static bool Allowed(Appointment a, MessageKind kind)
-        => kind == MessageKind.Consent || a.RemindersOptIn;
+        => kind == MessageKind.Consentimiento || a.RemindersOptIn;
 
     /// <summary>La cita como quedó guardada: los datos que se muestran en la
     /// ficha están arriba del messenger y pueden ser de hace una pantalla.</summary>
@@ -65,7 +65,7 @@ public sealed class AgendaMessenger(IAgendaStore store, ProfileStore profiles,
         string? phone = a.Phone;
         if (phone is not { Length: > 0 }) return OpenResult.NoContact;
         // El pedido de autorización se abre antes de escribir el mensaje que lo lleva.
-        if (kind == MessageKind.Consent) a = EnsureConsent(a);
+        if (kind == MessageKind.Consentimiento) a = EnsureConsent(a);
         string text = Text(a, kind);
         bool desktop = await DesktopWhatsAppAsync();
         string? withText = ReminderLinks.WhatsAppWithText(phone, text, desktop);
@@ -84,7 +84,7 @@ public sealed class AgendaMessenger(IAgendaStore store, ProfileStore profiles,
         if (!Allowed(a, kind)) return OpenResult.NoOptIn;
         string? email = a.Email;
         if (email is not { Length: > 0 } || !EmailAddresses.IsValid(email)) return OpenResult.NoContact;
-        if (kind == MessageKind.Consent) a = EnsureConsent(a);
+        if (kind == MessageKind.Consentimiento) a = EnsureConsent(a);
         string text = Text(a, kind);
         bool fits = ReminderLinks.MailtoFits(email, Subject(a, kind), text);
         if (!await host.OpenUriAsync(ReminderLinks.Mailto(email, Subject(a, kind),
@@ -169,7 +169,7 @@ public sealed class AgendaMessenger(IAgendaStore store, ProfileStore profiles,
 
     /// <summary>El doctor avisó por otro medio: queda dicho.</summary>
     public void MarkNotified(Appointment a, MessageKind kind)
-        => Log(a, kind, MessageChannel.OutsideChannel);
+        => Log(a, kind, MessageChannel.Otro);
 
     /// <summary>Marca el estado a mano.</summary>
     public bool SetStatus(Appointment a, AppointmentStatus status)
@@ -205,7 +205,7 @@ public sealed class AgendaMessenger(IAgendaStore store, ProfileStore profiles,
     /// <summary>El pedido de autorización queda guardado con su texto; los demás
     /// avisos quedan solo anotados.</summary>
     private void Logged(Appointment a, MessageKind kind, MessageChannel channel, string text)
-        => store.Save(kind == MessageKind.Consent
+        => store.Save(kind == MessageKind.Consentimiento
             ? AgendaLogic.ConsentRequested(Fresh(a), channel, text, Now)
             : AgendaLogic.Log(Fresh(a), kind, channel, Now));
 }

@@ -9,13 +9,13 @@ namespace RaldaRix.Shared.Services;
 public static class AgendaUi
 {
     /// <summary>Concordancia en femenino o masculino para los rótulos de envío.</summary>
-    private static string G(MessageKind k) => k == MessageKind.Reminder ? "o" : "a";
+    private static string G(MessageKind k) => k == MessageKind.Recordatorio ? "o" : "a";
 
     /// <summary>Lo que queda dicho de un aviso. Ninguno dice si el paciente lo leyó.</summary>
     public static string LogLine(ReminderEntry e)
     {
         string what = Appointment.KindLabel(e.Kind);
-        if (e.Channel == MessageChannel.OutsideChannel) return what + " dad" + G(e.Kind) + " por otro medio";
+        if (e.Channel == MessageChannel.Otro) return what + " dad" + G(e.Kind) + " por otro medio";
         bool whatsApp = e.Channel == MessageChannel.WhatsApp;
         return e.DoneAt is null
             ? $"{what} abiert{G(e.Kind)} en {(whatsApp ? "WhatsApp" : "su correo")}"
@@ -29,10 +29,9 @@ public static class AgendaUi
     /// <summary>Color uniforme de cada estado en toda la interfaz.</summary>
     public static string StatusClass(AppointmentStatus s) => s switch
     {
-        AppointmentStatus.Attended => "ok",
-        AppointmentStatus.Postponed => "brand",
-        AppointmentStatus.Absence => "warn",
-        AppointmentStatus.Cancelled => "bad",
+        AppointmentStatus.Atendida => "ok",
+        AppointmentStatus.NoAsistio => "warn",
+        AppointmentStatus.Cancelada => "bad",
         _ => "",
     };
 
@@ -54,7 +53,7 @@ public static class AgendaUi
     public static string ConsentLine(Appointment a, DateTime now)
     {
         var c = a.Consent;
-        if (c is { Status: ConsentStatus.Given })
+        if (c is { Status: ConsentStatus.Recibido })
         {
             string when = c.ReceivedAt is { } r ? " · " + When(r, now) : "";
             return c.Method == ConsentMethod.Paper ? "Firmado en papel" + when

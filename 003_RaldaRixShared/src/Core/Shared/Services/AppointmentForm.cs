@@ -15,7 +15,7 @@ public sealed class AppointmentForm
     public DateOnly Date;
     public TimeOnly Time = new(9, 0);
     public int Duration = 30;
-    public AppointmentMode Mode = AppointmentMode.InPerson;
+    public AppointmentMode Mode = AppointmentMode.Consultorio;
     public CallChannel Call = CallChannel.Link;
     public string Place = "";
     public string VideoLink = "";
@@ -49,11 +49,11 @@ public sealed class AppointmentForm
 
     /// <summary>Avisa, sin bloquear, de lo que hace falta para una receta o un
     /// descanso.</summary>
-    public string? DniWarning => Mode == AppointmentMode.Teleconsult && Dni.Trim().Length == 0
+    public string? DniWarning => Mode == AppointmentMode.Teleconsulta && Dni.Trim().Length == 0
         ? "Anote el DNI: la receta y el descanso de una teleconsulta lo necesitan."
         : null;
 
-    public string? CallWarning => Mode == AppointmentMode.Teleconsult
+    public string? CallWarning => Mode == AppointmentMode.Teleconsulta
                                   && Call == CallChannel.WhatsApp
                                   && PhoneNumbers.Normalize(Phone).E164 is null
         ? "Para la videollamada por WhatsApp, anote el celular del paciente."
@@ -78,7 +78,7 @@ public sealed class AppointmentForm
         }
     }
 
-    public string? LinkError => Mode == AppointmentMode.Teleconsult && Call == CallChannel.Link
+    public string? LinkError => Mode == AppointmentMode.Teleconsulta && Call == CallChannel.Link
                                 && VideoLink.Trim().Length > 0
                                 && VideoLinks.Normalize(VideoLink) is null
         ? "Pegue el enlace completo de la videollamada (empieza con https://)."
@@ -98,7 +98,7 @@ public sealed class AppointmentForm
     /// </summary>
     public Appointment ToAppointment(Appointment? existing, DateTime now)
     {
-        bool onTheNet = Mode == AppointmentMode.Teleconsult;
+        bool onTheNet = Mode == AppointmentMode.Teleconsulta;
         Appointment a = existing is null
             ? new Appointment { Id = Appointment.NewId(), PatientName = Patient.Trim(), Start = Start, DurationMinutes = Duration, CreatedAt = now }
             : AgendaLogic.Reschedule(existing, Start, Duration);

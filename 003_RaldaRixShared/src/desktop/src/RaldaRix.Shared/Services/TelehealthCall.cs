@@ -354,7 +354,7 @@ public sealed class TelehealthCall
             agenda.Save(fresh with
             {
                 Mode = AppointmentMode.Videollamada,
-                Call = CallChannel.Integrada,
+                Call = CallChannel.RaldaRix,
                 VideoLink = link,
                 Room = new VideoRoomRef(RoomId, HostKey, link, now, ExpiresAt ?? now.AddHours(24)),
             });
