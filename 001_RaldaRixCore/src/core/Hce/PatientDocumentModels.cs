@@ -11,7 +11,7 @@ public sealed record PatientDocument
     /// <summary>Encounter the document was attached to; null for patient-level files.</summary>
     public string? EncounterId { get; init; }
 
-    public PatientDocumentKind Kind { get; init; } = PatientDocumentKind.Other;
+    public PatientDocumentKind Kind { get; init; } = PatientDocumentKind.Otro;
 
     /// <summary>Free title.</summary>
     public string Title { get; init; } = "";
