@@ -79,6 +79,20 @@ public class DirectoryTests
     }
 
     [Fact]
+    public void Profile_page_shows_the_college_and_escapes_what_the_professional_wrote()
+    {
+        var listing = new DirectoryListing("ana-torres", Profile() with { Specialty = "<b>Control</b>", Registration = "00123" },
+            ProfileState.Published, Now, Now, Now);
+
+        var html = DirectoryPages.Profile(listing, "https://raldarix.example", indexable: false);
+
+        Assert.Contains("Colegio de Obstetras del Perú · COP 00123", html);
+        Assert.Contains("&lt;b&gt;Control&lt;/b&gt;", html);
+        Assert.DoesNotContain("<b>Control</b>", html);
+        Assert.Equal("https://wa.me/51987654321?text=" + Uri.EscapeDataString(WhatsAppBooking.FixedText), WhatsAppBooking.Link("987 654 321"));
+    }
+
+    [Fact]
     public void Directory_flag_decides_who_publishes_and_what_is_indexed()
     {
         Assert.False(DirectoryGate.MayPublish(FeatureState.Apagada, superAdmin: true));

@@ -124,4 +124,58 @@ public class TelehealthTests
         Assert.Equal(CoturnRest.Password("secreto", turn.Username!), turn.Credential);
         Assert.Equal(["stun:stun.l.google.com:19302"], config.IceServers[0].Urls);
     }
+
+    [Fact]
+    public void Video_consent_is_tied_to_the_text_that_was_shown()
+    {
+        var offer = VideoConsent.Offer(new VideoConsentValues("Dra. Ana Torres", "CMP 12345", null, "S/ 50", "coturn"));
+        Assert.Contains("Profesional: Dra. Ana Torres, CMP 12345", offer.Text);
+        Assert.Equal(VideoConsent.Sha256(offer.Text), offer.Sha256);
+
+        string Reply(string sha, bool[] items) => System.Text.Json.JsonSerializer.Serialize(new
+        {
+            t = "consent-accept", version = offer.Version, sha256 = sha, items, name = "Rosa  Quispe", docType = "dni", docNumber = "45678912",
+        });
+        var now = DateTimeOffset.UnixEpoch;
+
+        var evidence = ConsentAcceptance.Parse(Reply(offer.Sha256, [true, true, false, true]), offer, now, "cita-1", out var error);
+        Assert.Null(error);
+        Assert.Equal("ACEPTO en la página de la videollamada · casillas 1 2 4 · Rosa Quispe · DNI 45678912", evidence!.ReplyLine());
+        Assert.Null(ConsentAcceptance.Parse(Reply(new string('0', 64), [true, true, true, true]), offer, now, null, out error));
+        Assert.Equal("El texto aceptado no es el que se envió.", error);
+        Assert.Null(ConsentAcceptance.Parse(Reply(offer.Sha256, [true, false, true, true]), offer, now, null, out _));
+
+        // En la agenda vale como el «sí» por mensaje, con sus permisos.
+        var a = new RaldaRix.Core.Agenda.Appointment { Id = "cita-1", PatientName = "Rosa Quispe", Start = DateTime.Today.AddDays(1) };
+        var signed = RaldaRix.Core.Agenda.AgendaLogic.ConsentFromVideo(a, evidence, DateTime.Today);
+        Assert.True(signed.HasConsent && signed.RemindersOptIn && !signed.DocumentsOptIn);
+        Assert.Equal("45678912", signed.Dni);
+    }
+
+    [Fact]
+    public void Limiter_counts_per_key_within_a_fixed_window()
+    {
+        var clock = Clock();
+        var limiter = new FixedWindowLimiter(clock);
+        var minute = TimeSpan.FromMinutes(1);
+
+        Assert.True(limiter.TryAcquire("ip", 2, minute));
+        Assert.True(limiter.TryAcquire("ip", 2, minute));
+        Assert.False(limiter.TryAcquire("ip", 2, minute));
+        Assert.True(limiter.TryAcquire("otra", 2, minute));
+        clock.Advance(minute);
+        Assert.True(limiter.TryAcquire("ip", 2, minute));
+        Assert.Equal(1, limiter.Used("ip", minute));
+    }
+
+    [Fact]
+    public void Cloudflare_servers_drop_port_53()
+    {
+        var servers = CloudflareTurn.Parse("""
+            {"iceServers":{"urls":["stun:stun.cloudflare.com:3478","turn:turn.cloudflare.com:53?transport=udp","turns:turn.cloudflare.com:443?transport=tcp"],
+             "username":"u","credential":"c"}}
+            """);
+        Assert.Equal(["stun:stun.cloudflare.com:3478", "turns:turn.cloudflare.com:443?transport=tcp"], Assert.Single(servers).Urls);
+        Assert.Throws<FormatException>(() => CloudflareTurn.Parse("""{"iceServers":[{"urls":"turn:x:53"}]}"""));
+    }
 }
