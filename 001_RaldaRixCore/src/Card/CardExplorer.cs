@@ -117,7 +117,7 @@ public static class CardExplorer
         {
             foreach (var path in FallbackCertificatePaths)
             {
-                var der = ReadPath(t, null, new byte[] { 0x3F, 0x00, .. path }, log);
+                var der = ReadPath(t, null, [0x3F, 0x00, .. path], log);
                 if (der is null) continue;
                 var cert = DecodeCertificate(der);
                 if (cert is not null) { certs.Add(new CardCertificate("EF " + Convert.ToHexString(path), Array.Empty<byte>(), path, cert)); log.Add("Certificado encontrado en " + Convert.ToHexString(path)); }

@@ -300,7 +300,7 @@ public sealed class DnieSigningKey : ISigningKey, IDisposable
             var hash = sm.Transmit(new CommandApdu(0x00, 0x2A, 0x90, 0xA0,
                 Tlv.Encode(0x90, digest)));
             if (!hash.IsSuccess) return ($"PSO:HASH {hash.StatusWord:X4}", null);
-            sig = sm.Transmit(new CommandApdu(0x00, 0x2A, 0x9E, 0x9A, le: 0x100));
+            sig = sm.Transmit(new CommandApdu(0x00, 0x2A, 0x9E, 0x9A, Le: 0x100));
         }
         else
         {
@@ -308,7 +308,7 @@ public sealed class DnieSigningKey : ISigningKey, IDisposable
             byte[] payload = variant.SendDigestInfo
                 ? [.. DnieSigningKey.Sha256DigestInfoPrefix, .. digest]
                 : digest;
-            sig = sm.Transmit(new CommandApdu(0x00, 0x2A, 0x9E, 0x9A, payload, le: 0x100));
+            sig = sm.Transmit(new CommandApdu(0x00, 0x2A, 0x9E, 0x9A, payload, Le: 0x100));
         }
         return sig.IsSuccess
             ? ("9000", sig.Data)
