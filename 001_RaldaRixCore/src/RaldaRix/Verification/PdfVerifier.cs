@@ -93,7 +93,7 @@ public sealed class PdfVerifier
                 FieldName: name,
                 IntegrityOk: false,
                 CoversWholeDocument: false,
-                Trust: TrustLevel.NotTrusted,
+                Trust: TrustLevel.Invalid,
                 SignerName: "?",
                 SignerSubject: "?",
                 SignerIssuer: "?",
@@ -112,7 +112,7 @@ public sealed class PdfVerifier
         X509Certificate2? cert = signer.Certificate;
         if (cert == null)
         {
-            return new SignatureReport(name, false, false, TrustLevel.NotTrusted,
+            return new SignatureReport(name, false, false, TrustLevel.Invalid,
                 "?", "?", "?", null, signingTime ?? default, null, false,
                 subfilter, reason, location, appName,
                 new[] { "La firma no incluye el certificado del firmante." });
@@ -185,9 +185,9 @@ public sealed class PdfVerifier
         observations.AddRange(chainObservations);
 
         TrustLevel trust =
-            !integrityOk ? TrustLevel.NotTrusted
-            : trustedProvider != null && certWasValid ? TrustLevel.QualifiedSignature
-            : TrustLevel.Unverified;
+            !integrityOk ? TrustLevel.Invalid
+            : trustedProvider != null && certWasValid ? TrustLevel.Trusted
+            : TrustLevel.Untrusted;
 
         return new SignatureReport(
             FieldName: name,

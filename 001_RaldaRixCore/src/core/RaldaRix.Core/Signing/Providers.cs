@@ -23,4 +23,4 @@ public interface ISigningKey : IDisposable
 
 public enum SignatureStandard { PAdES, Pkcs7 }
 
-public enum StampPosition { BottomRight, BottomLeft, TopRight, TopLeft, Custom }
+public enum StampPosition { BottomRight, BottomLeft, TopRight, TopLeft, Custom, Auto, RightBottom = BottomRight }

@@ -16,7 +16,7 @@ public enum RegistryOutcome
 
 public enum TrustLevel
 {
-    Accredited = 0,
-    NotAccredited = 1,
+    Trusted = 0,
+    Untrusted = 1,
     Invalid = 2,
 }
