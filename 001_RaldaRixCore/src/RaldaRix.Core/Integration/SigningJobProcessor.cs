@@ -50,7 +50,7 @@ public sealed class SigningJobProcessor
                         byte[] pdf = ClinicalPdf.Render(rx, _verificationBaseUrl);
                         prepared.Add(new PreparedDocument(d, verificationId, verificationUrl, pdf,
                             StampFor(job, d, "Prescripción médica",
-                                ClinicalPdf.SignatureRect(firstPage: true), 1, null)));
+                                ClinicalPdf.SignatureRect(isPrescription: true), 1, null)));
                         break;
                     }
                 case "descanso":
@@ -72,7 +72,7 @@ public sealed class SigningJobProcessor
                         byte[] pdf = ClinicalPdf.Render(cert, _verificationBaseUrl);
                         prepared.Add(new PreparedDocument(d, verificationId, verificationUrl, pdf,
                             StampFor(job, d, "Certificado médico de descanso",
-                                ClinicalPdf.SignatureRect(firstPage: false), 1, null)));
+                                ClinicalPdf.SignatureRect(isPrescription: false), 1, null)));
                         break;
                     }
                 case "pdf":
