@@ -32,6 +32,7 @@ public sealed class PdfSignEngineTests
         Assert.Equal(TrustLevel.Trusted, sig.Trust);
         Assert.Equal("ETSI.CAdES.detached", sig.SubFilter);
         Assert.Equal("Prescripción médica", sig.Reason);
+        Assert.Equal("RaldaRix", sig.Creator);
         Assert.Empty(sig.Observations);
     }
 
