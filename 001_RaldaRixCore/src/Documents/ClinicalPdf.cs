@@ -31,7 +31,7 @@ public static partial class ClinicalPdf
             ("M60 70 L73 83", 74, 85),
         ];
 
-        public static string NorrevikIcon(bool mono, string id = "e")
+        public static string EssaludnetIcon(bool mono, string id = "e")
         {
             string c0, c1, c2;
             if (mono) { c0 = "#8A8A8A"; c1 = "#4A4A4A"; c2 = "#1A1A1A"; }
@@ -220,7 +220,7 @@ public static partial class ClinicalPdf
         }
 
         /// <summary>Onda senoidal horizontal (<paramref name="vertical"/>=false) o vertical.</summary>
-        public static string Wave(double from, double to, double at, double amp, double period, double phase, bool vertical)
+        public static string Wave(double from, double to, double at, double amp, double period, double phase, bool vertical = false)
         {
             var sb = new StringBuilder();
             var step = Math.Max(0.8, period / 16);

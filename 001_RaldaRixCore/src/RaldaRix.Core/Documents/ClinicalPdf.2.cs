@@ -134,7 +134,7 @@ public static partial class ClinicalPdf
                 x.Background(p.Soft).CornerRadius(10).Padding(c.F(8)).Row(r =>
                 {
                     r.ConstantItem(c.F(28)).AlignMiddle()
-                        .Text($"{idx}").FontSize(c.F(11)).ExtraBold().FontColor(White);
+                        .Text($"{idx}").FontSize(c.F(11)).ExtraBold().FontColor(p.Accent);
                     r.RelativeItem().Column(col =>
                     {
                         col.Item().PaddingLeft(4).Text(it.Medication).SemiBold().FontSize(c.F(10.5f)).FontColor(p.Dark);

@@ -167,7 +167,7 @@ public static partial class ClinicalPdf
     }
 
     /// <summary>Lámina de fondo SVG generada al tamaño de la página.</summary>
-    private static void PageSvg(LayersDescriptor l, Func<double, double, string> body) =>
+    private static void PageSvg(this LayersDescriptor l, Func<double, double, string> body) =>
         l.Layer().Svg(size => Art.Svg(size.Width, size.Height, body(size.Width, size.Height)));
 
     /// <summary>Gradiente lineal SVG orientado según un ángulo.</summary>

@@ -1,4 +1,3 @@
-using RaldaRix.Core.Fhir;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -84,7 +83,7 @@ public static partial class ClinicalPdf
                     cc.Item().Align(a).Text(d.Title).Apply(new Look(c.F(8.5f), 8, c.P.Accent, .20f));
                     cc.Item().PaddingTop(c.F(2)).Align(a).Text($"N.° {d.Id}").Apply(new Look(c.F(8f), 5, c.P.Muted, .08f));
                 })));
-            col.Item().PaddingTop(c.F(10)).Height(1.2f).BackgroundLinearGradient(0f, c.P.Accent, c.P.Line, "#00FFFFFF");
+            col.Item().PaddingTop(c.F(10)).Height(1.2f).BackgroundLinearGradient(0f, [c.P.Accent, c.P.Line, "#00FFFFFF"]);
         });
     }
 
@@ -108,7 +107,7 @@ public static partial class ClinicalPdf
         col.Item().Column(tx =>
         {
             tx.Spacing(c.F(3.5f));
-            foreach (var b in ConsentPdf.Boxes(r))
+            foreach (var b in r.Boxes)
                 tx.Item().Element(e => ConsentBoxRow(e, c, b));
         });
 

@@ -6,7 +6,7 @@ namespace RaldaRix.Core.Documents;
 
 public static partial class ClinicalPdf
 {
-    private sealed class MentaKit : ThemeKit
+    private sealed partial class MentaKit : ThemeKit
     {
         public override void Patient(IContainer x, Ctx c, Patient pt, DateTime issued) =>
             PatientChecks(x, c, pt, issued, c.P.Accent, new Look(c.F(7f), 7, c.P.Dark, 0.04f, true), new Look(c.F(9f), 5, c.P.Ink));
@@ -29,7 +29,7 @@ public static partial class ClinicalPdf
                 (e, i) => e.Text(i.ToString("00")).Apply(new Look(c.F(10f), 8, c.P.Accent)), c.P.Ink, c.P.Accent);
 
         public override void Period(IContainer x, Ctx c, SickLeave sl) =>
-            PeriodCells(x, c, sl, RowFill(c), c.P.Accent, corner: 6f);
+            PeriodCells(x, c, sl, RowFill(c), c.P.Accent, radius: 6f);
 
         public override string FooterNote(Ctx c, DocInfo d) => d.Cert ? "Certificado N.° " + d.Id : "Fecha: " + d.Note;
 
@@ -52,7 +52,7 @@ public static partial class ClinicalPdf
 
         protected override bool CertNumber => true;
 
-        public override EmblemArt Emblem(Ctx c) => new(Faint(Art.Caduceus(c.P.Accent, difuminar: 1.3), 0.075), (0.34f, 0.68f), 0.03f);
+        public override EmblemArt Emblem(Ctx c) => new(Faint(Art.Caduceus(c.P.Accent, stroke: 1.3), 0.075), (0.34f, 0.68f), 0.03f);
 
         public override void Decor(LayersDescriptor l, Ctx c, DocInfo d)
         {
@@ -103,7 +103,7 @@ public static partial class ClinicalPdf
         }
 
         public override void Patient(IContainer x, Ctx c, Patient pt, DateTime issued) =>
-            PatientBoxes(x, c, pt, issued, c.P.Soft, border: null, corner: 6f, Label(c), Value(c));
+            PatientBoxes(x, c, pt, issued, c.P.Soft, border: null, radius: 6f, Label(c), Value(c));
 
         public override void RxTitle(IContainer x, Ctx c) =>
             x.Row(r =>
@@ -118,7 +118,7 @@ public static partial class ClinicalPdf
                 (e, i) => CircleBadge(e, c, c.F(16f), c.P.Accent, White, i.ToString()), c.P.Ink, c.P.Accent);
 
         public override void Period(IContainer x, Ctx c, SickLeave sl) =>
-            PeriodCells(x, c, sl, c.P.Soft, c.P.Accent, corner: 8f);
+            PeriodCells(x, c, sl, c.P.Soft, c.P.Accent, radius: 8f);
 
         public override IContainer QrFrame(IContainer x, Ctx c) =>
             x.Background(White).Border(0.6f).BorderColor(c.P.Line).CornerRadius(5f).Padding(2f);

@@ -16,7 +16,7 @@ public static partial class ClinicalPdf
         switch (ctx.Style)
         {
             case PdfStyle.Vibrante:
-                c.Layers(l =>
+                c.Background(p.Accent).Layers(l =>
                 {
                     // Formas de fondo del estilo vibrante.
                     l.Layer().Svg(_ => "<svg xmlns='http://www.w3.org/2000/svg' width='" + F2(_.Width) + "' height='" + F2(_.Height) + "'>" +
@@ -36,8 +36,8 @@ public static partial class ClinicalPdf
                     col.Item().LineHorizontal(.5f).LineColor(p.Gold);
                 });
                 break;
-            case PdfStyle.Minimalista:
-                c.Column(col =>
+            case PdfStyle.Minimal:
+                c.PaddingLeft(ctx.M + ctx.ExtraLeft).PaddingRight(ctx.M).PaddingTop(ctx.M).Column(col =>
                 {
                     col.Item()
                         .Element(e => BrandRow(e, ctx, false, new Look(ctx.F(12), 6, ctx.P.Ink), ctx.P.Muted, (t, a) => DocTitle(t, ctx, title, id, a)));
@@ -45,7 +45,7 @@ public static partial class ClinicalPdf
                 });
                 break;
             default:
-                c.Column(col =>
+                c.PaddingLeft(ctx.M + ctx.ExtraLeft).PaddingRight(ctx.M).PaddingTop(ctx.M).Column(col =>
                 {
                     var name = new Look(ctx.F(13), 7, p.Deep, .05f, Upper: true);
                     if (ctx.D.LogoPosition == LogoPosition.Centro)

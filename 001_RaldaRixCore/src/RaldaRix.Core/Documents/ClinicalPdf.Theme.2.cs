@@ -299,7 +299,7 @@ public static partial class ClinicalPdf
         /// <param name="border">Color opcional del borde de los cuadros, salvo el del total.</param>
         /// <param name="labelColor">Color de las etiquetas Desde y Hasta.</param>
         /// <param name="totalFg">Color de las letras en el último (Total); blanco si falta.</param>
-        protected static void PeriodCells(IContainer x, Ctx c, SickLeave sl, string fill, string totalFill, float radius, string? border,
+        protected static void PeriodCells(IContainer x, Ctx c, SickLeave sl, string fill, string totalFill, float radius = 0, string? border = null,
             string? labelColor = null, string? totalFg = null)
             => x.Row(r =>
             {

@@ -1,4 +1,3 @@
-using RaldaRix.Core.Themes;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;

@@ -125,7 +125,7 @@ public static partial class ClinicalPdf
         {
             var p = c.P; var e = c.E;
 
-            col.Item().AlignCenter().Element(x => LogoSlot(x, c, wide: false));
+            col.Item().AlignCenter().Element(x => LogoSlot(x, c, onDark: false));
 
             col.Item().PaddingTop(c.F(5)).AlignCenter()
                .Text(e.Name.ToUpper(Pe)).Apply(new Look(c.F(10.5f), 8, p.Ink, 0.04f)).AlignCenter();

@@ -23,7 +23,7 @@ public static partial class ClinicalPdf
             Faint(Art.Box("0 0 120 120",
                 $"<path d='{Art.Hex(60, 60, 56)}' fill='none' stroke='{c.P.Accent}' stroke-width='2'/>" +
                 $"<path d='{Art.Hex(60, 60, 48)}' fill='none' stroke='{c.P.Accent}' stroke-width='.8'/>" +
-                $"<path d='M52 30 h16 v22 h22 v16 h-22 v22 h-16 v-22 h-22 v-16 h22 Z' fill='{c.P.Accent}'/>"), .05));
+                $"<path d='M52 30 h16 v22 h22 v16 h-22 v22 h-16 v-22 h-22 v-16 h22 Z' fill='{c.P.Accent}'/>"), .05), (.5f, .5f));
 
         // Cabecera: aqua + accent y filete-pulso bajo la marca.
         public override void Header(IContainer x, Ctx c, DocInfo d) =>
@@ -64,7 +64,7 @@ public static partial class ClinicalPdf
             PeriodCells(x, c, sl, c.P.Soft, c.P.Accent, 3f, c.P.Tint);
 
         public override void FooterRule(IContainer x, Ctx c) =>
-            x.LineHorizontal(.8f).LineGradient(Mint(c), Aqua(c), c.P.Accent);
+            x.LineHorizontal(.8f).LineGradient([Mint(c), Aqua(c), c.P.Accent]);
 
         public override IContainer QrFrame(IContainer x, Ctx c) =>
             x.Background(White).Border(.6f).BorderColor(c.P.Line).CornerRadius(3).Padding(2);

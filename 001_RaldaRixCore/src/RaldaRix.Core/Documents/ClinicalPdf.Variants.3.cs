@@ -121,7 +121,7 @@ public static partial class ClinicalPdf
         public override void Item(IContainer x, Ctx c, int idx, PrescriptionItem it)
         {
             var b = x.BorderBottom(0.5f).BorderColor(PdfColor.Mix(c.P.Gold, White, 0.50f)).PaddingBottom(c.F(5));
-            ItemRow(b, c, idx, it, c.F(24), (e, i) => CircleBadge(e, c, c.F(16), White, c.P.Deep, i.ToString(), outline: c.P.Gold), c.P.Deep, c.P.Deep);
+            ItemRow(b, c, idx, it, c.F(24), (e, i) => CircleBadge(e, c, c.F(16), White, c.P.Deep, i.ToString(), border: c.P.Gold), c.P.Deep, c.P.Deep);
         }
 
         public override void RxTitle(IContainer x, Ctx c) => x.Row(r =>

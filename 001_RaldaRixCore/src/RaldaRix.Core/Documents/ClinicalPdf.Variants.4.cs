@@ -63,7 +63,7 @@ public static partial class ClinicalPdf
         public override void Header(IContainer x, Ctx c, DocInfo d) => x
             .PaddingTop(c.M + (c.Small ? 0 : c.F(4))).PaddingHorizontal(c.M).Column(col =>
             {
-                CenteredLetterhead(col, c, new(c.F(13.5f), 8, c.P.Deep, .18f, Bold: true));
+                CenteredLetterhead(col, c, new(c.F(13.5f), 8, c.P.Deep, .18f, Upper: true));
                 col.Item().PaddingTop(c.F(8)).AlignCenter().Width(c.Usable * .55f).Height(c.F(6))
                     .Svg(Art.Divider(c.P.Gold, Ornament));
                 if (!d.Cert)
@@ -140,72 +140,6 @@ public static partial class ClinicalPdf
 
         private static float LabelW(Ctx c) => c.Usable * .22f;
         private static Look L(Ctx c) => new(c.F(6.5f), 8, c.P.Accent, .12f, true);
-
-        public override void Header(IContainer x, Ctx c, DocInfo d)
-            => x.PaddingHorizontal(c.M).PaddingTop(c.M).Column(col =>
-            {
-                col.Item().Row(row =>
-                {
-                    if (c.P.Mono)
-                        row.RelativeItem(1).Height(3.4f).Background(Black);
-                    else
-                    {
-                        row.RelativeItem(4).Height(3.4f).Background(Gray32);
-                        row.RelativeItem(3).Height(3.4f).Background(Gray62);
-                        row.RelativeItem(2).Height(3.4f).Background(Gray82);
-                    }
-                });
-                if (!c.Plain)
-                {
-                    var onW = c.Small ? 21f : 30f;
-                    col.Item().Height(onW + 9.4f)
-                        .Layers(rl => rl.PrimaryLayer().Height(onW + 9.4f)
-                            .Element(e =>
-                            {
-                                var onMark = c.P.Mono ? Black : c.P.Accent;
-                                e.PaddingTop(4.8f).AlignCenter().Width(onW).Height(onW)
-                                    .Layers(l =>
-                                    {
-                                        l.PrimaryLayer().Width(onW).Height(onW)
-                                            .Svg(Art.Svg(24, 24, Art.CruzRx(onMark)));
-                                        l.Layer().Width(onW).Height(onW)
-                                            .Svg(Art.Svg(20, 20, Art.WheelSvg(onMark)))
-                                            .FadeOut(c.Small ? .54f : .72f);
-                                    });
-                            }));
-                }
-                var infoRail = c.P.Mono ? Black : c.P.Accent;
-                var railLine = Art.RailSvg(Art.Svg(4, 156, $"<path d='M2 2 v152' stroke='{infoRail}' stroke-width='.6'/>"));
-                col.Item().PaddingVertical(c.F(4)).Row(row =>
-                {
-                    row.ConstantItem(c.Usable / 2 - 18).Column(info =>
-                    {
-                        void R(string t, string? co = null, Look? look = null)
-                            => info.Item().PaddingTop(c.F(.8f)).Text(t).Apply(look ?? new(c.F(7), 4,
-                                co ?? c.P.Text));
-                        R(c.P.Name, infoRail, new(c.F(9.5f), 7, infoRail, -.01f));
-                        R(c.P.Line); R(c.P.Line2); R(c.P.Line3);
-                        R(c.P.Contact);
-                        if (c.ApproveLocation != null) R(c.ApproveLocation);
-                        R(c.P.Reg);
-                    });
-                    row.ConstantItem(20.5f).Element(railLine);
-                    row.RelativeItem(1).PaddingLeft(c.F(10)).AlignMiddle().Column(info =>
-                    {
-                        info.Item().Text("Unter die Apotheke — debajo de la farmacia")
-                            .Apply(new Look(c.F(7.5f), 4, Black, 0, false));
-                        if (!d.Cert)
-                        {
-                            info.Item().PaddingTop(c.F(5))
-                                .Text(d.Title).Apply(new(c.F(13f), 7, c.P.Ink, -.012f));
-                            info.Item().PaddingTop(c.F(2))
-                                .Text("N.° " + d.Id).Apply(new(c.F(10f), 5, c.P.Muted));
-                        }
-                    });
-                });
-                if (!d.Cert)
-                    col.Item().Element(railLine);
-            });
 
         // Fila de la grilla: etiqueta en versalitas a la izquierda y el valor a la derecha,
         // con un filete superior fuerte o fino.

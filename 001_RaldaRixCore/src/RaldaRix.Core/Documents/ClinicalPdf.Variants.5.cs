@@ -14,7 +14,7 @@ public static partial class ClinicalPdf
         public override string TicketDivider(Ctx c) => "line";
         public override bool TicketInverted(Ctx c) => true;
 
-        public override void Header(IContainer x, Ctx c, DocInfo d) => x.Column(col =>
+        public override void Header(IContainer x, Ctx c, DocInfo d) => x.PaddingHorizontal(c.M).PaddingTop(c.M).Column(col =>
         {
             var (w1, w2) = d.Cert ? ("Certificado de", "descanso médico") : ("Receta", "médica");
             col.Item().Row(r =>

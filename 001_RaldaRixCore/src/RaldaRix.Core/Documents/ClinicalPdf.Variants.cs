@@ -116,7 +116,7 @@ public static partial class ClinicalPdf
                         Art.Line(2, 12, 2, 10) + Art.Line(2, 10, 0, 8) + Art.Line(0, 8, 0, 0)) +
                     Art.G2($"translate({Art.N(w - 8)} {Art.N(h * 0.06)}) scale(2 2.2)",
                         Art.Line(4, 24, 0, 24) + Art.Line(0, 24, 0, 0));
-                float nodeX = 45f / 202 * w;
+                float nodeX = (float)(45f / 202 * w);
                 string nodes = $"<circle cx='{Art.N(nodeX)}' cy='{Art.N(h * .063 - 1.4)}' r='1.4' fill='{Aqua(c)}' stroke='#02222A' stroke-width='.4'/>" +
                                $"<circle cx='{Art.N(nodeX)}' cy='{Art.N(h - ((h * .05 > 52 ? h * .05 : 52) + h * .016))}' r='1.4' fill='{White}' stroke='#02222A' stroke-width='.4'/>" +
                                $"<circle cx='{Art.N(w - 8)}' cy='{Art.N(h * .086)}' r='1.1' fill='{Mint(c)}' stroke='#02222A' stroke-width='.3'/>";

@@ -318,7 +318,7 @@ public static partial class ClinicalPdf
             case PdfStyle.Clasico: break; // sin decoración de página
             case PdfStyle.Moderno: // banda inferior en degradado
                 l.Layer().AlignBottom().Height(4f)
-                    .BackgroundLinearGradient(0, p.Dark, p.Accent, p.Shift);
+                    .BackgroundLinearGradient(0, [p.Dark, p.Accent, p.Shift]);
                 break;
             case PdfStyle.Vibrante: // franja lateral, círculos tenues y banda inferior
                 l.Layer().AlignLeft().Width(8f).Background(p.Accent); // franja lateral de acento
@@ -327,7 +327,7 @@ public static partial class ClinicalPdf
                     $"<circle cx='{F2(size.Width * 0.08f)}' cy='{F2(size.Height + 20f)}' r='{F2(size.Width * 0.16f)}' fill='{p.Shift}' fill-opacity='0.08'/>" +
                     "</svg>");
                 l.Layer().AlignBottom().Height(6f)
-                    .BackgroundLinearGradient(0, p.Accent, p.Shift);
+                    .BackgroundLinearGradient(0, [p.Accent, p.Shift]);
                 break;
             case PdfStyle.Elegante: // filete interior fino y banda inferior
                 l.Layer().Padding(c.Small ? 9 : 14)
@@ -340,77 +340,4 @@ public static partial class ClinicalPdf
     // Emblema de respaldo: el aspa tenue (5 %) con el acento de la paleta, centrada.
     static EmblemArt LegacyEmblem(Ctx c)
         => new($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='-140 -140 280 280'><path d='{CrossPath}' fill='{c.P.Accent}' fill-opacity='0.05'/></svg>", (0.5f, 0.5f), 0f);
-
-    // ---- Emisor: cinco variantes ----
-    static void Header(QuestPDF.Infrastructure.IContainer x, Ctx c, string title, string id)
-    {
-        var p = c.P; var m = c.M; var pad = c.F(c.Small ? 14 : 20);
-        switch (c.Style)
-        {
-            default: // Clásico: encabezado sin barra ni gradiente
-                x.PaddingHorizontal(m).PaddingTop(m).Column(col => col.Item().Element(e => Minsa(e, c, title, id)));
-                break;
-            case PdfStyle.Moderno: // banda con gradiente sobre el contenido
-                x.BackgroundLinearGradient(-20, p.Dark, p.Accent, p.Shift).Layers(l =>
-                {
-                    l.PrimaryLayer().Padding(pad).Column(col =>
-                    {
-                        col.Spacing(6);
-                        col.Item().Element(e => ReceiptLogo(e, c, true));
-                        col.Item().PaddingTop(9).Row(r =>
-                        {
-                            r.RelativeItem().Text(Up(title, c.Caps))
-                                .FontSize(c.F(c.Small ? 11 : 14.5f)).SemiBold().FontColor(c.Logo is null ? p.Primary : p.LogoInk);
-                            r.AutoItem().AlignRight().Text(id).FontSize(c.F(7.8f)).FontColor("#FFFFFF");
-                        });
-                    });
-                });
-                break;
-            case PdfStyle.Vibrante: // tarjeta con fondo suave sobre la banda de acento
-                x.Column(col =>
-                {
-                    col.Item().Element(e => ReceiptLogo(e, c, false));
-                    col.Item().Layers(l =>
-                    {
-                        c.Logo = null;
-                        l.Layer().PaddingHorizontal(m).PaddingBottom(14)
-                            .Column(c2 => c2.Item().Element(e => TitleBlock(e, c, title, id, false)));
-                        l.PrimaryLayer().PaddingHorizontal(m).TranslateY(-14)
-                            .Column(c2 =>
-                            {
-                                c2.Item().ShowEntire().Background(p.SurfaceAlt)
-                                    .Padding(pad)
-                                    .Column(c3 => c3.Item().Element(e => Botanco(e, c, title, id)));
-                                // Sangra el acento a todo lo ancho bajo la tarjeta.
-                                c2.Item().TranslateX(-m).Width(c.W)
-                                    .Height(6).Background(p.Accent);
-                            });
-                    });
-                });
-                break;
-            case PdfStyle.Elegante: // filete fino con ornamento central
-                x.Column(col =>
-                {
-                    col.Item().Element(e => ReceiptLogo(e, c, false));
-                    col.Item().PaddingTop(10).AlignCenter()
-                        .Width(c.BlockW * 0.55f)
-                        .BorderTop(0.6f).BorderColor(p.Gold).PaddingVertical(2)
-                        .AlignCenter().Text("✦").FontSize(7f).FontColor(p.Gold);
-                    col.Item().PaddingTop(13)
-                        .Element(e => TitleBlock(e, c, title, id, false));
-                });
-                break;
-            case PdfStyle.Minimal: // franja de 4 pt
-                x.PaddingHorizontal(m).PaddingTop(m + c.F(4f)).Column(col =>
-                {
-                    col.Item().Row(r =>
-                    {
-                        r.ConstantItem(4).Background(p.Primary);
-                        r.RelativeItem().Background(p.BgSoft).PaddingTop(c.F(17f)).PaddingBottom(c.F(15f))
-                            .PaddingRight(m).Element(e => ReceiptLogo(e, c, false));
-                    });
-                });
-                break;
-        }
-    }
 }

@@ -61,8 +61,8 @@ public static partial class ClinicPdf
         float size = Math.Min(c.W * 0.16f, c.W * 0.78f / (MathF.Cos(WatermarkAngle * MathF.PI / 180) * mark.Length * 0.8f));
         float length = mark.Length * size * 0.8f;
 
-        x.OffsetX(c.W / 2).OffsetY(c.H / 2).Rotate(-WatermarkAngle)
-            .OffsetX(-length / 2).OffsetY(-size * 0.62f).Unconstrained()
+        x.TranslateX(c.W / 2).TranslateY(c.H / 2).Rotate(-WatermarkAngle)
+            .TranslateX(-length / 2).TranslateY(-size * 0.62f).Unconstrained()
             .Text(mark).FontSize(size).ExtraBold().LetterSpacing(0.04f)
             .FontColor(c.P.Mono ? "#EDEDED" : "#EDF0F4");
     }

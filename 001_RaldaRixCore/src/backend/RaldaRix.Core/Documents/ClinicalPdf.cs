@@ -9,8 +9,6 @@ namespace RaldaRix.Core.Documents;
 
 public static partial class ClinicalPdf
 {
-    private sealed partial record EmblemArt(string Svg, (float W, float H) Size, float OffsetY);
-
     private sealed class Ctx
     {
         public required PdfDesign D { get; init; }

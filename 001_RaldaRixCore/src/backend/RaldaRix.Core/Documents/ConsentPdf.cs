@@ -196,6 +196,10 @@ public static class ConsentPdf
         return lines;
     }
 
+    /// <summary>The accepted text, exactly as shown, line by line (none when it did not come along).</summary>
+    public static IReadOnlyList<string> Observed(ConsentRecord r)
+        => r.Text is { } text ? text.Replace("\r\n", "\n").Split('\n') : [];
+
     /// <summary>The receipt as plain text, one line per fact.</summary>
     public static string PlainText(ConsentRecord r)
     {
