@@ -89,7 +89,7 @@ public static partial class ClinicalPdf
     private static void Item(IContainer x, Ctx c, int idx, PrescriptionItem it)
     {
         var p = c.P;
-        var detail = $"{it.Dose}, {it.Frequency}, por {it.Duration}. {it.Route}".Trim();
+        var detail = $"Cantidad: {Clinical.QuantityText.ForDocument(it.Quantity)}  ·  {it.Dose}, {it.Frequency}, por {it.Duration}. {it.Route}".Trim();
 
         switch (c.Style)
         {
