@@ -109,6 +109,10 @@ public sealed partial class MedicalCatalog : ICatalogSearch
         return new DrugProduct(brand, dci, concentration, form, detail, presentation, units, kind, expediente, holder, country, price, "", "", "");
     }
 
+    /// <summary>The catalog file shipped with the program, beside its assemblies.</summary>
+    public const string FileName = "catalogo-medico.db";
+    public static string BundledPath => System.IO.Path.Combine(AppContext.BaseDirectory, FileName);
+
     /// <summary>Opens the catalog file read-only.</summary>
     public static MedicalCatalog Open(string dbPath)
     {
