@@ -67,6 +67,7 @@ public sealed class LoopbackServer : IDisposable
 
     public void Dispose()
     {
+        if (!_listener.IsListening) return;
         _listener.Stop();
         _listener.Close();
     }
