@@ -87,6 +87,15 @@ public sealed class MedicalCatalogTests
     }
 
     [Fact]
+    public void A_brand_needing_its_strength_is_taken_only_with_a_number_after_it()
+    {
+        var index = Catalog.Index;
+        Assert.NotNull(index.MatchBrand(SpanishText.Tokenize("rivotril cada noche"), 0));
+        Assert.Null(index.MatchBrand(SpanishText.Tokenize("rivotril cada noche"), 0, requireConcentration: true));
+        Assert.Equal(1, index.MatchBrand(SpanishText.Tokenize("rivotril 2 mg"), 0, requireConcentration: true)!.Length);
+    }
+
+    [Fact]
     public void Open_refuses_a_missing_file_and_a_database_that_is_not_a_catalog()
     {
         var dir = Directory.CreateTempSubdirectory();

@@ -560,7 +560,7 @@ public sealed class DrugIndex
     {
         if (requireConcentration)
         {
-            BrandMention m = MatchBrand(tokens, i, isCommon, allowCorrection);
+            var m = MatchBrand(tokens, i, isCommon, allowCorrection);
             int after = m is null ? -1 : i + m.Length;
             return m is not null && (after < tokens.Count && tokens[after].Kind == TokenKind.Number
                                      || tokens[after - 1].Kind == TokenKind.Number) ? m : null;
