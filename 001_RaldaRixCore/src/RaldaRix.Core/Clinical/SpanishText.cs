@@ -226,7 +226,7 @@ public static class SpanishText
     {
         a ??= ""; b ??= "";
         if (Math.Abs(a.Length - b.Length) > max) return max + 1;
-        if (a.Length == 0 || b.Length == 0) return Math.Max(a.Length, b.Length);
+        if (a.Length == 0 || b.Length == 0) return Math.Min(Math.Max(a.Length, b.Length), max + 1);
         var prev2 = new int[b.Length + 1];
         var prev = new int[b.Length + 1];
         var cur = new int[b.Length + 1];
