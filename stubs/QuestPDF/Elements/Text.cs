@@ -226,6 +226,18 @@ internal sealed class TextBlock : Element
         return next + count == lines.Count ? Plan.Full(w, h) : Plan.Partial(w, h);
     }
 
+    static void Paint(SKCanvas canvas, SKPaint paint, string text, Run run, float x, float baseline)
+    {
+        paint.Color = run.Color;
+        if (run.Spacing == 0) { canvas.DrawText(text, x, baseline, SKTextAlign.Left, run.Font, paint); return; }
+        foreach (var rune in text.EnumerateRunes())
+        {
+            var s = rune.ToString();
+            canvas.DrawText(s, x, baseline, SKTextAlign.Left, run.Font, paint);
+            x += run.Font.MeasureText(s) + run.Spacing;
+        }
+    }
+
     internal override void Draw(Size space, Ctx c)
     {
         var lines = Layout(space.Width, c);
@@ -237,22 +249,24 @@ internal sealed class TextBlock : Element
             var spaces = line.Items.Count(i => i.A.Kind == 's');
             var stretch = Justify && !line.End && spaces > 0 ? (space.Width - line.W) / spaces : 0;
             var x0 = stretch > 0 ? 0 : (space.Width - line.W) * AlignX;
+            // Consecutive pieces of one run go out as one string, spaces included, so the PDF text keeps them.
+            var baseline = y + line.Asc;
             var extra = 0f;
+            var text = new StringBuilder();
+            Run? run = null;
+            float start = 0;
+            void Flush()
+            {
+                if (run is not null && text.Length > 0) Paint(c.Canvas, paint, text.ToString(), run, x0 + start, baseline);
+                text.Clear();
+            }
             foreach (var (a, x) in line.Items)
             {
-                if (a.Kind == 's') { extra += stretch; continue; }
-                paint.Color = a.Run.Color;
-                var px = x0 + x + extra;
-                var baseline = y + line.Asc;
-                if (a.Run.Spacing == 0) c.Canvas.DrawText(a.Text, px, baseline, SKTextAlign.Left, a.Run.Font, paint);
-                else
-                    foreach (var rune in a.Text.EnumerateRunes())
-                    {
-                        var s = rune.ToString();
-                        c.Canvas.DrawText(s, px, baseline, SKTextAlign.Left, a.Run.Font, paint);
-                        px += a.Run.Font.MeasureText(s) + a.Run.Spacing;
-                    }
+                if (a.Run != run || (stretch > 0 && text.Length > 0 && text[^1] == ' ')) { Flush(); run = a.Run; start = x + extra; }
+                text.Append(a.Text);
+                if (a.Kind == 's') extra += stretch;
             }
+            Flush();
             y += line.H;
         }
         next += count;
