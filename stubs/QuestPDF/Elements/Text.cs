@@ -65,8 +65,7 @@ internal sealed class TextBlock : Element
     internal bool Justify;
     internal int? Clamp;
     int next; // first line not yet drawn
-    (float, int, int) cacheKey = (-1, 0, 0);
-    List<Line> cache = [];
+    readonly Dictionary<(float, int, int), List<Line>> cache = [];
 
     sealed record Run(SKFont Font, SKColor Color, float Spacing, float Asc, float Below);
     sealed record Atom(string Text, Run Run, float W, char Kind); // Kind: 'w' word, 's' space, 'n' line break
@@ -130,8 +129,8 @@ internal sealed class TextBlock : Element
 
     List<Line> Layout(float width, Ctx c)
     {
-        var key = (width, c.Page, c.TotalPages);
-        if (key == cacheKey) return cache;
+        var key = Spans.Any(s => s.Number != PageNumber.None) ? (width, c.Page, c.TotalPages) : (width, 0, 0);
+        if (cache.TryGetValue(key, out var known)) return known;
         var atoms = Atoms(c);
         var lines = new List<Line>();
         var cur = new Line();
@@ -177,8 +176,7 @@ internal sealed class TextBlock : Element
         if (cur.Items.Count > 0 || lines.Count == 0 || atoms[^1].Kind == 'n') Close(true);
         if (atoms.Count == 0) lines.Clear();
         if (Clamp is int n && lines.Count > n) ClampTo(lines, n, width);
-        cacheKey = key;
-        return cache = lines;
+        return cache[key] = lines;
     }
 
     static void ClampTo(List<Line> lines, int n, float width)

@@ -44,7 +44,8 @@ internal sealed class Constrained : Container
         if (Child is null) return;
         var inner = Inner(space);
         var p = Child.Measure(inner, c);
-        if (FixedHeight && p.Kind is Fit.Wrap or Fit.Partial) inner = new(inner.Width, Huge);
+        if (FixedHeight && p.Kind is Fit.Wrap or Fit.Partial)
+            inner = new(inner.Width, Math.Max(inner.Height, Child.Measure(new Size(inner.Width, Huge), c).H));
         Child.Draw(inner, c);
     }
 }
@@ -186,7 +187,7 @@ internal sealed class Box : Container
     {
         var canvas = c.Canvas;
         var rect = new SKRect(0, 0, space.Width, space.Height);
-        using (var paint = new SKPaint { IsAntialias = true, Style = SKPaintStyle.Fill })
+        using (var paint = new SKPaint { IsAntialias = Radius > 0, Style = SKPaintStyle.Fill })
         {
             if (Gradient is { Length: > 0 }) paint.Shader = GradientShader(rect, GradientAngle, Gradient);
             else if (Fill is { } f) paint.Color = f.Sk;

@@ -146,7 +146,8 @@ public sealed class PageDescriptor
                 // Nothing fits on an empty page: draw the rest whole (it overflows) rather than loop.
                 canvas.Save();
                 canvas.ClipRect(SKRect.Create(left, top + hh, w, body.Height));
-                Element.DrawAt(content, left, top + hh, new Infrastructure.Size(w, Element.Huge), c);
+                var whole = content.Measure(new Infrastructure.Size(w, Element.Huge), c).H;
+                Element.DrawAt(content, left, top + hh, new Infrastructure.Size(w, Math.Max(whole, body.Height)), c);
                 canvas.Restore();
             }
             else Element.DrawAt(content, left, top + hh, body, c);
