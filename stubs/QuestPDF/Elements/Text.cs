@@ -117,10 +117,10 @@ internal sealed class TextBlock : Element
             foreach (var rune in text.EnumerateRunes())
             {
                 var k = rune.Value == '\n' ? 'n' : rune.Value is ' ' or '\t' ? 's' : 'w';
-                var r = k == 'w' ? (Fonts.For(face, rune.Value) is var f && f != face ? MakeRun(f) : primary) : primary;
-                if (k != kind || r.Font != run.Font || k == 'n') { Flush(); kind = k; run = r; }
-                piece.Append(k == 'n' ? "" : rune.ToString());
-                if (k == 'n') atoms.Add(new Atom("", primary, 0, 'n'));
+                if (k == 'n') { Flush(); atoms.Add(new Atom("", primary, 0, 'n')); kind = ' '; continue; }
+                var r = k == 'w' && Fonts.For(face, rune.Value) is var f && f != face ? MakeRun(f) : primary;
+                if (k != kind || r.Font != run.Font) { Flush(); kind = k; run = r; }
+                piece.Append(rune.ToString());
             }
             Flush();
         }
