@@ -30,13 +30,13 @@ public static class ClinicUploads
     // lo digan igual.
     static readonly IReadOnlyList<(PatientDocumentKind Id, string Label)> KindLabels = new[]
     {
-        (PatientDocumentKind.EncounterNote, "Historia o atención"),
-        (PatientDocumentKind.Prescription, "Receta"),
-        (PatientDocumentKind.Leave, "Descanso médico"),
-        (PatientDocumentKind.Result, "Resultado o examen"),
-        (PatientDocumentKind.Order, "Orden"),
-        (PatientDocumentKind.Consent, "Consentimiento"),
-        (PatientDocumentKind.Other, "Otro"),
+        (PatientDocumentKind.HojaAtencion, "Historia o atención"),
+        (PatientDocumentKind.Receta, "Receta"),
+        (PatientDocumentKind.Descanso, "Descanso médico"),
+        (PatientDocumentKind.Resultado, "Resultado o examen"),
+        (PatientDocumentKind.Orden, "Orden"),
+        (PatientDocumentKind.Consentimiento, "Consentimiento"),
+        (PatientDocumentKind.Otro, "Otro"),
     };
     public static string LabelOf(PatientDocumentKind kind) =>
         KindLabels.FirstOrDefault(k => k.Id == kind).Label ?? kind.ToString();
@@ -47,13 +47,13 @@ public static class ClinicUploads
     /// </summary>
     public static IReadOnlyList<UploadOption> OptionsFor(int section) => section switch
     {
-        Prescription => new[] { new UploadOption(PatientDocumentKind.Prescription, "Subir PDF") },
+        Prescription => new[] { new UploadOption(PatientDocumentKind.Receta, "Subir PDF") },
         Orders => new[]
         {
-            new UploadOption(PatientDocumentKind.Order, "Subir orden"),
-            new UploadOption(PatientDocumentKind.Leave, "Subir descanso"),
+            new UploadOption(PatientDocumentKind.Orden, "Subir orden"),
+            new UploadOption(PatientDocumentKind.Descanso, "Subir descanso"),
         },
-        _ => new[] { new UploadOption(PatientDocumentKind.EncounterNote, "Subir PDF") },
+        _ => new[] { new UploadOption(PatientDocumentKind.HojaAtencion, "Subir PDF") },
     };
 
     // Si la sección tiene algo que mostrar.
@@ -99,8 +99,8 @@ public static class ClinicUploads
 
     // El estado del archivo tal como lo cuenta la línea del médico.
     public static string StateOf(PatientDocument d) => !d.Uploaded
-        ? d.Kind == PatientDocumentKind.Consent ? "aceptado por el paciente"
-            : d.Kind == PatientDocumentKind.Other ? "registro"
+        ? d.Kind == PatientDocumentKind.Consentimiento ? "aceptado por el paciente"
+            : d.Kind == PatientDocumentKind.Otro ? "registro"
             : d.Signed ? "firmado" : "para firmar a mano"
         : "subido";
 

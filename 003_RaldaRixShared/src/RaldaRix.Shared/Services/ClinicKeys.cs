@@ -26,7 +26,7 @@ public static class ClinicKeys
         if (key is null)
         {
             if (File.Exists(databaseFile) && !SqliteClinicStore.IsPlain(databaseFile))
-                throw new ClinicException("La historia clínica de esta computadora está cifrada y no se encontró su llave. Restaure su respaldo.", ClinicError.InvalidRestore);
+                throw new ClinicException("La historia clínica de esta computadora está cifrada y no se encontró su llave. Restaure su respaldo.", ClinicError.Locked);
             key = RandomNumberGenerator.GetBytes(Bytes);
             keys.Save(folder, key);
         }

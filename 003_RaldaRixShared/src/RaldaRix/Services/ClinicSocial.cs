@@ -75,7 +75,7 @@ public sealed class ClinicTeleconsult : IDisposable
     /// <summary>Declarada aquí para que la página y su guardia digan EXACTAMENTE lo mismo
     /// sobre quién puede abrir una sala.</summary>
     public bool CanStart
-        => _clinic.User is { } && !_clinic.IsPractice && _clinic.Can(ClinicAction.StartSession);
+        => _clinic.User is { } && !_clinic.IsPractice && _clinic.Can(ClinicAction.WriteEncounter);
 
     // --- El fondo: documentación de lo que pasó, en orden y en lugar propio ----
 
@@ -155,7 +155,7 @@ public sealed class ClinicTeleconsult : IDisposable
         var design = await _profiles.CurrentPdfDesignAsync().ConfigureAwait(false);
         var pdf = ConsentPdf.Render(record, design);
         await s.Store.AddDocumentAsync(s.Actor, new NewDocument(
-            s.PatientId, s.EncounterId, PatientDocumentKind.Consent, ConsentTitle,
+            s.PatientId, s.EncounterId, PatientDocumentKind.Consentimiento, ConsentTitle,
             $"Consentimiento_teleconsulta_{evidence.Id}.pdf", "application/pdf", false), pdf).ConfigureAwait(false);
         s.ConsentSaved = true;
         Changed?.Invoke();
@@ -165,7 +165,7 @@ public sealed class ClinicTeleconsult : IDisposable
     {
         if (ClinicUploads.Reject(file.Bytes) is not null) { s.FilesSkipped++; return; }
         await ClinicUploads.AddAsync(s.Store, s.Actor, s.PatientId, s.EncounterId,
-            PatientDocumentKind.Result, file.Name, file.Bytes).ConfigureAwait(false);
+            PatientDocumentKind.Resultado, file.Name, file.Bytes).ConfigureAwait(false);
         s.FilesSaved++;
         FilesSaved = s.FilesSaved;
         Changed?.Invoke();
@@ -183,7 +183,7 @@ public sealed class ClinicTeleconsult : IDisposable
             Lima(start), Lima(endedAt), minutes,
             s.ConsentSaved, s.Sent, s.FilesSaved, s.FilesSkipped, notes, s.Chat, s.TypedDocument, s.Events);
         await s.Store.AddDocumentAsync(s.Actor, new NewDocument(
-            s.PatientId, s.EncounterId, PatientDocumentKind.Informational,
+            s.PatientId, s.EncounterId, PatientDocumentKind.Otro,
             NoteTitle, $"Teleconsulta_{Lima(endedAt):yyyyMMdd_HHmm}.txt", "text/plain", false),
             Encoding.UTF8.GetBytes(text)).ConfigureAwait(false);
 

@@ -74,7 +74,7 @@ public sealed class ClinicDocuments(
     /// </summary>
     public SickLeave BuildLeave(string id, PatientRecord patient, Encounter e, DateOnly today)
     {
-        var lv = e.Leave ?? throw new ClinicException("La atención no tiene descanso médico.", ClinicError.Validation);
+        var lv = e.Leave ?? throw new ClinicException("La atención no tiene descanso médico.", ClinicError.Invalid);
         var dx = e.Diagnoses.FirstOrDefault();
         return new SickLeave
         {
@@ -105,32 +105,32 @@ public sealed class ClinicDocuments(
         PatientRecord patient, Encounter e, bool prescription, bool sign)
     {
         if (prescription && e.Prescription.Count == 0)
-            throw new ClinicException("La receta no tiene medicamentos.", ClinicError.Validation);
+            throw new ClinicException("La receta no tiene medicamentos.", ClinicError.Invalid);
         if (prescription)
         {
             // Ficha completa antes de firmar: un medicamento a medio
             // cargar no entra al documento ni a la firma.
             var incompleto = IncompleteItem(e);
             if (incompleto is not null)
-                throw new ClinicException(incompleto, ClinicError.Validation);
+                throw new ClinicException(incompleto, ClinicError.Invalid);
         }
         if (!prescription && e.Leave is null)
-            throw new ClinicException("No hay descanso médico indicado.", ClinicError.Validation);
+            throw new ClinicException("No hay descanso médico indicado.", ClinicError.Invalid);
         var who = PrescriberFor(clinic.User);
         var prof = ProfessionCatalog.Embedded.Resolve(clinic.User?.ProfessionId ?? profiles.Current.ProfessionId, who.Profession);
         if (prescription && !prof.CanPrescribe)
-            throw new ClinicException(ProfessionCatalog.Notice(prof, prescriptionRequest: true) ?? "Su profesión no emite recetas.", ClinicError.Validation);
+            throw new ClinicException(ProfessionCatalog.Notice(prof, prescriptionRequest: true) ?? "Su profesión no emite recetas.", ClinicError.Invalid);
         if (!prescription && !prof.CanIssueSickLeave)
-            throw new ClinicException(ProfessionCatalog.Notice(prof, prescriptionRequest: false) ?? "Su profesión no emite descansos médicos.", ClinicError.Validation);
+            throw new ClinicException(ProfessionCatalog.Notice(prof, prescriptionRequest: false) ?? "Su profesión no emite descansos médicos.", ClinicError.Invalid);
 
         // Un consultorio emite sin certificado. Con certificado, no se firma
         // desde una estación y la firma abierta tiene que ser de quien emite.
         if (clinic.IsPractice)
             sign = false;
         if (sign && clinic.IsStation)
-            throw new ClinicException("Desde este equipo no se firma con certificado. Emita «sin certificado (firmar a mano)» o firme en la computadora principal de la clínica.", ClinicError.Forbidden);
+            throw new ClinicException("Desde este equipo no se firma con certificado. Emita «sin certificado (firmar a mano)» o firme en la computadora principal de la clínica.", ClinicError.NotAllowed);
         if (sign && !clinic.SignatureIsMine)
-            throw new ClinicException("La firma abierta es de otra persona. Abra su propia firma en «Mi firma» y vuelva a firmar.", ClinicError.Forbidden);
+            throw new ClinicException("La firma abierta es de otra persona. Abra su propia firma en «Mi firma» y vuelva a firmar.", ClinicError.NotAllowed);
 
         var p = profiles.Current;
         var id = VerificationIds.New();
@@ -162,7 +162,7 @@ public sealed class ClinicDocuments(
             return signed;
         });
 
-        var kind = prescription ? PatientDocumentKind.Prescription : PatientDocumentKind.Leave;
+        var kind = prescription ? PatientDocumentKind.Receta : PatientDocumentKind.Descanso;
         var title = prescription ? $"Receta {e.Number}" : $"Descanso médico {e.Number}";
         var doc = await clinic.Store.AddDocumentAsync(clinic.Actor, new NewDocument(
             patient.Id, e.Id, kind, title,
@@ -224,7 +224,7 @@ public sealed class ClinicDocuments(
     {
         var bytes = await Task.Run(() => ClinicSheetPdf.Render(clinic.Settings, patient, background, e, DateTime.Now));
         var doc = await clinic.Store.AddDocumentAsync(clinic.Actor, new NewDocument(
-            patient.Id, e.Id, PatientDocumentKind.EncounterSheet, $"Hoja de atención {e.Number}",
+            patient.Id, e.Id, PatientDocumentKind.HojaAtencion, $"Hoja de atención {e.Number}",
             ClinicSheetPdf.FileName(e), "application/pdf"), bytes);
         await clinic.Store.LogAsync(clinic.Actor, AccessKind.PrescriptionEmitted, patient.Id, e.Id,
             $"Hoja de atención {e.Number}");
@@ -242,8 +242,8 @@ public sealed class ClinicDocuments(
     public async Task<FullRecordData> BuildFullRecordAsync(string patientId)
     {
         var actor = clinic.Actor;
-        if (!clinic.Can(ClinicAction.ListEncounters))
-            throw new ClinicException("Su perfil no ve la historia clínica.", ClinicError.Forbidden);
+        if (!clinic.Can(ClinicAction.ViewClinicalRecord))
+            throw new ClinicException("Su perfil no ve la historia clínica.", ClinicError.NotAllowed);
         var store = clinic.Store;
         var patient = await store.GetPatientAsync(actor, patientId)
             ?? throw new ClinicException("Ese paciente ya no existe.", ClinicError.NotFound);
@@ -272,13 +272,13 @@ public sealed class ClinicDocuments(
     {
         var data = await BuildFullRecordAsync(patientId);
         var bytes = await Task.Run(() => ClinicPdf.FullRecord(data));
-        var asistencial = clinic.User is { } u && u.Roles.HasFlag(ClinicRole.Asistente);
+        var asistencial = clinic.User is { } u && u.Roles.HasFlag(ClinicRole.Enfermeria);
         var guard = asistencial
             ? data.Encounters.Where(e => e.Sensitive).OrderBy(e => e.OpenedAt).LastOrDefault()?.Id
             : null;
         var store = clinic.Store;
         var doc = await store.AddDocumentAsync(clinic.Actor, new NewDocument(
-            patientId, guard, PatientDocumentKind.Other,
+            patientId, guard, PatientDocumentKind.Otro,
             $"Historia clínica completa {data.PrintedAt:dd/MM/yyyy}",
             "historia-clinica.pdf", "application/pdf"), bytes);
         await store.LogAsync(clinic.Actor, AccessKind.FullRecordPrinted, patientId, guard,
@@ -297,15 +297,15 @@ public sealed class ClinicDocuments(
     public async Task<OrdersSheetData> BuildOrdersAsync(PatientRecord patient, string encounterId)
     {
         var actor = clinic.Actor;
-        if (!clinic.Can(ClinicAction.ListEncounters))
-            throw new ClinicException("Su perfil no ve la historia clínica.", ClinicError.Forbidden);
+        if (!clinic.Can(ClinicAction.ViewClinicalRecord))
+            throw new ClinicException("Su perfil no ve la historia clínica.", ClinicError.NotAllowed);
         var store = clinic.Store;
         var e = await store.GetEncounterAsync(actor, encounterId)
             ?? throw new ClinicException("Esa atención ya no existe.", ClinicError.NotFound);
         if (e.PatientId != patient.Id)
-            throw new ClinicException("La atención no es de este paciente.", ClinicError.Validation);
+            throw new ClinicException("La atención no es de este paciente.", ClinicError.Invalid);
         if (!e.Orders.Any(o => !string.IsNullOrWhiteSpace(o.Text)))
-            throw new ClinicException("La atención no tiene órdenes.", ClinicError.Validation);
+            throw new ClinicException("La atención no tiene órdenes.", ClinicError.Invalid);
         var ownerId = e.ClosedBy ?? e.AssignedTo;
         var owner = ownerId is null ? null : (await store.ListUsersAsync()).FirstOrDefault(x => x.Id == ownerId);
         return new OrdersSheetData
@@ -333,7 +333,7 @@ public sealed class ClinicDocuments(
         var store = clinic.Store;
         var actor = clinic.Actor;
         var doc = await store.AddDocumentAsync(actor, new NewDocument(
-            patient.Id, saved.Id, PatientDocumentKind.OrderSheet, $"Orden de exámenes {saved.Number}",
+            patient.Id, saved.Id, PatientDocumentKind.Orden, $"Orden de exámenes {saved.Number}",
             ClinicPdf.OrdersFileName(saved), "application/pdf"), bytes);
         await store.LogAsync(actor, AccessKind.PrescriptionEmitted, patient.Id, saved.Id,
             $"Orden de exámenes {saved.Number}");

@@ -19,7 +19,7 @@ public sealed class ClinicAgenda(ClinicSession clinic, IAgendaStore agenda, Clin
     public bool Available => clinic.User != null && !clinic.IsPractice;
 
     /// <summary>Disponible y con permiso para agendar.</summary>
-    public bool CanBook => Available && clinic.Can(ClinicAction.TransferPatient);
+    public bool CanBook => Available && clinic.Can(ClinicAction.OpenEncounter);
 
     /// <summary>Si esta sesión puede iniciar una teleconsulta.</summary>
     public bool CanStartTeleconsult => tele.CanStart;
@@ -30,7 +30,7 @@ public sealed class ClinicAgenda(ClinicSession clinic, IAgendaStore agenda, Clin
         try
         {
             return (await clinic.Store.ListUsersAsync())
-                .Where(u => u.Active && u.Roles.HasFlag(ClinicRole.Doctor))
+                .Where(u => u.Active && u.Roles.HasFlag(ClinicRole.Medico))
                 .OrderBy(u => u.DisplayName).ToList();
         }
         catch (ClinicException) { return []; }
@@ -40,7 +40,7 @@ public sealed class ClinicAgenda(ClinicSession clinic, IAgendaStore agenda, Clin
     public ClinicUser? DefaultProfessional(IReadOnlyList<ClinicUser> professionals)
     {
         var me = clinic.User;
-        return me != null && me.Roles.HasFlag(ClinicRole.Doctor)
+        return me != null && me.Roles.HasFlag(ClinicRole.Medico)
             ? professionals.FirstOrDefault(u => u.Id == me.Id) ?? me
             : professionals.FirstOrDefault();
     }
