@@ -353,7 +353,7 @@ public sealed class TelehealthCall
                                                   // médico escribió mientras tanto
             agenda.Save(fresh with
             {
-                Mode = AppointmentMode.Videollamada,
+                Mode = AppointmentMode.Teleconsulta,
                 Call = CallChannel.RaldaRix,
                 VideoLink = link,
                 Room = new VideoRoomRef(RoomId, HostKey, link, now, ExpiresAt ?? now.AddHours(24)),
