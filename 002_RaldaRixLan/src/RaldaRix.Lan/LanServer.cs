@@ -105,6 +105,7 @@ public static class LanServer
             }
 
             http.Items[DeviceItem] = device;
+            http.User = LanCircuitHandler.Principal(device.Id);
             await next();
         });
 
@@ -134,6 +135,15 @@ public static class LanServer
             };
             var downloadName = descargar is not null || type == "application/octet-stream" ? "documento" + extension : null;
             return Results.File(path, type, downloadName, enableRangeProcessing: true);
+        });
+
+        // Los PDF sin firmar que un puesto emite (PdfHandoff) se bajan una vez por su token.
+        app.MapGet("/pdf/{token}", (string token, string? descargar, HttpContext http, PdfHandoff handoff) =>
+        {
+            http.Response.Headers.CacheControl = "no-store";
+            if (handoff.Take(token) is not { } pdf)
+                return Results.Text("Este PDF ya se descargó o venció. Vuelva a emitirlo.", "text/plain; charset=utf-8", statusCode: 404);
+            return Results.File(pdf.Bytes, "application/pdf", descargar is not null ? pdf.Name : null);
         });
 
         app.MapGet("/_framework/blazor.web.js", (HttpContext http) =>
