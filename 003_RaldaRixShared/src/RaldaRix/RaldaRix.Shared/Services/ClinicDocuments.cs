@@ -63,7 +63,7 @@ public sealed class ClinicDocuments(
             DiagnosisText = dx?.Text,
             Items = [.. e.Prescription],
             Instructions = e.PrescriptionNotes ?? e.Treatment,
-            Attention = e.Kind == EncounterKind.Telemedicina ? AttentionMode.Teleconsulta : null,
+            Attention = e.Kind == EncounterKind.Teleconsulta ? AttentionMode.Teleconsulta : null,
             Place = clinic.Settings.City ?? profiles.Current.City,
         };
     }
@@ -87,7 +87,7 @@ public sealed class ClinicDocuments(
             DiagnosisCie10 = string.IsNullOrWhiteSpace(dx?.Code) ? null : dx!.Code,
             DiagnosisText = dx?.Text,
             Observations = lv.Observations,
-            Attention = e.Kind == EncounterKind.Telemedicina ? AttentionMode.Teleconsulta : null,
+            Attention = e.Kind == EncounterKind.Teleconsulta ? AttentionMode.Teleconsulta : null,
             Place = clinic.Settings.City ?? profiles.Current.City,
         };
     }
