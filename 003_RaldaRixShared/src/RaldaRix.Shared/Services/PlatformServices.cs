@@ -49,7 +49,7 @@ public interface IVoiceInput
     string EngineName { get; }
 
     /// <summary>Deja listo el motor (por ejemplo, baja el modelo). Falso si no se pudo.</summary>
-    Task<bool> PrepareAsync(IProgress<double>? progress, CancellationToken ct);
+    Task<bool> PrepareAsync(IProgress<double>? progress, CancellationToken ct = default);
 
     /// <summary>Empieza a escuchar; <paramref name="partial"/> recibe el texto mientras se habla.</summary>
     Task<IVoiceSession> StartAsync(Action<string>? partial, CancellationToken ct);
