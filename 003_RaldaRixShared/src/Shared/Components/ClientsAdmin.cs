@@ -52,7 +52,7 @@ public class ClientsAdmin : ComponentBase, IDisposable
     public static string When(ClientRow c) => c.State switch
     {
         (ClientState.Active) => $"vence el {c.Until:dd/MM/yyyy} ({(c.DaysLeft == 1 ? "queda 1 día" : $"quedan {c.DaysLeft} días")})",
-        (ClientState.Expiring) => $"vence el {c.Until:dd/MM/yyyy} ({(c.DaysLeft == 1 ? "queda 1 día" : $"quedan {c.DaysLeft} días")})",
+        (ClientState.ExpiresSoon) => $"vence el {c.Until:dd/MM/yyyy} ({(c.DaysLeft == 1 ? "queda 1 día" : $"quedan {c.DaysLeft} días")})",
         (ClientState.Expired) => $"venció el {c.Until:dd/MM/yyyy}",
         _ => "código anulado",
     };
@@ -60,7 +60,7 @@ public class ClientsAdmin : ComponentBase, IDisposable
     public static string Label(ClientState state) => state switch
     {
         (ClientState.Active) => "Vigente",
-        (ClientState.Expiring) => "Por vencer",
+        (ClientState.ExpiresSoon) => "Por vencer",
         (ClientState.Expired) => "Vencido",
         _ => "Anulado",
     };
@@ -68,7 +68,7 @@ public class ClientsAdmin : ComponentBase, IDisposable
     private static string Badge(ClientState state) => state switch
     {
         (ClientState.Active) => "ok",
-        (ClientState.Expiring) => "warn",
+        (ClientState.ExpiresSoon) => "warn",
         (ClientState.Expired) => "",
         _ => "bad",
     };

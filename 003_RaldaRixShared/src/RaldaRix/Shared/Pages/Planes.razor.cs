@@ -35,7 +35,7 @@ public partial class Planes : ComponentBase, IDisposable
 
     private string PayFrom => Plans.Config.Payment.HasWallet ? "su banco o billetera" : "su banco";
 
-    private bool PaidOpen => Flags.StateOf("telesalud") is FeatureState.Publicada or FeatureState.Beta;
+    private bool PaidOpen => Flags.StateOf("telesalud") is FeatureState.Encendida or FeatureState.Beta;
 
     private string Notice(string planId) => Plans.PaymentNotice(planId, _yearly, _holder);
 
@@ -45,6 +45,13 @@ public partial class Planes : ComponentBase, IDisposable
         LicenseProblem.Revoked => "Su código fue anulado. Escríbanos si cree que es un error.",
         _ => "El código guardado ya no sirve para este equipo. Sigue con el plan Gratis.",
     };
+
+    /// <summary>Elige el plan a pagar: abajo aparecen los datos del pago.</summary>
+    private void Choose(string planId)
+    {
+        _chosen = planId;
+        _copied = null;
+    }
 
     private void Activate()
     {

@@ -31,16 +31,16 @@ public class DisenoPdf : ComponentBase, IDisposable
 
     private static readonly (Core.Documents.LogoPosition pos, string nom)[] Positions =
     [
-        (Core.Documents.LogoPosition.Left, "Izquierda"),
-        (Core.Documents.LogoPosition.Center, "Centro"),
-        (Core.Documents.LogoPosition.Right, "Derecha")
+        (Core.Documents.LogoPosition.Izquierda, "Izquierda"),
+        (Core.Documents.LogoPosition.Centro, "Centro"),
+        (Core.Documents.LogoPosition.Derecha, "Derecha")
     ];
 
     private static readonly (Core.Documents.LogoSize sz, string nom)[] Sizes =
     [
-        (Core.Documents.LogoSize.Small, "Pequeño"),
-        (Core.Documents.LogoSize.Medium, "Mediano"),
-        (Core.Documents.LogoSize.Large, "Grande")
+        (Core.Documents.LogoSize.Pequeno, "Pequeño"),
+        (Core.Documents.LogoSize.Mediano, "Mediano"),
+        (Core.Documents.LogoSize.Grande, "Grande")
     ];
 
     private static readonly (string hex, string nombre)[] Swatches =
@@ -382,7 +382,7 @@ public class DisenoPdf : ComponentBase, IDisposable
                     b.AddAttribute(235, "class", "style-card " + (on ? "on" : ""));
                     b.AddAttribute(236, "role", "radio");
                     b.AddAttribute(237, "aria-checked", on ? "true" : "false");
-                    b.AddAttribute(238, "title", variant.Hint);
+                    b.AddAttribute(238, "title", variant.Name);
                     b.AddAttribute(239, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetStyle(variant.Style)));
                     b.OpenElement(240, "span");
                     b.AddAttribute(241, "class", "thumb " + ThumbCss);
@@ -486,17 +486,17 @@ public class DisenoPdf : ComponentBase, IDisposable
             b.AddAttribute(353, "role", "radiogroup");
             b.AddAttribute(354, "aria-label", "Emblema sin logo");
             b.OpenElement(355, "button");
-            b.AddAttribute(356, "class", "pill " + (_emblem == Core.Documents.NoLogoEmblem.Initials ? "on" : ""));
+            b.AddAttribute(356, "class", "pill " + (_emblem == Core.Documents.NoLogoEmblem.Iniciales ? "on" : ""));
             b.AddAttribute(357, "role", "radio");
-            b.AddAttribute(358, "aria-checked", _emblem == Core.Documents.NoLogoEmblem.Initials ? "true" : "false");
-            b.AddAttribute(359, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetEmblem(Core.Documents.NoLogoEmblem.Initials)));
+            b.AddAttribute(358, "aria-checked", _emblem == Core.Documents.NoLogoEmblem.Iniciales ? "true" : "false");
+            b.AddAttribute(359, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetEmblem(Core.Documents.NoLogoEmblem.Iniciales)));
             b.AddContent(360, "Iniciales");
             b.CloseElement();
             b.OpenElement(361, "button");
-            b.AddAttribute(362, "class", "pill " + (_emblem == Core.Documents.NoLogoEmblem.EssaludNetMark ? "on" : ""));
+            b.AddAttribute(362, "class", "pill " + (_emblem == Core.Documents.NoLogoEmblem.Essaludnet ? "on" : ""));
             b.AddAttribute(363, "role", "radio");
-            b.AddAttribute(364, "aria-checked", _emblem == Core.Documents.NoLogoEmblem.EssaludNetMark ? "true" : "false");
-            b.AddAttribute(365, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetEmblem(Core.Documents.NoLogoEmblem.EssaludNetMark)));
+            b.AddAttribute(364, "aria-checked", _emblem == Core.Documents.NoLogoEmblem.Essaludnet ? "true" : "false");
+            b.AddAttribute(365, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetEmblem(Core.Documents.NoLogoEmblem.Essaludnet)));
             b.AddMarkupContent(366, "<img class=\"pill-ico\" src=\"_content/RaldaRix.Shared/brand/essaludnet-icono.svg\" alt=\"\"> Ícono ESSALUDNET");
             b.CloseElement();
             b.CloseElement();
@@ -892,7 +892,7 @@ public class DisenoPdf : ComponentBase, IDisposable
             if (previewToo)
             {
                 var png = await Task.Run(() => Core.Documents.ClinicalPdf.RenderPreviewPng(
-                    design, rx, paperWidthMm: Core.Documents.PdfStyles.IsTicket(design.Paper) ? 150 : 110,
+                    design, rx,
                     establishment: est, prescriber: doc), ct);
                 ct.ThrowIfCancellationRequested();
                 _preview = DataUrl(png);
@@ -929,7 +929,7 @@ public class DisenoPdf : ComponentBase, IDisposable
                 // Cada miniatura se pinta en su propio hilo; se muestran todas juntas al terminar.
                 var results = await Task.WhenAll(missing.Select(s => Task.Run(() => (s,
                     png: Core.Documents.ClinicalPdf.RenderPreviewPng(design1 with { Style = s }, rx,
-                        paperWidthMm: 32, establishment: est, prescriber: doc)), ct)));
+                        establishment: est, prescriber: doc)), ct)));
                 ct.ThrowIfCancellationRequested();
                 foreach (var (s, png) in results)
                 {
