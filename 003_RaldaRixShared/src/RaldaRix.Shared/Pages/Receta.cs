@@ -28,7 +28,7 @@ namespace RaldaRix.Shared.Pages
             Review
         }
 
-        private async Task Issue()
+        private async Task Emit()
         {
             _busy = true;
             try
@@ -70,7 +70,7 @@ namespace RaldaRix.Shared.Pages
                     _delivery.Prepare(signedPdf!, signedName, true, VerificationIds.Url(p.VerificationBaseUrl, id), F.StartedAt, true, F.Method);
                 Memory.Remember(F, DateTime.Now);   // lo de hoy sirve para la PRÓXIMA vez
                 Done((id, outcome,
-                    sw.ElapsedMilliseconds), Signed: true,
+                    sw.ElapsedMilliseconds), signed: true,
                     reg);
                 await Record(HistoryDocKind.Receta, signed: true, p2, d2, id, outcome);
                 if (send)
@@ -81,7 +81,7 @@ namespace RaldaRix.Shared.Pages
             finally { _busy = false; }
         }
 
-        private async Task IssueUnsigned()
+        private async Task Generate()
         {
             _busy = true;
             try
@@ -101,7 +101,7 @@ namespace RaldaRix.Shared.Pages
                 if (send)
                     _delivery.Prepare(bytes, name, true, null, F.StartedAt, false, F.Method);
                 Memory.Remember(F, DateTime.Now);
-                Done((id, where, sw.ElapsedMilliseconds), Signed: false, null);
+                Done((id, where, sw.ElapsedMilliseconds), signed: false, null);
                 // También ésta queda en el registro.
                 await Record(HistoryDocKind.Receta, signed: false, p2, d2, id, where);
                 if (send)
@@ -110,31 +110,5 @@ namespace RaldaRix.Shared.Pages
             catch (Exception ex) { _error = $"No se pudo generar la receta: {ex.Message}"; }
             finally { _busy = false; }
         }
-
-        private Prescription BuildPrescription(string id, Profile p) => new()
-        {
-            DoctorName = p.FullName.Trim(),
-            CollegeAcronym = p.CollegeAcronym.Trim(),
-            MPAC = p.Cmp.Trim(), RNE = p.Rne.Trim(),
-            SanitaryOversight = p.SanitaryOversight.Trim(),
-            Specialty = p.Specialty.Trim(),
-            FacilityName = p.Facility.Trim(),
-            FacilityAddress = p.FacilityAddress.Trim(),
-            HealthcareId = p.HealthcareId.Trim(), RENAE = p.Renae.Trim(),
-            PatientName = F.Patient.Trim(), PatientDocument = F.Doc.Trim(),
-            PatientAge = age(), PatientSex = F.Sex.Trim(),
-            PatientInsurance = F.Insurance.Trim(),
-            Date = DateOnly.FromDateTime(DateTime.Today),
-            Logo = p.Logo,
-            Lines = F.Meds.Select(i => new PrescriptionItem(
-                i.Dci.Trim(), i.Concentration.Trim(), i.Form.Trim(), i.Quantity.Trim(),
-                i.Dose.Trim(), i.Frequency.Trim(), i.Duration.Trim(),
-                NullIfEmpty(i.Route), NullIfEmpty(i.Brand))).ToList(),
-            DirectionsText = F.Rec.Trim(),
-            VerificationId = id,
-            VerificationUrl = VerificationIds.Url(p.VerificationBaseUrl, id)
-        };
-
-        private static string? NullIfEmpty(string s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
     }
 }

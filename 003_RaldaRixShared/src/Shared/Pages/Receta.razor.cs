@@ -21,15 +21,11 @@ namespace RaldaRix.Shared.Pages;
 public partial class Receta : ComponentBase, IDisposable
 {
     private bool _editProfile;
-    private bool _askMode;
     private bool _focusPending;
-    private string? _error;
     private string? _desktopOnly;
     private DictationPanel? _dictation;
     private ElementReference _input;
     private bool _tolerant;
-    private System.Threading.CancellationTokenSource? _searchCts;
-    private bool _tableOpen;
     private bool _tableTried;
     private const string MedsId = "meds";
 

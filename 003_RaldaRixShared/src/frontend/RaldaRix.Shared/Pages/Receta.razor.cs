@@ -7,14 +7,12 @@ using Microsoft.AspNetCore.Components;
 
 namespace RaldaRix.Shared.Pages;
 
-[Route("/")]
-[Route("/receta")]
 public partial class Receta : ComponentBase, IDisposable
 {
     private bool _askMode;
     private string? _error;
     private string? _modeNote;          // por qué firma-al-emitir en navegador solo genera
-    private (string, string, long)? _result;
+    private (string Id, string Folder, long Ms)? _result;
     private RegistryEntry? _regEntry;   // su constancia del registro en la nube, si la hay
     private TimeSpan? _elapsed;         // tiempo del pedido; se muestra al cerrar la receta
     private bool _resultSigned;
@@ -362,21 +360,32 @@ public partial class Receta : ComponentBase, IDisposable
 
     private Task RedrawAgainAsync() => InvokeAsync(StateHasChanged);
 
-    private sealed partial record Q(
-        string Id,
-        string Kicker,
-        string Icon,
-        string Prompt,
-        QKind Kind,
-        Func<string> Get,
-        Action<string> Set,
-        bool Required = true,
-        string? Placeholder = null,
-        string[]? Options = null,
-        string? List = null,
-        string? Mode = null,
-        Func<string>? Help = null,
-        Func<string>? Error = null,
-        Action? OnLeave = null,
-        Func<bool>? Done = null);
+    private sealed partial record Q
+    {
+        public Q(string id, string kicker, string icon, string prompt, QKind kind, Func<string> get, Action<string> set,
+            bool required = true, string? hint = null, string[]? options = null, string? slot = null, string? mode = null,
+            Func<string>? help = null, Func<string>? error = null, Action? onLeave = null, Func<bool>? done = null)
+        {
+            Id = id; Kicker = kicker; Icon = icon; Prompt = prompt; Kind = kind; Get = get; Set = set;
+            Required = required; Placeholder = hint; Options = options; List = slot; Mode = mode;
+            Help = help; Error = error; OnLeave = onLeave; Done = done;
+        }
+
+        public string Id { get; }
+        public string Kicker { get; }
+        public string Icon { get; }
+        public string Prompt { get; }
+        public QKind Kind { get; }
+        public Func<string> Get { get; }
+        public Action<string> Set { get; }
+        public bool Required { get; }
+        public string? Placeholder { get; }
+        public string[]? Options { get; }
+        public string? List { get; }
+        public string? Mode { get; }
+        public Func<string>? Help { get; }
+        public Func<string>? Error { get; }
+        public Action? OnLeave { get; }
+        public Func<bool>? Done { get; }
+    }
 }
