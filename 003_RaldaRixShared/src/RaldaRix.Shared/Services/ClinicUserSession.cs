@@ -152,7 +152,7 @@ public sealed class ClinicSession(ClinicRecord record, IPlatformHost host, Signi
         var store = SqliteClinicStore.Open(folder, clock);
         var user = await store.SaveUserAsync(ClinicActor.Setup, new ClinicUser
         {
-            Id = "practica",
+            Id = "",
             DisplayName = "Usuario de práctica",
             Roles = ClinicRole.Administrador | ClinicRole.Medico | ClinicRole.Enfermeria | ClinicRole.Admision,
             CreatedAt = clock.GetUtcNow().UtcDateTime,

@@ -18,7 +18,8 @@ public static partial class RaldaRixServices
         where THost : class, IPlatformHost
     {
         // Uno por proceso.
-        services.AddSingleton<IPlatformHost, THost>();
+        services.TryAddSingleton<THost>();
+        services.AddSingleton<IPlatformHost>(sp => sp.GetRequiredService<THost>());
         services.TryAddSingleton(TimeProvider.System);
         services.TryAddSingleton(_ => TelehealthOptions.FromEnvironment());
         services.TryAddSingleton(_ => RegistryOptions.FromEnvironment());
