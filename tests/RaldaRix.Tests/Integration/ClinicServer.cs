@@ -43,15 +43,26 @@ internal sealed class ClinicServer : IDisposable
           "jobId": "{{JobId}}",
           "expiresAt": "{{now.AddHours(1):O}}",
           "requester": { "system": "Historia Clínica de Prueba", "user": "admision" },
-          "prescriber": { "fullName": "Rosa Quispe Huamán", "cmp": "012345" },
+          "establishment": { "name": "Clínica San Martín", "ruc": "20123456789", "address": "Av. Arequipa 1234, Lima" },
+          "prescriber": { "fullName": "Rosa Quispe Huamán", "cmp": "012345", "specialty": "Medicina General" },
           "documents": [{{string.Join(",", Pdfs.Select(p => $$"""
             { "documentId": "{{p.Key}}", "type": "pdf", "kind": "documento", "title": "Informe {{p.Key}}",
               "pdf": { "url": "/files/{{p.Key}}.pdf", "sha256": "{{Convert.ToHexStringLower(SHA256.HashData(p.Value))}}" },
               "signature": { "page": 1, "rect": [300, 40, 560, 110] } }
-            """))}}],
+            """).Append(Prescription))}}],
           "result": { "url": "/api/raldarix/jobs/{{JobId}}/result" },
           "jobToken": "{{JobToken}}"
         }
+        """;
+
+    /// <summary>Una receta que RaldaRix genera a partir de los datos del trabajo.</summary>
+    private const string Prescription = """
+        { "documentId": "rx-1", "type": "receta",
+          "patient": { "fullName": "Juan Pérez Mamani", "documentType": "DNI", "documentNumber": "45678912", "ageYears": 34, "sex": "M" },
+          "diagnosisCie10": "J06.9", "diagnosisText": "Infección aguda de las vías respiratorias superiores",
+          "items": [ { "dci": "Paracetamol", "concentration": "500 mg", "pharmaceuticalForm": "Tableta", "quantity": "15",
+                       "dose": "1 tableta", "frequency": "cada 8 horas", "duration": "5 días" } ],
+          "instructions": "Abundantes líquidos.", "place": "Lima" }
         """;
 
     private async Task Serve()
