@@ -57,4 +57,28 @@ public sealed class SigningJobTests
 
         Assert.Contains("no es un PDF", ex.Message);
     }
+
+    [Fact]
+    public void Confirmation_ForAnotherBatch_SignsNothing()
+    {
+        using var server = new ClinicServer();
+        server.Pdfs["inf-1"] = TestSigner.CreatePdf(1);
+        using var ca = TestSigner.CreateCa();
+        using var key = TestSigner.CreateKey(ca);
+        var job = SigningJobParser.Parse(server.JobJson(DateTimeOffset.Now), DateTimeOffset.Now).Job!;
+        var processor = new SigningJobProcessor(new PdfSignEngine(), "https://verifica.example");
+        var prepared = processor.Prepare(job, d => server.Pdfs[d.DocumentId]);
+
+        var ex = Assert.Throws<IntegrationException>(() => processor.Sign(job, prepared, key,
+            new HumanConfirmation(job.JobId, prepared.Count - 1, DateTimeOffset.Now)));
+
+        Assert.Contains("No se firmó nada", ex.Message);
+    }
+
+    [Theory]
+    [InlineData("QUISPE HUAMAN ROSA ELENA", "Dra. Rosa Quispe Huamán", true)]
+    [InlineData("PEREZ MAMANI JUAN", "Dra. Rosa Quispe Huamán", false)]
+    [InlineData("ROSA TORRES LOPEZ", "Rosa Quispe Huamán", false)]
+    public void SignerMatches_NeedsTwoNamesOfThePrescriber(string certificate, string prescriber, bool matches)
+        => Assert.Equal(matches, SigningJobProcessor.SignerMatches(certificate, prescriber));
 }
