@@ -47,7 +47,7 @@ internal static class Fonts
         bool embolden = weight >= 600 && face.FontWeight < weight - 150, skew = italic && face.FontSlant == SKFontStyleSlant.Upright;
         return Sized.GetOrAdd((face, size, embolden, skew), _ => new SKFont(face, size)
         {
-            Embolden = embolden, SkewX = skew ? -0.2f : 0, Subpixel = true, Edging = SKFontEdging.SubpixelAntialias,
+            Embolden = embolden, SkewX = skew ? -0.2f : 0, Subpixel = true, Edging = SKFontEdging.Antialias, Hinting = SKFontHinting.None,
         });
     }
 }
