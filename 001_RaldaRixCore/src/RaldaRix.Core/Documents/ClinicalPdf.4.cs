@@ -101,7 +101,6 @@ public static partial class ClinicalPdf
             col.Item().Element(e => c.Kit.Patient(e, c,
                 new Patient(r.PatientName!, r.DocumentType ?? "DNI", r.DocumentNumber ?? ""),
                 r.AcceptedAtLima));
-        col.Item().Element(e => ConsentSection(e, c, "Datos de la aceptación"));
 
         col.Item().Element(e => ConsentSection(e, c, "Casillas marcadas por el paciente"));
         col.Item().Column(tx =>

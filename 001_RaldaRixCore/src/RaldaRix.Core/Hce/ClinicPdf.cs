@@ -569,6 +569,7 @@ public static partial class ClinicPdf
 
     public static string KindLabel(EncounterKind kind) => kind switch
     {
+        EncounterKind.Presencial => "Presencial",
         EncounterKind.Consulta => "Consulta",
         EncounterKind.Control => "Control",
         EncounterKind.Urgencia => "Urgencia",
