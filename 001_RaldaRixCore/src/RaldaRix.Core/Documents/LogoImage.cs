@@ -32,7 +32,10 @@ public sealed class LogoImage
     public static LogoImage? From(byte[]? bytes)
     {
         if (bytes is not { Length: > 0 }) return null;
-        using var decoded = SKBitmap.Decode(bytes);
+        using var data = SKData.CreateCopy(bytes);
+        using var codec = SKCodec.Create(data);
+        if (codec is null) return null; // no es una imagen
+        using var decoded = SKBitmap.Decode(codec);
         if (decoded is null || decoded.Width < 4 || decoded.Height < 4) return null;
 
         var scale = Math.Min(1.0, (double)MaxSide / Math.Max(decoded.Width, decoded.Height));
