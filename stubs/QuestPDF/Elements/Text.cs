@@ -47,7 +47,7 @@ internal static class Fonts
         bool embolden = weight >= 600 && face.FontWeight < weight - 150, skew = italic && face.FontSlant == SKFontStyleSlant.Upright;
         return Sized.GetOrAdd((face, size, embolden, skew), _ => new SKFont(face, size)
         {
-            Embolden = embolden, SkewX = skew ? -0.2f : 0, Subpixel = true, Edging = SKFontEdging.SubpixelAntialias,
+            Embolden = embolden, SkewX = skew ? -0.2f : 0, Subpixel = true, Edging = SKFontEdging.Antialias, Hinting = SKFontHinting.None,
         });
     }
 }
@@ -65,8 +65,7 @@ internal sealed class TextBlock : Element
     internal bool Justify;
     internal int? Clamp;
     int next; // first line not yet drawn
-    (float, int, int) cacheKey = (-1, 0, 0);
-    List<Line> cache = [];
+    readonly Dictionary<(float, int, int), List<Line>> cache = [];
 
     sealed record Run(SKFont Font, SKColor Color, float Spacing, float Asc, float Below);
     sealed record Atom(string Text, Run Run, float W, char Kind); // Kind: 'w' word, 's' space, 'n' line break
@@ -118,10 +117,10 @@ internal sealed class TextBlock : Element
             foreach (var rune in text.EnumerateRunes())
             {
                 var k = rune.Value == '\n' ? 'n' : rune.Value is ' ' or '\t' ? 's' : 'w';
-                var r = k == 'w' ? (Fonts.For(face, rune.Value) is var f && f != face ? MakeRun(f) : primary) : primary;
-                if (k != kind || r.Font != run.Font || k == 'n') { Flush(); kind = k; run = r; }
-                piece.Append(k == 'n' ? "" : rune.ToString());
-                if (k == 'n') atoms.Add(new Atom("", primary, 0, 'n'));
+                if (k == 'n') { Flush(); atoms.Add(new Atom("", primary, 0, 'n')); kind = ' '; continue; }
+                var r = k == 'w' && Fonts.For(face, rune.Value) is var f && f != face ? MakeRun(f) : primary;
+                if (k != kind || r.Font != run.Font) { Flush(); kind = k; run = r; }
+                piece.Append(rune.ToString());
             }
             Flush();
         }
@@ -130,8 +129,8 @@ internal sealed class TextBlock : Element
 
     List<Line> Layout(float width, Ctx c)
     {
-        var key = (width, c.Page, c.TotalPages);
-        if (key == cacheKey) return cache;
+        var key = Spans.Any(s => s.Number != PageNumber.None) ? (width, c.Page, c.TotalPages) : (width, 0, 0);
+        if (cache.TryGetValue(key, out var known)) return known;
         var atoms = Atoms(c);
         var lines = new List<Line>();
         var cur = new Line();
@@ -177,8 +176,7 @@ internal sealed class TextBlock : Element
         if (cur.Items.Count > 0 || lines.Count == 0 || atoms[^1].Kind == 'n') Close(true);
         if (atoms.Count == 0) lines.Clear();
         if (Clamp is int n && lines.Count > n) ClampTo(lines, n, width);
-        cacheKey = key;
-        return cache = lines;
+        return cache[key] = lines;
     }
 
     static void ClampTo(List<Line> lines, int n, float width)
@@ -226,6 +224,18 @@ internal sealed class TextBlock : Element
         return next + count == lines.Count ? Plan.Full(w, h) : Plan.Partial(w, h);
     }
 
+    static void Paint(SKCanvas canvas, SKPaint paint, string text, Run run, float x, float baseline)
+    {
+        paint.Color = run.Color;
+        if (run.Spacing == 0) { canvas.DrawText(text, x, baseline, SKTextAlign.Left, run.Font, paint); return; }
+        foreach (var rune in text.EnumerateRunes())
+        {
+            var s = rune.ToString();
+            canvas.DrawText(s, x, baseline, SKTextAlign.Left, run.Font, paint);
+            x += run.Font.MeasureText(s) + run.Spacing;
+        }
+    }
+
     internal override void Draw(Size space, Ctx c)
     {
         var lines = Layout(space.Width, c);
@@ -237,22 +247,24 @@ internal sealed class TextBlock : Element
             var spaces = line.Items.Count(i => i.A.Kind == 's');
             var stretch = Justify && !line.End && spaces > 0 ? (space.Width - line.W) / spaces : 0;
             var x0 = stretch > 0 ? 0 : (space.Width - line.W) * AlignX;
+            // Consecutive pieces of one run go out as one string, spaces included, so the PDF text keeps them.
+            var baseline = y + line.Asc;
             var extra = 0f;
+            var text = new StringBuilder();
+            Run? run = null;
+            float start = 0;
+            void Flush()
+            {
+                if (run is not null && text.Length > 0) Paint(c.Canvas, paint, text.ToString(), run, x0 + start, baseline);
+                text.Clear();
+            }
             foreach (var (a, x) in line.Items)
             {
-                if (a.Kind == 's') { extra += stretch; continue; }
-                paint.Color = a.Run.Color;
-                var px = x0 + x + extra;
-                var baseline = y + line.Asc;
-                if (a.Run.Spacing == 0) c.Canvas.DrawText(a.Text, px, baseline, SKTextAlign.Left, a.Run.Font, paint);
-                else
-                    foreach (var rune in a.Text.EnumerateRunes())
-                    {
-                        var s = rune.ToString();
-                        c.Canvas.DrawText(s, px, baseline, SKTextAlign.Left, a.Run.Font, paint);
-                        px += a.Run.Font.MeasureText(s) + a.Run.Spacing;
-                    }
+                if (a.Run != run || (stretch > 0 && text.Length > 0 && text[^1] == ' ')) { Flush(); run = a.Run; start = x + extra; }
+                text.Append(a.Text);
+                if (a.Kind == 's') extra += stretch;
             }
+            Flush();
             y += line.H;
         }
         next += count;
