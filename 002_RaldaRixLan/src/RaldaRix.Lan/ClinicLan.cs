@@ -123,11 +123,11 @@ public sealed class ClinicLan : IClinicLan, IAsyncDisposable
             catch (IOException ex)
             {
                 await app.DisposeAsync();
-                _status = new LanStatus(false, [], "No se pudo encender: el puerto " + _options.Port + " está ocupado por otro programa (" + ex.Message + ").", null);
+                _status = new LanStatus(false, [], "No se pudo encender: el puerto " + _options.Port + " está ocupado por otro programa (" + ex.Message + ").", null!);
                 return;
             }
             _app = app;
-            _status = new LanStatus(true, Addresses(LanServer.BoundPort(app)), null, null);
+            _status = new LanStatus(true, Addresses(LanServer.BoundPort(app)), null!, null!);
         }
         finally
         {
