@@ -13,7 +13,7 @@ public sealed class RegistrationTests
         typeof(IHistoryStore), typeof(DraftStore), typeof(PdfHandoff), typeof(TrustService), typeof(IVoiceInput),
         typeof(IIncomingLinkService), typeof(IAppUpdater), typeof(ClinicPractice), typeof(AppModeService), typeof(TimeProvider),
         typeof(TelehealthOptions), typeof(TeleconsultRecorder), typeof(RxTemplateStore), typeof(RxMemory), typeof(ILocalAiHost),
-        typeof(IClinicLan), typeof(DokiVoice), typeof(CallTimingLog),
+        typeof(IClinicLan), typeof(DokiVoice), typeof(CallTimingLog), typeof(ClinicDocuments), typeof(ClinicTeleconsult),
     ];
 
     [Fact]

@@ -6,5 +6,9 @@ namespace RaldaRix.Shared.Services;
 // Aparte porque los mensajes de la agenda esperan los enlaces y teléfonos de la agenda de Core.
 public static partial class RaldaRixServices
 {
-    static partial void AddAgendaMessenger(IServiceCollection services) => services.TryAddScoped<AgendaMessenger>();
+    static partial void AddAgendaServices(IServiceCollection services)
+    {
+        services.TryAddScoped<AgendaMessenger>();
+        services.TryAddScoped<ClinicAgenda>();
+    }
 }

@@ -55,8 +55,9 @@ public static partial class RaldaRixServices
         services.TryAddScoped<DraftStore>();
         services.TryAddScoped<DokiVoice>();
         services.TryAddScoped<TeleconsultRecorder>();
-        AddClinicServices(services);
-        AddAgendaMessenger(services);
+        services.TryAddScoped<ClinicDocuments>();
+        services.TryAddScoped<ClinicTeleconsult>();
+        AddAgendaServices(services);
 
         // Lo que cada plataforma puede reemplazar.
         services.TryAddSingleton<IHistoryStore>(sp => sp.GetRequiredService<IPlatformHost>().CanSignLocally
@@ -76,9 +77,6 @@ public static partial class RaldaRixServices
     /// <summary>La ayuda clínica (con la biblioteca de Doki): en <c>RaldaRixServices.Assist.cs</c>.</summary>
     static partial void AddClinicalAssist(IServiceCollection services, bool ownsClinicData);
 
-    /// <summary>Los servicios de la historia clínica que emiten documentos: en <c>RaldaRixServices.Clinic.cs</c>.</summary>
-    static partial void AddClinicServices(IServiceCollection services);
-
-    /// <summary>Los mensajes de la agenda al paciente: en <c>RaldaRixServices.Agenda.cs</c>.</summary>
-    static partial void AddAgendaMessenger(IServiceCollection services);
+    /// <summary>Los mensajes de la agenda al paciente y las citas de la clínica: en <c>RaldaRixServices.Agenda.cs</c>.</summary>
+    static partial void AddAgendaServices(IServiceCollection services);
 }
