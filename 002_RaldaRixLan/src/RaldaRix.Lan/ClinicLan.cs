@@ -49,6 +49,8 @@ public sealed class ClinicLan : IClinicLan, IAsyncDisposable
     public async Task StartAsync(ClinicActor actor)
     {
         Require(actor);
+        if (!await ProUnlockedAsync())
+            throw new ClinicException(PlanService.ProNotice, ClinicError.NotAllowed);
         Directory.CreateDirectory(_context.Folder);
         await File.WriteAllTextAsync(EnabledPath, "encendida");
         await RunAsync();
@@ -66,16 +68,9 @@ public sealed class ClinicLan : IClinicLan, IAsyncDisposable
 
     public async Task StartIfEnabledAsync()
     {
-        if (!Enabled)
-            return;
-        // Sin el plan, lo que quedó encendido no vuelve a encenderse solo.
-        if (_context.Plans is { } plans)
-        {
-            await plans.InitializeAsync();
-            if (!plans.ProUnlocked)
-                return;
-        }
-        await RunAsync();
+        // Sin el plan Pro, lo que quedó encendido no vuelve a encenderse solo.
+        if (Enabled && await ProUnlockedAsync())
+            await RunAsync();
     }
 
     public string NewCode(ClinicActor actor)
@@ -105,6 +100,15 @@ public sealed class ClinicLan : IClinicLan, IAsyncDisposable
     {
         if (!ClinicPermissions.Can(actor.Roles, ClinicAction.ManageSettings))
             throw new ClinicException("Solo Administración maneja el acceso desde otros equipos.", ClinicError.NotAllowed);
+    }
+
+    /// <summary>Atender a otros equipos es del plan Pro.</summary>
+    private async Task<bool> ProUnlockedAsync()
+    {
+        if (_context.Plans is not { } plans)
+            return true;
+        await plans.InitializeAsync();
+        return plans.ProUnlocked;
     }
 
     private async Task RunAsync()
