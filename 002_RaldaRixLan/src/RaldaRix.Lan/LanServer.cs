@@ -35,6 +35,9 @@ public static class LanServer
             EnvironmentName = "Production",
         });
         builder.Logging.ClearProviders();
+        // Sin publicar, los archivos de la biblioteca compartida (_content/RaldaRix.Shared/…) se
+        // leen del manifiesto de la compilación; publicada, están en WebRoot.
+        builder.WebHost.UseStaticWebAssets();
         builder.WebHost.UseKestrel(k =>
         {
             k.AddServerHeader = false;
@@ -114,6 +117,7 @@ public static class LanServer
             FileProvider = new PhysicalFileProvider(Path.GetFullPath(options.WebRoot)),
             OnPrepareResponse = c => c.Context.Response.Headers.CacheControl = "no-cache",
         });
+        app.UseStaticFiles();
         app.UseAntiforgery();
 
         LanPages.Map(app, access, options);
