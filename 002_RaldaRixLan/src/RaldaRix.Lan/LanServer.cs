@@ -56,6 +56,8 @@ public static class LanServer
         services.AddSingleton(context.Clock);
         services.AddSingleton<LanDownloads>();
         services.AddSingleton<IFeatureSource, NoFeatureSource>();
+        // Cada equipo guarda su historial en su navegador: uno por circuito, con el JavaScript de su página.
+        services.AddScoped<IHistoryStore, BrowserHistoryStore>();
         services.AddRaldaRix<LanPlatformHost>(false);
         services.AddSingleton<ICardReaderService, NoCardReader>();
         services.AddSingleton(context.Record);
