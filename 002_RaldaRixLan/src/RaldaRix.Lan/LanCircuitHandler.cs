@@ -1,14 +1,17 @@
 using System.Security.Claims;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Server.Circuits;
+using Microsoft.Extensions.DependencyInjection;
+using RaldaRix.Shared.Services;
 
 namespace RaldaRix.Lan;
 
 /// <summary>
-/// Anota en cada circuito el equipo vinculado que lo abrió y deja sus servicios a mano
-/// (<see cref="LanAmbient"/>) mientras atiende cada acción de la página.
+/// Anota en cada circuito el equipo vinculado que lo abrió (y su nombre en la sesión de la
+/// clínica, para el registro de accesos) y deja sus servicios a mano (<see cref="LanAmbient"/>)
+/// mientras atiende cada acción de la página.
 /// </summary>
-public sealed class LanCircuitHandler(LanCircuit circuit, IServiceProvider services, AuthenticationStateProvider authentication) : CircuitHandler
+public sealed class LanCircuitHandler(LanCircuit circuit, LanAccess access, IServiceProvider services, AuthenticationStateProvider authentication) : CircuitHandler
 {
     internal const string DeviceClaim = "df_equipo";
 
@@ -20,6 +23,8 @@ public sealed class LanCircuitHandler(LanCircuit circuit, IServiceProvider servi
     {
         var state = await authentication.GetAuthenticationStateAsync();
         circuit.DeviceId = state.User.FindFirst(DeviceClaim)?.Value ?? "";
+        if (access.Devices.FirstOrDefault(d => d.Id == circuit.DeviceId) is { } device)
+            services.GetRequiredService<ClinicSession>().StationName = device.Name;
     }
 
     public override Func<CircuitInboundActivityContext, Task> CreateInboundActivityHandler(Func<CircuitInboundActivityContext, Task> next)
