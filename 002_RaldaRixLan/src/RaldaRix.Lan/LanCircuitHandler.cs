@@ -11,7 +11,7 @@ namespace RaldaRix.Lan;
 /// clínica, para el registro de accesos) y deja sus servicios a mano (<see cref="LanAmbient"/>)
 /// mientras atiende cada acción de la página.
 /// </summary>
-public sealed class LanCircuitHandler(LanCircuit circuit, LanAccess access, IServiceProvider services, AuthenticationStateProvider authentication) : CircuitHandler
+public sealed class LanCircuitHandler(LanCircuit circuit, IServiceProvider services, AuthenticationStateProvider authentication) : CircuitHandler
 {
     internal const string DeviceClaim = "df_equipo";
 
@@ -23,7 +23,8 @@ public sealed class LanCircuitHandler(LanCircuit circuit, LanAccess access, ISer
     {
         var state = await authentication.GetAuthenticationStateAsync();
         circuit.DeviceId = state.User.FindFirst(DeviceClaim)?.Value ?? "";
-        if (access.Devices.FirstOrDefault(d => d.Id == circuit.DeviceId) is { } device)
+        // En la computadora principal no hay equipos vinculados ni puesto que nombrar.
+        if (services.GetService<LanAccess>()?.Devices.FirstOrDefault(d => d.Id == circuit.DeviceId) is { } device)
             services.GetRequiredService<ClinicSession>().StationName = device.Name;
     }
 
