@@ -36,6 +36,7 @@ public static partial class RaldaRixServices
         services.TryAddSingleton<RxMemory>();
         services.TryAddSingleton<TrustService>();
         services.TryAddSingleton<VerificationRegistry>();
+        services.TryAddSingleton<DirectoryService>();
         services.TryAddSingleton<PdfHandoff>();
         services.TryAddSingleton<IIncomingLinkService, IncomingLinkService>();
         if (ownsClinicData)
