@@ -54,6 +54,7 @@ public static partial class RaldaRixServices
         services.TryAddScoped<RenewalService>();
         services.TryAddScoped<SigningSession>();
         services.TryAddScoped<DraftStore>();
+        services.TryAddScoped<HceSigningFlow>();
         services.TryAddScoped<DokiVoice>();
         services.TryAddScoped<TeleconsultRecorder>();
         services.TryAddScoped<ClinicDocuments>();
