@@ -339,7 +339,7 @@ public class Descanso : ComponentBase, IDisposable
         DiagnosisCie10 = string.IsNullOrWhiteSpace(F.Cie) ? null : F.Cie.Trim().ToUpperInvariant(),
         DiagnosisText = string.IsNullOrWhiteSpace(F.Dx) ? null : F.Dx.Trim(),
         Observations = string.IsNullOrWhiteSpace(F.Obs) ? null : F.Obs.Trim(),
-        Attention = F.Teleconsult ? AttentionMode.Teleconsultation : null,
+        Attention = F.Teleconsult ? AttentionMode.Teleconsulta : null,
     };
 
     // ---------------------------------------------------------------- archivo --

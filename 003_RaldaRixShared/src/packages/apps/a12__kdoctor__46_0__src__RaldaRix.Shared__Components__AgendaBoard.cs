@@ -912,7 +912,7 @@ public class AgendaBoard : ComponentBase, IDisposable
                 b.AddContent(484, " Admitir al paciente");
                 b.CloseElement();
             }
-            if (Hce.Can(ClinicAction.ViewRecord))
+            if (Hce.Can(ClinicAction.ViewClinicalRecord))
             {
                 OpenButton(b, 485, "btn", () => OpenRecord(a));
                 AddIcon(b, 489, "users");

@@ -442,7 +442,7 @@ public class DictationPanel : ComponentBase, IAsyncDisposable
 
         foreach (var item in draft.Items)
         {
-            var missing = item.Missing().ToList();
+            var missing = Missing(item).ToList();
             builder.OpenElement(219, "div");
             builder.AddAttribute(220, "class", "understood-item");
             builder.AddAttribute(221, Scope);
@@ -530,7 +530,7 @@ public class DictationPanel : ComponentBase, IAsyncDisposable
             AddWarning(builder, 267, warning);
 
         if (_aiOk && Renewal.IsEnabled(Feature.Ai)
-            && (draft.Items.Count == 0 || draft.Items.Any(i => i.Missing().Count() > 2)))
+            && (draft.Items.Count == 0 || draft.Items.Any(i => Missing(i).Count > 2)))
         {
             builder.OpenElement(275, "button");
             builder.AddAttribute(276, "class", "btn ghost small");
@@ -690,7 +690,7 @@ public class DictationPanel : ComponentBase, IAsyncDisposable
                     await ParseNow();
                     StateHasChanged();
                 });
-            });
+            }, CancellationToken.None);
 
             _listening = true;
             _status = "Escuchando… hable con normalidad. Pulse Detener al terminar.";
@@ -794,4 +794,8 @@ public class DictationPanel : ComponentBase, IAsyncDisposable
             await _session.DisposeAsync();
         }
     }
+
+    /// <summary>Lo que le falta a un renglón dictado, con la regla de <see cref="DrugCategory.Missing"/>.</summary>
+    private static IReadOnlyList<string> Missing(RxDraftItem i) =>
+        DrugCategory.Missing(i.Category, i.Dci, i.Concentration, i.Form, i.Dose, i.Frequency, i.Duration, i.Route, i.Quantity);
 }

@@ -71,7 +71,7 @@ public class DirectoryAdmin : ComponentBase
         var state = Flags.StateOf("directorio");
         switch (state)
         {
-            case FeatureState.Tenant:
+            case FeatureState.Prueba:
                 __builder.OpenElement(17, "div");
         __builder.AddAttribute(18, "class", "alert note");
         __builder.OpenComponent<Icon>(19);
@@ -81,7 +81,7 @@ public class DirectoryAdmin : ComponentBase
         __builder.AddMarkupContent(22, "<div>El directorio está en «Solo yo»: solo usted puede publicar un perfil (para probar) y las páginas públicas piden a los buscadores no listarlas. Ábralo arriba, en «Directorio de profesionales», cuando los términos estén revisados.</div>");
         __builder.CloseElement();
                 break;
-            case FeatureState.Off:
+            case FeatureState.Apagada:
                 __builder.OpenElement(23, "div");
         __builder.AddAttribute(24, "class", "alert warn");
         __builder.OpenComponent<Icon>(25);
@@ -194,7 +194,7 @@ public class DirectoryAdmin : ComponentBase
         {
             __builder.AddMarkupContent(82, "Este colegio no tiene buscador público: pida la constancia de habilitación · ");
         }
-        if (row.IsPublic)
+        if (row.State == ProfileState.Published)
         {
             __builder.OpenElement(83, "a");
             __builder.AddAttribute(84, "href", Site(DirectoryPages.ProfilePath(row.Slug)));
@@ -213,10 +213,10 @@ public class DirectoryAdmin : ComponentBase
         __builder.OpenElement(90, "div");
         __builder.AddAttribute(91, "class", "row");
         __builder.OpenElement(92, "span");
-        __builder.AddAttribute(93, "class", "badge " + (row.State switch { ProfileState.Pending => "warn", ProfileState.Verified => "ok", _ => "bad" }));
+        __builder.AddAttribute(93, "class", "badge " + (row.State switch { ProfileState.Pending => "warn", ProfileState.Published => "ok", _ => "bad" }));
         __builder.AddContent(94, DirectoryTexts.StateLabel(row.State));
         __builder.CloseElement();
-        if (row.State != ProfileState.Verified)
+        if (row.State != ProfileState.Published)
                     {
                         __builder.OpenElement(95, "button");
             __builder.AddAttribute(96, "type", "button");
@@ -284,7 +284,7 @@ public class DirectoryAdmin : ComponentBase
 
     private static string Totals(IReadOnlyList<DirectoryListing> list) =>
         $"{list.Count(l => l.State == ProfileState.Pending)} por verificar · "
-        + $"{list.Count(l => l.State == ProfileState.Verified)} publicados · "
+        + $"{list.Count(l => l.State == ProfileState.Published)} publicados · "
         + $"{list.Count(l => l.State == ProfileState.Hidden)} ocultos";
 
     private static string Day(DateTimeOffset at) => at.ToOffset(Core.Agenda.AgendaTime.PeruOffset).ToString("dd/MM/yyyy");

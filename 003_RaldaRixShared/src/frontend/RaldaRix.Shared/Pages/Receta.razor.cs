@@ -281,7 +281,7 @@ public partial class Receta : ComponentBase, IDisposable
         rx.DiagnosisText = NullIfEmpty(F.Dx);
         rx.Instructions = NullIfEmpty(F.Instructions);
         rx.ValidDays = F.ValidDays;
-        rx.Attention = F.Teleconsult ? AttentionMode.Teleconsult : null;
+        rx.Attention = F.Teleconsult ? AttentionMode.Teleconsulta : null;
         return rx;
     }
 

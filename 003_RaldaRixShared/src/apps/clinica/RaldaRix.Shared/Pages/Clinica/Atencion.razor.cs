@@ -3,14 +3,12 @@ using Microsoft.AspNetCore.Components;
 
 namespace RaldaRix.Shared.Pages.Clinica
 {
-    [Microsoft.AspNetCore.Components.Layout(typeof(RaldaRix.Shared.Layout.ClinicLayout))]
-    [Microsoft.AspNetCore.Components.Route("/clinica/atencion/{EncounterId}")]
     public partial class Atencion : ComponentBase, IDisposable
     {
         private Encounter? _e;
         private PatientRecord? _p;
         private string? _error, _addendum, _annulReason, _orderText;
-        private OrderKind _orderKind = OrderKind.Examen;
+        private OrderKind _orderKind = OrderKind.Laboratorio;
         private bool _busy, _confirm = false, _confirmClose, _annul;
         private bool _bgDirty, _dirty, _saving;
         private string? _stateFor;      // guarda de re-siembra del plan (por encuentro)
