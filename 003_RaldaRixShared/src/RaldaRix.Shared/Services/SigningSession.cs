@@ -6,8 +6,8 @@ namespace RaldaRix.Shared.Services;
 
 /// <summary>
 /// La firma abierta del médico en este equipo: un certificado con su llave, abierto por un tiempo y
-/// cerrado solo al vencer. Se abre desde un archivo PKCS#12 (.p12/.pfx) en cualquier sistema, o desde
-/// el almacén de certificados donde el sistema es Windows.
+/// cerrado solo al vencer. Se abre desde un archivo PKCS#12 (.p12/.pfx) o un token PKCS#11 en cualquier
+/// sistema, o desde el almacén de certificados donde el sistema es Windows.
 /// </summary>
 public sealed class SigningSession(TimeProvider clock) : IDisposable
 {
@@ -59,6 +59,10 @@ public sealed class SigningSession(TimeProvider clock) : IDisposable
         var chain = all.Where(c => !c.RawData.AsSpan().SequenceEqual(cert.RawData)).ToList();
         Open(new CertificateKey(cert, chain, "Archivo .p12"), duration);
     }
+
+    /// <summary>Abre la firma con la llave de un token PKCS#11, con su PIN.</summary>
+    public void OpenPkcs11(string libraryPath, ulong slotId, byte[] keyId, string? pin, TimeSpan duration)
+        => Open(Pkcs11SigningKey.Open(libraryPath, slotId, keyId, pin), duration);
 
     /// <summary>Los certificados con llave del almacén de Windows; ninguno en otros sistemas.</summary>
     public static IReadOnlyList<CertificateInfo> ListWindowsStore(ProviderDirectory? directory)
