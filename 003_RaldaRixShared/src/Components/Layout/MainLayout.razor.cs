@@ -442,7 +442,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         Items = g.Items
             .Where(e => Flags.IsRouteVisible(e.Href))
             // Marca visible de funciones que todavía se ponen a prueba.
-            .Select(e => FeatureCatalog.ForRoute(e.Href) is { } f && Flags.StateOf(f.Id) == FeatureState.Preview
+            .Select(e => FeatureCatalog.ForRoute(e.Href) is { } f && Flags.StateOf(f.Id) == FeatureState.Prueba
                 ? e with { Label = e.Label + " (prueba)" }
                 : e)
             .ToArray()

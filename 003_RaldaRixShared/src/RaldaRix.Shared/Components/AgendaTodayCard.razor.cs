@@ -37,7 +37,7 @@ public class AgendaTodayCard : ComponentBase, IDisposable
         var all = Store.All();
         var now = Messenger.Now;
         var today = AgendaLogic.OnDay(all, DateOnly.FromDateTime(now))
-            .Where(a => a.Status != AppointmentStatus.Cancelled)
+            .Where(a => a.Status != AppointmentStatus.Cancelada)
             .ToList();
         var tomorrow = AgendaUi.TomorrowLine(all, now);
         int reminders = AgendaLogic.PendingReminders(all, now).Count;

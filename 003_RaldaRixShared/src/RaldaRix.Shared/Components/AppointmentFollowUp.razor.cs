@@ -43,7 +43,7 @@ public class AppointmentFollowUp : ComponentBase, System.IDisposable
         builder.AddContent(9, a.PatientName);
         builder.CloseElement();
 
-        if (a.Status != AppointmentStatus.Attended)
+        if (a.Status != AppointmentStatus.Atendida)
         {
             builder.AddMarkupContent(10, "<p>¿Marcar la cita como atendida?</p>");
             builder.OpenElement(11, "div");
@@ -52,7 +52,7 @@ public class AppointmentFollowUp : ComponentBase, System.IDisposable
             builder.AddAttribute(14, "type", "button");
             builder.AddAttribute(15, "class", "btn small primary");
             builder.AddAttribute(16, "onclick",
-                EventCallback.Factory.Create<MouseEventArgs>(this, () => Messenger.SetStatus(a, AppointmentStatus.Attended)));
+                EventCallback.Factory.Create<MouseEventArgs>(this, () => Messenger.SetStatus(a, AppointmentStatus.Atendida)));
             AddIcon(builder, 17, "check");
             builder.AddMarkupContent(19, " Sí, atendida");
             builder.CloseElement();

@@ -31,10 +31,10 @@ public class AppointmentMessages : ComponentBase
     [Inject] IPlatformHost Host { get; set; } = null!;
     [Inject] AgendaMessenger Messenger { get; set; } = null!;
 
-    IEnumerable<MessageKind> Kinds => A.Status == AppointmentStatus.Cancelled ? new[] { MessageKind.Cancellation }
+    IEnumerable<MessageKind> Kinds => A.Status == AppointmentStatus.Cancelada ? new[] { MessageKind.Cancelacion }
                                      : System.Enum.GetValues<MessageKind>()
-                                         .Where(k => k is not MessageKind.Cancellation and not MessageKind.ThankYou
-                                                     && (k != MessageKind.Confirmation || A.Revision > 0 || Kind == k));
+                                         .Where(k => k is not MessageKind.Cancelacion
+                                                     && (k != MessageKind.Confirmacion || A.Revision > 0 || Kind == k));
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -120,7 +120,7 @@ public class AppointmentMessages : ComponentBase
             builder.AddContent(57, " Correo");
             builder.CloseElement();
         }
-        if (Kind != MessageKind.Cancellation && A.Status != AppointmentStatus.Cancelled)
+        if (Kind != MessageKind.Cancelacion && A.Status != AppointmentStatus.Cancelada)
         {
             builder.OpenElement(58, "button");
             builder.AddAttribute(59, "type", "button");
@@ -193,7 +193,7 @@ public class AppointmentMessages : ComponentBase
             builder.CloseElement();
         }
 
-        if (A.IsOpen || A.Status == AppointmentStatus.Cancelled)
+        if (A.IsOpen || A.Status == AppointmentStatus.Cancelada)
         {
             builder.OpenElement(104, "button");
             builder.AddAttribute(105, "type", "button");
@@ -258,7 +258,7 @@ public class AppointmentMessages : ComponentBase
                 Say(wa
                     ? "Se abrió WhatsApp con el mensaje listo. Pulse Enviar allí y luego «Ya lo envié»."
                     : "Se abrió su correo con el mensaje listo. Revíselo y pulse Enviar."
-                       + (Kind != MessageKind.Cancellation
+                       + (Kind != MessageKind.Cancelacion
                             ? " Para el calendario, adjunte el archivo de «Agregar al calendario»." : ""),
                     ok: true); break;
             case OpenResult.OpenedPasteText:
@@ -309,7 +309,7 @@ public class AppointmentMessages : ComponentBase
     void Notified()
     {
         Messenger.MarkNotified(A, Kind);
-        Say($"Anotado: {AgendaUi.LogLine(new ReminderEntry(Kind, MessageChannel.Other, Messenger.Now)).ToLowerInvariant()}.",
+        Say($"Anotado: {AgendaUi.LogLine(new ReminderEntry(Kind, MessageChannel.Otro, Messenger.Now)).ToLowerInvariant()}.",
             ok: true);
     }
 }

@@ -15,12 +15,12 @@ namespace RaldaRix.Shared.Components;
 public class MessageTemplatesEditor : ComponentBase
 {
     private static readonly MessageKind[] Editable =
-        Enum.GetValues<MessageKind>().Where(k => k is not MessageKind.Consent).ToArray();
+        Enum.GetValues<MessageKind>().Where(k => k is not MessageKind.Consentimiento).ToArray();
 
     [Inject] private AgendaMessenger Messenger { get; set; } = null!;
     [Inject] private IAgendaStore Store { get; set; } = null!;
 
-    private MessageKind _kind = MessageKind.Reminder24h;
+    private MessageKind _kind = MessageKind.Recordatorio;
     private readonly Dictionary<MessageKind, string> _edits = new();
     private string _price = "";
     private bool _saved;
@@ -149,7 +149,7 @@ public class MessageTemplatesEditor : ComponentBase
         builder.AddMarkupContent(71, "\r\n    ");
         builder.OpenElement(72, "div");
         builder.AddAttribute(73, "class", "ag-msg");
-        builder.AddContent(74, MessageTemplates.Render(MessageKind.Consent, "",
+        builder.AddContent(74, MessageTemplates.Render(MessageKind.Consentimiento, "",
             Example with { Teleconsult = true, Place = null, Price = PriceOrNull, Code = "123456" }));
         builder.CloseElement();
         builder.CloseElement();

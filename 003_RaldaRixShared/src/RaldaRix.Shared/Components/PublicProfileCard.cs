@@ -122,7 +122,7 @@ public class PublicProfileCard : ComponentBase, IDisposable
             b.AddContent(6, DirectoryTexts.StateLabel(mine.State));
             b.CloseElement();
         }
-        if (Flags.StateOf("directorio") == FeatureState.Testing)
+        if (Flags.StateOf("directorio") == FeatureState.Prueba)
         {
             b.OpenElement(7, "span");
             b.AddAttribute(8, "class", "badge warn");

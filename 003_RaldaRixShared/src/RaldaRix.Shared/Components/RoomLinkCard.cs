@@ -26,7 +26,7 @@ public class RoomLinkCard : ComponentBase, IDisposable
             return;
 
         var a = CurrentAppointment;
-        var canMessage = a is null || AgendaMessenger.Allowed(a, MessageKind.Reminder);
+        var canMessage = a is null || AgendaMessenger.Allowed(a, MessageKind.Recordatorio);
 
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "tele-link " + Class);
@@ -163,7 +163,7 @@ public class RoomLinkCard : ComponentBase, IDisposable
     {
         if (a is not null)
         {
-            Report(await Messenger.WhatsAppAsync(a, MessageKind.Reminder), true);
+            Report(await Messenger.WhatsAppAsync(a, MessageKind.Recordatorio), true);
             return;
         }
 
@@ -185,7 +185,7 @@ public class RoomLinkCard : ComponentBase, IDisposable
     }
 
     private async Task SendMail(Appointment a)
-        => Report(await Messenger.EmailAsync(a, MessageKind.Reminder), whatsApp: false);
+        => Report(await Messenger.EmailAsync(a, MessageKind.Recordatorio), whatsApp: false);
 
     private void Report(OpenResult r, bool whatsApp)
         => Say(r switch

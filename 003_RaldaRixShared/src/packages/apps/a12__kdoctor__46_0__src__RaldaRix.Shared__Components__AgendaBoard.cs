@@ -423,7 +423,7 @@ public class AgendaBoard : ComponentBase, IDisposable
         bool past = a.End < Now;
 
         b.OpenElement(174, "article");
-        b.AddAttribute(175, "class", "ag-item " + (a.Status == AppointmentStatus.Cancelled ? "cancelled" : "") + " " + (past && a.IsOpen ? "past" : ""));
+        b.AddAttribute(175, "class", "ag-item " + (a.Status == AppointmentStatus.Cancelada ? "cancelled" : "") + " " + (past && a.IsOpen ? "past" : ""));
         b.AddAttribute(176, "style", "--i:" + index);
         b.SetKey(a.Id);
 
@@ -617,12 +617,12 @@ public class AgendaBoard : ComponentBase, IDisposable
         {
             AddSay(b, 338, "");
         }
-        if (a.IsTeleconsult && a.Status != AppointmentStatus.Cancelled)
+        if (a.IsTeleconsult && a.Status != AppointmentStatus.Cancelada)
         {
             RenderTeleconsult(b, a);
         }
         RenderAttend(b, a);
-        if (a.IsOpen || a.Status == AppointmentStatus.Cancelled)
+        if (a.IsOpen || a.Status == AppointmentStatus.Cancelada)
         {
             b.OpenComponent<AppointmentMessages>(573);
             b.AddComponentParameter(574, "A", a);
@@ -710,7 +710,7 @@ public class AgendaBoard : ComponentBase, IDisposable
         }
 
         string? note = a.PrivateNote;
-        if (note != null && (!Clinic || a.IsClinic || Hce.Can(ClinicAction.Administer)))
+        if (note != null && (!Clinic || a.IsClinic || Hce.Can(ClinicAction.ManageSettings)))
         {
             b.OpenElement(316, "p");
             b.AddAttribute(317, "class", "ag-note");
@@ -892,7 +892,7 @@ public class AgendaBoard : ComponentBase, IDisposable
 
     private void RenderAttend(RenderTreeBuilder b, Appointment a)
     {
-        if (a.Status == AppointmentStatus.Cancelled)
+        if (a.Status == AppointmentStatus.Cancelada)
         {
             return;
         }
@@ -912,7 +912,7 @@ public class AgendaBoard : ComponentBase, IDisposable
                 b.AddContent(484, " Admitir al paciente");
                 b.CloseElement();
             }
-            if (Hce.Can(ClinicAction.ViewRecord))
+            if (Hce.Can(ClinicAction.ViewClinicalRecord))
             {
                 OpenButton(b, 485, "btn", () => OpenRecord(a));
                 AddIcon(b, 489, "users");
@@ -1023,28 +1023,28 @@ public class AgendaBoard : ComponentBase, IDisposable
         b.AddMarkupContent(585, "\n");
         b.OpenElement(586, "div");
         b.AddAttribute(587, "class", "ag-btns");
-        if (a.Status == AppointmentStatus.Scheduled)
+        if (a.Status == AppointmentStatus.Programada)
         {
-            OpenButton(b, 588, "btn", () => SetStatus(a, AppointmentStatus.Confirmed));
+            OpenButton(b, 588, "btn", () => SetStatus(a, AppointmentStatus.Confirmada));
             AddIcon(b, 592, "check");
             b.AddMarkupContent(594, " Confirmó");
             b.CloseElement();
         }
         if (a.IsOpen)
         {
-            OpenButton(b, 595, "btn", () => SetStatus(a, AppointmentStatus.Attended));
+            OpenButton(b, 595, "btn", () => SetStatus(a, AppointmentStatus.Atendida));
             AddIcon(b, 599, "check");
             b.AddContent(601, " Atendida");
             b.CloseElement();
             b.AddMarkupContent(602, "\n");
-            OpenButton(b, 603, "btn", () => SetStatus(a, AppointmentStatus.NoShow));
+            OpenButton(b, 603, "btn", () => SetStatus(a, AppointmentStatus.NoAsistio));
             AddIcon(b, 607, "x");
             b.AddMarkupContent(609, " No asistió");
             b.CloseElement();
         }
         else
         {
-            OpenButton(b, 610, "btn", () => SetStatus(a, AppointmentStatus.Scheduled));
+            OpenButton(b, 610, "btn", () => SetStatus(a, AppointmentStatus.Programada));
             b.AddMarkupContent(614, "Volver a «Programada»");
             b.CloseElement();
         }
@@ -1062,7 +1062,7 @@ public class AgendaBoard : ComponentBase, IDisposable
         AddIcon(b, 630, "pen");
         b.AddContent(632, " Editar");
         b.CloseElement();
-        if (a.Status != AppointmentStatus.Cancelled)
+        if (a.Status != AppointmentStatus.Cancelada)
         {
             OpenButton(b, 633, "btn ghost danger", () => { _confirm = "cancel"; });
             AddIcon(b, 637, "x");
@@ -1288,7 +1288,7 @@ public class AgendaBoard : ComponentBase, IDisposable
             b.AddAttribute(814, "type", "button");
             b.AddAttribute(815, "class", "btn small ghost");
             b.AddAttribute(816, "title", "Le avisó por llamada o en persona");
-            b.AddAttribute(817, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => PendingSend(a, MessageChannel.Notified)));
+            b.AddAttribute(817, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => PendingSend(a, MessageChannel.Otro)));
             b.AddMarkupContent(818, "Ya le avisé");
             b.CloseElement();
         }
@@ -1486,14 +1486,14 @@ public class AgendaBoard : ComponentBase, IDisposable
         Open(saved);
         if (original == null)
         {
-            _kind = MessageKind.Confirmation;
+            _kind = MessageKind.Confirmacion;
             _detailNote = saved.IsTeleconsult
                 ? "Cita guardada. Ahora pida el consentimiento del paciente para la teleconsulta."
                 : "Cita guardada. ¿Le avisa al paciente?";
         }
         else if (saved.Revision != original.Revision)
         {
-            _kind = MessageKind.Reschedule;
+            _kind = MessageKind.Reprogramacion;
             _detailNote = "Nueva fecha guardada. Avísele al paciente.";
         }
         else
@@ -1513,9 +1513,9 @@ public class AgendaBoard : ComponentBase, IDisposable
 
     private void Cancel(Appointment a)
     {
-        Messenger.SetStatus(a, AppointmentStatus.Cancelled);
+        Messenger.SetStatus(a, AppointmentStatus.Cancelada);
         _confirm = null;
-        _kind = MessageKind.Cancellation;
+        _kind = MessageKind.Cancelacion;
         _detailNote = "Cita cancelada. Si quiere, avísele al paciente:";
     }
 
@@ -1530,7 +1530,7 @@ public class AgendaBoard : ComponentBase, IDisposable
     private void SetLink(Appointment a, string? link)
     {
         Appointment current = Store.Find(a.Id) ?? a;
-        Store.Save(current with { VideoLink = link, Call = CallChannel.None });
+        Store.Save(current with { VideoLink = link, Call = CallChannel.Link });
         _changingLink = false;
         _linkInput = "";
         _detailNote = "Enlace guardado. Va en los mensajes de esta cita.";
@@ -1714,15 +1714,15 @@ public class AgendaBoard : ComponentBase, IDisposable
     private async Task PendingSend(Appointment a, MessageChannel channel)
     {
         _sentNow.Add(a.Id);
-        if (channel == MessageChannel.Notified)
+        if (channel == MessageChannel.Otro)
         {
-            Messenger.MarkNotified(a, MessageKind.Reminder);
+            Messenger.MarkNotified(a, MessageKind.Recordatorio);
             Say(null);
             return;
         }
         OpenResult result = channel == MessageChannel.WhatsApp
-            ? await Messenger.WhatsAppAsync(a, MessageKind.Reminder)
-            : await Messenger.EmailAsync(a, MessageKind.Reminder);
+            ? await Messenger.WhatsAppAsync(a, MessageKind.Recordatorio)
+            : await Messenger.EmailAsync(a, MessageKind.Recordatorio);
         if (result == OpenResult.Opened)
         {
             Say(channel == MessageChannel.WhatsApp

@@ -87,7 +87,7 @@ public class BillingAdmin : ComponentBase, IDisposable
             b.CloseElement();
         }
 
-        if (Flags.StateOf("telesalud") is not (FeatureState.Published or FeatureState.Beta))
+        if (Flags.StateOf("telesalud") is not (FeatureState.Encendida or FeatureState.Beta))
             Alert(b, 20, "note", "info", "Hoy un plan de pago solo cambia los límites de Telesalud, y Telesalud no está publicada. Mientras siga así, los clientes verán los planes con «Disponible pronto» y no podrán pagar.");
 
         // 1 · Datos de pago.

@@ -57,7 +57,7 @@ public class Admision : ComponentBase, IDisposable
     {
         if (Clinic.User is null) return;
         _service ??= Clinic.Settings.Services.FirstOrDefault();
-        _doctors = (await Clinic.Store.ListUsersAsync()).Where(u => u.Active && u.Roles.HasFlag(ClinicRole.Doctor)).ToList();
+        _doctors = (await Clinic.Store.ListUsersAsync()).Where(u => u.Active && u.Roles.HasFlag(ClinicRole.Medico)).ToList();
         _total = await Clinic.Store.CountPatientsAsync();
         // Llegó con /admision/{id}: abre su ficha y lista para la cola.
         if (!string.IsNullOrEmpty(PatientId)) await Pick(PatientId);
@@ -419,7 +419,7 @@ public class Admision : ComponentBase, IDisposable
             AddIcon(builder, 288, "clipboard");
             builder.AddContent(289, " Poner en cola");
             builder.CloseElement();
-            if (Clinic.Can(ClinicAction.Attend))
+            if (Clinic.Can(ClinicAction.WriteEncounter))
             {
                 builder.OpenElement(290, "button");
                 builder.AddAttribute(291, "class", "btn big");

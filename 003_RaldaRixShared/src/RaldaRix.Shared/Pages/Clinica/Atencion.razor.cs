@@ -100,7 +100,7 @@ public partial class Atencion
     {
         try
         {
-            if (Clinic.Can(ClinicAction.ViewClinical))
+            if (Clinic.Can(ClinicAction.ViewClinicalRecord))
             {
                 _e = await Clinic.Store.GetEncounterAsync(Clinic.Actor, EncounterId);
                 if (_e is null) { _error = "Esa atención ya no existe."; return; }
@@ -296,7 +296,7 @@ public partial class Atencion
         // Sin duplicados por código.
         if (_f.Diagnoses.Any(d => d.Code.Length > 0 && d.Code == code)) return;
         _f.Diagnoses.Add(new EncounterDiagnosis(code.Trim().ToUpperInvariant(), text.Trim(),
-            _f.Diagnoses.Count == 0 ? DiagnosisType.Presumptive : DiagnosisType.Presumptive));
+            _f.Diagnoses.Count == 0 ? DiagnosisType.Presuntivo : DiagnosisType.Presuntivo));
         _dxQ = ""; _dxHits = []; _dxSearched = false;
         Changed();
     }
@@ -384,9 +384,9 @@ public partial class Atencion
     {
         var p = new List<string>();
         if (_f.Rx.Any(r => !string.IsNullOrWhiteSpace(r.Dci))
-            && !_docs.Any(d => d.Kind == PatientDocumentKind.Prescription && !d.Uploaded))
+            && !_docs.Any(d => d.Kind == PatientDocumentKind.Receta && !d.Uploaded))
             p.Add("receta");
-        if (_f.LeaveOn && !_docs.Any(d => d.Kind == PatientDocumentKind.Leave && !d.Uploaded))
+        if (_f.LeaveOn && !_docs.Any(d => d.Kind == PatientDocumentKind.Descanso && !d.Uploaded))
             p.Add("descanso");
         return p;
     }

@@ -76,7 +76,7 @@ public class CallPrescribe : ComponentBase, IDisposable
     /// <summary>Puede emitirse AHORA. Si ya se emitió, el botón desaparece y queda el documento Emitido abajo.</summary>
     private bool CanEmitNow
         => _e is { IsOpen: true }
-           && (Leave ? !Issued(PatientDocumentKind.Leave) : !Issued(PatientDocumentKind.Prescription) && _rx.Any(r => !string.IsNullOrWhiteSpace(r.Dci)));
+           && (Leave ? !Issued(PatientDocumentKind.Descanso) : !Issued(PatientDocumentKind.Receta) && _rx.Any(r => !string.IsNullOrWhiteSpace(r.Dci)));
 
     protected override async Task OnParametersSetAsync()
     {
@@ -189,11 +189,11 @@ public class CallPrescribe : ComponentBase, IDisposable
         {
             var e = _e with { };
             // Un documento ya emitido no se vuelve a leer de la pantalla: seguiría la receta anterior pese al aviso.
-            e.Prescription = Issued(PatientDocumentKind.Prescription) ? _e.Prescription
+            e.Prescription = Issued(PatientDocumentKind.Receta) ? _e.Prescription
                 : _rx.Where(r => !string.IsNullOrWhiteSpace(r.Dci)).Select(r => r.ToItem()).ToList();
             e.PrescriptionNotes = string.IsNullOrWhiteSpace(_notes) ? null : _notes.Trim();
             // Si el reposo de esta atención ya está hecho, la grabación no lo alcanza.
-            e.Leave = Issued(PatientDocumentKind.Leave) || !_leaveTouched ? _e.Leave
+            e.Leave = Issued(PatientDocumentKind.Descanso) || !_leaveTouched ? _e.Leave
                 : new LeaveIndication(_leaveFrom, _leaveFrom.AddDays(Math.Clamp(_leaveDays, 1, 365) - 1),
                     string.IsNullOrWhiteSpace(_leaveNotes) ? null : _leaveNotes.Trim());
 
@@ -220,7 +220,7 @@ public class CallPrescribe : ComponentBase, IDisposable
     private string? SpecialBlock()
     {
         var cat = Assist.Catalog;
-        if (_e?.Kind != EncounterKind.Teleconsultation || cat is null) return null;
+        if (_e?.Kind != EncounterKind.Teleconsulta || cat is null) return null;
         var dci = _rx.Select(r => r.Dci.Trim()).FirstOrDefault(d => d.Length > 0
             && cat.ConditionFor(d).Any(c => c.Condition == "receta_especial"));
         return dci is null ? null
@@ -282,7 +282,7 @@ public class CallPrescribe : ComponentBase, IDisposable
             var bytes = await Clinic.Store.ReadDocumentAsync(Clinic.Actor, d.Id);
             if (bytes is null) { _said = "El archivo ya no está en la carpeta de la HCE."; return; }
             var verify = d.Signed && d.VerificationId is { } vid ? VerificationIds.Url(Profiles.Current.VerificationBaseUrl, vid) : null;
-            var s = await Video!.SendDocumentAsync(bytes, d.FileName, d.Kind == PatientDocumentKind.Prescription,
+            var s = await Video!.SendDocumentAsync(bytes, d.FileName, d.Kind == PatientDocumentKind.Receta,
                 verify, _openedAt, d.Signed, "hce");
             _said = s.Ok ? "«" + d.Title + "» llegó al celular del paciente." : CallRoomUi.SendError(s.Error);
             if (s.Ok) _sent.Add(d.Id);
@@ -389,7 +389,7 @@ public class CallPrescribe : ComponentBase, IDisposable
 
     private void RenderPrescription(RenderTreeBuilder b)
     {
-        if (Issued(PatientDocumentKind.Prescription))
+        if (Issued(PatientDocumentKind.Receta))
         {
             b.OpenElement(0, "p");
             b.AddAttribute(1, "class", "small muted");
@@ -453,7 +453,7 @@ public class CallPrescribe : ComponentBase, IDisposable
 
     private void RenderLeave(RenderTreeBuilder b)
     {
-        if (Issued(PatientDocumentKind.Leave))
+        if (Issued(PatientDocumentKind.Descanso))
         {
             b.OpenElement(0, "p");
             b.AddAttribute(1, "class", "small muted");
@@ -554,7 +554,7 @@ public class CallPrescribe : ComponentBase, IDisposable
 
             b.OpenElement(4, "span");
             b.AddAttribute(5, "class", "cd-file-ico pdf");
-            IconAt(b, 6, doc.Kind == PatientDocumentKind.Prescription ? "rx" : "bed");
+            IconAt(b, 6, doc.Kind == PatientDocumentKind.Receta ? "rx" : "bed");
             b.CloseElement();
 
             b.OpenElement(7, "span");

@@ -380,7 +380,7 @@ public class ClinicSetup : ComponentBase
             {
                 Id = "",
                 DisplayName = _name ?? "",
-                Roles = ClinicRole.Administracion | ClinicRole.Atencion,
+                Roles = ClinicRole.Administrador | ClinicRole.Medico,
                 // Su profesión viene del Perfil; no se pregunta otra vez aquí.
                 ProfessionId = Profiles.Current.ProfessionId ?? "medico",
                 CollegeNumber = _college,

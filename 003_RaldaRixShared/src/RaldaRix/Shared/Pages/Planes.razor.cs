@@ -35,7 +35,7 @@ public partial class Planes : ComponentBase, IDisposable
 
     private string PayFrom => Plans.Config.Payment.HasWallet ? "su banco o billetera" : "su banco";
 
-    private bool PaidOpen => Flags.StateOf("telesalud") is FeatureState.Publicada or FeatureState.Beta;
+    private bool PaidOpen => Flags.StateOf("telesalud") is FeatureState.Encendida or FeatureState.Beta;
 
     private string Notice(string planId) => Plans.PaymentNotice(planId, _yearly, _holder);
 

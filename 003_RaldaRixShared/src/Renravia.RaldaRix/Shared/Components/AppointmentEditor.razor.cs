@@ -58,7 +58,7 @@ public class AppointmentEditor : ComponentBase
         BuildContact(builder);
         BuildSchedule(builder);
 
-        if (Form.Mode == AppointmentMode.InPerson)
+        if (Form.Mode == AppointmentMode.Consultorio)
             BuildPlace(builder);
         else
             BuildTelehealth(builder);
@@ -315,11 +315,11 @@ public class AppointmentEditor : ComponentBase
         builder.AddAttribute(143, "class", "pills ag-pills");
         builder.AddAttribute(144, "role", "radiogroup");
         builder.AddAttribute(145, "aria-label", "Modalidad");
-        AddPill(builder, 146, Form.Mode == AppointmentMode.InPerson,
-                () => Form.Mode = AppointmentMode.InPerson, "user", " Presencial");
+        AddPill(builder, 146, Form.Mode == AppointmentMode.Consultorio,
+                () => Form.Mode = AppointmentMode.Consultorio, "user", " Presencial");
         builder.AddContent(155, " ");
-        AddPill(builder, 156, Form.Mode == AppointmentMode.Telehealth,
-                () => Form.Mode = AppointmentMode.Telehealth, "video", " Teleconsulta");
+        AddPill(builder, 156, Form.Mode == AppointmentMode.Teleconsulta,
+                () => Form.Mode = AppointmentMode.Teleconsulta, "video", " Teleconsulta");
         builder.CloseElement();
         builder.CloseElement();
     }
@@ -355,10 +355,10 @@ public class AppointmentEditor : ComponentBase
         builder.AddContent(191, " ");
         AddPill(builder, 192, Form.Call == CallChannel.WhatsApp,
                 () => Form.Call = CallChannel.WhatsApp, "message", " Videollamada por WhatsApp");
-        if (Flags.IsVisible("telesalud") || Form.Call == CallChannel.Room || ClinicMode && Host.IsDevPreview)
+        if (Flags.IsVisible("telesalud") || Form.Call == CallChannel.RaldaRix || ClinicMode && Host.IsDevPreview)
         {
-            AddPill(builder, 201, Form.Call == CallChannel.Room,
-                    () => Form.Call = CallChannel.Room, "video", " Video en RaldaRix");
+            AddPill(builder, 201, Form.Call == CallChannel.RaldaRix,
+                    () => Form.Call = CallChannel.RaldaRix, "video", " Video en RaldaRix");
         }
         builder.CloseElement();
         builder.CloseElement();
@@ -393,7 +393,7 @@ public class AppointmentEditor : ComponentBase
             }
             builder.CloseElement();
         }
-        else if (Form.Call == CallChannel.Room)
+        else if (Form.Call == CallChannel.RaldaRix)
         {
             builder.AddMarkupContent(226, "<p class=\"ag-help ag-full\">El paciente entra con un enlace, sin instalar nada ni crear cuenta, y acepta el consentimiento en la misma página. Cree la sala desde la cita: el enlace va en la confirmación y en el recordatorio.</p>");
         }
@@ -437,7 +437,7 @@ public class AppointmentEditor : ComponentBase
         builder.OpenElement(249, "label");
         builder.AddAttribute(250, "class", "field");
         builder.AddContent(251, "DNI o carné");
-        builder.AddContent(252, Form.Mode == AppointmentMode.Telehealth ? " *" : "");
+        builder.AddContent(252, Form.Mode == AppointmentMode.Teleconsulta ? " *" : "");
         builder.AddContent(253, " ");
         builder.OpenElement(254, "input");
         builder.AddAttribute(255, "inputmode", "numeric");

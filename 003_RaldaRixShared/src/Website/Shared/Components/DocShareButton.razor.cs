@@ -45,7 +45,7 @@ public class DocShareButton : ComponentBase
     }
 
     public static bool Offers(PatientDocument d) =>
-        !d.Uploaded && d.Kind is PatientDocumentKind.Order or PatientDocumentKind.Referral;
+        !d.Uploaded && d.Kind is PatientDocumentKind.Orden or PatientDocumentKind.Orden;
 
     private async Task Share()
     {

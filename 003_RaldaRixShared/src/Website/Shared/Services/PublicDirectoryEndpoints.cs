@@ -71,7 +71,7 @@ public class DirectoryAdmin : ComponentBase
         var state = Flags.StateOf("directorio");
         switch (state)
         {
-            case FeatureState.Tenant:
+            case FeatureState.Prueba:
                 __builder.OpenElement(17, "div");
         __builder.AddAttribute(18, "class", "alert note");
         __builder.OpenComponent<Icon>(19);
@@ -81,7 +81,7 @@ public class DirectoryAdmin : ComponentBase
         __builder.AddMarkupContent(22, "<div>El directorio está en «Solo yo»: solo usted puede publicar un perfil (para probar) y las páginas públicas piden a los buscadores no listarlas. Ábralo arriba, en «Directorio de profesionales», cuando los términos estén revisados.</div>");
         __builder.CloseElement();
                 break;
-            case FeatureState.Off:
+            case FeatureState.Apagada:
                 __builder.OpenElement(23, "div");
         __builder.AddAttribute(24, "class", "alert warn");
         __builder.OpenComponent<Icon>(25);

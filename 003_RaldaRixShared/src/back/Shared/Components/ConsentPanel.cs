@@ -23,7 +23,7 @@ public class ConsentPanel : ComponentBase
     bool _busy;
     string _reply = "";
     bool _sayOk;
-    ConsentMethod _method = ConsentMethod.RepliedMessage;
+    ConsentMethod _method = ConsentMethod.Manual;
     string? _say;
 
     string Code => A.Consent?.Code ?? "······";
@@ -45,8 +45,8 @@ public class ConsentPanel : ComponentBase
         {
             await TryCopy();
             var result = channel == MessageChannel.WhatsApp
-                ? await Messenger.WhatsAppAsync(A, MessageKind.ConsentRequest)
-                : await Messenger.EmailAsync(A, MessageKind.ConsentRequest);
+                ? await Messenger.WhatsAppAsync(A, MessageKind.Consentimiento)
+                : await Messenger.EmailAsync(A, MessageKind.Consentimiento);
             Say(result switch
             {
                 OpenResult.Opened => $"Se abrió {(channel == MessageChannel.WhatsApp ? "WhatsApp" : "su correo")} con el pedido. Pulse Enviar. Cuando el paciente responda «ACEPTO {Code}», regístrelo aquí.",
@@ -75,7 +75,7 @@ public class ConsentPanel : ComponentBase
         try
         {
             await JS.InvokeVoidAsync("navigator.clipboard.writeText",
-                Messenger.Text(Messenger.EnsureConsent(A), MessageKind.ConsentRequest));
+                Messenger.Text(Messenger.EnsureConsent(A), MessageKind.Consentimiento));
             return true;
         }
         catch (Exception ex) when (ex is JSException or InvalidOperationException or TaskCanceledException)
@@ -86,7 +86,7 @@ public class ConsentPanel : ComponentBase
 
     void Register()
     {
-        Messenger.ConsentReceived(A, _method, _method == ConsentMethod.RepliedMessage ? _reply : null);
+        Messenger.ConsentReceived(A, _method, _method == ConsentMethod.Manual ? _reply : null);
         _register = false;
         _reply = "";
         Say("Consentimiento registrado en esta cita.", ok: true);
@@ -266,7 +266,7 @@ public class ConsentPanel : ComponentBase
             __builder.AddMarkupContent(95, "\r\n            ");
             __builder.OpenElement(96, "div");
             __builder.AddAttribute(97, "class", "ag-msg");
-            __builder.AddContent(98, Messenger.Text(A, MessageKind.ConsentRequest));
+            __builder.AddContent(98, Messenger.Text(A, MessageKind.Consentimiento));
             __builder.CloseElement();
             __builder.CloseElement();
             if (_register)
@@ -279,10 +279,10 @@ public class ConsentPanel : ComponentBase
                 __builder.OpenElement(103, "input");
                 __builder.AddAttribute(104, "type", "radio");
                 __builder.AddAttribute(105, "name", "consent-method-" + A.Id);
-                __builder.AddAttribute(106, "checked", _method == ConsentMethod.RepliedMessage);
+                __builder.AddAttribute(106, "checked", _method == ConsentMethod.Manual);
                 __builder.AddAttribute<ChangeEventArgs>(107, "onchange", EventCallback.Factory.Create<ChangeEventArgs>((object)this, new Action(() =>
                 {
-                    _method = ConsentMethod.RepliedMessage;
+                    _method = ConsentMethod.Manual;
                 })));
                 __builder.CloseElement();
                 __builder.AddContent(108, " ");
@@ -303,7 +303,7 @@ public class ConsentPanel : ComponentBase
                 __builder.AddContent(118, " ");
                 __builder.AddContent(119, "Firmado en papel en una consulta presencial");
                 __builder.CloseElement();
-                if (_method == ConsentMethod.RepliedMessage)
+                if (_method == ConsentMethod.Manual)
                 {
                     __builder.OpenElement(120, "textarea");
                     __builder.AddAttribute(121, "rows", "2");
@@ -354,7 +354,7 @@ public class ConsentPanel : ComponentBase
                 __builder.OpenElement(144, "button");
                 __builder.AddAttribute(145, "type", "button");
                 __builder.AddAttribute(146, "class", "btn small primary");
-                __builder.AddAttribute(147, "disabled", _method == ConsentMethod.RepliedMessage && _reply.Trim().Length > 0 && !parsed.Accepts);
+                __builder.AddAttribute(147, "disabled", _method == ConsentMethod.Manual && _reply.Trim().Length > 0 && !parsed.Accepts);
                 __builder.AddAttribute<MouseEventArgs>(148, "onclick", EventCallback.Factory.Create<MouseEventArgs>((object)this, new Action(Register)));
                 __builder.OpenComponent<Icon>(149);
                 __builder.AddComponentParameter(150, "Name", (object)"check");

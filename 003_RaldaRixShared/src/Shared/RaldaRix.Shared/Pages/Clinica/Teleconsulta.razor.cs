@@ -439,8 +439,8 @@ public class Teleconsulta : ComponentBase, IDisposable
         {
             var q = await Clinic.Store.GetQueueAsync(Clinic.Actor, DateOnly.FromDateTime(DateTime.Now), CancellationToken.None);
             _waiting = q
-                .Where(x => x.Kind == EncounterKind.Teleconsult &&
-                    x.Status is EncounterStatus.Waiting or EncounterStatus.InProgress)
+                .Where(x => x.Kind == EncounterKind.Teleconsulta &&
+                    x.Status is EncounterStatus.EnEspera or EncounterStatus.EnAtencion)
                 .ToList();
         }
         catch (ClinicException) { _waiting = []; }

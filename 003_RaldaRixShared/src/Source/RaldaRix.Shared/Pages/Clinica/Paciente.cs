@@ -184,7 +184,7 @@ public class Paciente : ComponentBase
                 foreach (var enc in _encs)
                 {
                     b.OpenElement(101, "li");
-                    b.AddAttribute(102, "class", enc.Status == EncounterStatus.Voided ? "void" : "");
+                    b.AddAttribute(102, "class", enc.Status == EncounterStatus.Anulada ? "void" : "");
                     b.OpenElement(103, "a");
                     b.AddAttribute(104, "href", "clinica/atencion/" + enc.Id);
 
@@ -233,9 +233,9 @@ public class Paciente : ComponentBase
                     b.OpenElement(128, "span");
                     var tone = enc.Status switch
                     {
-                        EncounterStatus.Closed => "ok",
-                        EncounterStatus.Voided => "bad",
-                        EncounterStatus.InProgress => "brand",
+                        EncounterStatus.Cerrada => "ok",
+                        EncounterStatus.Anulada => "bad",
+                        EncounterStatus.EnAtencion => "brand",
                         _ => "warn",
                     };
                     b.AddAttribute(129, "class", "badge " + tone);
@@ -273,7 +273,7 @@ public class Paciente : ComponentBase
             }
             else
             {
-                if (Clinic.Can(ClinicAction.AddDocument))
+                if (Clinic.Can(ClinicAction.AttachDocument))
                 {
                     b.OpenElement(144, "div");
                     b.AddAttribute(145, "class", "drop small");
@@ -325,9 +325,9 @@ public class Paciente : ComponentBase
                     b.OpenComponent<Icon>(174);
                     var icon = d.Kind switch
                     {
-                        PatientDocumentKind.Prescription => "rx",
-                        PatientDocumentKind.MedicalLeave => "bed",
-                        PatientDocumentKind.LabResult => "activity",
+                        PatientDocumentKind.Receta => "rx",
+                        PatientDocumentKind.Descanso => "bed",
+                        PatientDocumentKind.Resultado => "activity",
                         _ => "file",
                     };
                     b.AddAttribute(175, "Name", icon);
@@ -415,7 +415,7 @@ public class Paciente : ComponentBase
             using var ms = new MemoryStream();
             await file.OpenReadStream(20L * 1024 * 1024).CopyToAsync(ms);
             await ClinicUploads.AddAsync(Clinic.Store, Clinic.Actor, PatientId, null,
-                PatientDocumentKind.LabResult, file.Name, ms.ToArray());
+                PatientDocumentKind.Resultado, file.Name, ms.ToArray());
             _docs = await Clinic.Store.ListDocumentsAsync(Clinic.Actor, PatientId);
         }
         catch (ClinicException ex) { _error = ex.Message; }

@@ -195,7 +195,7 @@ public class ClinicLayout : LayoutComponentBase, IDisposable
                 builder.CloseElement();
             }
 
-            if (Clinic.Can(ClinicAction.Administer) && !Clinic.IsPractice && !Clinic.IsStation)
+            if (Clinic.Can(ClinicAction.ManageSettings) && !Clinic.IsPractice && !Clinic.IsStation)
             {
                 builder.OpenElement(89, "a");
                 builder.AddAttribute(90, "class", "cz-item " + (_path.StartsWith("clinica/admin") ? "on" : ""));
@@ -327,7 +327,7 @@ public class ClinicLayout : LayoutComponentBase, IDisposable
             builder.AddMarkupContent(165, "<span class=\"badge brand\">Práctica · datos ficticios</span>");
         else if (Host.IsDevPreview)
             builder.AddMarkupContent(166, "<span class=\"badge warn\" title=\"Vista previa de desarrollo: datos ficticios\">Vista previa</span>");
-        else if (Flags.StateOf("hce-clinica") == FeatureState.Testing)
+        else if (Flags.StateOf("hce-clinica") == FeatureState.Prueba)
             builder.AddMarkupContent(167, "<span class=\"badge warn\">Prueba (solo superadmin)</span>");
         builder.OpenComponent<ThemeSwitch>(168);
         builder.CloseComponent();

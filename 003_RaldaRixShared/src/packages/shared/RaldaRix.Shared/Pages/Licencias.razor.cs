@@ -38,7 +38,7 @@ public class Licencias : ComponentBase
 
         Section(builder, 13, "Programas que usa RaldaRix",
             "Son piezas de programa que vienen dentro de la app. Algunas solo van en Windows o solo en Android.",
-            NoticeKind.Software);
+            NoticeKind.Package);
 
         builder.AddMarkupContent(14,
             "<div class=\"lc-box\">" +

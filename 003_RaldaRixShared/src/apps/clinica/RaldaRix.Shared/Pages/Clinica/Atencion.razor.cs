@@ -10,7 +10,7 @@ namespace RaldaRix.Shared.Pages.Clinica
         private Encounter? _e;
         private PatientRecord? _p;
         private string? _error, _addendum, _annulReason, _orderText;
-        private OrderKind _orderKind = OrderKind.Examen;
+        private OrderKind _orderKind = OrderKind.Laboratorio;
         private bool _busy, _confirm = false, _confirmClose, _annul;
         private bool _bgDirty, _dirty, _saving;
         private string? _stateFor;      // guarda de re-siembra del plan (por encuentro)
