@@ -439,7 +439,7 @@ public class Teleconsulta : ComponentBase, IDisposable
         {
             var q = await Clinic.Store.GetQueueAsync(Clinic.Actor, DateOnly.FromDateTime(DateTime.Now), CancellationToken.None);
             _waiting = q
-                .Where(x => x.Kind == EncounterKind.Teleconsult &&
+                .Where(x => x.Kind == EncounterKind.Teleconsulta &&
                     x.Status is EncounterStatus.EnEspera or EncounterStatus.EnAtencion)
                 .ToList();
         }
