@@ -61,8 +61,8 @@ public static partial class RaldaRixServices
         services.TryAddScoped<ClinicTeleconsult>();
         AddAgendaServices(services);
 
-        // Lo que cada plataforma puede reemplazar.
-        services.TryAddSingleton<IHistoryStore>(sp => sp.GetRequiredService<IPlatformHost>().CanSignLocally
+        // Lo que cada plataforma puede reemplazar (el historial, por usuario: en el navegador vive en su página).
+        services.TryAddScoped<IHistoryStore>(sp => sp.GetRequiredService<IPlatformHost>().CanSignLocally
             ? new DeviceHistoryStore(sp.GetRequiredService<ActivityLog>())
             : ActivatorUtilities.CreateInstance<BrowserHistoryStore>(sp));
         services.TryAddSingleton<IClinicLan, NoClinicLan>();
