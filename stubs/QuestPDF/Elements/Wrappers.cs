@@ -12,7 +12,10 @@ internal sealed class Padding(float left, float top, float right, float bottom) 
     internal override Plan Measure(Size space, Ctx c)
     {
         var p = base.Measure(Inner(space), c);
-        return p.Kind is Fit.Wrap or Fit.Empty ? p : p with { W = p.W + left + right, H = p.H + top + bottom };
+        // Padding takes its space even around an empty child (e.g. a signature line: PaddingTop + BorderTop).
+        if (p.Kind == Fit.Empty && left + top + right + bottom > 0)
+            p = top + bottom > space.Height + Eps ? Plan.Wrap : Plan.Full(0, 0);
+        return p.Wraps ? p : p with { W = p.W + left + right, H = p.H + top + bottom };
     }
 
     internal override void Draw(Size space, Ctx c)
