@@ -56,7 +56,7 @@ public static class AgendaUi
         if (c is { Status: ConsentStatus.Recibido })
         {
             string when = c.ReceivedAt is { } r ? " · " + When(r, now) : "";
-            return c.Method == ConsentMethod.Paper ? "Firmado en papel" + when
+            return c.Method == ConsentMethod.Papel ? "Firmado en papel" + when
                 : "Respondió «" + (c.Reply ?? "ACEPTO " + c.Code) + "»" + when;
         }
         return c?.RequestedAt is { } req

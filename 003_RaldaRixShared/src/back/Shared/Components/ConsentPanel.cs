@@ -131,7 +131,7 @@ public class ConsentPanel : ComponentBase
             __builder.OpenElement(14, "p");
             __builder.AddAttribute(15, "class", "small muted ag-proof");
             string proofText;
-            if (proof.Method != ConsentMethod.WrittenOnPaper)
+            if (proof.Method != ConsentMethod.Papel)
             {
                 string? hash = proof.RequestSha256;
                 proofText = "Pedido con el texto versión " + proof.TextVersion + (hash != null && hash.Length >= 8 ? " · huella " + hash.Substring(0, 8) : "") + ".";
@@ -294,10 +294,10 @@ public class ConsentPanel : ComponentBase
                 __builder.OpenElement(113, "input");
                 __builder.AddAttribute(114, "type", "radio");
                 __builder.AddAttribute(115, "name", "consent-method-" + A.Id);
-                __builder.AddAttribute(116, "checked", _method == ConsentMethod.WrittenOnPaper);
+                __builder.AddAttribute(116, "checked", _method == ConsentMethod.Papel);
                 __builder.AddAttribute<ChangeEventArgs>(117, "onchange", EventCallback.Factory.Create<ChangeEventArgs>((object)this, new Action(() =>
                 {
-                    _method = ConsentMethod.WrittenOnPaper;
+                    _method = ConsentMethod.Papel;
                 })));
                 __builder.CloseElement();
                 __builder.AddContent(118, " ");
