@@ -80,4 +80,22 @@ public sealed class ClinicSessionTests : IAsyncDisposable
         Assert.False(Directory.Exists(Path.Combine(_host.DataDirectory, ClinicSession.PracticeFolder)));
         Assert.Equal("Consultorio San Martín", _session.Settings.Name);
     }
+
+    [Fact]
+    public async Task A_backup_restored_on_this_machine_replaces_the_record_and_keeps_the_old_one_aside()
+    {
+        var ana = await StaffAsync("4321");
+        var backup = new MemoryStream();
+        await _record.Store.BackupAsync(ClinicActor.Of(ana), backup, "clave-del-respaldo");
+        await _record.Store.SaveSettingsAsync(ClinicActor.Of(ana), new ClinicSettings { Name = "Otro nombre" });
+
+        backup.Position = 0;
+        await Assert.ThrowsAsync<ClinicException>(() => _session.RestoreBackupAsync(backup, "otra"));   // la actual queda como estaba
+        backup.Position = 0;
+        await _session.RestoreBackupAsync(backup, "clave-del-respaldo");
+
+        Assert.Equal("Consultorio San Martín", _session.Settings.Name);
+        Assert.Single(Directory.GetDirectories(_host.DataDirectory, "clinica-anterior-*"));
+        Assert.Null(await _session.UnreadableReasonAsync());
+    }
 }
