@@ -1,0 +1,38 @@
+// Se compila cuando su pantalla entra en el build (ver el csproj de Shared: Receta, Descanso y Atencion
+// esperan ClinicalAssist y el seguimiento de la cita; Routes espera CallDock). Quite el #if entonces.
+#if RALDARIX_UI_WAITING
+using Bunit;
+using RaldaRix.Core.Hce;
+using RaldaRix.Shared.Pages.Clinica;
+
+namespace RaldaRix.Tests.UI;
+
+public sealed class AtencionTests : UiContext
+{
+    [Fact]
+    public async Task The_encounter_saves_what_is_written_and_closes()
+    {
+        var clinic = await SignedInClinicAsync();
+        var patient = await clinic.Store.SavePatientAsync(clinic.Actor, new PatientRecord
+        {
+            Id = "", DocumentType = "DNI", DocumentNumber = "45678912", FirstNames = "Lucía", LastName1 = "Mamani",
+        });
+        var encounter = await clinic.Store.OpenEncounterAsync(clinic.Actor, patient.Id, EncounterKind.Consulta);
+
+        var cut = Render<Atencion>(p => p.Add(x => x.EncounterId, encounter.Id));
+        cut.WaitForAssertion(() => Assert.Contains("Atención rápida", cut.Markup));
+        cut.FindAll("button").First(b => b.TextContent.Contains("Atención rápida")).Click();
+        Input(cut, "Motivo de consulta").Change("Dolor de garganta");
+        cut.FindAll("nav button").First(b => b.TextContent.Contains("Firmar y cerrar")).Click();
+        cut.FindAll("button").First(b => b.TextContent.Contains("Cerrar atención")).Click();
+        cut.FindAll(".cz-modal button").First(b => b.TextContent.Contains("Cerrar atención")).Click();
+
+        cut.WaitForAssertion(async () =>
+        {
+            var saved = await clinic.Store.GetEncounterAsync(clinic.Actor, encounter.Id);
+            Assert.Equal(EncounterStatus.Cerrada, saved!.Status);
+            Assert.Equal("Dolor de garganta", saved.Reason);
+        }, TimeSpan.FromSeconds(10));
+    }
+}
+#endif

@@ -1,0 +1,27 @@
+// Se compila cuando su pantalla entra en el build (ver el csproj de Shared: Receta, Descanso y Atencion
+// esperan ClinicalAssist y el seguimiento de la cita; Routes espera CallDock). Quite el #if entonces.
+#if RALDARIX_UI_WAITING
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using RaldaRix.Shared;
+
+namespace RaldaRix.Tests.UI;
+
+public sealed class RoutesTests : UiContext
+{
+    [Fact]
+    public void The_root_routes_to_a_page_inside_the_main_layout()
+    {
+        Services.GetRequiredService<NavigationManager>().NavigateTo("verificar");
+
+        var cut = Render<Routes>();
+
+        cut.WaitForAssertion(() =>
+        {
+            Assert.Contains("vf-stage", cut.Markup);          // la página /verificar
+            Assert.Contains("blazor-error-ui", cut.Markup);   // dentro de MainLayout
+        });
+    }
+}
+#endif
