@@ -229,7 +229,7 @@ public class AppointmentMessages : ComponentBase
 
     void OptIn(bool accepted)
     {
-        Messenger.SetOptIns(A, reminders: accepted);
+        Messenger.SetOptIns(A, reminders: accepted, documents: null);
         Say(accepted ? "Anotado: el paciente aceptó recibir mensajes de sus citas."
                      : "Anotado: no se le abrirán más mensajes de citas.",
             ok: true);

@@ -211,12 +211,9 @@ public class MessageTemplatesEditor : ComponentBase
         Messenger.Now.Date.AddDays(1).AddHours(10).AddMinutes(30),
         MessageTemplates.DoctorText(Messenger.DoctorName),
         Messenger.DefaultPlace() is { Length: > 0 } p ? p : "Consultorio, Jr. Ejemplo 123",
-        ConfirmLink: null,
-        FollowUp: false,
+        Link: null,
         Teleconsult: false,
-        Code: null,
-        OtpCode: "000000",
-        Place: Messenger.DefaultPlace(),
+        Code: "000000",
         Price: null);
 
     private void Restore()

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using RaldaRix.Core.Agenda;
-using RaldaRix.Core.Consent;
 using RaldaRix.Core.Hce;
 using RaldaRix.Shared.Services;
 using Microsoft.AspNetCore.Components;
@@ -1436,7 +1435,7 @@ public class AgendaBoard : ComponentBase, IDisposable
         _form = RaldaRix.Shared.Services.AppointmentForm.New(day, minute, Clinic ? HceAgenda.DefaultPlace() : Messenger.DefaultPlace());
         if (Clinic)
         {
-            _form.Clinic = HceAgenda.SideFor(HceAgenda.DefaultProfessional(_professionals));
+            _form.Clinic = HceAgenda.SideFor(HceAgenda.DefaultProfessional(_professionals), null);
         }
         _sheet = Sheet.Edit;
     }

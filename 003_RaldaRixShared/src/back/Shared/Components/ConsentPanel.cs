@@ -271,7 +271,7 @@ public class ConsentPanel : ComponentBase
             __builder.CloseElement();
             if (_register)
             {
-                ConsentReply parsed = ConsentReply.Parse(_reply, Code);
+                ConsentReply? parsed = ConsentReply.Parse(_reply, Code);
                 __builder.OpenElement(99, "div");
                 __builder.AddAttribute(100, "class", "ag-register");
                 __builder.OpenElement(101, "label");
@@ -318,7 +318,7 @@ public class ConsentPanel : ComponentBase
                     __builder.CloseElement();
                     if (_reply.Trim().Length > 0)
                     {
-                        if (parsed.Accepts)
+                        if (parsed is not null)
                         {
                             __builder.OpenElement(126, "p");
                             __builder.AddAttribute(127, "class", "small ag-ok");
@@ -354,7 +354,7 @@ public class ConsentPanel : ComponentBase
                 __builder.OpenElement(144, "button");
                 __builder.AddAttribute(145, "type", "button");
                 __builder.AddAttribute(146, "class", "btn small primary");
-                __builder.AddAttribute(147, "disabled", _method == ConsentMethod.Manual && _reply.Trim().Length > 0 && !parsed.Accepts);
+                __builder.AddAttribute(147, "disabled", _method == ConsentMethod.Manual && _reply.Trim().Length > 0 && parsed is null);
                 __builder.AddAttribute<MouseEventArgs>(148, "onclick", EventCallback.Factory.Create<MouseEventArgs>((object)this, new Action(Register)));
                 __builder.OpenComponent<Icon>(149);
                 __builder.AddComponentParameter(150, "Name", (object)"check");

@@ -48,7 +48,7 @@ public class Telesalud : ComponentBase, IDisposable
         get
         {
             var info = Profiles.Current.ProfessionInfo;
-            var parts = new[] { info.TelehealthNotice, ProfessionCatalog.Notice(info, withRecipe: true) }
+            var parts = new[] { info.TelehealthNotice, ProfessionCatalog.Notice(info, prescriptionRequest: true) }
                 .Where(s => s != null);
             var text = string.Join(" ", parts);
             return text.Length == 0 ? null : text;

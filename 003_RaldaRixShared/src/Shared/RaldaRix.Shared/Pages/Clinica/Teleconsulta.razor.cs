@@ -1,6 +1,5 @@
 using RaldaRix.Core;
 using RaldaRix.Core.Agenda;
-using RaldaRix.Core.Compliance;
 using RaldaRix.Core.Hce;
 using RaldaRix.Shared.Components;
 using RaldaRix.Shared.Layout;
