@@ -1,5 +1,5 @@
-// Se compila cuando su pantalla entra en el build (ver el csproj de Shared: Receta, Descanso y Atencion
-// esperan ClinicalAssist y el seguimiento de la cita; Routes espera CallDock). Quite el #if entonces.
+// Se compila cuando su pantalla entra en el build (ver el csproj de Shared: Receta, Descanso, Atencion y la agenda
+// esperan ClinicalAssist y los servicios de la agenda; Routes espera CallDock). Quite el #if entonces.
 #if RALDARIX_UI_WAITING
 using Bunit;
 using Microsoft.AspNetCore.Components;

@@ -1,0 +1,30 @@
+// Se compila cuando su pantalla entra en el build (ver el csproj de Shared: Receta, Descanso, Atencion y la agenda
+// esperan ClinicalAssist y los servicios de la agenda; Routes espera CallDock). Quite el #if entonces.
+#if RALDARIX_UI_WAITING
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using RaldaRix.Shared.Components;
+using RaldaRix.Shared.Services;
+
+namespace RaldaRix.Tests.UI;
+
+public sealed class AgendaTests : UiContext
+{
+    [Fact]
+    public void The_agenda_creates_an_appointment()
+    {
+        var cut = Render<AgendaBoard>(p => p.Add(x => x.Clinic, false));
+
+        cut.FindAll("button").First(b => b.TextContent.Contains("Nueva cita")).Click();
+        Input(cut, "Paciente").Input("Lucía Mamani Condori");
+        Input(cut, "Celular para WhatsApp").Input("987654321");
+        Input(cut, "Fecha").Change(DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"));
+        Input(cut, "Hora").Change("10:30");
+        cut.FindAll("button").First(b => b.TextContent.Contains("Guardar cita")).Click();
+
+        var saved = Assert.Single(Services.GetRequiredService<IAgendaStore>().All());
+        Assert.Equal("Lucía Mamani Condori", saved.PatientName);
+        Assert.Equal(DateTime.Today.AddDays(1).AddHours(10).AddMinutes(30), saved.Start);
+    }
+}
+#endif
