@@ -36,6 +36,7 @@ public static partial class RaldaRixServices
         services.TryAddSingleton<RxMemory>();
         services.TryAddSingleton<TrustService>();
         services.TryAddSingleton<VerificationRegistry>();
+        services.TryAddSingleton<DirectoryService>();
         services.TryAddSingleton<PdfHandoff>();
         services.TryAddSingleton<IIncomingLinkService, IncomingLinkService>();
         if (ownsClinicData)
@@ -53,14 +54,15 @@ public static partial class RaldaRixServices
         services.TryAddScoped<RenewalService>();
         services.TryAddScoped<SigningSession>();
         services.TryAddScoped<DraftStore>();
+        services.TryAddScoped<HceSigningFlow>();
         services.TryAddScoped<DokiVoice>();
         services.TryAddScoped<TeleconsultRecorder>();
         services.TryAddScoped<ClinicDocuments>();
         services.TryAddScoped<ClinicTeleconsult>();
         AddAgendaServices(services);
 
-        // Lo que cada plataforma puede reemplazar.
-        services.TryAddSingleton<IHistoryStore>(sp => sp.GetRequiredService<IPlatformHost>().CanSignLocally
+        // Lo que cada plataforma puede reemplazar (el historial, por usuario: en el navegador vive en su página).
+        services.TryAddScoped<IHistoryStore>(sp => sp.GetRequiredService<IPlatformHost>().CanSignLocally
             ? new DeviceHistoryStore(sp.GetRequiredService<ActivityLog>())
             : ActivatorUtilities.CreateInstance<BrowserHistoryStore>(sp));
         services.TryAddSingleton<IClinicLan, NoClinicLan>();

@@ -1,6 +1,5 @@
 using RaldaRix.Core;
 using RaldaRix.Core.Agenda;
-using RaldaRix.Core.Compliance;
 using RaldaRix.Core.Hce;
 using RaldaRix.Shared.Components;
 using RaldaRix.Shared.Layout;
@@ -439,8 +438,8 @@ public class Teleconsulta : ComponentBase, IDisposable
         {
             var q = await Clinic.Store.GetQueueAsync(Clinic.Actor, DateOnly.FromDateTime(DateTime.Now), CancellationToken.None);
             _waiting = q
-                .Where(x => x.Kind == EncounterKind.Teleconsult &&
-                    x.Status is EncounterStatus.Waiting or EncounterStatus.InProgress)
+                .Where(x => x.Kind == EncounterKind.Teleconsulta &&
+                    x.Status is EncounterStatus.EnEspera or EncounterStatus.EnAtencion)
                 .ToList();
         }
         catch (ClinicException) { _waiting = []; }
