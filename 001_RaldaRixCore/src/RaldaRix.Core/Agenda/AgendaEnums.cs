@@ -52,6 +52,8 @@ public enum ConsentMethod
     Manual,
     /// <summary>La dio en la videollamada de RaldaRix (<see cref="Telehealth.VideoConsentEvidence"/>).</summary>
     Videollamada,
+    /// <summary>La firmó en papel, en el consultorio.</summary>
+    Papel,
 }
 
 /// <summary>Dónde se atiende.</summary>
