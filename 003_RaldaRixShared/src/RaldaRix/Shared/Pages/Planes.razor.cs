@@ -46,6 +46,13 @@ public partial class Planes : ComponentBase, IDisposable
         _ => "El código guardado ya no sirve para este equipo. Sigue con el plan Gratis.",
     };
 
+    /// <summary>Elige el plan a pagar: abajo aparecen los datos del pago.</summary>
+    private void Choose(string planId)
+    {
+        _chosen = planId;
+        _copied = null;
+    }
+
     private void Activate()
     {
         _result = Plans.Activate(_code!);
