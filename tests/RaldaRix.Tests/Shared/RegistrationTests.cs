@@ -15,7 +15,7 @@ public sealed class RegistrationTests
         typeof(IIncomingLinkService), typeof(IAppUpdater), typeof(ClinicPractice), typeof(AppModeService), typeof(TimeProvider),
         typeof(TelehealthOptions), typeof(TeleconsultRecorder), typeof(RxTemplateStore), typeof(RxMemory), typeof(ILocalAiHost),
         typeof(IClinicLan), typeof(DokiVoice), typeof(CallTimingLog), typeof(ClinicDocuments), typeof(ClinicTeleconsult),
-        typeof(DirectoryService), typeof(HceSigningFlow),
+        typeof(DirectoryService), typeof(HceSigningFlow), typeof(AgendaMessenger), typeof(ClinicAgenda),
     ];
 
     [Fact]

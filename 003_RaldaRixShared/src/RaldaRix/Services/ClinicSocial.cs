@@ -77,6 +77,42 @@ public sealed class ClinicTeleconsult : IDisposable
     public bool CanStart
         => _clinic.User is { } && !_clinic.IsPractice && _clinic.Can(ClinicAction.WriteEncounter);
 
+    /// <summary>
+    /// Abre la sala de la teleconsulta de un paciente: en su atención, o en una nueva de tipo
+    /// Teleconsulta si no se da; desde una cita, con la sala de la cita. Devuelve la atención de la
+    /// sala (también cuando la sala no se pudo abrir y la atención ya quedó abierta) y el error.
+    /// </summary>
+    public async Task<(string? Room, string? Error)> StartAsync(string patientId, string? encounterId, Appointment? booking = null)
+    {
+        if (!CanStart || _clinic.User is not { } user) return (null, "La teleconsulta la inicia el profesional que atiende.");
+        var store = _clinic.Store;
+        var actor = _clinic.Actor;
+        try
+        {
+            if (await store.GetPatientAsync(actor, patientId) is not { } p) return (null, "Ese paciente ya no existe.");
+            encounterId ??= (await store.OpenEncounterAsync(actor, patientId, EncounterKind.Teleconsulta,
+                assignedTo: user.Roles.HasFlag(ClinicRole.Medico) ? user.Id : null)).Id;
+            var prescriber = _docs.PrescriberFor(user);
+            var place = _docs.EstablishmentFor(_clinic.Settings);
+            var office = string.Join(", ", new[] { place.Name, place.Address }.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s.Trim()));
+            var city = _clinic.Settings.City is { Length: > 0 } c ? c : _profiles.Current.City;
+            _next = new Session(encounterId, patientId, actor, store, p.DocumentType, p.DocumentNumber, prescriber, place, city.Length > 0 ? city : null);
+            var name = string.Join(' ', new[] { p.FirstNames, p.LastName1, p.LastName2 }.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s.Trim()));
+            LinkPhone = PhoneNumbers.Normalize(p.Phone).E164;
+            LinkPatientName = name;
+            var call = new ClinicCallRef(encounterId, patientId, prescriber.FullName,
+                prescriber.Cmp.Trim().Length > 0 ? $"{prescriber.College} {prescriber.Cmp.Trim()}".Trim() : null,
+                office.Length > 0 ? office : null, p.DocumentType, p.DocumentNumber);
+            var ok = booking is not null
+                ? await _call.StartForAppointmentAsync(booking, call)
+                : await _call.StartForClinicAsync(call, name);
+            if (ok) return (encounterId, null);
+            _next = null;
+            return (encounterId, _call.Error ?? "No se pudo abrir la sala.");
+        }
+        catch (ClinicException e) { return (encounterId, e.Message); }
+    }
+
     // --- El fondo: documentación de lo que pasó, en orden y en lugar propio ----
 
     /// <summary>Nada de la documentación le pone la pantalla en pausa a nadie.</summary>
