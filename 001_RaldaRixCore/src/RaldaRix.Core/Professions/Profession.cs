@@ -11,6 +11,8 @@ namespace RaldaRix.Core.Professions;
 /// <param name="Prescription">Si emite recetas.</param>
 /// <param name="SickLeave">Si emite certificados de descanso médico.</param>
 /// <param name="TelehealthNotice">Aviso para la teleconsulta de esta profesión; null si no hace falta.</param>
+/// <param name="LookupUrl">Página pública del colegio para buscar a un colegiado; null si no se conoce.</param>
+/// <param name="RegionalCouncil">Si el colegio tiene consejos o colegios regionales.</param>
 public sealed record Profession(
     [property: JsonPropertyName("id")] string Id,
     [property: JsonPropertyName("nombre")] string Name,
@@ -19,8 +21,13 @@ public sealed record Profession(
     [property: JsonPropertyName("siglas")] string CollegeAcronym,
     [property: JsonPropertyName("receta")] IssueRight Prescription,
     [property: JsonPropertyName("descanso")] IssueRight SickLeave,
-    [property: JsonPropertyName("avisoTelesalud")] string? TelehealthNotice = null)
+    [property: JsonPropertyName("avisoTelesalud")] string? TelehealthNotice = null,
+    [property: JsonPropertyName("consulta")] string? LookupUrl = null,
+    [property: JsonPropertyName("consejosRegionales")] bool RegionalCouncil = false)
 {
+    /// <summary>Cómo se rotula el número de colegiatura (<c>CMP N.°</c>).</summary>
+    [JsonIgnore] public string RegistrationLabel => $"{CollegeAcronym} N.°";
+
     /// <summary>Emite recetas, sin límite o dentro de su campo.</summary>
     [JsonIgnore] public bool CanPrescribe => Prescription != IssueRight.No;
 

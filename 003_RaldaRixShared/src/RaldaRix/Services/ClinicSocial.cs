@@ -77,6 +77,66 @@ public sealed class ClinicTeleconsult : IDisposable
     public bool CanStart
         => _clinic.User is { } && !_clinic.IsPractice && _clinic.Can(ClinicAction.WriteEncounter);
 
+    /// <summary>
+    /// Abre la sala de teleconsulta del paciente, atada a su atención: la que se indica o, sin
+    /// ella, una atención nueva de teleconsulta; con cita, la sala de la cita. La documentación
+    /// de la llamada queda preparada para esa atención.
+    /// </summary>
+    /// <returns>La sala abierta; o el error, con la atención que sí quedó abierta (si la hay)
+    /// en lugar de la sala.</returns>
+    public async Task<(string? Room, string? Error)> StartAsync(string patientId, string? encounterId = null, Appointment? appointment = null)
+    {
+        if (!CanStart) return (null, "La teleconsulta la inicia el profesional que atiende.");
+        var store = _clinic.Store;
+        var actor = _clinic.Actor;
+        Encounter e;
+        PatientRecord patient;
+        try
+        {
+            if (await store.GetPatientAsync(actor, patientId) is not { } p)
+                return (null, "No se encontró la historia del paciente.");
+            patient = p;
+            if (encounterId is null)
+                e = await store.OpenEncounterAsync(actor, patientId, EncounterKind.Teleconsulta, assignedTo: _clinic.User!.Id);
+            else if (await store.GetEncounterAsync(actor, encounterId) is not { } found || found.PatientId != patientId)
+                return (null, "No se encontró la atención de este paciente.");
+            else if (found.Status is EncounterStatus.Cerrada or EncounterStatus.Anulada)
+                return (null, "La atención ya está cerrada: abra una nueva para la teleconsulta.");
+            else
+                e = found;
+        }
+        catch (ClinicException ex) { return (null, ex.Message); }
+
+        var prescriber = _docs.PrescriberFor(_clinic.User);
+        var place = _docs.EstablishmentFor(_clinic.Settings);
+        var office = string.Join(", ", new[] { place.Name, place.Address }
+            .Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s.Trim()));
+        var registration = prescriber.Cmp.Trim().Length > 0 ? $"{prescriber.College} {prescriber.Cmp.Trim()}".Trim() : null;
+        var reference = new ClinicCallRef(e.Id, patientId, prescriber.FullName, registration,
+            office.Length > 0 ? office : null, patient.DocumentType, patient.DocumentNumber);
+
+        // La sesión se prepara ANTES de abrir: el aviso «started» llega durante la apertura.
+        _next = new Session(e.Id, patientId, actor, store, patient.DocumentType, patient.DocumentNumber,
+            prescriber, place, string.IsNullOrWhiteSpace(_clinic.Settings.City) ? _profiles.Current.City : _clinic.Settings.City);
+        Mismatch = null;
+        LastError = null;
+        FilesSaved = 0;
+        LinkPhone = string.IsNullOrWhiteSpace(patient.Phone) ? appointment?.Phone : patient.Phone.Trim();
+        LinkPatientName = patient.FullName;
+
+        var ok = appointment is not null
+            ? await _call.StartForAppointmentAsync(appointment, reference)
+            : await _call.StartForClinicAsync(reference, patient.FullName);
+        if (!ok)
+        {
+            _next = null;
+            Changed?.Invoke();
+            return (e.Id, _call.Error ?? "No se pudo abrir la sala de la teleconsulta.");
+        }
+        Changed?.Invoke();
+        return (_call.RoomId, null);
+    }
+
     // --- El fondo: documentación de lo que pasó, en orden y en lugar propio ----
 
     /// <summary>Nada de la documentación le pone la pantalla en pausa a nadie.</summary>
