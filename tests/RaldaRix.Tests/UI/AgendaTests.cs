@@ -1,6 +1,3 @@
-// Se compila cuando su pantalla entra en el build (ver el csproj de Shared: Receta, Descanso, Atencion y la agenda
-// esperan ClinicalAssist y los servicios de la agenda; Routes espera CallDock). Quite el #if entonces.
-#if RALDARIX_UI_WAITING
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using RaldaRix.Shared.Components;
@@ -27,4 +24,3 @@ public sealed class AgendaTests : UiContext
         Assert.Equal(DateTime.Today.AddDays(1).AddHours(10).AddMinutes(30), saved.Start);
     }
 }
-#endif

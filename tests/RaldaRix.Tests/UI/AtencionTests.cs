@@ -1,6 +1,3 @@
-// Se compila cuando su pantalla entra en el build (ver el csproj de Shared: Receta, Descanso, Atencion y la agenda
-// esperan ClinicalAssist y los servicios de la agenda; Routes espera CallDock). Quite el #if entonces.
-#if RALDARIX_UI_WAITING
 using Bunit;
 using RaldaRix.Core.Hce;
 using RaldaRix.Shared.Pages.Clinica;
@@ -35,4 +32,3 @@ public sealed class AtencionTests : UiContext
         }, TimeSpan.FromSeconds(10));
     }
 }
-#endif

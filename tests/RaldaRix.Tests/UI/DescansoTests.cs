@@ -1,6 +1,3 @@
-// Se compila cuando su pantalla entra en el build (ver el csproj de Shared: Receta, Descanso, Atencion y la agenda
-// esperan ClinicalAssist y los servicios de la agenda; Routes espera CallDock). Quite el #if entonces.
-#if RALDARIX_UI_WAITING
 using AngleSharp.Dom;
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
@@ -57,4 +54,3 @@ public sealed class DescansoTests : UiContext
         Assert.Contains(DateTime.Today.AddDays(2).ToString("dd/MM/yyyy"), text);
     }
 }
-#endif

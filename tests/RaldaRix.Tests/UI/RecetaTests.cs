@@ -1,6 +1,3 @@
-// Se compila cuando su pantalla entra en el build (ver el csproj de Shared: Receta, Descanso, Atencion y la agenda
-// esperan ClinicalAssist y los servicios de la agenda; Routes espera CallDock). Quite el #if entonces.
-#if RALDARIX_UI_WAITING
 using AngleSharp.Dom;
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
@@ -34,10 +31,14 @@ public sealed class RecetaTests : UiContext
     private static IElement Button(IRenderedComponent<Receta> cut, string text) =>
         cut.FindAll("button").First(b => b.TextContent.Contains(text, StringComparison.Ordinal));
 
+    // Buscar y disparar en el hilo del renderizador: un redibujo de fondo no deja el manejador viejo.
+    private static void Click(IRenderedComponent<Receta> cut, string text) =>
+        cut.InvokeAsync(() => Button(cut, text).Click()).GetAwaiter().GetResult();
+
     private static void Answer(IRenderedComponent<Receta> cut, string value)
     {
-        cut.Find("input.wz-input, textarea.wz-input").Input(value);
-        Button(cut, "Siguiente").Click();
+        cut.InvokeAsync(() => cut.Find("input.wz-input, textarea.wz-input").Input(value)).GetAwaiter().GetResult();
+        Click(cut, "Siguiente");
     }
 
     [Fact]
@@ -46,17 +47,17 @@ public sealed class RecetaTests : UiContext
         OneMedicine();
         var cut = Render<Receta>();
 
-        Button(cut, "Sí, continuar").Click();
+        Click(cut, "Sí, continuar");
         Answer(cut, "Lucía Mamani Condori");
         Answer(cut, "45678912");
         Answer(cut, "34");
-        Button(cut, "Femenino").Click();
+        Click(cut, "Femenino");
         Answer(cut, "Faringitis aguda");
-        Button(cut, "Continuar con 1").Click();    // el renglón ya está completo: la tabla solo lo confirma
-        Button(cut, "Listo").Click();
+        Click(cut, "Continuar con 1");    // el renglón ya está completo: la tabla solo lo confirma
+        Click(cut, "Listo");
         Answer(cut, "Tomar abundante líquido.");
-        Button(cut, "Emitir receta").Click();
-        Button(cut, "Sin certificado").Click();
+        Click(cut, "Emitir receta");
+        Click(cut, "Sin certificado");
 
         cut.WaitForAssertion(() => Assert.Single(Directory.GetFiles(Host.DataDirectory, "Receta_45678912_*.pdf")),
             TimeSpan.FromSeconds(30));
@@ -76,10 +77,9 @@ public sealed class RecetaTests : UiContext
         form.Question = 8;                         // la revisión
         var cut = Render<Receta>();
 
-        Button(cut, "Emitir receta").Click();
+        Click(cut, "Emitir receta");
 
         Assert.Contains("Falta el nombre del paciente.", cut.Markup);
         Assert.Empty(Directory.Exists(Host.DataDirectory) ? Directory.GetFiles(Host.DataDirectory, "*.pdf") : []);
     }
 }
-#endif

@@ -1,6 +1,3 @@
-// Se compila cuando su pantalla entra en el build (ver el csproj de Shared: Receta, Descanso, Atencion y la agenda
-// esperan ClinicalAssist y los servicios de la agenda; Routes espera CallDock). Quite el #if entonces.
-#if RALDARIX_UI_WAITING
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -24,4 +21,3 @@ public sealed class RoutesTests : UiContext
         });
     }
 }
-#endif

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 using RaldaRix.Core.Clinical;
 using RaldaRix.Shared.Components;
 using RaldaRix.Shared.Services;
