@@ -13,7 +13,7 @@ public sealed class TeleconsultRecorderTests : IDisposable
     public void Dispose() => _host.Dispose();
 
     /// <summary>La página de la videollamada, sin navegador: abre la sala y guarda el texto del consentimiento.</summary>
-    private sealed class PageTransport : ICallTransport
+    internal sealed class PageTransport : ICallTransport
     {
         public ConsentOffer? Offer { get; private set; }
         public Task<StartResult> StartAsync(string roomId, string hostKey, string subject) => Task.FromResult(new StartResult(true, RoomId: "sala-1", HostKey: "k"));
