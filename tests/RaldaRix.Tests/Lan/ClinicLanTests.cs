@@ -1,6 +1,3 @@
-// Se compila cuando el servidor de la red local entra en el build (ver el csproj de Lan: LanServer,
-// su contexto y ClinicLan esperan ClinicalAssist; LanApp espera Routes). Quite el #if entonces.
-#if RALDARIX_LAN_WAITING
 using System.Net;
 using Microsoft.Extensions.Time.Testing;
 using RaldaRix.Core.Admin;
@@ -105,4 +102,3 @@ public sealed class ClinicLanTests : IAsyncDisposable
         public Task<FeatureConfig?> SaveAsync(FeatureConfig config, AdminLogin login, CancellationToken ct = default) => Task.FromResult<FeatureConfig?>(null);
     }
 }
-#endif

@@ -1,6 +1,3 @@
-// Se compila cuando el servidor de la red local entra en el build (ver el csproj de Lan: LanServer,
-// su contexto y ClinicLan esperan ClinicalAssist; LanApp espera Routes). Quite el #if entonces.
-#if RALDARIX_LAN_WAITING
 using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -148,4 +145,3 @@ file sealed class TestHost(string folder) : IPlatformHost
     public Task RevealAsync(string path) => Task.CompletedTask;
     public Task OpenFileAsync(string path) => Task.CompletedTask;
 }
-#endif
