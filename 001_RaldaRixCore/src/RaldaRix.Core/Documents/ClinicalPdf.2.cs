@@ -89,7 +89,7 @@ public static partial class ClinicalPdf
     private static void Item(IContainer x, Ctx c, int idx, PrescriptionItem it)
     {
         var p = c.P;
-        var detail = $"{it.Dose}, {it.Frequency}, por {it.Duration}. {it.Route}".Trim();
+        var detail = $"Cantidad: {Clinical.QuantityText.ForDocument(it.Quantity)}  ·  {it.Dose}, {it.Frequency}, por {it.Duration}. {it.Route}".Trim();
 
         switch (c.Style)
         {
@@ -134,7 +134,7 @@ public static partial class ClinicalPdf
                 x.Background(p.Soft).CornerRadius(10).Padding(c.F(8)).Row(r =>
                 {
                     r.ConstantItem(c.F(28)).AlignMiddle()
-                        .Text($"{idx}").FontSize(c.F(11)).ExtraBold().FontColor(White);
+                        .Text($"{idx}").FontSize(c.F(11)).ExtraBold().FontColor(p.Accent);
                     r.RelativeItem().Column(col =>
                     {
                         col.Item().PaddingLeft(4).Text(it.Medication).SemiBold().FontSize(c.F(10.5f)).FontColor(p.Dark);
