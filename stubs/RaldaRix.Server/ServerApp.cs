@@ -41,7 +41,7 @@ public static class ServerApp
         MapBilling(app, data, config);
         MapFeatures(app, data, config);
         MapDirectory(app, data, config);
-        // register: pending
+        Register.Map(app, new Register(Path.Combine(folder, "registro.json")));
         return app;
     }
 
