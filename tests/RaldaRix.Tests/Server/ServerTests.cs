@@ -1,7 +1,10 @@
 using System.Net;
 using RaldaRix.Core.Billing;
+using RaldaRix.Core.Documents;
+using RaldaRix.Core.Signing;
 using RaldaRix.Core.PublicDirectory;
 using RaldaRix.Shared.Services;
+using RaldaRix.Tests.Signing;
 
 namespace RaldaRix.Tests.Server;
 
@@ -88,5 +91,40 @@ public class ServerTests
         Assert.Equal(DirectoryFailure.NotFound, (await directory.RemoveAsync(listing.Slug, OwnerKey.New())).Failure);
         Assert.True((await directory.RemoveAsync(listing.Slug, key)).Ok);
         Assert.Equal(HttpStatusCode.NotFound, (await Browser.GetAsync(server.Url + DirectoryPages.ProfilePath(listing.Slug))).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_signed_prescription_is_published_and_found_by_its_code()
+    {
+        await using var server = await StandInServer.StartAsync();
+        var doctor = new VerificationRegistry(server.Registry, new FolderHost(Path.Combine(server.Folder, "medico")));
+        using var key = TestSigner.CreateKey(TestSigner.CreateCa());
+        var signed = new PdfSignEngine().Sign(TestSigner.CreatePdf(), key, new SignOptions { Reason = "Prescripción médica" });
+        var id = VerificationIds.New();
+        var entry = RegistryEntry.ForSigned(id, "receta", signed, key.Certificate,
+            new Profile { Cmp = "012345", EstablishmentName = "Consultorio San Martín" });
+
+        Assert.Equal(PublishOutcome.Off, await doctor.PublishAsync(entry));   // sin cuenta no se publica
+        Assert.True((await doctor.SignUpAsync("rosa@consultorio.pe", "clave-del-registro")).Ok);
+        Assert.Equal(PublishOutcome.Registered, await doctor.PublishAsync(entry));
+
+        // Cualquiera lo verifica con la llave pública: el código, quién firmó y la huella del PDF.
+        var anyone = new VerificationRegistry(server.Registry, new FolderHost(Path.Combine(server.Folder, "publico")));
+        var found = (await anyone.VerifyAsync(id.ToLowerInvariant())).Record!;
+        Assert.Equal("Rosa Quispe Huamán", found.SignerName);
+        Assert.Equal("012345", found.SignerCmp);
+        Assert.Equal("vigente", found.Status);
+        Assert.True(found.Matches(signed));
+        Assert.True((await anyone.VerifyAsync(VerificationIds.New())).NotFound);
+        Assert.NotNull((await new VerificationRegistry(server.Registry with { PublishableKey = "otra" },
+            new FolderHost(server.Folder)).VerifyAsync(id)).Error);
+
+        // Solo su dueño lo anula.
+        var other = new VerificationRegistry(server.Registry, new FolderHost(Path.Combine(server.Folder, "otro")));
+        Assert.False((await other.SignInAsync("rosa@consultorio.pe", "otra-clave")).Ok);
+        Assert.True((await other.SignUpAsync("otro@consultorio.pe", "clave-del-otro")).Ok);
+        Assert.False(await other.SetStatusAsync(id, "anulado", null));
+        Assert.True(await doctor.SetStatusAsync(id, "anulado", null));
+        Assert.Equal("anulado", (await anyone.VerifyAsync(id)).Record!.Status);
     }
 }

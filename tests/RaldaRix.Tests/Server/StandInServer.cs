@@ -11,6 +11,7 @@ namespace RaldaRix.Tests.Server;
 public sealed class StandInServer : IAsyncDisposable
 {
     public static readonly AdminLogin Login = new("superadmin", "clave de prueba 100% segura");
+    public const string PublishableKey = "llave-publica-de-prueba";
 
     private readonly WebApplication _app;
 
@@ -24,6 +25,7 @@ public sealed class StandInServer : IAsyncDisposable
     public string Folder { get; }
     public string Url { get; }
     public TelehealthOptions Options => new(Url);
+    public RegistryOptions Registry => new(Url, PublishableKey);
 
     public static async Task<StandInServer> StartAsync()
     {
@@ -31,6 +33,7 @@ public sealed class StandInServer : IAsyncDisposable
         var app = ServerApp.Build([
             "--urls", "http://127.0.0.1:0", "--DataFolder", folder,
             "--Admin:User", Login.User, "--Admin:Password", Login.Password,
+            "--Registry:PublishableKey", PublishableKey,
             "--Logging:LogLevel:Default", "Warning",
         ]);
         await app.StartAsync();
@@ -43,4 +46,17 @@ public sealed class StandInServer : IAsyncDisposable
         await _app.DisposeAsync();
         Directory.Delete(Folder, recursive: true);
     }
+}
+
+/// <summary>A device whose data folder is a temporary one, for the services that keep files.</summary>
+public sealed class FolderHost(string folder) : IPlatformHost
+{
+    public bool CanSignLocally => true;
+    public bool IsClinicStation => false;
+    public string PlatformName => "Pruebas";
+    public string AppVersion => "0.0";
+    public string DataDirectory => folder;
+    public Task<string> SaveOutputAsync(string fileName, byte[] content) => throw new NotSupportedException();
+    public Task RevealAsync(string path) => Task.CompletedTask;
+    public Task OpenFileAsync(string path) => Task.CompletedTask;
 }
