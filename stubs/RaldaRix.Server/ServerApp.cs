@@ -12,9 +12,9 @@ namespace RaldaRix.Server;
 
 /// <summary>
 /// The server: settings from ASP.NET Core configuration (appsettings.json, environment,
-/// command line): <c>Urls</c>, <c>DataFolder</c>, <c>Admin:User</c> and <c>Admin:Password</c>.
-/// Without a superadmin set, every admin call is refused. It holds no licence key, so it
-/// issues no licence.
+/// command line): <c>Urls</c>, <c>DataFolder</c>, <c>Admin:User</c>, <c>Admin:Password</c> and
+/// <c>Registry:PublishableKey</c>. Without a superadmin set, every admin call is refused. It holds
+/// no licence key, so it issues no licence.
 /// </summary>
 public static class ServerApp
 {
