@@ -60,9 +60,7 @@ public static class ServerApp
             return Results.Text("Este servidor no tiene superadministrador configurado (Admin:User y Admin:Password).",
                 statusCode: StatusCodes.Status503ServiceUnavailable);
         var user = request.Headers[AdminUserHeader].ToString().Trim();
-        string password;
-        try { password = Uri.UnescapeDataString(request.Headers[AdminPasswordHeader].ToString()); }
-        catch (UriFormatException) { return Results.Unauthorized(); }
+        var password = Uri.UnescapeDataString(request.Headers[AdminPasswordHeader].ToString());
         return Same(user, config["Admin:User"]!.Trim()) & Same(password, config["Admin:Password"]!)
             ? null : Results.Unauthorized();
     }

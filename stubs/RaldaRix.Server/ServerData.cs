@@ -69,7 +69,7 @@ public sealed class ServerData
         lock (_gate)
         {
             if (!File.Exists(FeaturesPath)) return new([]);
-            try { return JsonSerializer.Deserialize<FeatureStates>(File.ReadAllText(FeaturesPath), Json) ?? new([]); }
+            try { return JsonSerializer.Deserialize<FeatureStates>(File.ReadAllText(FeaturesPath), Json) is { States: not null } kept ? kept : new([]); }
             catch (JsonException) { return new([]); }
         }
     }
