@@ -11,7 +11,14 @@ namespace RaldaRix.Tests.Server;
 /// <summary>The app's own clients against the server stand-in on loopback.</summary>
 public class ServerTests
 {
-    private static readonly HttpClient Browser = new();
+    internal static readonly HttpClient Browser = new();
+
+    internal static readonly DirectoryRequest Request = new(new PublicProfile
+    {
+        Name = "Ana María Torres", ProfessionId = "obstetra", Specialty = "Control prenatal",
+        Registration = "COP 00123", City = "Arequipa", Department = "arequipa", Video = true,
+        Hours = "Lunes a viernes, de 4 a 8 p. m.", Fee = 50, WhatsApp = "+51 987 654 321",
+    }, Consent: true);
 
     [Fact]
     public async Task Superadmin_reads_and_edits_the_plans()
@@ -63,14 +70,8 @@ public class ServerTests
         await using var server = await StandInServer.StartAsync();
         var directory = new HttpDirectorySource(server.Options);
         var key = OwnerKey.New();
-        var profile = new PublicProfile
-        {
-            Name = "Ana María Torres", ProfessionId = "obstetra", Specialty = "Control prenatal",
-            Registration = "COP 00123", City = "Arequipa", Department = "arequipa", Video = true,
-            Hours = "Lunes a viernes, de 4 a 8 p. m.", Fee = 50, WhatsApp = "+51 987 654 321",
-        };
 
-        var published = await directory.PublishAsync(new DirectoryRequest(profile, Consent: true), key, null);
+        var published = await directory.PublishAsync(Request, key, null);
         Assert.True(published.Ok, published.Message);
         var listing = published.Listing!;
         Assert.Equal(ProfileState.Pending, listing.State);
@@ -126,5 +127,18 @@ public class ServerTests
         Assert.False(await other.SetStatusAsync(id, "anulado", null));
         Assert.True(await doctor.SetStatusAsync(id, "anulado", null));
         Assert.Equal("anulado", (await anyone.VerifyAsync(id)).Record!.Status);
+    }
+
+    [Fact]
+    public async Task Without_a_superadmin_set_nothing_admin_is_done()
+    {
+        await using var server = await StandInServer.StartAsync(withAdmin: false);
+        var billing = new HttpBillingSource(server.Options);
+
+        Assert.Null(await billing.SaveAsync(BillingConfig.Defaults, new AdminLogin("", "")));
+        Assert.Null(await billing.ListIssuedAsync(StandInServer.Login));
+        var list = await new HttpDirectorySource(server.Options).ListAllAsync(StandInServer.Login);
+        Assert.Null(list.Listings);
+        Assert.Contains("Admin:User", list.Error);
     }
 }

@@ -27,12 +27,12 @@ public sealed class StandInServer : IAsyncDisposable
     public TelehealthOptions Options => new(Url);
     public RegistryOptions Registry => new(Url, PublishableKey);
 
-    public static async Task<StandInServer> StartAsync()
+    public static async Task<StandInServer> StartAsync(bool withAdmin = true)
     {
         var folder = Path.Combine(Path.GetTempPath(), "raldarix-servidor-" + Guid.NewGuid().ToString("N"));
+        string[] admin = withAdmin ? ["--Admin:User", Login.User, "--Admin:Password", Login.Password] : [];
         var app = ServerApp.Build([
-            "--urls", "http://127.0.0.1:0", "--DataFolder", folder,
-            "--Admin:User", Login.User, "--Admin:Password", Login.Password,
+            "--urls", "http://127.0.0.1:0", "--DataFolder", folder, .. admin,
             "--Registry:PublishableKey", PublishableKey,
             "--Logging:LogLevel:Default", "Warning",
         ]);
