@@ -4,6 +4,7 @@ using RaldaRix.Core.Documents;
 using RaldaRix.Core.Signing;
 using RaldaRix.Core.PublicDirectory;
 using RaldaRix.Shared.Services;
+using RaldaRix.Tests.Shared;
 using RaldaRix.Tests.Signing;
 
 namespace RaldaRix.Tests.Server;
@@ -98,7 +99,8 @@ public class ServerTests
     public async Task A_signed_prescription_is_published_and_found_by_its_code()
     {
         await using var server = await StandInServer.StartAsync();
-        var doctor = new VerificationRegistry(server.Registry, new FolderHost(Path.Combine(server.Folder, "medico")));
+        using LocalTestHost doctorHost = new(), anyoneHost = new(), otherHost = new();
+        var doctor = new VerificationRegistry(server.Registry, doctorHost);
         using var key = TestSigner.CreateKey(TestSigner.CreateCa());
         var signed = new PdfSignEngine().Sign(TestSigner.CreatePdf(), key, new SignOptions { Reason = "Prescripción médica" });
         var id = VerificationIds.New();
@@ -110,18 +112,18 @@ public class ServerTests
         Assert.Equal(PublishOutcome.Registered, await doctor.PublishAsync(entry));
 
         // Cualquiera lo verifica con la llave pública: el código, quién firmó y la huella del PDF.
-        var anyone = new VerificationRegistry(server.Registry, new FolderHost(Path.Combine(server.Folder, "publico")));
+        var anyone = new VerificationRegistry(server.Registry, anyoneHost);
         var found = (await anyone.VerifyAsync(id.ToLowerInvariant())).Record!;
         Assert.Equal("Rosa Quispe Huamán", found.SignerName);
         Assert.Equal("012345", found.SignerCmp);
         Assert.Equal("vigente", found.Status);
         Assert.True(found.Matches(signed));
         Assert.True((await anyone.VerifyAsync(VerificationIds.New())).NotFound);
-        Assert.NotNull((await new VerificationRegistry(server.Registry with { PublishableKey = "otra" },
-            new FolderHost(server.Folder)).VerifyAsync(id)).Error);
+        Assert.NotNull((await new VerificationRegistry(server.Registry with { PublishableKey = "otra" }, anyoneHost)
+            .VerifyAsync(id)).Error);
 
         // Solo su dueño lo anula.
-        var other = new VerificationRegistry(server.Registry, new FolderHost(Path.Combine(server.Folder, "otro")));
+        var other = new VerificationRegistry(server.Registry, otherHost);
         Assert.False((await other.SignInAsync("rosa@consultorio.pe", "otra-clave")).Ok);
         Assert.True((await other.SignUpAsync("otro@consultorio.pe", "clave-del-otro")).Ok);
         Assert.False(await other.SetStatusAsync(id, "anulado", null));

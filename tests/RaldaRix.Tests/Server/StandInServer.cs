@@ -47,16 +47,3 @@ public sealed class StandInServer : IAsyncDisposable
         Directory.Delete(Folder, recursive: true);
     }
 }
-
-/// <summary>A device whose data folder is a temporary one, for the services that keep files.</summary>
-public sealed class FolderHost(string folder) : IPlatformHost
-{
-    public bool CanSignLocally => true;
-    public bool IsClinicStation => false;
-    public string PlatformName => "Pruebas";
-    public string AppVersion => "0.0";
-    public string DataDirectory => folder;
-    public Task<string> SaveOutputAsync(string fileName, byte[] content) => throw new NotSupportedException();
-    public Task RevealAsync(string path) => Task.CompletedTask;
-    public Task OpenFileAsync(string path) => Task.CompletedTask;
-}
