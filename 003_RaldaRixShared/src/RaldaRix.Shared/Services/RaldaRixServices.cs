@@ -36,6 +36,7 @@ public static partial class RaldaRixServices
         services.TryAddSingleton<RxMemory>();
         services.TryAddSingleton<TrustService>();
         services.TryAddSingleton<VerificationRegistry>();
+        services.TryAddSingleton<DirectoryService>();
         services.TryAddSingleton<PdfHandoff>();
         services.TryAddSingleton<IIncomingLinkService, IncomingLinkService>();
         if (ownsClinicData)
@@ -53,13 +54,15 @@ public static partial class RaldaRixServices
         services.TryAddScoped<RenewalService>();
         services.TryAddScoped<SigningSession>();
         services.TryAddScoped<DraftStore>();
+        services.TryAddScoped<HceSigningFlow>();
         services.TryAddScoped<DokiVoice>();
         services.TryAddScoped<TeleconsultRecorder>();
-        AddClinicServices(services);
-        AddAgendaMessenger(services);
+        services.TryAddScoped<ClinicDocuments>();
+        services.TryAddScoped<ClinicTeleconsult>();
+        AddAgendaServices(services);
 
-        // Lo que cada plataforma puede reemplazar.
-        services.TryAddSingleton<IHistoryStore>(sp => sp.GetRequiredService<IPlatformHost>().CanSignLocally
+        // Lo que cada plataforma puede reemplazar (el historial, por usuario: en el navegador vive en su página).
+        services.TryAddScoped<IHistoryStore>(sp => sp.GetRequiredService<IPlatformHost>().CanSignLocally
             ? new DeviceHistoryStore(sp.GetRequiredService<ActivityLog>())
             : ActivatorUtilities.CreateInstance<BrowserHistoryStore>(sp));
         services.TryAddSingleton<IClinicLan, NoClinicLan>();
@@ -76,9 +79,6 @@ public static partial class RaldaRixServices
     /// <summary>La ayuda clínica (con la biblioteca de Doki): en <c>RaldaRixServices.Assist.cs</c>.</summary>
     static partial void AddClinicalAssist(IServiceCollection services, bool ownsClinicData);
 
-    /// <summary>Los servicios de la historia clínica que emiten documentos: en <c>RaldaRixServices.Clinic.cs</c>.</summary>
-    static partial void AddClinicServices(IServiceCollection services);
-
-    /// <summary>Los mensajes de la agenda al paciente: en <c>RaldaRixServices.Agenda.cs</c>.</summary>
-    static partial void AddAgendaMessenger(IServiceCollection services);
+    /// <summary>Los mensajes de la agenda al paciente y las citas de la clínica: en <c>RaldaRixServices.Agenda.cs</c>.</summary>
+    static partial void AddAgendaServices(IServiceCollection services);
 }
