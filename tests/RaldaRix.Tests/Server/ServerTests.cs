@@ -14,13 +14,6 @@ public class ServerTests
 {
     internal static readonly HttpClient Browser = new();
 
-    internal static readonly DirectoryRequest Request = new(new PublicProfile
-    {
-        Name = "Ana María Torres", ProfessionId = "obstetra", Specialty = "Control prenatal",
-        Registration = "COP 00123", City = "Arequipa", Department = "arequipa", Video = true,
-        Hours = "Lunes a viernes, de 4 a 8 p. m.", Fee = 50, WhatsApp = "+51 987 654 321",
-    }, Consent: true);
-
     [Fact]
     public async Task Superadmin_reads_and_edits_the_plans()
     {
@@ -66,33 +59,43 @@ public class ServerTests
     }
 
     [Fact]
-    public async Task A_published_profile_is_shown_once_verified()
+    public async Task A_profile_published_from_the_app_is_shown_once_verified()
     {
         await using var server = await StandInServer.StartAsync();
-        var directory = new HttpDirectorySource(server.Options);
-        var key = OwnerKey.New();
+        using var doctorHost = new LocalTestHost();
+        var profiles = new ProfileStore(doctorHost);
+        var mine = profiles.Current;
+        (mine.DoctorName, mine.ProfessionId, mine.Cmp, mine.City) = ("Ana María Torres", "obstetra", "COP 00123", "Arequipa");
+        profiles.Save(mine);
+        var source = new HttpDirectorySource(server.Options);
+        var doctor = new DirectoryService(source, profiles, new FeatureFlags(), doctorHost, server.Options);
+        await doctor.InitializeAsync();
 
-        var published = await directory.PublishAsync(Request, key, null);
-        Assert.True(published.Ok, published.Message);
-        var listing = published.Listing!;
-        Assert.Equal(ProfileState.Pending, listing.State);
-        Assert.Equal(listing.Slug, (await directory.FindMineAsync(key)).Listing!.Slug);
+        var draft = doctor.Draft() with
+        {
+            Department = "arequipa", Video = true, Hours = "Lunes a viernes, de 4 a 8 p. m.", WhatsApp = "+51 987 654 321",
+        };
+        Assert.Null(await doctor.SaveAsync(draft, consent: true));
+        Assert.Equal(ProfileState.Pending, doctor.Mine!.State);
+        Assert.Null(doctor.PublicLink(""));
         Assert.DoesNotContain("Ana María Torres", await Browser.GetStringAsync(server.Url + DirectoryPages.ListPath));
 
-        Assert.Null((await directory.ListAllAsync(StandInServer.Login with { Password = "x" })).Listings);
-        var pending = Assert.Single((await directory.ListAllAsync(StandInServer.Login)).Listings!);
-        var verified = await directory.ModerateAsync(pending.Slug, DirectoryAction.Verify, pending.UpdatedAt, StandInServer.Login);
+        // El superadministrador revisa la colegiatura y verifica.
+        Assert.Null((await source.ListAllAsync(StandInServer.Login with { Password = "x" })).Listings);
+        var pending = Assert.Single((await source.ListAllAsync(StandInServer.Login)).Listings!);
+        var verified = await source.ModerateAsync(pending.Slug, DirectoryAction.Verify, pending.UpdatedAt, StandInServer.Login);
         Assert.Equal(ProfileState.Published, verified.Listing!.State);
 
+        await doctor.RefreshAsync();
+        var link = doctor.PublicLink("")!;
+        Assert.Equal(server.Url + DirectoryPages.ProfilePath(pending.Slug), link);
         Assert.Contains("Ana María Torres", await Browser.GetStringAsync(server.Url + DirectoryPages.ListPath));
-        var page = await Browser.GetAsync(server.Url + DirectoryPages.ProfilePath(listing.Slug));
-        Assert.Equal(HttpStatusCode.OK, page.StatusCode);
-        Assert.Contains("wa.me/51987654321", await page.Content.ReadAsStringAsync());
+        Assert.Contains("wa.me/51987654321", await Browser.GetStringAsync(link));
 
         // Sin la clave de su dueño no se quita; con ella, sí.
-        Assert.Equal(DirectoryFailure.NotFound, (await directory.RemoveAsync(listing.Slug, OwnerKey.New())).Failure);
-        Assert.True((await directory.RemoveAsync(listing.Slug, key)).Ok);
-        Assert.Equal(HttpStatusCode.NotFound, (await Browser.GetAsync(server.Url + DirectoryPages.ProfilePath(listing.Slug))).StatusCode);
+        Assert.Equal(DirectoryFailure.NotFound, (await source.RemoveAsync(pending.Slug, OwnerKey.New())).Failure);
+        Assert.Null(await doctor.RemoveAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await Browser.GetAsync(link)).StatusCode);
     }
 
     [Fact]
