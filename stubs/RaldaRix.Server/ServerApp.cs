@@ -30,6 +30,7 @@ public static class ServerApp
     {
         var builder = WebApplication.CreateBuilder(args);
         var folder = builder.Configuration["DataFolder"] is { Length: > 0 } set ? set : DefaultFolder;
+        Telesalud.AddServices(builder);
         var app = builder.Build();
         var data = new ServerData(folder, report: m => app.Logger.LogWarning("{Message}", m));
         var config = app.Configuration;
@@ -42,6 +43,7 @@ public static class ServerApp
         MapFeatures(app, data, config);
         MapDirectory(app, data, config);
         Register.Map(app, new Register(Path.Combine(folder, "registro.json")));
+        Telesalud.Map(app, data);
         return app;
     }
 
