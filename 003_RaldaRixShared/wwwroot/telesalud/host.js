@@ -18,6 +18,7 @@ let opts = null;       // hubUrl, roomId, hostKey, subject, keepConsentInBrowser
 let hub = null;
 let room = null;       // { roomId, hostKey, subject, ice }
 let pc = null;
+let peerId = "";       // cada conexión nueva con el paciente lleva su id: el paciente la empieza de cero
 let dc = null;
 let camera = null;     // la cámara y el micrófono del profesional
 let screen = null;     // la pantalla compartida, si la hay
@@ -91,7 +92,7 @@ function wireHub(connection) {
         emit("signaling", "connected");
         if (r.peerPresent && (!pc || pc.connectionState !== "connected")) await newPeer();
     });
-    connection.onclose(() => { if (!ended) emit("signaling", "reconnecting"); });
+    connection.onclose(() => { if (!ended && connection === hub) emit("signaling", "reconnecting"); });
 }
 
 function send(message) {
@@ -166,6 +167,7 @@ async function newPeer() {
     closePeer();
     if (!room) return;
     pc = new RTCPeerConnection({ iceServers: room.ice?.iceServers ?? [] });
+    peerId = Math.random().toString(36).slice(2);
     const peer = pc;
     const local = screen ?? camera;
     for (const kind of ["audio", "video"]) {
@@ -188,7 +190,7 @@ async function negotiate(iceRestart = false) {
     if (!pc) return;
     const description = await pc.createOffer({ iceRestart });
     await pc.setLocalDescription(description);
-    await send({ t: "offer", sdp: pc.localDescription });
+    await send({ t: "offer", peer: peerId, sdp: pc.localDescription });
 }
 
 async function onSignal(m) {

@@ -9,7 +9,7 @@
     const roomId = location.pathname.split("/").filter(Boolean).pop();
     const $ = id => document.getElementById(id);
 
-    let hub = null, ice = [], pc = null, dc = null, media = null, offer = null;
+    let hub = null, ice = [], pc = null, peerId = "", dc = null, media = null, offer = null;
     let accepted = false, incoming = null, ended = false;
     let signals = Promise.resolve();
 
@@ -74,7 +74,9 @@
 
     async function onSignal(m) {
         if (m.t === "offer") {
-            if (!pc || pc.signalingState === "closed") newPeer();
+            // Otra conexión del profesional (volvió a entrar): se empieza de cero; la misma, se renegocia.
+            if (!pc || m.peer !== peerId) newPeer();
+            peerId = m.peer;
             await pc.setRemoteDescription(m.sdp);
             // Ida y vuelta en los dos: la cámara entra después, con replaceTrack, sin renegociar.
             for (const t of pc.getTransceivers()) {
