@@ -25,6 +25,7 @@ public static partial class RaldaRixServices
         services.TryAddSingleton(_ => RegistryOptions.FromEnvironment());
         services.TryAddSingleton<IBillingSource, HttpBillingSource>();
         services.TryAddSingleton<IDirectorySource, HttpDirectorySource>();
+        services.TryAddSingleton<IFeatureSource, HttpFeatureSource>();
         services.TryAddSingleton<FeatureFlags>();
         services.TryAddSingleton<PlanService>();
         services.TryAddSingleton<TelehealthIdentity>();
