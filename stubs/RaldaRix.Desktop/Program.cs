@@ -14,6 +14,8 @@ using RaldaRix.Shared.Services;
 var builder = WebApplication.CreateBuilder(args);
 var port = builder.Configuration.GetValue("Port", 5000);
 builder.WebHost.UseKestrel(k => k.Listen(IPAddress.Loopback, port));
+// Los archivos de _content (estilos, scripts, marca) también con dotnet run fuera de Development.
+builder.WebHost.UseStaticWebAssets();
 var data = DesktopPlatformHost.DataFolder(builder.Configuration);
 var webRoot = Path.Combine(AppContext.BaseDirectory, "wwwroot");
 Directory.CreateDirectory(webRoot);
