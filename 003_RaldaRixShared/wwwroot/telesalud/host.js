@@ -176,7 +176,9 @@ async function newPeer() {
     }
     pc.onicecandidate = e => { if (e.candidate && peer === pc) send({ t: "ice", candidate: e.candidate }); };
     pc.ontrack = e => {
-        remote = e.streams[0] ?? new MediaStream([e.track]);
+        // Las pistas del paciente llegan sin su stream (replaceTrack): se juntan en uno.
+        remote = e.streams[0] ?? remote ?? new MediaStream();
+        if (!e.streams[0]) remote.addTrack(e.track);
         reattach();
         emit("remote-media");
     };

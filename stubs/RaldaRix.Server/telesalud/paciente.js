@@ -201,6 +201,8 @@
     function accept() {
         const items = offer.items.map((_, i) => $("casilla" + i).checked);
         if (!items[0] || !items[1]) { reason("Marque las casillas 1 y 2 para poder atenderse por videollamada."); return; }
+        // La imagen del profesional llegó antes del clic: sin él, el navegador no la deja empezar.
+        $("remoto").play().catch(() => { });
         const sent = dcSend({
             t: "consent-accept", version: offer.version, sha256: offer.sha256, items,
             name: $("nombre").value.trim(), docType: $("tipo").value, docNumber: $("numero").value.trim(),
