@@ -36,6 +36,9 @@ public sealed class DesktopPlatformHost(IConfiguration configuration, LanDownloa
 
     public Task RevealAsync(string path) => OpenFileAsync(path);
 
+    /// <summary>Imprimir: el PDF se abre en el navegador, que lo imprime.</summary>
+    public Task PrintFileAsync(string path) => OpenFileAsync(path);
+
     public async Task OpenFileAsync(string path)
     {
         var services = LanAmbient.Services ?? throw new InvalidOperationException("No hay una página activa.");
