@@ -681,7 +681,7 @@ public class ClinicLayout : LayoutComponentBase, IDisposable
             await Clinic.RecomputeAsync();
             _blocked = await Clinic.UnreadableReasonAsync();
             _state = _blocked != null ? State.Unreadable
-                : Mode.ClinicAvailable ? State.Ready : State.Setup;
+                : await Clinic.Store.IsEmptyAsync() ? State.Setup : State.Ready;
         }
         catch (Exception ex)
         {
