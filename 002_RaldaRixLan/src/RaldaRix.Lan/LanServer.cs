@@ -35,6 +35,9 @@ public static class LanServer
             EnvironmentName = "Production",
         });
         builder.Logging.ClearProviders();
+        // Sin publicar, los archivos de la biblioteca compartida (_content/RaldaRix.Shared/…) se
+        // leen del manifiesto de la compilación; publicada, están en WebRoot.
+        builder.WebHost.UseStaticWebAssets();
         builder.WebHost.UseKestrel(k =>
         {
             k.AddServerHeader = false;
@@ -53,6 +56,8 @@ public static class LanServer
         services.AddSingleton(context.Clock);
         services.AddSingleton<LanDownloads>();
         services.AddSingleton<IFeatureSource, NoFeatureSource>();
+        // Cada equipo guarda su historial en su navegador: uno por circuito, con el JavaScript de su página.
+        services.AddScoped<IHistoryStore, BrowserHistoryStore>();
         services.AddRaldaRix<LanPlatformHost>(false);
         services.AddSingleton<ICardReaderService, NoCardReader>();
         services.AddSingleton(context.Record);
@@ -105,6 +110,7 @@ public static class LanServer
             }
 
             http.Items[DeviceItem] = device;
+            http.User = LanCircuitHandler.Principal(device.Id);
             await next();
         });
 
@@ -113,6 +119,7 @@ public static class LanServer
             FileProvider = new PhysicalFileProvider(Path.GetFullPath(options.WebRoot)),
             OnPrepareResponse = c => c.Context.Response.Headers.CacheControl = "no-cache",
         });
+        app.UseStaticFiles();
         app.UseAntiforgery();
 
         LanPages.Map(app, access, options);
@@ -134,6 +141,15 @@ public static class LanServer
             };
             var downloadName = descargar is not null || type == "application/octet-stream" ? "documento" + extension : null;
             return Results.File(path, type, downloadName, enableRangeProcessing: true);
+        });
+
+        // Los PDF sin firmar que un puesto emite (PdfHandoff) se bajan una vez por su token.
+        app.MapGet("/pdf/{token}", (string token, string? descargar, HttpContext http, PdfHandoff handoff) =>
+        {
+            http.Response.Headers.CacheControl = "no-store";
+            if (handoff.Take(token) is not { } pdf)
+                return Results.Text("Este PDF ya se descargó o venció. Vuelva a emitirlo.", "text/plain; charset=utf-8", statusCode: 404);
+            return Results.File(pdf.Bytes, "application/pdf", descargar is not null ? pdf.Name : null);
         });
 
         app.MapGet("/_framework/blazor.web.js", (HttpContext http) =>

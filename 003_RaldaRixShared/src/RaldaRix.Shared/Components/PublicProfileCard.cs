@@ -541,7 +541,7 @@ public class PublicProfileCard : ComponentBase, IDisposable
     }
 
     private static string BadgeOf(ProfileState s) =>
-        s == ProfileState.Draft ? "warn" : s == ProfileState.Published ? "ok" : "bad";
+        s == ProfileState.Pending ? "warn" : s == ProfileState.Published ? "ok" : "bad";
 
     private async Task Copy(string text)
     {

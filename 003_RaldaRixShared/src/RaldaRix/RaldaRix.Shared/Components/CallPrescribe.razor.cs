@@ -187,15 +187,17 @@ public class CallPrescribe : ComponentBase, IDisposable
         if (_e is not { IsOpen: true }) return false;
         try
         {
-            var e = _e with { };
+            var e = _e with
+            {
             // Un documento ya emitido no se vuelve a leer de la pantalla: seguiría la receta anterior pese al aviso.
-            e.Prescription = Issued(PatientDocumentKind.Receta) ? _e.Prescription
-                : _rx.Where(r => !string.IsNullOrWhiteSpace(r.Dci)).Select(r => r.ToItem()).ToList();
-            e.PrescriptionNotes = string.IsNullOrWhiteSpace(_notes) ? null : _notes.Trim();
+            Prescription = Issued(PatientDocumentKind.Receta) ? _e.Prescription
+                : _rx.Where(r => !string.IsNullOrWhiteSpace(r.Dci)).Select(r => r.ToItem()).ToList(),
+            PrescriptionNotes = string.IsNullOrWhiteSpace(_notes) ? null : _notes.Trim(),
             // Si el reposo de esta atención ya está hecho, la grabación no lo alcanza.
-            e.Leave = Issued(PatientDocumentKind.Descanso) || !_leaveTouched ? _e.Leave
+            Leave = Issued(PatientDocumentKind.Descanso) || !_leaveTouched ? _e.Leave
                 : new LeaveIndication(_leaveFrom, _leaveFrom.AddDays(Math.Clamp(_leaveDays, 1, 365) - 1),
-                    string.IsNullOrWhiteSpace(_leaveNotes) ? null : _leaveNotes.Trim());
+                    string.IsNullOrWhiteSpace(_leaveNotes) ? null : _leaveNotes.Trim()),
+            };
 
             _e = await Clinic.Store.SaveEncounterAsync(Clinic.Actor, e);
             _error = null;

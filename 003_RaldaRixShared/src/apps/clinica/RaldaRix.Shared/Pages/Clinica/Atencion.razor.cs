@@ -3,8 +3,6 @@ using Microsoft.AspNetCore.Components;
 
 namespace RaldaRix.Shared.Pages.Clinica
 {
-    [Microsoft.AspNetCore.Components.Layout(typeof(RaldaRix.Shared.Layout.ClinicLayout))]
-    [Microsoft.AspNetCore.Components.Route("/clinica/atencion/{EncounterId}")]
     public partial class Atencion : ComponentBase, IDisposable
     {
         private Encounter? _e;

@@ -1,0 +1,26 @@
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using RaldaRix.Shared.Components;
+using RaldaRix.Shared.Services;
+
+namespace RaldaRix.Tests.UI;
+
+public sealed class AgendaTests : UiContext
+{
+    [Fact]
+    public void The_agenda_creates_an_appointment()
+    {
+        var cut = Render<AgendaBoard>(p => p.Add(x => x.Clinic, false));
+
+        cut.FindAll("button").First(b => b.TextContent.Contains("Nueva cita")).Click();
+        Input(cut, "Paciente").Input("Lucía Mamani Condori");
+        Input(cut, "Celular para WhatsApp").Input("987654321");
+        Input(cut, "Fecha").Change(DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"));
+        Input(cut, "Hora").Change("10:30");
+        cut.FindAll("button").First(b => b.TextContent.Contains("Guardar cita")).Click();
+
+        var saved = Assert.Single(Services.GetRequiredService<IAgendaStore>().All());
+        Assert.Equal("Lucía Mamani Condori", saved.PatientName);
+        Assert.Equal(DateTime.Today.AddDays(1).AddHours(10).AddMinutes(30), saved.Start);
+    }
+}

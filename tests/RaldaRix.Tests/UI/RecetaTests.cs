@@ -1,0 +1,85 @@
+using AngleSharp.Dom;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using RaldaRix.Shared.Pages;
+using RaldaRix.Shared.Services;
+using UglyToad.PdfPig;
+
+namespace RaldaRix.Tests.UI;
+
+public sealed class RecetaTests : UiContext
+{
+    public RecetaTests()
+    {
+        Services.GetRequiredService<RenewalService>().Accept();
+        var profiles = Services.GetRequiredService<ProfileStore>();
+        var p = profiles.Current;
+        p.DoctorName = "Rosa Quispe Huamán";
+        p.Cmp = "054321";
+        p.EstablishmentName = "Consultorio San Martín";
+        p.City = "Lima";
+        profiles.Save(p);
+    }
+
+    /// <summary>Un renglón completo, como lo deja la tabla de medicamentos.</summary>
+    private void OneMedicine() => Services.GetRequiredService<DraftStore>().Rx.Items.Add(new RxItem
+    {
+        Dci = "Paracetamol", Concentration = "500 mg", Form = "Tableta", Category = "medicamento",
+        Dose = "1 tableta", Frequency = "cada 8 horas", Duration = "3 días", Route = "Vía oral", Quantity = "9 tabletas",
+    });
+
+    private static IElement Button(IRenderedComponent<Receta> cut, string text) =>
+        cut.FindAll("button").First(b => b.TextContent.Contains(text, StringComparison.Ordinal));
+
+    // Buscar y disparar en el hilo del renderizador: un redibujo de fondo no deja el manejador viejo.
+    private static void Click(IRenderedComponent<Receta> cut, string text) =>
+        cut.InvokeAsync(() => Button(cut, text).Click()).GetAwaiter().GetResult();
+
+    private static void Answer(IRenderedComponent<Receta> cut, string value)
+    {
+        cut.InvokeAsync(() => cut.Find("input.wz-input, textarea.wz-input").Input(value)).GetAwaiter().GetResult();
+        Click(cut, "Siguiente");
+    }
+
+    [Fact]
+    public void The_prescription_flow_emits_a_pdf_from_typed_answers()
+    {
+        OneMedicine();
+        var cut = Render<Receta>();
+
+        Click(cut, "Sí, continuar");
+        Answer(cut, "Lucía Mamani Condori");
+        Answer(cut, "45678912");
+        Answer(cut, "34");
+        Click(cut, "Femenino");
+        Answer(cut, "Faringitis aguda");
+        Click(cut, "Continuar con 1");    // el renglón ya está completo: la tabla solo lo confirma
+        Click(cut, "Listo");
+        Answer(cut, "Tomar abundante líquido.");
+        Click(cut, "Emitir receta");
+        Click(cut, "Sin certificado");
+
+        cut.WaitForAssertion(() => Assert.Single(Directory.GetFiles(Host.DataDirectory, "Receta_45678912_*.pdf")),
+            TimeSpan.FromSeconds(30));
+        var path = Directory.GetFiles(Host.DataDirectory, "Receta_45678912_*.pdf")[0];
+        using var pdf = PdfDocument.Open(path);
+        var text = string.Join(" ", pdf.GetPages().Select(page => page.Text));
+        Assert.Contains("LUCÍA MAMANI CONDORI", text);
+        Assert.Contains("Paracetamol", text, StringComparison.OrdinalIgnoreCase);
+    }
+
+    [Fact]
+    public void An_empty_patient_name_is_refused()
+    {
+        OneMedicine();
+        var form = Services.GetRequiredService<DraftStore>().Rx;
+        form.Doc = "45678912";
+        form.Question = 8;                         // la revisión
+        var cut = Render<Receta>();
+
+        Click(cut, "Emitir receta");
+
+        Assert.Contains("Falta el nombre del paciente.", cut.Markup);
+        Assert.Empty(Directory.Exists(Host.DataDirectory) ? Directory.GetFiles(Host.DataDirectory, "*.pdf") : []);
+    }
+}
