@@ -120,14 +120,7 @@ public class ProfileForm : ComponentBase
             Field(b, 30, "Teléfono", _phone, v => _phone = v, "");
         });
 
-        if (_error != null)
-        {
-            builder.OpenElement(40, "p");
-            builder.AddAttribute(41, "class", "alert bad");
-            builder.AddAttribute(42, "role", "alert");
-            builder.AddContent(43, _error);
-            builder.CloseElement();
-        }
+        FormParts.Error(builder, 40, _error);
 
         builder.OpenElement(44, "div");
         builder.AddAttribute(45, "class", "actions");
@@ -172,18 +165,6 @@ public class ProfileForm : ComponentBase
         builder.CloseComponent();
     }
 
-    private void Field(RenderTreeBuilder b, int seq, string label, string value, Action<string> set, string placeholder)
-    {
-        b.OpenElement(seq, "label");
-        b.AddAttribute(seq + 1, "class", "field");
-        b.OpenElement(seq + 2, "span");
-        b.AddContent(seq + 3, label);
-        b.CloseElement();
-        b.OpenElement(seq + 4, "input");
-        b.AddAttribute(seq + 5, "value", value);
-        b.AddAttribute(seq + 6, "placeholder", placeholder);
-        b.AddAttribute(seq + 7, "oninput", EventCallback.Factory.CreateBinder(this, set, value));
-        b.CloseElement();
-        b.CloseElement();
-    }
+    private void Field(RenderTreeBuilder b, int seq, string label, string value, Action<string> set, string placeholder) =>
+        FormParts.Field(b, seq, this, label, value, set, placeholder: placeholder);
 }

@@ -53,14 +53,7 @@ public sealed class SuperAdmin : ComponentBase, IDisposable
             builder.AddAttribute(7, "class", "card sa-login");
             Field(builder, 8, "Usuario", "text", _user, v => _user = v);
             Field(builder, 18, "Contraseña", "password", _password, v => _password = v);
-            if (_error != null)
-            {
-                builder.OpenElement(28, "p");
-                builder.AddAttribute(29, "class", "alert bad");
-                builder.AddAttribute(30, "role", "alert");
-                builder.AddContent(31, _error);
-                builder.CloseElement();
-            }
+            FormParts.Error(builder, 28, _error);
             builder.OpenElement(32, "button");
             builder.AddAttribute(33, "type", "button");
             builder.AddAttribute(34, "class", "btn primary");
@@ -91,20 +84,8 @@ public sealed class SuperAdmin : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    private void Field(RenderTreeBuilder b, int seq, string label, string type, string value, Action<string> set)
-    {
-        b.OpenElement(seq, "label");
-        b.AddAttribute(seq + 1, "class", "field");
-        b.OpenElement(seq + 2, "span");
-        b.AddContent(seq + 3, label);
-        b.CloseElement();
-        b.OpenElement(seq + 4, "input");
-        b.AddAttribute(seq + 5, "type", type);
-        b.AddAttribute(seq + 6, "value", value);
-        b.AddAttribute(seq + 7, "oninput", EventCallback.Factory.CreateBinder(this, set, value));
-        b.CloseElement();
-        b.CloseElement();
-    }
+    private void Field(RenderTreeBuilder b, int seq, string label, string type, string value, Action<string> set) =>
+        FormParts.Field(b, seq, this, label, value, set, type);
 
     public void Dispose() => Flags.Changed -= Refresh;
 }

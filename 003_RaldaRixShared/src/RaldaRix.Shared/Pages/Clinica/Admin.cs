@@ -101,7 +101,7 @@ public sealed class Admin : ComponentBase
         }
 
         if (_msg != null) { builder.OpenElement(7, "p"); builder.AddAttribute(8, "class", "alert ok"); builder.AddContent(9, _msg); builder.CloseElement(); }
-        if (_error != null) { builder.OpenElement(10, "p"); builder.AddAttribute(11, "class", "alert bad"); builder.AddAttribute(12, "role", "alert"); builder.AddContent(13, _error); builder.CloseElement(); }
+        FormParts.Error(builder, 10, _error);
 
         if (Clinic.Can(ClinicAction.ManageUsers))
         {
@@ -167,20 +167,8 @@ public sealed class Admin : ComponentBase
         builder.CloseElement();
     }
 
-    private void Field(RenderTreeBuilder b, int seq, string label, string value, Action<string> set, string type)
-    {
-        b.OpenElement(seq, "label");
-        b.AddAttribute(seq + 1, "class", "field");
-        b.OpenElement(seq + 2, "span");
-        b.AddContent(seq + 3, label);
-        b.CloseElement();
-        b.OpenElement(seq + 4, "input");
-        b.AddAttribute(seq + 5, "type", type);
-        b.AddAttribute(seq + 6, "value", value);
-        b.AddAttribute(seq + 7, "oninput", EventCallback.Factory.CreateBinder(this, set, value));
-        b.CloseElement();
-        b.CloseElement();
-    }
+    private void Field(RenderTreeBuilder b, int seq, string label, string value, Action<string> set, string type) =>
+        FormParts.Field(b, seq, this, label, value, set, type);
 
     private void Button(RenderTreeBuilder b, int seq, string icon, string label, Func<Task> action)
     {
