@@ -1,46 +1,17 @@
-using Microsoft.Extensions.Time.Testing;
 using RaldaRix.Core.Agenda;
 using RaldaRix.Core.Hce;
 using RaldaRix.Shared.Services;
 
 namespace RaldaRix.Tests.Shared;
 
-public sealed class ClinicAgendaTests : IAsyncDisposable
+public sealed class ClinicAgendaTests : ClinicTestBase
 {
-    private readonly LocalTestHost _host = new();
-    private readonly FakeTimeProvider _clock = new(new DateTimeOffset(2026, 6, 15, 14, 0, 0, TimeSpan.Zero));
-    private readonly ClinicRecord _record;
-    private readonly ClinicSession _clinic;
-
-    public ClinicAgendaTests()
-    {
-        _record = new ClinicRecord(_host, _clock);
-        _clinic = new ClinicSession(_record, _host, new SigningSession(_clock), _clock);
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        await _clinic.DisposeAsync();
-        await _record.DisposeAsync();
-        _host.Dispose();
-    }
-
     [Fact]
     public async Task A_booked_teleconsult_finds_its_patient_by_dni_and_opens_the_room_in_a_new_encounter()
     {
         var store = _record.Store;
-        var ana = await store.SaveUserAsync(ClinicActor.Setup, new ClinicUser
-        {
-            Id = "", DisplayName = "Ana Torres", Roles = ClinicRole.Administrador | ClinicRole.Medico,
-            ProfessionId = "medico", CollegeNumber = "012345",
-        }, "4321");
-        await _clinic.RecomputeAsync();
-        await _clinic.SignInAsync(ana.Id, "4321");
-        var rosa = await store.SavePatientAsync(_clinic.Actor, new PatientRecord
-        {
-            Id = "", DocumentType = "DNI", DocumentNumber = "45678912", FirstNames = "Rosa", LastName1 = "Quispe",
-            Sex = "F", BirthDate = new DateOnly(1990, 3, 4), Phone = "987654321",
-        });
+        var ana = await SignInDoctorAsync();
+        var rosa = await SavePatientAsync("987654321");
         var profiles = new ProfileStore(_host);
         var docs = new ClinicDocuments(_clinic, new SigningSession(_clock), profiles, new DeviceHistoryStore(new ActivityLog(_host)),
             new VerificationRegistry(new RegistryOptions("", ""), _host));

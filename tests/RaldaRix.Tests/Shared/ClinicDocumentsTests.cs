@@ -1,52 +1,27 @@
-using Microsoft.Extensions.Time.Testing;
 using RaldaRix.Core.Documents;
 using RaldaRix.Core.Hce;
 using RaldaRix.Shared.Services;
 
 namespace RaldaRix.Tests.Shared;
 
-public sealed class ClinicDocumentsTests : IAsyncDisposable
+public sealed class ClinicDocumentsTests : ClinicTestBase
 {
-    private readonly LocalTestHost _host = new();
-    private readonly FakeTimeProvider _clock = new(new DateTimeOffset(2026, 6, 15, 14, 0, 0, TimeSpan.Zero));
-    private readonly ClinicRecord _record;
-    private readonly ClinicSession _clinic;
     private readonly DeviceHistoryStore _history;
     private readonly ClinicDocuments _docs;
 
     public ClinicDocumentsTests()
     {
-        _record = new ClinicRecord(_host, _clock);
-        var signing = new SigningSession(_clock);
-        _clinic = new ClinicSession(_record, _host, signing, _clock);
         _history = new DeviceHistoryStore(new ActivityLog(_host));
-        _docs = new ClinicDocuments(_clinic, signing, new ProfileStore(_host), _history,
+        _docs = new ClinicDocuments(_clinic, _signing, new ProfileStore(_host), _history,
             new VerificationRegistry(new RegistryOptions("", ""), _host));
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        await _clinic.DisposeAsync();
-        await _record.DisposeAsync();
-        _host.Dispose();
     }
 
     [Fact]
     public async Task The_clinic_issues_a_prescription_without_certificate_into_the_record_and_the_history()
     {
         var store = _record.Store;
-        var ana = await store.SaveUserAsync(ClinicActor.Setup, new ClinicUser
-        {
-            Id = "", DisplayName = "Ana Torres", Roles = ClinicRole.Administrador | ClinicRole.Medico,
-            ProfessionId = "medico", CollegeNumber = "012345",
-        }, "4321");
-        await _clinic.RecomputeAsync();
-        await _clinic.SignInAsync(ana.Id, "4321");
-        var patient = await store.SavePatientAsync(_clinic.Actor, new PatientRecord
-        {
-            Id = "", DocumentType = "DNI", DocumentNumber = "45678912", FirstNames = "Rosa", LastName1 = "Quispe",
-            Sex = "F", BirthDate = new DateOnly(1990, 3, 4),
-        });
+        await SignInDoctorAsync();
+        var patient = await SavePatientAsync();
         var e = await store.OpenEncounterAsync(_clinic.Actor, patient.Id, EncounterKind.Consulta);
         e = await store.SaveEncounterAsync(_clinic.Actor, e with
         {
