@@ -9,17 +9,7 @@ namespace RaldaRix.Tests.UI;
 
 public sealed class DescansoTests : UiContext
 {
-    public DescansoTests()
-    {
-        Services.GetRequiredService<RenewalService>().Accept();
-        var profiles = Services.GetRequiredService<ProfileStore>();
-        var p = profiles.Current;
-        p.DoctorName = "Rosa Quispe Huamán";
-        p.Cmp = "054321";
-        p.EstablishmentName = "Consultorio San Martín";
-        p.City = "Lima";
-        profiles.Save(p);
-    }
+    public DescansoTests() => AcceptedDoctorProfile();
 
     private static IElement Button(IRenderedComponent<Descanso> cut, string text) =>
         cut.FindAll("button").First(b => b.TextContent.Contains(text, StringComparison.Ordinal));

@@ -9,17 +9,7 @@ namespace RaldaRix.Tests.UI;
 
 public sealed class RecetaTests : UiContext
 {
-    public RecetaTests()
-    {
-        Services.GetRequiredService<RenewalService>().Accept();
-        var profiles = Services.GetRequiredService<ProfileStore>();
-        var p = profiles.Current;
-        p.DoctorName = "Rosa Quispe Huamán";
-        p.Cmp = "054321";
-        p.EstablishmentName = "Consultorio San Martín";
-        p.City = "Lima";
-        profiles.Save(p);
-    }
+    public RecetaTests() => AcceptedDoctorProfile();
 
     /// <summary>Un renglón completo, como lo deja la tabla de medicamentos.</summary>
     private void OneMedicine() => Services.GetRequiredService<DraftStore>().Rx.Items.Add(new RxItem

@@ -36,6 +36,19 @@ public abstract class UiContext : BunitContext
         return clinic;
     }
 
+    /// <summary>La renovación aceptada y el perfil de una médica con su CMP y su consultorio.</summary>
+    protected void AcceptedDoctorProfile()
+    {
+        Services.GetRequiredService<RenewalService>().Accept();
+        var profiles = Services.GetRequiredService<ProfileStore>();
+        var p = profiles.Current;
+        p.DoctorName = "Rosa Quispe Huamán";
+        p.Cmp = "054321";
+        p.EstablishmentName = "Consultorio San Martín";
+        p.City = "Lima";
+        profiles.Save(p);
+    }
+
     /// <summary>El campo de texto de la etiqueta que empieza con <paramref name="label"/>.</summary>
     protected static IElement Input(IRenderedComponent<Microsoft.AspNetCore.Components.IComponent> cut, string label) =>
         cut.FindAll("label").First(l => l.TextContent.TrimStart().StartsWith(label, StringComparison.Ordinal))
