@@ -13,7 +13,13 @@ public class Icon : ComponentBase
 
     [Parameter] public string? Class { get; set; }
 
-    protected override void BuildRenderTree(RenderTreeBuilder builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder) => Svg(builder, Class, Strokes(Name));
+
+    /// <summary>
+    /// El <c>svg</c> de trazo de 24×24 con <paramref name="strokes"/> dentro; también lo usa
+    /// <see cref="SpecialtyIcon"/> para sus íconos propios. Secuencias 0 a 9.
+    /// </summary>
+    internal static void Svg(RenderTreeBuilder builder, string? cssClass, string strokes)
     {
         builder.OpenElement(0, "svg");
         builder.AddAttribute(1, "viewBox", "0 0 24 24");
@@ -23,8 +29,8 @@ public class Icon : ComponentBase
         builder.AddAttribute(5, "stroke-linecap", "round");
         builder.AddAttribute(6, "stroke-linejoin", "round");
         builder.AddAttribute(7, "aria-hidden", "true");
-        builder.AddAttribute(8, "class", "i " + Class);
-        builder.AddMarkupContent(9, Strokes(Name));
+        builder.AddAttribute(8, "class", "i " + cssClass);
+        builder.AddMarkupContent(9, strokes);
         builder.CloseElement();
     }
 

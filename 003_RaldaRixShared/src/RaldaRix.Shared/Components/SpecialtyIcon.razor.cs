@@ -25,17 +25,7 @@ public class SpecialtyIcon : ComponentBase
     {
         if (Known.Contains(Name))
         {
-            builder.OpenElement(0, "svg");
-            builder.AddAttribute(1, "viewBox", "0 0 24 24");
-            builder.AddAttribute(2, "fill", "none");
-            builder.AddAttribute(3, "stroke", "currentColor");
-            builder.AddAttribute(4, "stroke-width", "2");
-            builder.AddAttribute(5, "stroke-linecap", "round");
-            builder.AddAttribute(6, "stroke-linejoin", "round");
-            builder.AddAttribute(7, "aria-hidden", "true");
-            builder.AddAttribute(8, "class", "i " + Class);
-            builder.AddMarkupContent(9, Strokes(Name));
-            builder.CloseElement();
+            Icon.Svg(builder, Class, Strokes(Name));
             return;
         }
 
