@@ -31,7 +31,8 @@ public class FeatureSourceTests
             [DirectoryGate.FeatureId] = FeatureState.Prueba, ["agenda"] = FeatureState.Beta,
         });
         Assert.Null(await features.SaveAsync(states, StandInServer.Login with { Password = "x" }));
-        Assert.Equal(FeatureState.Prueba, (await features.SaveAsync(states, StandInServer.Login))!.States[DirectoryGate.FeatureId]);
+        Assert.True(await admin.SaveAsync(states));
+        Assert.Equal(FeatureState.Prueba, admin.StateOf(DirectoryGate.FeatureId));
 
         var app = new FeatureFlags(features);
         await app.InitializeAsync();

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using RaldaRix.Core.Admin;
 using RaldaRix.Shared.Components;
 using RaldaRix.Shared.Services;
 
@@ -8,7 +9,7 @@ namespace RaldaRix.Shared.Pages;
 
 /// <summary>
 /// La cuenta de superadministrador: su ingreso (<see cref="FeatureFlags.SignInAsync"/>) y,
-/// ya dentro, los cobros, los clientes y el directorio público.
+/// ya dentro, cómo se publica cada función, los cobros, los clientes y el directorio público.
 /// </summary>
 [Route("/superadmin")]
 public sealed class SuperAdmin : ComponentBase, IDisposable
@@ -22,6 +23,29 @@ public sealed class SuperAdmin : ComponentBase, IDisposable
     protected override void OnInitialized() => Flags.Changed += Refresh;
 
     private void Refresh() => InvokeAsync(StateHasChanged);
+
+    /// <summary>Los nombres con que se muestran las funciones y sus estados.</summary>
+    private static readonly Dictionary<string, string> Names = new()
+    {
+        ["telesalud"] = "Telesalud", ["agenda"] = "Agenda", ["hce-clinica"] = "Historia clínica",
+        ["planes"] = "Planes", ["directorio"] = "Directorio de profesionales",
+    };
+    private static readonly (FeatureState State, string Name)[] States =
+        [(FeatureState.Apagada, "Apagada"), (FeatureState.Prueba, "Solo yo"), (FeatureState.Beta, "Beta"), (FeatureState.Encendida, "Publicada")];
+
+    private async Task SetState(string id, string? value)
+    {
+        if (!Enum.TryParse<FeatureState>(value, out var state)) return;
+        var states = FeatureCatalog.All.ToDictionary(f => f.Id, f => Flags.StateOf(f.Id));
+        states[id] = state;
+        _error = null;
+        try
+        {
+            if (!await Flags.SaveAsync(new FeatureConfig(states)))
+                _error = "El servidor no guardó el cambio.";
+        }
+        catch (HttpRequestException) { _error = "No hay conexión con el servidor."; }
+    }
 
     private async Task SignIn()
     {
@@ -74,6 +98,32 @@ public sealed class SuperAdmin : ComponentBase, IDisposable
         builder.AddAttribute(42, "class", "btn ghost");
         builder.AddAttribute(43, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Flags.SignOut));
         builder.AddContent(44, "Salir");
+        builder.CloseElement();
+        builder.OpenElement(48, "section");
+        builder.AddAttribute(49, "class", "card sa-features");
+        builder.AddMarkupContent(50, "<h2>Funciones</h2>");
+        FormParts.Error(builder, 51, _error);
+        foreach (var feature in FeatureCatalog.All)
+        {
+            builder.OpenElement(55, "label");
+            builder.AddAttribute(56, "class", "field");
+            builder.SetKey(feature.Id);
+            builder.OpenElement(57, "span");
+            builder.AddContent(58, Names.GetValueOrDefault(feature.Id, feature.Id));
+            builder.CloseElement();
+            builder.OpenElement(59, "select");
+            builder.AddAttribute(60, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => SetState(feature.Id, e.Value as string)));
+            foreach (var (state, name) in States)
+            {
+                builder.OpenElement(61, "option");
+                builder.AddAttribute(62, "value", state.ToString());
+                builder.AddAttribute(63, "selected", Flags.StateOf(feature.Id) == state);
+                builder.AddContent(64, name);
+                builder.CloseElement();
+            }
+            builder.CloseElement();
+            builder.CloseElement();
+        }
         builder.CloseElement();
         builder.OpenComponent<BillingAdmin>(45);
         builder.CloseComponent();

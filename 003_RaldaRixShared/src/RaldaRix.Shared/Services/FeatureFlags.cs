@@ -77,6 +77,15 @@ public sealed class FeatureFlags(IFeatureSource? source = null)
         return true;
     }
 
+    /// <summary>Guarda en el servidor cómo queda publicada cada función, con la cuenta abierta.</summary>
+    public async Task<bool> SaveAsync(FeatureConfig config)
+    {
+        if (source is null || Login is null || await source.SaveAsync(config, Login) is not { } saved) return false;
+        _config = saved;
+        Changed?.Invoke();
+        return true;
+    }
+
     public void SignOut()
     {
         Login = null;
