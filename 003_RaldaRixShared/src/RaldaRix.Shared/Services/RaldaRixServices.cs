@@ -5,7 +5,7 @@ using RaldaRix.Core.Knowledge;
 namespace RaldaRix.Shared.Services;
 
 /// <summary>El registro de los servicios de la aplicación: uno solo, el que llama cada host.</summary>
-public static partial class RaldaRixServices
+public static class RaldaRixServices
 {
     /// <summary>
     /// Registra los servicios de la aplicación sobre el host <typeparamref name="THost"/>.
@@ -44,8 +44,8 @@ public static partial class RaldaRixServices
         {
             services.TryAddSingleton<ClinicRecord>();
             services.TryAddSingleton<ProfileStore>();
+            services.TryAddSingleton<ClinicalAssist>();
         }
-        AddClinicalAssist(services, ownsClinicData);
 
         // Uno por usuario (por circuito en la red local).
         services.TryAddScoped<ClinicSession>();
@@ -60,7 +60,8 @@ public static partial class RaldaRixServices
         services.TryAddScoped<TeleconsultRecorder>();
         services.TryAddScoped<ClinicDocuments>();
         services.TryAddScoped<ClinicTeleconsult>();
-        AddAgendaServices(services);
+        services.TryAddScoped<AgendaMessenger>();
+        services.TryAddScoped<ClinicAgenda>();
 
         // Lo que cada plataforma puede reemplazar (el historial, por usuario: en el navegador vive en su página).
         services.TryAddScoped<IHistoryStore>(sp => sp.GetRequiredService<IPlatformHost>().CanSignLocally
@@ -76,10 +77,4 @@ public static partial class RaldaRixServices
         services.TryAddSingleton<IPdfPageOcr, NoPdfPageOcr>();
         return services;
     }
-
-    /// <summary>La ayuda clínica (con la biblioteca de Doki): en <c>RaldaRixServices.Assist.cs</c>.</summary>
-    static partial void AddClinicalAssist(IServiceCollection services, bool ownsClinicData);
-
-    /// <summary>Los mensajes de la agenda al paciente y las citas de la clínica: en <c>RaldaRixServices.Agenda.cs</c>.</summary>
-    static partial void AddAgendaServices(IServiceCollection services);
 }
