@@ -18,11 +18,18 @@ public sealed class AtencionTests : UiContext
 
         var cut = Render<Atencion>(p => p.Add(x => x.EncounterId, encounter.Id));
         cut.WaitForAssertion(() => Assert.Contains("Atención rápida", cut.Markup));
-        cut.FindAll("button").First(b => b.TextContent.Contains("Atención rápida")).Click();
+        // Cada paso espera a que la página, que se vuelve a dibujar sola, muestre su botón.
+        void Press(string selector, string text)
+        {
+            cut.WaitForAssertion(() => Assert.Contains(cut.FindAll(selector), b => b.TextContent.Contains(text)));
+            cut.FindAll(selector).First(b => b.TextContent.Contains(text)).Click();
+        }
+        Press("button", "Atención rápida");
+        cut.WaitForAssertion(() => Assert.Contains("Motivo de consulta", cut.Markup));
         Input(cut, "Motivo de consulta").Change("Dolor de garganta");
-        cut.FindAll("nav button").First(b => b.TextContent.Contains("Firmar y cerrar")).Click();
-        cut.FindAll("button").First(b => b.TextContent.Contains("Cerrar atención")).Click();
-        cut.FindAll(".cz-modal button").First(b => b.TextContent.Contains("Cerrar atención")).Click();
+        Press("nav button", "Firmar y cerrar");
+        Press("button", "Cerrar atención");
+        Press(".cz-modal button", "Cerrar atención");
 
         cut.WaitForAssertion(async () =>
         {
