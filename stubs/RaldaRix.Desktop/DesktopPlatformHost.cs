@@ -1,8 +1,10 @@
 // Stand-in for the MAUI host of the Windows app: the platform host of this machine. It signs
 // here, keeps its files in the data folder that the setting DataFolder names, and hands a file it
-// opens or reveals to the browser, where the Windows app would open it with the system.
+// opens, reveals or shares to the browser, where the Windows app would open it with the system,
+// opens links in the browser and draws a PDF's pages through PDFium (PDFtoImage).
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
+using PDFtoImage;
 using RaldaRix.Lan;
 using RaldaRix.Shared.Services;
 
@@ -41,10 +43,38 @@ public sealed class DesktopPlatformHost(IConfiguration configuration, LanDownloa
 
     public async Task OpenFileAsync(string path)
     {
-        var services = LanAmbient.Services ?? throw new InvalidOperationException("No hay una página activa.");
         if (!File.Exists(path))
             return;
         var id = downloads.Add(Path.GetFullPath(path), ThisPc);
-        await services.GetRequiredService<IJSRuntime>().InvokeVoidAsync("dfLan.open", "archivo/" + id);
+        await Js().InvokeVoidAsync("dfLan.open", "archivo/" + id);
     }
+
+    /// <summary>Compartir: el archivo pasa al navegador, como al abrirlo.</summary>
+    public async Task<bool> ShareFileAsync(string path, string title)
+    {
+        await OpenFileAsync(path);
+        return true;
+    }
+
+    /// <summary>El enlace (WhatsApp, correo, web) se abre en otra pestaña del navegador.</summary>
+    public async Task<bool> OpenUriAsync(string uri) => await Js().InvokeAsync<bool>("dfLan.link", uri);
+
+    /// <summary>El archivo para otro programa (la cita del calendario) queda con los documentos.</summary>
+    public Task<string> SaveHandoverFileAsync(string fileName, byte[] bytes) => SaveOutputAsync(fileName, bytes);
+
+    /// <summary>Las páginas del PDF como PNG, dibujadas con PDFium, como las dibuja la app de Windows.</summary>
+    public async Task<IReadOnlyList<byte[]>> RenderPdfPagesAsync(string path, int maxPages, int widthPx)
+    {
+        var pdf = await File.ReadAllBytesAsync(path);
+        var count = Math.Min(maxPages, Conversion.GetPageCount(pdf));
+        return Enumerable.Range(0, count).Select(page =>
+        {
+            using var png = new MemoryStream();
+            Conversion.SavePng(png, pdf, page, options: new RenderOptions { Width = widthPx, WithAspectRatio = true });
+            return png.ToArray();
+        }).ToList();
+    }
+
+    private static IJSRuntime Js()
+        => (LanAmbient.Services ?? throw new InvalidOperationException("No hay una página activa.")).GetRequiredService<IJSRuntime>();
 }

@@ -29,6 +29,7 @@ services.AddScoped<CircuitHandler, LanCircuitHandler>();
 services.AddSingleton(new LanServerOptions { WebRoot = webRoot });
 services.AddSingleton(new LanServiceOptions { WebRoot = webRoot });
 services.AddSingleton<ILanProtector, DataProtectionLanProtector>();
+services.AddSingleton<IClinicKeyStore, DataProtectionClinicKeyStore>();
 services.AddSingleton<IClinicLan, ClinicLan>();
 services.AddRaldaRix<DesktopPlatformHost>(true);
 

@@ -33,6 +33,8 @@ public sealed class DesktopStartTests
             Assert.NotNull(page);
             Assert.Contains("RaldaRix", page);
             Assert.Contains("_framework/blazor.web.js", page);
+            // Prerendered, the first render took the start link (raldarix:) and was thrown away.
+            Assert.DoesNotContain("prerenderId", page);
             // Outside Development the static assets came back empty and the page never connected.
             Assert.NotEmpty(await http.GetByteArrayAsync($"http://127.0.0.1:{port}/_framework/blazor.web.js"));
             Assert.NotEmpty(await http.GetByteArrayAsync($"http://127.0.0.1:{port}/_content/RaldaRix.Shared/raldarix.css"));
