@@ -37,6 +37,7 @@ public sealed class RecetaTests : UiContext
         OneMedicine();
         var cut = Render<Receta>();
 
+        Click(cut, "o llenar paso a paso");    // la primera pantalla es la del dictado
         Click(cut, "Sí, continuar");
         Answer(cut, "Lucía Mamani Condori");
         Answer(cut, "45678912");

@@ -35,8 +35,8 @@ public sealed class RxForm
     public List<RxItem> Items { get; set; } = [];
     public string Instructions { get; set; } = "";
     public int ValidDays { get; set; } = 30;
-    /// <summary>La pregunta en la que va el asistente.</summary>
-    public int Question { get; set; }
+    /// <summary>La pregunta en la que va el asistente; -1 es la primera pantalla (dictar, foto, escribir o llenar paso a paso).</summary>
+    public int Question { get; set; } = -1;
     /// <summary>Cómo se llenó: «manual» o «dictado».</summary>
     public string Method { get; set; } = "manual";
     public bool Dictated { get; set; }
