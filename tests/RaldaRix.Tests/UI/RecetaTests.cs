@@ -60,6 +60,35 @@ public sealed class RecetaTests : UiContext
     }
 
     [Fact]
+    public void A_typed_dictation_without_dni_sex_or_brand_fills_both_medicines_into_the_pdf()
+    {
+        var cut = Render<Receta>();
+
+        cut.InvokeAsync(() => cut.Find("button[title=Escribir]").Click()).GetAwaiter().GetResult();
+        cut.InvokeAsync(() => cut.Find("textarea.dictation-text").Input(
+            "amoxicilina 500 mg cada 8 horas por 7 días, paracetamol 500 mg cada 6 horas por 3 días")).GetAwaiter().GetResult();
+        cut.WaitForAssertion(() => Assert.Contains("12 tabletas", cut.Markup), TimeSpan.FromSeconds(10));
+        Assert.Contains("21 cápsulas", cut.Markup);
+
+        Click(cut, "Revisar y completar");
+        Click(cut, "Sí, continuar");
+        Answer(cut, "Lucía Mamani Condori");
+        Answer(cut, "45678912");
+        Answer(cut, "34");
+        Click(cut, "Femenino");
+        Answer(cut, "Tomar abundante líquido.");    // los medicamentos ya están: pasa de largo a la revisión
+        Click(cut, "Emitir receta");
+        Click(cut, "Sin certificado");
+
+        cut.WaitForAssertion(() => Assert.Single(Directory.GetFiles(Host.DataDirectory, "Receta_45678912_*.pdf")),
+            TimeSpan.FromSeconds(30));
+        using var pdf = PdfDocument.Open(Directory.GetFiles(Host.DataDirectory, "Receta_45678912_*.pdf")[0]);
+        var text = string.Join(" ", pdf.GetPages().Select(page => page.Text));
+        Assert.Contains("Amoxicilina", text, StringComparison.OrdinalIgnoreCase);
+        Assert.Contains("Paracetamol", text, StringComparison.OrdinalIgnoreCase);
+    }
+
+    [Fact]
     public void An_empty_patient_name_is_refused()
     {
         OneMedicine();

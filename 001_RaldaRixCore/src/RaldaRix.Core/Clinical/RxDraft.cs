@@ -8,10 +8,10 @@ public sealed class RxDraft
     public List<string> Warnings { get; } = [];
     public long ElapsedMicroseconds { get; set; }
     public string PatientName { get; set; } = "";
-    /// <summary>"F", "M" or null.</summary>
-    public string? Sex { get; set; }
+    /// <summary>"F", "M" or empty.</summary>
+    public string Sex { get; set; } = "";
     public int? Age { get; set; }
-    public string? DocumentNumber { get; set; }
+    public string DocumentNumber { get; set; } = "";
     public string Cie10 { get; set; } = "";
     public string DiagnosisText { get; set; } = "";
 }
@@ -29,7 +29,7 @@ public sealed class RxDraftItem
     public string Frequency { get; set; } = "";
     public string Dose { get; set; } = "";
     public string Duration { get; set; } = "";
-    public string? Route { get; set; }
+    public string Route { get; set; } = "";
     public string Quantity { get; set; } = "";
     /// <summary>The quantity was computed as dose × takes a day × days.</summary>
     public bool QuantityComputed { get; set; }
@@ -37,5 +37,5 @@ public sealed class RxDraftItem
     public bool QuantitySuggested { get; set; }
     public List<string> Warnings { get; } = [];
     /// <summary>The brand said, when the drug was named by its brand.</summary>
-    public string? Brand { get; set; }
+    public string Brand { get; set; } = "";
 }
