@@ -73,7 +73,7 @@ public class ServerTests
 
         var draft = doctor.Draft() with
         {
-            Department = "arequipa", Video = true, Hours = "Lunes a viernes, de 4 a 8 p. m.", WhatsApp = "+51 987 654 321",
+            Department = "arequipa", Hours = "Lunes a viernes, de 4 a 8 p. m.", WhatsApp = "+51 987 654 321",
         };
         Assert.Null(await doctor.SaveAsync(draft, consent: true));
         Assert.Equal(ProfileState.Pending, doctor.Mine!.State);
@@ -89,7 +89,9 @@ public class ServerTests
         await doctor.RefreshAsync();
         var link = doctor.PublicLink("")!;
         Assert.Equal(server.Url + DirectoryPages.ProfilePath(pending.Slug), link);
-        Assert.Contains("Ana María Torres", await Browser.GetStringAsync(server.Url + DirectoryPages.ListPath));
+        var list = await Browser.GetStringAsync(server.Url + DirectoryPages.ListPath);
+        Assert.Contains("Ana María Torres", list);
+        Assert.Contains("Video y solo audio", list);   // las dos formas marcadas de inicio
         Assert.Contains("wa.me/51987654321", await Browser.GetStringAsync(link));
 
         // Sin la clave de su dueño no se quita; con ella, sí.

@@ -92,6 +92,8 @@ public sealed class DirectoryService(IDirectorySource source, ProfileStore profi
             Registration = p.Cmp.Trim(),
             Renipress = string.IsNullOrWhiteSpace(p.Renipress) ? null : p.Renipress.Trim(),
             City = p.City.Trim(),
+            Video = true,
+            Audio = true,
         };
     }
 
