@@ -213,6 +213,13 @@ public static class ServerApp
             return Reply(profiles.Moderate(slug, action.Value, review?.UpdatedAt));
         });
 
+        // Lo que enlazan las páginas: su hoja de estilos, el filtro de la lista y el ícono.
+        var assembly = typeof(ServerApp).Assembly;
+        IResult Asset(string name, string type) => Results.Stream(assembly.GetManifestResourceStream(name)!, type);
+        app.MapGet(DirectoryPages.StylePath, () => Asset("directorio/directorio.css", "text/css; charset=utf-8"));
+        app.MapGet(DirectoryPages.ScriptPath, () => Asset("directorio/directorio.js", "text/javascript; charset=utf-8"));
+        app.MapGet("/_content/RaldaRix.Shared/brand/raldarix-icono.svg", () => Asset("brand/raldarix-icono.svg", "image/svg+xml"));
+
         app.MapGet(DirectoryPages.ListPath, (HttpRequest request) =>
         {
             var state = data.StateOf(DirectoryGate.FeatureId);

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using RaldaRix.Core.Billing;
 using RaldaRix.Core.Documents;
 using RaldaRix.Core.Signing;
@@ -92,6 +93,11 @@ public class ServerTests
         var list = await Browser.GetStringAsync(server.Url + DirectoryPages.ListPath);
         Assert.Contains("Ana María Torres", list);
         Assert.Contains("Video y solo audio", list);   // las dos formas marcadas de inicio
+        // La hoja de estilos, el filtro y el ícono que enlaza la lista se sirven.
+        var linked = Regex.Matches(list, "(?:href|src)=\"(/[^\"]+\\.(?:css|js|svg))\"").Select(m => m.Groups[1].Value).Distinct().ToList();
+        Assert.Equal(3, linked.Count);
+        foreach (var path in linked)
+            Assert.NotEmpty(await Browser.GetStringAsync(server.Url + path));
         Assert.Contains("wa.me/51987654321", await Browser.GetStringAsync(link));
 
         // Sin la clave de su dueño no se quita; con ella, sí.
