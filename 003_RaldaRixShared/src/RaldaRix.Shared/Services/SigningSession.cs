@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using RaldaRix.Core.Card;
 using RaldaRix.Core.Signing;
 
 namespace RaldaRix.Shared.Services;
@@ -7,7 +8,7 @@ namespace RaldaRix.Shared.Services;
 /// <summary>
 /// La firma abierta del médico en este equipo: un certificado con su llave, abierto por un tiempo y
 /// cerrado solo al vencer. Se abre desde un archivo PKCS#12 (.p12/.pfx) o un token PKCS#11 en cualquier
-/// sistema, o desde el almacén de certificados donde el sistema es Windows.
+/// sistema, desde el almacén de certificados donde el sistema es Windows, o desde el chip del DNIe.
 /// </summary>
 public sealed class SigningSession(TimeProvider clock) : IDisposable
 {
@@ -63,6 +64,9 @@ public sealed class SigningSession(TimeProvider clock) : IDisposable
     /// <summary>Abre la firma con la llave de un token PKCS#11, con su PIN.</summary>
     public void OpenPkcs11(string libraryPath, ulong slotId, byte[] keyId, string? pin, TimeSpan duration)
         => Open(Pkcs11SigningKey.Open(libraryPath, slotId, keyId, pin), duration);
+
+    /// <summary>Abre la firma con la llave del chip del DNIe, ya calibrada con su PIN.</summary>
+    public void OpenDnie(DnieSigningKey key, TimeSpan duration) => Open(key, duration);
 
     /// <summary>Los certificados con llave del almacén de Windows; ninguno en otros sistemas.</summary>
     public static IReadOnlyList<CertificateInfo> ListWindowsStore(ProviderDirectory? directory)
