@@ -17,7 +17,9 @@ public static partial class PubMedSearch
 {
     public const string Tool = "RaldaRix";
     public const string ContactEmail = "";
-    public const string Endpoint = "https://eutils.ncbi.nlm.nih.gov/entrez/eutils/";
+    /// <summary>The E-utilities' address: the setting <c>RALDARIX_PUBMED_URL</c>, NCBI's by default.</summary>
+    public static readonly string Endpoint = (Environment.GetEnvironmentVariable("RALDARIX_PUBMED_URL") is { Length: > 0 } url
+        ? url : "https://eutils.ncbi.nlm.nih.gov/entrez/eutils").TrimEnd('/') + "/";
     public const string NoticeUrl = "https://www.ncbi.nlm.nih.gov/home/about/policies/";
     public const string Credit = "Fuente: PubMed, Biblioteca Nacional de Medicina de EE. UU. (no implica que respalde este producto).";
     public const string ReviewFilter = "(systematic review[pt] OR meta-analysis[pt] OR practice guideline[pt] OR guideline[pt])";
