@@ -1,8 +1,15 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using RaldaRix.Core.Clinical;
+using OllamaPubMed;
 using RaldaRix.Core.Knowledge;
+using RaldaRix.Shared.Services;
 using RaldaRix.Tests.Knowledge;
+using RaldaRix.Tests.Shared;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
 
 namespace RaldaRix.Tests.Clinical;
 
@@ -58,6 +65,28 @@ public sealed class LocalAiTests
         Assert.Contains("[1] Presión arterial alta (MedlinePlus)", prompt);
         Assert.Contains("Edad: 30 años\nSexo: femenino\nSignos vitales: PA 150/95 mmHg\nMotivo de consulta: Cefalea de tres días", prompt);
         Assert.EndsWith("Pregunta: ¿Qué diagnósticos debo considerar?", prompt);
+    }
+
+    [Fact]
+    public async Task Ollama_stand_in_answers_from_a_pdf_of_the_library_and_lays_out_a_dictation()
+    {
+        await using var standIn = StandIns.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning"]);
+        await standIn.StartAsync();
+        var ai = LocalAi.Create(standIn.Urls.Single());
+        Assert.True((await ai.CheckAsync()).Ready);
+
+        using var host = new LocalTestHost();
+        using var library = new DokiLibrary(host);
+        var pdf = new PdfDocumentBuilder();
+        pdf.AddPage(PageSize.A4).AddText("La neumonia adquirida en la comunidad se sospecha por fiebre, tos y crepitantes. El reposo ayuda.",
+            10, new PdfPoint(40, 780), pdf.AddStandard14Font(Standard14Font.Helvetica));
+        await library.AddPdfAsync("guia_respiratoria.pdf", pdf.Build());
+        var question = "¿Cómo se sospecha una neumonía?";
+        var answer = await ai.AskAsync(question, null, library.Search(question));
+
+        Assert.Equal("• La neumonia adquirida en la comunidad se sospecha por fiebre, tos y crepitantes. [1]", LocalAi.ToPlainText(answer));
+        Assert.Equal("amoxicilina 500 mg cada 8 horas por 7 días.\nindicaciones: reposo",
+            await ai.NormalizeDictationAsync("amoxicilina 500 mg cada 8 horas por 7 días. indicaciones: reposo"));
     }
 
     [Fact]

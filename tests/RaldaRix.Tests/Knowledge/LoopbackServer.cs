@@ -42,7 +42,10 @@ public sealed class LoopbackServer : IDisposable
     public ConcurrentQueue<Seen> Requests { get; } = new();
 
     /// <summary>A client whose requests to any host reach this server instead, as a proxy would.</summary>
-    public HttpClient Client() => new(new ToLoopback(new Uri(BaseUrl)) { InnerHandler = new HttpClientHandler() });
+    public HttpClient Client() => ClientTo(BaseUrl);
+
+    /// <summary>A client whose requests to any host reach the server at <paramref name="baseUrl"/> instead.</summary>
+    public static HttpClient ClientTo(string baseUrl) => new(new ToLoopback(new Uri(baseUrl)) { InnerHandler = new HttpClientHandler() });
 
     private async Task Loop()
     {

@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text;
+using OllamaPubMed;
 using RaldaRix.Core.Knowledge;
 
 namespace RaldaRix.Tests.Knowledge;
@@ -45,6 +46,23 @@ public sealed class SourceDownloadTests
         Assert.Contains("muchas consultas", busy.Message);
         Assert.Same(StudySearch.Empty, await PubMedSearch.SearchAsync(http, "de la"));
         Assert.Single(server.Requests);
+    }
+
+    [Fact]
+    public async Task PubMed_stand_in_finds_its_sample_studies_by_the_words_of_their_titles()
+    {
+        await using var standIn = StandIns.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning"]);
+        await standIn.StartAsync();
+        using var http = LoopbackServer.ClientTo(standIn.Urls.Single());
+
+        var found = await PubMedSearch.SearchAsync(http, "hipertensión");
+        // The reviews and guidelines of the last ten years first, then the rest, newest first.
+        Assert.Equal(["990000001", "990000003", "990000002", "990000004"], found.Studies.Select(s => s.Pmid));
+        Assert.Equal(("Sample Journal of Hypertension", 2023), (found.Studies[0].Journal, found.Studies[0].Year));
+
+        var none = await PubMedSearch.SearchAsync(http, "lepra");
+        Assert.Empty(none.Studies);
+        Assert.Equal(["lepra"], none.NotFound);
     }
 
     [Fact]
