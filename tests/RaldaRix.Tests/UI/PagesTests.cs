@@ -1,5 +1,7 @@
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using RaldaRix.Core.Legal;
+using RaldaRix.Shared.Pages;
 
 namespace RaldaRix.Tests.UI;
 
@@ -28,6 +30,17 @@ public sealed class PagesTests
         }
         Assert.NotEmpty(pages);
         Assert.True(failures.Count == 0, string.Join("\n", failures));
+    }
+
+    /// <summary>/licencias nombra lo añadido después del primer commit y trae el texto de la licencia de cada programa.</summary>
+    [Fact]
+    public void The_licence_page_lists_the_added_packages_and_a_text_for_every_licence()
+    {
+        using var ctx = new Context();
+        var names = ctx.Render<Licencias>().FindAll(".lc-name b").Select(b => b.TextContent).ToList();
+
+        Assert.Subset(names.ToHashSet(), new HashSet<string> { "Pkcs11Interop", "@microsoft/signalr", "Velopack", "Whisper.net", "NAudio.WinMM" });
+        Assert.All(ThirdPartyNotices.Of(NoticeKind.Package), n => Assert.Contains(ThirdPartyNotices.LicenseTexts, t => t.Id == n.License));
     }
 
     private sealed class Context : UiContext { }

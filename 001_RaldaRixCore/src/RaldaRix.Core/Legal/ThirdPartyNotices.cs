@@ -40,6 +40,22 @@ public static class ThirdPartyNotices
             { Use = "Dibujo de los PDF y de las imágenes.", LicenseUrl = "https://licenses.nuget.org/MIT" },
         new("Svg.Skia", "5.2.3", "MIT", "Wiesław Šoltés", "https://github.com/wieslawsoltes/Svg.Skia", NoticeKind.Package)
             { Use = "Las ilustraciones SVG de los diseños de PDF.", LicenseUrl = "https://licenses.nuget.org/MIT" },
+        new("Pkcs11Interop", "5.3.0", "Apache-2.0", "The Pkcs11Interop Project", "https://www.pkcs11interop.net/", NoticeKind.Package)
+            { Use = "Firma con tokens y tarjetas por la biblioteca PKCS#11 de su fabricante.", LicenseUrl = "https://licenses.nuget.org/Apache-2.0",
+              Attribution = "Copyright (c) 2012-2025 The Pkcs11Interop Project. This product includes software developed at The Pkcs11Interop Project (http://www.pkcs11interop.net)." },
+        new("@microsoft/signalr", "10.0.11", "MIT", ".NET Foundation y colaboradores", "https://github.com/dotnet/aspnetcore", NoticeKind.Package,
+            "Solo su archivo signalr.min.js, sin cambios.")
+            { Use = "La conexión de la teleconsulta en el navegador del profesional y del paciente.", LicenseUrl = "https://licenses.nuget.org/MIT",
+              Attribution = "Copyright (c) .NET Foundation and Contributors" },
+        new("Velopack", "1.2.161", "MIT", "Velopack Ltd", "https://github.com/velopack/velopack", NoticeKind.Package)
+            { Use = "Instalación y actualizaciones de la app de Windows.", LicenseUrl = "https://licenses.nuget.org/MIT",
+              Attribution = "Copyright © Velopack Ltd. All rights reserved." },
+        new("Whisper.net", "1.9.1", "MIT", "Sandro Hanea", "https://github.com/sandrohanea/whisper.net", NoticeKind.Package)
+            { Use = "El dictado por voz en el equipo, en la app de Windows.", LicenseUrl = "https://licenses.nuget.org/MIT",
+              Attribution = "Copyright (c) 2024 sandrohanea" },
+        new("NAudio.WinMM", "3.3.0", "MIT", "Mark Heath", "https://naudio.github.io/NAudio/", NoticeKind.Package)
+            { Use = "El micrófono del dictado por voz, en la app de Windows.", LicenseUrl = "https://licenses.nuget.org/MIT",
+              Attribution = "© Mark Heath 2026" },
 
         new("Orphanet", "", "CC-BY-4.0", "INSERM / Orphanet", "https://www.orpha.net/", NoticeKind.Data)
             { Use = "Definiciones de enfermedades raras y medicamentos huérfanos.",
