@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using RaldaRix.Core.Hce;
 using RaldaRix.Core.Signing;
@@ -17,11 +19,16 @@ public sealed class ClinicLan : IClinicLan, IAsyncDisposable
     /// <summary>Existe mientras el acceso desde otros equipos está encendido.</summary>
     public const string EnabledFile = "red-local-encendida.txt";
 
+    /// <summary>El certificado propio con que se sirve HTTPS, cifrado como los secretos de los equipos.</summary>
+    public const string CertificateFile = "red-local-certificado.pfx";
+
     private readonly LanServerContext _context;
     private readonly LanAccess _access;
+    private readonly ILanProtector _protector;
     private readonly LanServiceOptions _options;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private WebApplication? _app;
+    private X509Certificate2? _certificate;
     private LanStatus _status = LanStatus.Off;
 
     public ClinicLan(IPlatformHost host, ClinicRecord record, ProfileStore profile, ClinicalAssist assist, PlanService plans,
@@ -34,6 +41,7 @@ public sealed class ClinicLan : IClinicLan, IAsyncDisposable
         };
         _access = new LanAccess(host.DataDirectory, protector, clock);
         _access.Changed += () => Changed?.Invoke();
+        _protector = protector;
         _options = options;
     }
 
@@ -118,7 +126,8 @@ public sealed class ClinicLan : IClinicLan, IAsyncDisposable
         {
             if (_app is not null)
                 return;
-            var options = new LanServerOptions { WebRoot = _options.WebRoot, LoopbackOnly = _options.LoopbackOnly, Port = _options.Port };
+            _certificate ??= Certificate();
+            var options = new LanServerOptions { WebRoot = _options.WebRoot, LoopbackOnly = _options.LoopbackOnly, Port = _options.Port, Certificate = _certificate };
             var app = LanServer.Build(_context, _access, options);
             try
             {
@@ -131,7 +140,8 @@ public sealed class ClinicLan : IClinicLan, IAsyncDisposable
                 return;
             }
             _app = app;
-            _status = new LanStatus(true, Addresses(LanServer.BoundPort(app)), null!, null!);
+            _status = new LanStatus(true, Addresses(LanServer.BoundPort(app)), null!,
+                string.Join(":", _certificate.GetCertHash(HashAlgorithmName.SHA256).Select(b => b.ToString("X2"))));
         }
         finally
         {
@@ -165,6 +175,37 @@ public sealed class ClinicLan : IClinicLan, IAsyncDisposable
                 .ToList();
         if (found.Count == 0)
             found.Add(IPAddress.Loopback);
-        return found.Select(a => $"http://{a}:{port}/").ToList();
+        return found.Select(a => $"https://{a}:{port}/").ToList();
+    }
+
+    /// <summary>
+    /// El certificado de la red local: se hace una vez y queda en la carpeta de datos, así los equipos
+    /// ven el aviso del navegador una sola vez. Si no se pudo cifrar no se guarda y vale hasta cerrar
+    /// el programa; vencido, se hace otro (825 días, lo más que aceptan iPhone y iPad).
+    /// </summary>
+    private X509Certificate2 Certificate()
+    {
+        var path = Path.Combine(_context.Folder, CertificateFile);
+        var now = _context.Clock.GetUtcNow();
+        if (File.Exists(path) && _protector.Unprotect(File.ReadAllBytes(path)) is { } kept
+            && X509CertificateLoader.LoadPkcs12(kept, null) is var stored && stored.NotAfter > now)
+            return stored;
+
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=RaldaRix " + Environment.MachineName, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName(Environment.MachineName);
+        names.AddDnsName("localhost");
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
+        using var made = request.CreateSelfSigned(now.AddDays(-1), now.AddDays(824));
+        var pfx = made.Export(X509ContentType.Pfx);
+        if (_protector.Protect(pfx) is { } protectedPfx)
+        {
+            Directory.CreateDirectory(_context.Folder);
+            File.WriteAllBytes(path, protectedPfx);
+        }
+        return X509CertificateLoader.LoadPkcs12(pfx, null);
     }
 }

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Security.Cryptography;
 using Microsoft.Extensions.Time.Testing;
 using RaldaRix.Core.Admin;
 using RaldaRix.Core.Billing;
@@ -13,6 +14,7 @@ public sealed class ClinicLanTests : IAsyncDisposable
 {
     private static readonly ClinicActor Admin = new("u1", "Ana Torres", ClinicRole.Administrador | ClinicRole.Medico);
     private readonly LocalTestHost _host = new();
+    private readonly TestLanProtector _protector = new();
     private readonly List<ClinicLan> _lans = new();
 
     public async ValueTask DisposeAsync()
@@ -29,14 +31,14 @@ public sealed class ClinicLanTests : IAsyncDisposable
         await flags.InitializeAsync();
         var clock = new FakeTimeProvider(new DateTimeOffset(2026, 6, 15, 14, 0, 0, TimeSpan.Zero));
         var lan = new ClinicLan(_host, new ClinicRecord(_host, clock), new ProfileStore(_host), new ClinicalAssist(_host),
-            new PlanService(new UnpaidBilling(), _host, clock, flags), TimeProvider.System, new TestLanProtector(),
+            new PlanService(new UnpaidBilling(), _host, clock, flags), TimeProvider.System, _protector,
             new LanServiceOptions { WebRoot = _host.DataDirectory, LoopbackOnly = true, Port = 0 });
         _lans.Add(lan);
         return lan;
     }
 
     [Fact]
-    public async Task Encendido_atiende_en_su_direccion_da_codigos_y_se_recuerda_al_volver_a_abrir()
+    public async Task Encendido_atiende_por_HTTPS_en_su_direccion_da_codigos_y_se_recuerda_al_volver_a_abrir()
     {
         var lan = await LanAsync(plansOnSale: false);
 
@@ -45,9 +47,20 @@ public sealed class ClinicLanTests : IAsyncDisposable
         Assert.True(lan.Enabled);
         Assert.True(lan.Status.Running);
         var address = Assert.Single(lan.Status.Addresses);
-        Assert.StartsWith("http://127.0.0.1:", address);
-        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        Assert.StartsWith("https://127.0.0.1:", address);
+        // El navegador del otro equipo acepta el certificado propio: el que sirve es el de la huella del panel.
+        string? served = null;
+        using var http = new HttpClient(new HttpClientHandler
+        {
+            AllowAutoRedirect = false,
+            ServerCertificateCustomValidationCallback = (_, certificate, _, _) =>
+            {
+                served = string.Join(":", certificate!.GetCertHash(HashAlgorithmName.SHA256).Select(b => b.ToString("X2")));
+                return true;
+            },
+        });
         Assert.Equal(HttpStatusCode.OK, (await http.GetAsync(address + "vincular")).StatusCode);
+        Assert.Equal(lan.Status.CertificateFingerprint, served);
         var code = lan.NewCode(Admin);
         Assert.Equal(code, lan.CurrentCode?.Code);
         Assert.NotEmpty(lan.QrPng(address));
@@ -56,6 +69,7 @@ public sealed class ClinicLanTests : IAsyncDisposable
         var reopened = await LanAsync(plansOnSale: false);
         await reopened.StartIfEnabledAsync();
         Assert.True(reopened.Status.Running);
+        Assert.Equal(served, reopened.Status.CertificateFingerprint);
 
         await reopened.StopAsync(Admin);
         Assert.False(reopened.Enabled);
