@@ -143,12 +143,12 @@ public static class LanServer
             return Results.File(path, type, downloadName, enableRangeProcessing: true);
         });
 
-        // Los PDF sin firmar que un puesto emite (PdfHandoff) se bajan una vez por su token.
+        // Los PDF sin firmar que un puesto emite (PdfHandoff) se ven y se bajan por su token hasta que vence.
         app.MapGet("/pdf/{token}", (string token, string? descargar, HttpContext http, PdfHandoff handoff) =>
         {
             http.Response.Headers.CacheControl = "no-store";
-            if (handoff.Take(token) is not { } pdf)
-                return Results.Text("Este PDF ya se descargó o venció. Vuelva a emitirlo.", "text/plain; charset=utf-8", statusCode: 404);
+            if (handoff.Find(token) is not { } pdf)
+                return Results.Text("El enlace de este PDF ya venció. Vuelva a emitirlo.", "text/plain; charset=utf-8", statusCode: 404);
             return Results.File(pdf.Bytes, "application/pdf", descargar is not null ? pdf.Name : null);
         });
 

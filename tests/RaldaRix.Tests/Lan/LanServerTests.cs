@@ -11,7 +11,7 @@ namespace RaldaRix.Tests.Lan;
 public sealed class LanServerTests : IAsyncLifetime
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "raldarix-lan-" + Guid.NewGuid().ToString("N"));
-    private readonly FakeTimeProvider _codes = new(new DateTimeOffset(2026, 6, 15, 14, 0, 0, TimeSpan.Zero));
+    private readonly FakeTimeProvider _clock = new(new DateTimeOffset(2026, 6, 15, 14, 0, 0, TimeSpan.Zero));
     private LanAccess _access = null!;
     private LanServerContext _context = null!;
     private WebApplication _app = null!;
@@ -24,9 +24,9 @@ public sealed class LanServerTests : IAsyncLifetime
         _context = new LanServerContext
         {
             AppHost = host, Record = new ClinicRecord(host, TimeProvider.System), Profile = new ProfileStore(host),
-            Assist = new ClinicalAssist(host), Clock = TimeProvider.System, Folder = _dir,
+            Assist = new ClinicalAssist(host), Clock = _clock, Folder = _dir,
         };
-        _access = new LanAccess(_dir, new TestLanProtector(), _codes);
+        _access = new LanAccess(_dir, new TestLanProtector(), _clock);
         _app = LanServer.Build(_context, _access, new LanServerOptions { Port = 0, LoopbackOnly = true, WebRoot = Path.Combine(_dir, "wwwroot") });
         await _app.StartAsync();
         _http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
@@ -99,7 +99,7 @@ public sealed class LanServerTests : IAsyncLifetime
         Assert.Contains("El código no es correcto", WebUtility.HtmlDecode(await wrong.Content.ReadAsStringAsync()));
         Assert.Null(CookieOf(wrong));
 
-        _codes.Advance(LanAccess.CodeLife);
+        _clock.Advance(LanAccess.CodeLife);
         var expired = await Link(code);
         Assert.Equal(HttpStatusCode.BadRequest, expired.StatusCode);
         Assert.Contains("venció", WebUtility.HtmlDecode(await expired.Content.ReadAsStringAsync()));
@@ -124,11 +124,16 @@ public sealed class LanServerTests : IAsyncLifetime
         Assert.Equal("application/pdf", mine.Content.Headers.ContentType?.MediaType);
         Assert.Equal(await File.ReadAllBytesAsync(file), await mine.Content.ReadAsByteArrayAsync());
 
+        // El PDF emitido se ve en la página y luego se descarga entero, hasta 15 minutos después.
         var token = _app.Services.GetRequiredService<PdfHandoff>().Offer("receta.pdf", "%PDF-1.4 receta"u8.ToArray());
+        var shown = await Get("pdf/" + token, tablet);
+        Assert.Equal("application/pdf", shown.Content.Headers.ContentType?.MediaType);
+        Assert.Null(shown.Content.Headers.ContentDisposition);
+        _clock.Advance(TimeSpan.FromMinutes(14));
         var pdf = await Get("pdf/" + token + "?descargar=1", tablet);
-        Assert.Equal("application/pdf", pdf.Content.Headers.ContentType?.MediaType);
         Assert.Equal("receta.pdf", pdf.Content.Headers.ContentDisposition?.FileName);
         Assert.Equal("%PDF-1.4 receta"u8.ToArray(), await pdf.Content.ReadAsByteArrayAsync());
+        _clock.Advance(TimeSpan.FromMinutes(1));
         Assert.Equal(HttpStatusCode.NotFound, (await Get("pdf/" + token, tablet)).StatusCode);
     }
 }

@@ -5,12 +5,13 @@ namespace RaldaRix.Shared.Services;
 
 /// <summary>
 /// En el navegador, el PDF emitido no se guarda en disco: queda aquí un rato y el navegador lo baja
-/// por <c>pdf/{token}</c>. Cada token sirve una sola vez y vence a los pocos minutos.
+/// por <c>pdf/{token}</c>, para verlo en la página y descargarlo. Cada token sirve su PDF hasta que
+/// vence, 15 minutos después de ofrecerlo (lo que dicen la vista previa y la página de privacidad).
 /// </summary>
 public sealed class PdfHandoff(TimeProvider clock)
 {
-    /// <summary>Cuánto espera un PDF a que el navegador lo pida.</summary>
-    public static readonly TimeSpan Lifetime = TimeSpan.FromMinutes(2);
+    /// <summary>Cuánto dura el enlace de un PDF.</summary>
+    public static readonly TimeSpan Lifetime = TimeSpan.FromMinutes(15);
 
     private readonly ConcurrentDictionary<string, (string Name, byte[] Bytes, DateTimeOffset Until)> _offers = new();
 
@@ -25,7 +26,7 @@ public sealed class PdfHandoff(TimeProvider clock)
         return token;
     }
 
-    /// <summary>El PDF del token, que deja de estar; null si no existe o venció.</summary>
-    public (string Name, byte[] Bytes)? Take(string token)
-        => _offers.TryRemove(token ?? "", out var offer) && offer.Until > clock.GetUtcNow() ? (offer.Name, offer.Bytes) : null;
+    /// <summary>El PDF del token; null si no existe o venció.</summary>
+    public (string Name, byte[] Bytes)? Find(string token)
+        => _offers.TryGetValue(token ?? "", out var offer) && offer.Until > clock.GetUtcNow() ? (offer.Name, offer.Bytes) : null;
 }
