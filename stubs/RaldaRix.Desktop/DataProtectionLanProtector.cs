@@ -1,5 +1,5 @@
-// Stand-in for Windows DPAPI (WindowsLanProtector in 004): the secrets of the linked tablets are
-// encrypted with ASP.NET Core Data Protection, its keys kept in the data folder.
+// Stand-in for Windows DPAPI (WindowsLanProtector in 004): the secrets of the linked tablets and the LAN's
+// certificate are encrypted with ASP.NET Core Data Protection, its keys kept in the data folder.
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.DataProtection;
 using RaldaRix.Lan;
