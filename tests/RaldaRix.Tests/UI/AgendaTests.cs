@@ -16,11 +16,11 @@ public sealed class AgendaTests : UiContext
         Input(cut, "Paciente").Input("Lucía Mamani Condori");
         Input(cut, "Celular para WhatsApp").Input("987654321");
         Input(cut, "Fecha").Change(DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"));
-        Input(cut, "Hora").Change("10:30");
+        Input(cut, "Hora").Change("16:30:00");   // como lo manda el navegador
         cut.FindAll("button").First(b => b.TextContent.Contains("Guardar cita")).Click();
 
         var saved = Assert.Single(Services.GetRequiredService<IAgendaStore>().All());
         Assert.Equal("Lucía Mamani Condori", saved.PatientName);
-        Assert.Equal(DateTime.Today.AddDays(1).AddHours(10).AddMinutes(30), saved.Start);
+        Assert.Equal(DateTime.Today.AddDays(1).AddHours(16).AddMinutes(30), saved.Start);
     }
 }

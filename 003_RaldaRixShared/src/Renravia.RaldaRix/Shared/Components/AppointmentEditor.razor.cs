@@ -278,7 +278,7 @@ public class AppointmentEditor : ComponentBase
         builder.AddAttribute(118, "type", "time");
         builder.AddAttribute(119, "step", "300");
         builder.AddAttribute(120, "value", BindConverter.FormatValue(Form.Time, "HH:mm", CultureInfo.InvariantCulture));
-        builder.AddAttribute(121, "onchange", EventCallback.Factory.CreateBinder(this, value => Form.Time = value, Form.Time, "HH:mm", CultureInfo.InvariantCulture));
+        builder.AddAttribute(121, "onchange", EventCallback.Factory.CreateBinder(this, value => Form.Time = value, Form.Time, "HH:mm:ss", CultureInfo.InvariantCulture));
         builder.SetUpdatesAttributeName("value");
         builder.CloseElement();
         builder.CloseElement();
