@@ -20,6 +20,10 @@ public sealed class LocalTestHost : IPlatformHost, IDisposable
     public Task RevealAsync(string path) => Task.CompletedTask;
     public Task OpenFileAsync(string path) => Task.CompletedTask;
 
+    /// <summary>Los enlaces que el programa abrió (WhatsApp, correo), en orden.</summary>
+    public List<string> OpenedUris { get; } = [];
+    public Task<bool> OpenUriAsync(string uri) { OpenedUris.Add(uri); return Task.FromResult(true); }
+
     public void Dispose()
     {
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();

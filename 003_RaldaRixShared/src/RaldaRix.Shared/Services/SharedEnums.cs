@@ -7,7 +7,7 @@ public enum HistoryDocKind { Receta, Descanso, Teleconsulta, Consentimiento, Odo
 public enum HistoryRange { Hoy, Semana, Mes, Todo }
 
 /// <summary>En qué quedó abrir WhatsApp o el correo con un mensaje.</summary>
-public enum OpenResult { Opened, OpenedPasteText, TextCopied, Sent, Failed, NoContact, NoOptIn }
+public enum OpenResult { Opened, OpenedPasteText, Failed, NoContact, NoOptIn }
 
 /// <summary>Por qué no respondió el directorio público.</summary>
 public enum DirectoryFailure { None, Invalid, NotFound, Refused, Busy, Offline }

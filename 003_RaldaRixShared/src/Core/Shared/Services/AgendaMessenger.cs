@@ -73,7 +73,7 @@ public sealed class AgendaMessenger(IAgendaStore store, ProfileStore profiles,
         if (!await host.OpenUriAsync(withText ?? ReminderLinks.WhatsAppChat(phone, desktop)))
             return OpenResult.Failed;
         Logged(a, kind, MessageChannel.WhatsApp, text);
-        return withText is null ? OpenResult.TextCopied : OpenResult.Sent;
+        return withText is null ? OpenResult.OpenedPasteText : OpenResult.Opened;
     }
 
     /// <summary>Lo mismo por correo. Si el texto cabe en el enlace se manda con
@@ -91,7 +91,7 @@ public sealed class AgendaMessenger(IAgendaStore store, ProfileStore profiles,
                 fits ? text : "(Pegue aquí el texto copiado)")))
             return OpenResult.Failed;
         Logged(a, kind, MessageChannel.Email, text);
-        return fits ? OpenResult.Sent : OpenResult.TextCopied;
+        return fits ? OpenResult.Opened : OpenResult.OpenedPasteText;
     }
 
     /// <summary>Abre un chat de WhatsApp, con ese texto si lo hay, sin guardar
@@ -123,7 +123,7 @@ public sealed class AgendaMessenger(IAgendaStore store, ProfileStore profiles,
         if (!a.DocumentsOptIn) return OpenResult.NoOptIn;
         if (a.Phone is not { Length: > 0 } phone) return OpenResult.NoContact;
         return await OpenWhatsAppAsync(phone, MessageTemplates.DocumentSent(prescription, a.PatientName))
-            ? OpenResult.Sent : OpenResult.Failed;
+            ? OpenResult.Opened : OpenResult.Failed;
     }
 
     /// <summary>Abre la videollamada: por WhatsApp abre el chat (la llamada
