@@ -120,7 +120,7 @@ public class AgendaTests
     public void Consent_request_always_uses_the_fixed_text_with_the_code()
     {
         var a = AgendaLogic.EnsureConsent(At(Now.AddDays(1)) with { Mode = AppointmentMode.Teleconsulta });
-        var text = MessageTemplates.Render(MessageKind.Consentimiento, "otro texto", MessageValues.For(a, "Dr. Luis Rojas", "12345"));
+        var text = MessageTemplates.Render(MessageKind.Consentimiento, "otro texto", MessageValues.For(a, "Dr. Luis Rojas", "CMP 12345"));
 
         Assert.Contains("ACEPTO " + a.Consent!.Code, text);
         Assert.Contains("Responsable: Dr. Luis Rojas, CMP 12345", text);

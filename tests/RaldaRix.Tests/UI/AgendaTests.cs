@@ -27,6 +27,7 @@ public sealed class AgendaTests : UiContext
         cut.FindAll("button").First(b => b.TextContent.Trim() == "WhatsApp").Click();
         var link = Uri.UnescapeDataString(Assert.Single(Host.OpenedUris));
         Assert.StartsWith("https://wa.me/51987654321?text=", link);
+        Assert.Contains(" a las 4:30 p. m.\n", link);
         Assert.Contains("Se abrió WhatsApp con el mensaje listo", cut.Markup);
     }
 }

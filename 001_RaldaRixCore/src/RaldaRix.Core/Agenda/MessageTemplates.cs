@@ -58,15 +58,15 @@ public static partial class MessageTemplates
     public static string Default(MessageKind kind) => kind switch
     {
         MessageKind.Confirmacion =>
-            "Hola, {paciente}. Le confirmamos su cita con {medico} el {fecha} a las {hora}.\n" +
+            "Hola, {paciente}. Le confirmamos su cita con {medico} el {fecha} a las {hora}\n" +
             "Lugar: {lugar}\nEnlace de la videollamada: {enlace}\nCosto: {precio}\n" +
             "Si no puede asistir, avísenos respondiendo este mensaje.\n" + OptOutLine,
         MessageKind.Recordatorio =>
-            "Hola, {paciente}. Le recordamos su cita con {medico} el {fecha} a las {hora}.\n" +
+            "Hola, {paciente}. Le recordamos su cita con {medico} el {fecha} a las {hora}\n" +
             "Lugar: {lugar}\nEnlace de la videollamada: {enlace}\n" +
             "Si no puede asistir, avísenos respondiendo este mensaje.\n" + OptOutLine,
         MessageKind.Reprogramacion =>
-            "Hola, {paciente}. Su cita con {medico} cambió de horario: ahora es el {fecha} a las {hora}.\n" +
+            "Hola, {paciente}. Su cita con {medico} cambió de horario: ahora es el {fecha} a las {hora}\n" +
             "Lugar: {lugar}\nEnlace de la videollamada: {enlace}\n" +
             "Si no le queda bien, respóndanos este mensaje.\n" + OptOutLine,
         MessageKind.Cancelacion =>
@@ -76,7 +76,7 @@ public static partial class MessageTemplates
     };
 
     // El pedido de autorización, versión 1.0. No se edita: su huella queda en la cita.
-    private const string ConsentText = "Hola, {paciente}. Antes de su teleconsulta con {medico} del {fecha} a las {hora}, necesitamos su autorización por escrito.\n\nSOBRE LA TELECONSULTA\n- Es una consulta a distancia por videollamada. El médico no puede examinarle físicamente: si hace falta, le pedirá una consulta presencial o exámenes.\n- No es para emergencias. Ante una emergencia, acuda de inmediato a la emergencia más cercana.\n- Al inicio mostrará su documento de identidad a la cámara; no se guarda una foto de su documento. La videollamada no se graba.\n- Si corresponde, recibirá su receta o su descanso médico en PDF, con un código QR para verificarlo.\n- Costo: {precio}\n- Puede no aceptar o retirar esta autorización cuando quiera, sin perder su derecho a atenderse en persona. Vale para sus próximas teleconsultas con este médico hasta que la retire.\n\nSOBRE SUS DATOS PERSONALES (Ley 29733)\n- Responsable: {medico}, CMP {cmp}\n- Consultorio: {consultorio}\n- Sus datos de identificación, de contacto y de salud (datos sensibles) se usan solo para atenderle, llevar su historia clínica y emitir sus documentos. Se guardan en el equipo del médico. Son necesarios para la teleconsulta.\n- Para comunicarnos usamos WhatsApp, el correo y la videollamada, servicios que pueden guardar información fuera del Perú. Nadie vende ni cede sus datos.\n- Puede pedir ver, corregir o borrar sus datos, o retirar sus autorizaciones, respondiendo a este mismo chat o correo.\n\nSi acepta la teleconsulta y el uso de sus datos para esta atención, responda:\nACEPTO {codigo}\nAgregue 3 si también acepta recibir sus documentos por este medio, y 4 si acepta recordatorios de sus citas. Ejemplo: ACEPTO {codigo} 3 4\n(Texto versión 1.0)";
+    private const string ConsentText = "Hola, {paciente}. Antes de su teleconsulta con {medico} del {fecha} a las {hora}, necesitamos su autorización por escrito.\n\nSOBRE LA TELECONSULTA\n- Es una consulta a distancia por videollamada. El médico no puede examinarle físicamente: si hace falta, le pedirá una consulta presencial o exámenes.\n- No es para emergencias. Ante una emergencia, acuda de inmediato a la emergencia más cercana.\n- Al inicio mostrará su documento de identidad a la cámara; no se guarda una foto de su documento. La videollamada no se graba.\n- Si corresponde, recibirá su receta o su descanso médico en PDF, con un código QR para verificarlo.\n- Costo: {precio}\n- Puede no aceptar o retirar esta autorización cuando quiera, sin perder su derecho a atenderse en persona. Vale para sus próximas teleconsultas con este médico hasta que la retire.\n\nSOBRE SUS DATOS PERSONALES (Ley 29733)\n- Responsable: {medico}, {cmp}\n- Consultorio: {consultorio}\n- Sus datos de identificación, de contacto y de salud (datos sensibles) se usan solo para atenderle, llevar su historia clínica y emitir sus documentos. Se guardan en el equipo del médico. Son necesarios para la teleconsulta.\n- Para comunicarnos usamos WhatsApp, el correo y la videollamada, servicios que pueden guardar información fuera del Perú. Nadie vende ni cede sus datos.\n- Puede pedir ver, corregir o borrar sus datos, o retirar sus autorizaciones, respondiendo a este mismo chat o correo.\n\nSi acepta la teleconsulta y el uso de sus datos para esta atención, responda:\nACEPTO {codigo}\nAgregue 3 si también acepta recibir sus documentos por este medio, y 4 si acepta recordatorios de sus citas. Ejemplo: ACEPTO {codigo} 3 4\n(Texto versión 1.0)";
 
     /// <summary>
     /// El mensaje listo para mandar. Una línea con un dato que falta (el enlace de una cita

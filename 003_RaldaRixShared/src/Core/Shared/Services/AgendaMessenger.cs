@@ -36,7 +36,7 @@ public sealed class AgendaMessenger(IAgendaStore store, ProfileStore profiles,
     private MessageValues Values(Appointment a) => a.Clinic is { } c
         ? MessageValues.For(a, c.Professional, c.Registration, c.Office, store.TeleconsultPrice)
         : MessageValues.For(a, DoctorName,
-            profiles.Current.Cmp is { Length: > 0 } cmp ? cmp.Trim() : null,
+            profiles.Current.Cmp is { Length: > 0 } cmp ? profiles.Current.CollegeAcronym + " " + cmp.Trim() : null,
             DefaultPlace() is { Length: > 0 } place ? place : null,
             store.TeleconsultPrice);
 
