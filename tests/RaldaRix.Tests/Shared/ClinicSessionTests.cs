@@ -1,3 +1,5 @@
+using System.Buffers;
+using System.IO.Pipelines;
 using Microsoft.Extensions.Time.Testing;
 using RaldaRix.Core.Hce;
 using RaldaRix.Shared.Services;
@@ -89,10 +91,12 @@ public sealed class ClinicSessionTests : IAsyncDisposable
         await _record.Store.BackupAsync(ClinicActor.Of(ana), backup, "clave-del-respaldo");
         await _record.Store.SaveSettingsAsync(ClinicActor.Of(ana), new ClinicSettings { Name = "Otro nombre" });
 
-        backup.Position = 0;
-        await Assert.ThrowsAsync<ClinicException>(() => _session.RestoreBackupAsync(backup, "otra"));   // la actual queda como estaba
-        backup.Position = 0;
-        await _session.RestoreBackupAsync(backup, "clave-del-respaldo");
+        // Como lo sube el navegador: un flujo que solo avanza.
+        Stream Upload() => PipeReader.Create(new ReadOnlySequence<byte>(backup.ToArray())).AsStream();
+
+        var wrong = await Assert.ThrowsAsync<ClinicException>(() => _session.RestoreBackupAsync(Upload(), "otra"));   // la actual queda como estaba
+        Assert.StartsWith("La contraseña no es correcta", wrong.Message);
+        await _session.RestoreBackupAsync(Upload(), "clave-del-respaldo");
 
         Assert.Equal("Consultorio San Martín", _session.Settings.Name);
         Assert.Single(Directory.GetDirectories(_host.DataDirectory, "clinica-anterior-*"));

@@ -187,7 +187,15 @@ public sealed class ClinicSession(ClinicRecord record, IPlatformHost host, Signi
         var folder = record.DataFolder;
         var restored = folder.TrimEnd(Path.DirectorySeparatorChar) + "-restaurando";
         if (Directory.Exists(restored)) Directory.Delete(restored, recursive: true);
-        try { await ClinicBackup.RestoreToAsync(backup, password, restored); }
+        try
+        {
+            // El respaldo se lee recorriéndolo; lo que sube el navegador solo avanza: se copia antes a un archivo.
+            await using var copy = new FileStream(restored + ".dfhce", FileMode.Create, FileAccess.ReadWrite,
+                FileShare.None, 81920, FileOptions.DeleteOnClose);
+            await backup.CopyToAsync(copy);
+            copy.Position = 0;
+            await ClinicBackup.RestoreToAsync(copy, password, restored);
+        }
         catch
         {
             if (Directory.Exists(restored)) Directory.Delete(restored, recursive: true);
