@@ -78,7 +78,7 @@ public sealed class Admin : ComponentBase
         if (ClinicBackup.Weakness(_backupPassword) is { } weak) throw new ClinicException(weak);
         using var ms = new MemoryStream();
         await Clinic.Store.BackupAsync(Clinic.Actor, ms, _backupPassword);
-        var path = await Host.SaveOutputAsync($"respaldo-clinica-{DateTime.Now:yyyyMMdd-HHmm}.rxbak", ms.ToArray());
+        var path = await Host.SaveOutputAsync($"respaldo-clinica-{DateTime.Now:yyyyMMdd-HHmm}.dfhce", ms.ToArray());
         _backupPassword = "";
         _msg = "Respaldo guardado en " + path;
     }, "Respaldo guardado.");
