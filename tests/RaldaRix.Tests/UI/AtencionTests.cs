@@ -38,4 +38,34 @@ public sealed class AtencionTests : UiContext
             Assert.Equal("Dolor de garganta", saved.Reason);
         }, TimeSpan.FromSeconds(10));
     }
+
+    [Fact]
+    public async Task A_nurse_fills_the_triage_and_saves_it()
+    {
+        var clinic = await SignedInClinicAsync();
+        var patient = await clinic.Store.SavePatientAsync(clinic.Actor, new PatientRecord
+        {
+            Id = "", DocumentType = "DNI", DocumentNumber = "45678912", FirstNames = "Lucía", LastName1 = "Mamani",
+        });
+        var encounter = await clinic.Store.OpenEncounterAsync(clinic.Actor, patient.Id, EncounterKind.Consulta);
+        var nurse = await clinic.Store.SaveUserAsync(clinic.Actor, new ClinicUser
+        {
+            Id = "", DisplayName = "Carmen Ruiz", Roles = ClinicRole.Enfermeria,
+        }, "654321");
+        await clinic.SignOutAsync();
+        Assert.NotNull(await clinic.SignInAsync(nurse.Id, "654321"));
+
+        var cut = Render<Atencion>(p => p.Add(x => x.EncounterId, encounter.Id));
+        cut.WaitForAssertion(() => cut.Find("#triaje .cz-doors button").Click());
+        Input(cut, "PA sistólica").Change("120");
+        Input(cut, "PA diastólica").Change("80");
+        cut.FindAll("button").First(b => b.TextContent.Contains("Guardar triaje")).Click();
+
+        cut.WaitForAssertion(() =>
+        {
+            var saved = clinic.Store.GetEncounterAsync(clinic.Actor, encounter.Id).GetAwaiter().GetResult();
+            Assert.Equal(120, saved!.Vitals!.Systolic);
+            Assert.Equal("Carmen Ruiz", saved.Vitals.TakenBy);
+        }, TimeSpan.FromSeconds(10));
+    }
 }

@@ -126,9 +126,11 @@ public partial class Atencion
         _activeGroup = ClinicUploads.GroupOf(section);
     }
 
-    /// <summary>La sección aún no eligió entre llenarla aquí o subir un archivo.</summary>
+    /// <summary>La sección aún no eligió entre llenarla aquí o subir un archivo; el triaje y los
+    /// antecedentes los llena también quien solo toma el triaje.</summary>
     private bool Choosing(int section) =>
-        section < _fill.Length && _e is { IsOpen: true } && CanWrite && !_fill[section] && !_quick;
+        section < _fill.Length && _e is { IsOpen: true } && !_fill[section] && !_quick
+        && (CanWrite || section < ClinicUploads.Anamnesis && Clinic.Can(ClinicAction.RecordTriage));
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
