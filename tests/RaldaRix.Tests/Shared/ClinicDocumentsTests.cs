@@ -1,6 +1,7 @@
 using RaldaRix.Core.Documents;
 using RaldaRix.Core.Hce;
 using RaldaRix.Shared.Services;
+using RaldaRix.Tests.Documents;
 
 namespace RaldaRix.Tests.Shared;
 
@@ -39,6 +40,32 @@ public sealed class ClinicDocumentsTests : ClinicTestBase
         Assert.Equal(HistoryDocKind.Receta, item.Kind);
         Assert.False(item.Signed);
         Assert.Equal(result.VerificationId, item.VerificationId);
+    }
+
+    [Fact]
+    public async Task A_clinic_without_ruc_ipress_or_phone_prints_no_empty_labels()
+    {
+        var store = _record.Store;
+        await store.SaveSettingsAsync(ClinicActor.Setup, new ClinicSettings { Name = "Consultorio San Martín" });
+        await SignInDoctorAsync();
+        var patient = await SavePatientAsync();
+        var e = await store.OpenEncounterAsync(_clinic.Actor, patient.Id, EncounterKind.Consulta);
+        e = await store.SaveEncounterAsync(_clinic.Actor, e with
+        {
+            Prescription = [new PrescriptionItem("Paracetamol", "500 mg", "Tableta", "9 tabletas", "1 tableta", "Cada 8 horas", "3 días", "Vía oral")],
+        });
+
+        var rx = (await _docs.EmitAsync(patient, e, prescription: true, sign: false)).Document;
+        var (_, rxText) = PdfText.Read((await store.ReadDocumentAsync(_clinic.Actor, rx.Id))!);
+        var (_, sheetText) = PdfText.Read(await File.ReadAllBytesAsync((await _docs.SaveSheetAsync(patient, new PatientBackground(), e)).Path));
+
+        Assert.Contains("SANMARTÍN", rxText.ToUpperInvariant());
+        Assert.DoesNotContain("RUC", rxText);
+        Assert.DoesNotContain("IPRESS", rxText);
+        Assert.DoesNotContain("Tel.", rxText);
+        Assert.DoesNotContain("RUC", sheetText);
+        Assert.DoesNotContain("Seguro", sheetText);
+        Assert.DoesNotContain("Acompañante", sheetText);
     }
 
     [Fact]

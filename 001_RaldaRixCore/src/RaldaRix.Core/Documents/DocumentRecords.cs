@@ -1,7 +1,16 @@
 namespace RaldaRix.Core.Documents;
 
-/// <summary>Establecimiento que emite el documento (membrete).</summary>
-public sealed record Establishment(string Name, string? Ruc, string? Renipress, string? Address, string? Phone);
+/// <summary>Establecimiento que emite el documento (membrete). Un dato en blanco (la clínica guarda
+/// "" lo que no llenó) no existe: el membrete no lo imprime.</summary>
+public sealed record Establishment(string Name, string? Ruc, string? Renipress, string? Address, string? Phone)
+{
+    public string? Ruc { get; init; } = NullIfBlank(Ruc);
+    public string? Renipress { get; init; } = NullIfBlank(Renipress);
+    public string? Address { get; init; } = NullIfBlank(Address);
+    public string? Phone { get; init; } = NullIfBlank(Phone);
+
+    private static string? NullIfBlank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+}
 
 /// <summary>Profesional que firma: nombre, colegiatura (p. ej. CMP 000000), RNE, especialidad.</summary>
 public sealed record Prescriber(string FullName, string Cmp, string? Rne, string? Specialty, string Profession, string College);

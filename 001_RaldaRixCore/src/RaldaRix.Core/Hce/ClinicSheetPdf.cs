@@ -44,8 +44,8 @@ public static class ClinicSheetPdf
                             .FontSize(13).Bold();
                         var datos = string.Join(" · ", new[]
                         {
-                            clinic.Ruc is null ? null : "RUC " + clinic.Ruc,
-                            clinic.Renipress is null ? null : "IPRESS " + clinic.Renipress,
+                            string.IsNullOrWhiteSpace(clinic.Ruc) ? null : "RUC " + clinic.Ruc,
+                            string.IsNullOrWhiteSpace(clinic.Renipress) ? null : "IPRESS " + clinic.Renipress,
                             clinic.Address,
                             clinic.Phone,
                         }.Where(s => !string.IsNullOrWhiteSpace(s)));
@@ -79,13 +79,13 @@ public static class ClinicSheetPdf
                         patient.AgeLabel(on) is { } a ? "Edad " + a : null!,
                         patient.Sex is "F" ? "Femenino" : patient.Sex is "M" ? "Masculino" : null!,
                         patient.BirthDate is { } b ? "Nac. " + b.ToString("dd/MM/yyyy", es) : null!,
-                        patient.Insurance is { } d ? "Seguro " + d : null!,
+                        patient.Insurance is { Length: > 0 } d ? "Seguro " + d : null!,
                     }.Where(s => s is not null));
                     c.Item().Text(ident).FontColor(Soft);
-                    if (patient.GuardianName is { } gName)
+                    if (patient.GuardianName is { Length: > 0 } gName)
                     {
                         c.Item().Text("Acompañante / apoderado: " + gName
-                            + (patient.GuardianDocument is { } gDoc ? " (" + gDoc + ")" : "")).FontColor(Soft);
+                            + (patient.GuardianDocument is { Length: > 0 } gDoc ? " (" + gDoc + ")" : "")).FontColor(Soft);
                     }
                 });
 
