@@ -43,12 +43,12 @@ public sealed class ClinicDocumentsTests : ClinicTestBase
     }
 
     [Fact]
-    public async Task A_clinic_without_ruc_ipress_or_phone_prints_no_empty_labels()
+    public async Task A_clinic_without_ruc_ipress_or_phone_and_a_patient_without_sex_print_no_empty_labels()
     {
         var store = _record.Store;
         await store.SaveSettingsAsync(ClinicActor.Setup, new ClinicSettings { Name = "Consultorio San Martín" });
         await SignInDoctorAsync();
-        var patient = await SavePatientAsync();
+        var patient = await SavePatientAsync() with { Sex = "" };   // como vuelve del almacén una ficha sin sexo
         var e = await store.OpenEncounterAsync(_clinic.Actor, patient.Id, EncounterKind.Consulta);
         e = await store.SaveEncounterAsync(_clinic.Actor, e with
         {
@@ -63,6 +63,7 @@ public sealed class ClinicDocumentsTests : ClinicTestBase
         Assert.DoesNotContain("RUC", rxText);
         Assert.DoesNotContain("IPRESS", rxText);
         Assert.DoesNotContain("Tel.", rxText);
+        Assert.DoesNotContain("Sexo", rxText);
         Assert.DoesNotContain("RUC", sheetText);
         Assert.DoesNotContain("Seguro", sheetText);
         Assert.DoesNotContain("Acompañante", sheetText);

@@ -15,9 +15,13 @@ public sealed record Establishment(string Name, string? Ruc, string? Renipress, 
 /// <summary>Profesional que firma: nombre, colegiatura (p. ej. CMP 000000), RNE, especialidad.</summary>
 public sealed record Prescriber(string FullName, string Cmp, string? Rne, string? Specialty, string Profession, string College);
 
-/// <summary>Paciente tal como se imprime en recetas y certificados.</summary>
+/// <summary>Paciente tal como se imprime en recetas y certificados. El sexo en blanco (la ficha guarda
+/// "" lo que no se llenó) no existe: no se imprime «Sexo:» vacío.</summary>
 public sealed record Patient(string FullName, string DocumentType, string DocumentNumber,
-    int? AgeYears = null, string? Sex = null, string? ClinicalRecord = null);
+    int? AgeYears = null, string? Sex = null, string? ClinicalRecord = null)
+{
+    public string? Sex { get; init; } = string.IsNullOrWhiteSpace(Sex) ? null : Sex;
+}
 
 /// <summary>Un medicamento de la receta (DCI, concentración, forma, cantidad e indicación).</summary>
 public sealed record PrescriptionItem(string Dci, string Concentration, string PharmaceuticalForm, string Quantity,
