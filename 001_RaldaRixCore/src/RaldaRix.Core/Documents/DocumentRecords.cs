@@ -1,14 +1,27 @@
 namespace RaldaRix.Core.Documents;
 
-/// <summary>Establecimiento que emite el documento (membrete).</summary>
-public sealed record Establishment(string Name, string? Ruc, string? Renipress, string? Address, string? Phone);
+/// <summary>Establecimiento que emite el documento (membrete). Un dato en blanco (la clínica guarda
+/// "" lo que no llenó) no existe: el membrete no lo imprime.</summary>
+public sealed record Establishment(string Name, string? Ruc, string? Renipress, string? Address, string? Phone)
+{
+    public string? Ruc { get; init; } = NullIfBlank(Ruc);
+    public string? Renipress { get; init; } = NullIfBlank(Renipress);
+    public string? Address { get; init; } = NullIfBlank(Address);
+    public string? Phone { get; init; } = NullIfBlank(Phone);
+
+    private static string? NullIfBlank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+}
 
 /// <summary>Profesional que firma: nombre, colegiatura (p. ej. CMP 000000), RNE, especialidad.</summary>
 public sealed record Prescriber(string FullName, string Cmp, string? Rne, string? Specialty, string Profession, string College);
 
-/// <summary>Paciente tal como se imprime en recetas y certificados.</summary>
+/// <summary>Paciente tal como se imprime en recetas y certificados. El sexo en blanco (la ficha guarda
+/// "" lo que no se llenó) no existe: no se imprime «Sexo:» vacío.</summary>
 public sealed record Patient(string FullName, string DocumentType, string DocumentNumber,
-    int? AgeYears = null, string? Sex = null, string? ClinicalRecord = null);
+    int? AgeYears = null, string? Sex = null, string? ClinicalRecord = null)
+{
+    public string? Sex { get; init; } = string.IsNullOrWhiteSpace(Sex) ? null : Sex;
+}
 
 /// <summary>Un medicamento de la receta (DCI, concentración, forma, cantidad e indicación).</summary>
 public sealed record PrescriptionItem(string Dci, string Concentration, string PharmaceuticalForm, string Quantity,
