@@ -1,20 +1,27 @@
 using Bunit;
 using RaldaRix.Core.Hce;
 using RaldaRix.Shared.Pages.Clinica;
+using RaldaRix.Shared.Services;
 
 namespace RaldaRix.Tests.UI;
 
 public sealed class AtencionTests : UiContext
 {
-    [Fact]
-    public async Task The_encounter_saves_what_is_written_and_closes()
+    /// <summary>La consulta abierta de una paciente nueva.</summary>
+    private static async Task<Encounter> OpenEncounterAsync(ClinicSession clinic)
     {
-        var clinic = await SignedInClinicAsync();
         var patient = await clinic.Store.SavePatientAsync(clinic.Actor, new PatientRecord
         {
             Id = "", DocumentType = "DNI", DocumentNumber = "45678912", FirstNames = "Lucía", LastName1 = "Mamani",
         });
-        var encounter = await clinic.Store.OpenEncounterAsync(clinic.Actor, patient.Id, EncounterKind.Consulta);
+        return await clinic.Store.OpenEncounterAsync(clinic.Actor, patient.Id, EncounterKind.Consulta);
+    }
+
+    [Fact]
+    public async Task The_encounter_saves_what_is_written_and_closes()
+    {
+        var clinic = await SignedInClinicAsync();
+        var encounter = await OpenEncounterAsync(clinic);
 
         var cut = Render<Atencion>(p => p.Add(x => x.EncounterId, encounter.Id));
         cut.WaitForAssertion(() => Assert.Contains("Atención rápida", cut.Markup));
@@ -43,11 +50,7 @@ public sealed class AtencionTests : UiContext
     public async Task A_nurse_fills_the_triage_and_saves_it()
     {
         var clinic = await SignedInClinicAsync();
-        var patient = await clinic.Store.SavePatientAsync(clinic.Actor, new PatientRecord
-        {
-            Id = "", DocumentType = "DNI", DocumentNumber = "45678912", FirstNames = "Lucía", LastName1 = "Mamani",
-        });
-        var encounter = await clinic.Store.OpenEncounterAsync(clinic.Actor, patient.Id, EncounterKind.Consulta);
+        var encounter = await OpenEncounterAsync(clinic);
         var nurse = await clinic.Store.SaveUserAsync(clinic.Actor, new ClinicUser
         {
             Id = "", DisplayName = "Carmen Ruiz", Roles = ClinicRole.Enfermeria,
