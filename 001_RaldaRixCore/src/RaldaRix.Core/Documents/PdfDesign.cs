@@ -6,8 +6,8 @@ namespace RaldaRix.Core.Documents;
 /// </summary>
 public sealed record PdfDesign
 {
-    /// <summary>Plantilla de fábrica: Clásico, acento del estilo, sin logo, papel automático.</summary>
-    public static PdfDesign Default { get; } = new();
+    /// <summary>Plantilla de fábrica: Clásico, acento del estilo, sin logo, papel automático, con firma digital.</summary>
+    public static PdfDesign Default { get; } = new() { DigitalSignature = true };
 
     public PdfStyle Style { get; init; } = PdfStyle.Clasico;
     /// <summary>Acento elegido (#RRGGBB); null = el del logo o el del estilo.</summary>
