@@ -56,11 +56,11 @@ public sealed class HceSigningFlow(IIncomingLinkService links, SigningSession se
         Changed?.Invoke();
         try
         {
-            Origin = SigningLink.ClaimedOrigin(raw, host.IsDevPreview);
+            Origin = SigningLink.ClaimedOrigin(raw, allowLoopbackHttp: true);
             var trusted = profiles.Current.ConnectedSystems ?? [];
             if (Origin is not null && !trusted.Contains(Origin, StringComparer.OrdinalIgnoreCase))
                 UntrustedOrigin = Origin;
-            var link = _link = SigningLink.Parse(raw, trusted, host.IsDevPreview);
+            var link = _link = SigningLink.Parse(raw, trusted, allowLoopbackHttp: true);
             var client = new SigningJobClient(Http);
             var job = await client.FetchJobAsync(link, clock.GetUtcNow());
             var pdfs = new Dictionary<string, byte[]>();
