@@ -107,9 +107,9 @@ public sealed class HceSigningFlow(IIncomingLinkService links, SigningSession se
                     continue;
                 }
                 var path = await host.SaveOutputAsync($"{p.Source.Type}_{p.VerificationId}.pdf", bytes);
-                RegistryEntry? entry = p.Source.IsPdf ? null
-                    : RegistryEntry.ForSigned(p.VerificationId, p.Source.Type, bytes, key.Certificate, profiles.Current);
-                if (entry is not null) _ = PublishQuietly(entry);
+                var entry = RegistryEntry.ForSigned(p.VerificationId, p.Source.RegistryKind, bytes, key.Certificate,
+                    new Profile { Cmp = job.Prescriber.Cmp, EstablishmentName = job.Establishment.Name });
+                _ = PublishQuietly(entry);
                 outcomes.Add(new HceOutcome(p.Title, true, p.VerificationId, path, null, entry));
             }
             Outcomes = outcomes;
