@@ -1,3 +1,4 @@
+using ClinicEhr;
 using RaldaRix.Core.Integration;
 
 namespace RaldaRix.Tests.Integration;

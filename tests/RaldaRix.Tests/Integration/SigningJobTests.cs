@@ -1,4 +1,5 @@
 using System.Text.Json;
+using ClinicEhr;
 using RaldaRix.Core.Integration;
 using RaldaRix.Core.Signing;
 using RaldaRix.Core.Verification;

@@ -1,15 +1,17 @@
+// Stand-in for a clinic's EHR: the server that hands RaldaRix a signing job and takes back the signed PDFs.
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json.Nodes;
 
-namespace RaldaRix.Tests.Integration;
+namespace ClinicEhr;
 
 /// <summary>
 /// El servidor de la historia clínica en 127.0.0.1: entrega el trabajo con el token del enlace,
 /// los PDF con el jobToken, y guarda lo que se sube al resultado.
 /// </summary>
-internal sealed class ClinicServer : IDisposable
+public sealed class ClinicServer : IDisposable
 {
     public const string JobId = "job-0123456789abcdef";
     public const string LinkToken = "tok_ABCDEFGHIJKLMNOPQRSTUVWXYZ012345";
@@ -17,6 +19,8 @@ internal sealed class ClinicServer : IDisposable
 
     private readonly HttpListener _listener = new();
     private readonly Task _loop;
+    private readonly string _job;
+    private readonly string? _resultsFolder;
 
     public string Origin { get; }
     public Dictionary<string, byte[]> Pdfs { get; } = [];
@@ -24,46 +28,49 @@ internal sealed class ClinicServer : IDisposable
     public string? UploadedManifest { get; private set; }
     public Dictionary<string, byte[]> UploadedFiles { get; } = [];
 
-    public ClinicServer()
+    /// <summary>
+    /// El trabajo <paramref name="job"/> (JSON: quién pide, establecimiento, prescriptor y los documentos
+    /// que RaldaRix genera; por defecto el de <c>trabajo.json</c>) en el puerto dado (0: uno libre). Lo que
+    /// se sube se guarda también en <paramref name="resultsFolder"/>, si se da.
+    /// </summary>
+    public ClinicServer(string? job = null, int port = 0, string? resultsFolder = null)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        _job = job ?? File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "trabajo.json"));
+        _resultsFolder = resultsFolder;
+        if (port == 0)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+        }
         Origin = $"http://127.0.0.1:{port}";
         _listener.Prefixes.Add(Origin + "/");
         _listener.Start();
         _loop = Task.Run(Serve);
     }
 
-    /// <summary>El trabajo, con un documento «pdf» por cada PDF registrado.</summary>
-    public string JobJson(DateTimeOffset now) => $$"""
-        {
-          "version": 1,
-          "jobId": "{{JobId}}",
-          "expiresAt": "{{now.AddHours(1):O}}",
-          "requester": { "system": "Historia Clínica de Prueba", "user": "admision" },
-          "establishment": { "name": "Clínica San Martín", "ruc": "20123456789", "address": "Av. Arequipa 1234, Lima" },
-          "prescriber": { "fullName": "Rosa Quispe Huamán", "cmp": "012345", "specialty": "Medicina General" },
-          "documents": [{{string.Join(",", Pdfs.Select(p => $$"""
+    /// <summary>El enlace que abre el trabajo en RaldaRix.</summary>
+    public string Link => $"raldarix://firmar?v=1&origin={Uri.EscapeDataString(Origin)}&job={JobId}&token={LinkToken}";
+
+    /// <summary>El trabajo, con un documento «pdf» por cada PDF registrado antes de los del archivo.</summary>
+    public string JobJson(DateTimeOffset now)
+    {
+        var job = JsonNode.Parse(_job)!.AsObject();
+        var documents = new JsonArray([.. Pdfs.Select(p => JsonNode.Parse($$"""
             { "documentId": "{{p.Key}}", "type": "pdf", "kind": "documento", "title": "Informe {{p.Key}}",
               "pdf": { "url": "/files/{{p.Key}}.pdf", "sha256": "{{Convert.ToHexStringLower(SHA256.HashData(p.Value))}}" },
               "signature": { "page": 1, "rect": [300, 40, 560, 110] } }
-            """).Append(Prescription))}}],
-          "result": { "url": "/api/raldarix/jobs/{{JobId}}/result" },
-          "jobToken": "{{JobToken}}"
-        }
-        """;
-
-    /// <summary>Una receta que RaldaRix genera a partir de los datos del trabajo.</summary>
-    private const string Prescription = """
-        { "documentId": "rx-1", "type": "receta",
-          "patient": { "fullName": "Juan Pérez Mamani", "documentType": "DNI", "documentNumber": "45678912", "ageYears": 34, "sex": "M" },
-          "diagnosisCie10": "J06.9", "diagnosisText": "Infección aguda de las vías respiratorias superiores",
-          "items": [ { "dci": "Paracetamol", "concentration": "500 mg", "pharmaceuticalForm": "Tableta", "quantity": "15",
-                       "dose": "1 tableta", "frequency": "cada 8 horas", "duration": "5 días" } ],
-          "instructions": "Abundantes líquidos.", "place": "Lima" }
-        """;
+            """))]);
+        foreach (var d in job["documents"]?.AsArray().ToList() ?? []) documents.Add(d?.DeepClone());
+        job["version"] = 1;
+        job["jobId"] = JobId;
+        job["expiresAt"] = now.AddHours(1).ToString("O");
+        job["documents"] = documents;
+        job["result"] = new JsonObject { ["url"] = $"/api/raldarix/jobs/{JobId}/result" };
+        job["jobToken"] = JobToken;
+        return job.ToJsonString();
+    }
 
     private async Task Serve()
     {
@@ -97,6 +104,7 @@ internal sealed class ClinicServer : IDisposable
         {
             if (auth != "Bearer " + JobToken) { res.StatusCode = 401; return; }
             ReadMultipart(ctx.Request);
+            if (_resultsFolder is not null) SaveResults(_resultsFolder);
             res.StatusCode = 200;
         }
         else res.StatusCode = 404;
@@ -125,6 +133,15 @@ internal sealed class ClinicServer : IDisposable
             else UploadedFiles[name] = value;
             at = next;
         }
+    }
+
+    /// <summary>El manifiesto y los PDF firmados, en la carpeta de resultados.</summary>
+    private void SaveResults(string folder)
+    {
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "manifest.json"), UploadedManifest ?? "");
+        foreach (var (name, bytes) in UploadedFiles) File.WriteAllBytes(Path.Combine(folder, Path.GetFileName(name)), bytes);
+        Console.WriteLine($"Recibidos {UploadedFiles.Count} PDF firmados en {folder}");
     }
 
     private static int IndexOf(byte[] haystack, byte[] needle, int from)
