@@ -214,11 +214,9 @@ public static class ServerApp
         });
 
         // Lo que enlazan las páginas: su hoja de estilos, el filtro de la lista y el ícono.
-        var assembly = typeof(ServerApp).Assembly;
-        IResult Asset(string name, string type) => Results.Stream(assembly.GetManifestResourceStream(name)!, type);
-        app.MapGet(DirectoryPages.StylePath, () => Asset("directorio/directorio.css", "text/css; charset=utf-8"));
-        app.MapGet(DirectoryPages.ScriptPath, () => Asset("directorio/directorio.js", "text/javascript; charset=utf-8"));
-        app.MapGet("/_content/RaldaRix.Shared/brand/raldarix-icono.svg", () => Asset("brand/raldarix-icono.svg", "image/svg+xml"));
+        app.MapGet(DirectoryPages.StylePath, () => Embedded("directorio/directorio.css", "text/css; charset=utf-8"));
+        app.MapGet(DirectoryPages.ScriptPath, () => Embedded("directorio/directorio.js", "text/javascript; charset=utf-8"));
+        app.MapGet("/_content/RaldaRix.Shared/brand/raldarix-icono.svg", () => Embedded("brand/raldarix-icono.svg", "image/svg+xml"));
 
         app.MapGet(DirectoryPages.ListPath, (HttpRequest request) =>
         {
@@ -262,4 +260,8 @@ public static class ServerApp
         public const string Admin = "/api/admin/directorio";
         public const string Own = "/api/directorio/mio";
     }
+
+    /// <summary>Un archivo que el servidor lleva dentro (páginas, guiones, estilos, el ícono).</summary>
+    internal static IResult Embedded(string name, string type)
+        => Results.Stream(typeof(ServerApp).Assembly.GetManifestResourceStream(name)!, type);
 }

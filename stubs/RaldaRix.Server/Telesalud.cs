@@ -40,9 +40,7 @@ public static class Telesalud
         state.Quota = new MemoryCallQuota(new LicensedPlans(data), state.Clock);
         app.MapHub<TelesaludHub>(HubPath);
 
-        var assembly = typeof(Telesalud).Assembly;
-        IResult Resource(string name, string type) => Results.Stream(
-            assembly.GetManifestResourceStream("telesalud/" + name)!, type);
+        IResult Resource(string name, string type) => ServerApp.Embedded("telesalud/" + name, type);
 
         // La página del paciente: la sala la lee ella misma de la dirección.
         app.MapGet("/t/{roomId}", (string roomId) => RoomIds.IsValidRoomId(roomId)
