@@ -716,6 +716,18 @@ public class DictationPanel : ComponentBase, IAsyncDisposable
     private async Task OnPhoto(InputFileChangeEventArgs e)
     {
         if (!DictOk) { Renewal.RequestOpen(); return; }
+        // La foto se lee antes de cambiar la vista: al redibujarse, el InputFile de la elección ya no está.
+        using var ms = new MemoryStream();
+        try
+        {
+            await using var stream = e.File.OpenReadStream(maxAllowedSize: 15 * 1024 * 1024);
+            await stream.CopyToAsync(ms);
+        }
+        catch (Exception ex)
+        {
+            _error = "No se pudo leer la imagen: " + ex.Message;
+            return;
+        }
         _started = true;
         _mode = "foto";
         _error = null;
@@ -734,9 +746,6 @@ public class DictationPanel : ComponentBase, IAsyncDisposable
         StateHasChanged();
         try
         {
-            await using var stream = e.File.OpenReadStream(maxAllowedSize: 15 * 1024 * 1024);
-            using var ms = new MemoryStream();
-            await stream.CopyToAsync(ms);
             var read = await Assist.Ai.ReadImageAsync(ms.ToArray());
             _text = (_text.Length > 0 ? _text + "\n" : "") + read;
             await ParseNow();
