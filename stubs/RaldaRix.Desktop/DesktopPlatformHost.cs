@@ -62,7 +62,7 @@ public sealed class DesktopPlatformHost(IConfiguration configuration, LanDownloa
     /// <summary>El archivo para otro programa (la cita del calendario) queda con los documentos.</summary>
     public Task<string> SaveHandoverFileAsync(string fileName, byte[] bytes) => SaveOutputAsync(fileName, bytes);
 
-    /// <summary>Las páginas del PDF como PNG, dibujadas con PDFium, como las dibuja la app de Windows.</summary>
+    /// <summary>Las páginas del PDF como PNG, dibujadas con PDFium con sus anotaciones y campos (el sello de la firma), como las dibuja la app de Windows.</summary>
     public async Task<IReadOnlyList<byte[]>> RenderPdfPagesAsync(string path, int maxPages, int widthPx)
     {
         var pdf = await File.ReadAllBytesAsync(path);
@@ -70,7 +70,7 @@ public sealed class DesktopPlatformHost(IConfiguration configuration, LanDownloa
         return Enumerable.Range(0, count).Select(page =>
         {
             using var png = new MemoryStream();
-            Conversion.SavePng(png, pdf, page, options: new RenderOptions { Width = widthPx, WithAspectRatio = true });
+            Conversion.SavePng(png, pdf, page, options: new RenderOptions { Width = widthPx, WithAspectRatio = true, WithAnnotations = true, WithFormFill = true });
             return png.ToArray();
         }).ToList();
     }
