@@ -89,6 +89,30 @@ public sealed class RecetaTests : UiContext
     }
 
     [Fact]
+    public void Without_a_city_in_the_profile_the_date_line_starts_with_the_date()
+    {
+        var profiles = Services.GetRequiredService<ProfileStore>();
+        var profile = profiles.Current;
+        profile.City = "";                          // el paso del consultorio, omitido
+        profiles.Save(profile);
+        OneMedicine();
+        var form = Services.GetRequiredService<DraftStore>().Rx;
+        (form.Patient, form.Doc, form.Question) = ("Lucía Mamani Condori", "45678912", 8);    // la revisión
+        var cut = Render<Receta>();
+
+        Click(cut, "Emitir receta");
+        Click(cut, "Sin certificado");
+
+        cut.WaitForAssertion(() => Assert.Single(Directory.GetFiles(Host.DataDirectory, "Receta_45678912_*.pdf")),
+            TimeSpan.FromSeconds(30));
+        using var pdf = PdfDocument.Open(Directory.GetFiles(Host.DataDirectory, "Receta_45678912_*.pdf")[0]);
+        var text = string.Concat(pdf.GetPages().Select(page => page.Text)).Replace(" ", "");
+        var today = DateTime.Today.ToString("dd/MM/yyyy");
+        Assert.Contains(today + "·Válidahasta", text);
+        Assert.DoesNotContain("," + today, text);
+    }
+
+    [Fact]
     public void An_empty_patient_name_is_refused()
     {
         OneMedicine();

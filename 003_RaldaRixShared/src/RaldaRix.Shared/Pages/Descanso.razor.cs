@@ -331,7 +331,7 @@ public class Descanso : ComponentBase, IDisposable
         VerificationId = id,
         Prescriber = p.ToPrescriber(),
         Establishment = p.ToEstablishment(),
-        Place = p.City,
+        Place = string.IsNullOrWhiteSpace(p.City) ? null : p.City,
         Patient = new Patient(F.Patient.Trim().ToUpperInvariant(), DocLabel, F.Doc.Trim(), F.Age,
             string.IsNullOrWhiteSpace(F.Sex) ? null : F.Sex, null),
         From = F.From,

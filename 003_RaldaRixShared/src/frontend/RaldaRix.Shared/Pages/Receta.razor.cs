@@ -262,7 +262,7 @@ public partial class Receta : ComponentBase, IDisposable
             VerificationId = id,
             Prescriber = p.ToPrescriber(),
             Establishment = p.ToEstablishment(),
-            Place = p.City,
+            Place = string.IsNullOrWhiteSpace(p.City) ? null : p.City,
         };
         rx.Patient = new Patient(
             F.Patient.Trim().ToUpperInvariant(),
