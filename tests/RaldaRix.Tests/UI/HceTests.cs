@@ -20,7 +20,7 @@ public sealed class HceTests : UiContext
         Services.AddSingleton(new VerificationRegistry(register.Registry, Host));
         using var ehr = new ClinicServer();
         ehr.Pdfs["inf-1"] = TestSigner.CreatePdf(1);
-        AcceptedDoctorProfile();
+        AcceptedDoctorProfile(acceptTerms: false);
         var profiles = Services.GetRequiredService<ProfileStore>();
         var profile = profiles.Current;
         profile.ConnectedSystems = [ConnectedSystems.Normalize(ehr.Origin)];   // «Prueba local»
@@ -33,7 +33,9 @@ public sealed class HceTests : UiContext
         Services.GetRequiredService<IIncomingLinkService>().Deliver(ehr.Link);
 
         var cut = Render<RaldaRix.Shared.Pages.Hce>();
-        cut.WaitForAssertion(() => Assert.Contains("Firmar 2", cut.Markup), TimeSpan.FromSeconds(30));
+        cut.WaitForAssertion(() => Assert.Contains("Función en pausa", cut.Markup), TimeSpan.FromSeconds(30));
+        await cut.InvokeAsync(Services.GetRequiredService<RenewalService>().Accept);    // «Acepto» los términos del mes
+        cut.WaitForAssertion(() => Assert.DoesNotContain("Función en pausa", cut.Markup));
         await cut.InvokeAsync(() => cut.FindAll("button").First(b => b.TextContent.Contains("Firmar 2")).Click());
         cut.WaitForAssertion(() => Assert.Contains("Se devolvieron a", cut.Markup), TimeSpan.FromSeconds(60));
 

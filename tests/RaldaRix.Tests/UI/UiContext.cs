@@ -36,10 +36,10 @@ public abstract class UiContext : BunitContext
         return clinic;
     }
 
-    /// <summary>La renovación aceptada y el perfil de una médica con su CMP y su consultorio.</summary>
-    protected void AcceptedDoctorProfile()
+    /// <summary>La renovación aceptada (salvo que se pida lo contrario) y el perfil de una médica con su CMP y su consultorio.</summary>
+    protected void AcceptedDoctorProfile(bool acceptTerms = true)
     {
-        Services.GetRequiredService<RenewalService>().Accept();
+        if (acceptTerms) Services.GetRequiredService<RenewalService>().Accept();
         var profiles = Services.GetRequiredService<ProfileStore>();
         var p = profiles.Current;
         p.DoctorName = "Rosa Quispe Huamán";

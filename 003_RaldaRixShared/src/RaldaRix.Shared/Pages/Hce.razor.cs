@@ -571,6 +571,7 @@ public class Hce : ComponentBase, IDisposable
         // El primer pedido que llega se abre solo: el doctor ya pidió firmar allá.
         Flow.Changed += OnFlowChanged;
         Session.Changed += Refresh;
+        Renewal.Changed += Refresh;
         Links.Received += OnLink;
         await AutoStartAsync();
     }
@@ -666,6 +667,7 @@ public class Hce : ComponentBase, IDisposable
     {
         Flow.Changed -= OnFlowChanged;
         Session.Changed -= Refresh;
+        Renewal.Changed -= Refresh;
         Links.Received -= OnLink;
     }
 }
