@@ -36,6 +36,11 @@ public sealed class DnieTests : UiContext
     [Fact]
     public void The_chip_opens_the_signature_with_can_and_pin_and_the_prescription_signs_with_it()
     {
+        var nav = Services.GetRequiredService<NavigationManager>();
+        nav.NavigateTo("mi-firma?volver=/hce");    // «Abrir mi firma» desde un pedido de firma
+        var firma = Render<MiFirma>();
+        Click(firma, "RENIEC");
+        nav.NavigateTo(firma.Find("a.key-option").GetAttribute("href")!);    // «Directo al chip»
         var cut = Render<Dnie>();
 
         Click(cut, "Leer el DNIe");
@@ -50,6 +55,8 @@ public sealed class DnieTests : UiContext
         var session = Services.GetRequiredService<SigningSession>();
         cut.WaitForAssertion(() => Assert.True(session.IsOpen), TimeSpan.FromSeconds(30));
         Assert.Equal("DNIe (chip, experimental)", session.Source);
+        cut.WaitForAssertion(() => Assert.EndsWith("mi-firma?volver=%2Fhce", nav.Uri));
+        Assert.Equal("hce", Render<MiFirma>().FindAll("a").First(a => a.TextContent.Contains("Ir a firmar")).GetAttribute("href"));
 
         var rx = Services.GetRequiredService<DraftStore>().Rx;
         rx.Patient = "Lucía Mamani Condori";

@@ -21,6 +21,8 @@ public sealed class Dnie : ComponentBase, IDisposable
     [Inject] private SigningSession Session { get; set; } = default!;
     [Inject] private ProfileStore Profiles { get; set; } = default!;
     [Inject] private NavigationManager Nav { get; set; } = default!;
+    /// <summary>La página a la que «Mi firma» vuelve después (la trae y la revisa «Mi firma»).</summary>
+    [SupplyParameterFromQuery(Name = "volver")] public string? Return { get; set; }
 
     private CancellationTokenSource? _cts;
     private bool _waiting;
@@ -86,7 +88,7 @@ public sealed class Dnie : ComponentBase, IDisposable
                 _card = _channel = null;   // la tarjeta es ahora de la llave
                 Session.OpenDnie(key, TimeSpan.FromMinutes(Profiles.Current.SessionMinutes));
             }))
-            Nav.NavigateTo("mi-firma");
+            Nav.NavigateTo(Return is null ? "mi-firma" : "mi-firma?volver=" + Uri.EscapeDataString(Return));
     }
 
     /// <summary>Un paso con la tarjeta; su error queda a la vista.</summary>

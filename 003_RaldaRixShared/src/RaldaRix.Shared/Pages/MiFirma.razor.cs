@@ -800,12 +800,12 @@ public class MiFirma : ComponentBase, IDisposable
         b.CloseRegion();
     }
 
-    private static void AddChipLink(RenderTreeBuilder b, int seq, string title, string hint)
+    private void AddChipLink(RenderTreeBuilder b, int seq, string title, string hint)
     {
         b.OpenRegion(seq);
         b.OpenElement(0, "a");
         b.AddAttribute(1, "class", "key-option");
-        b.AddAttribute(2, "href", "dnie");
+        b.AddAttribute(2, "href", _back is null ? "dnie" : "dnie?volver=" + Uri.EscapeDataString("/" + _back));
         b.AddAttribute(3, "style", "text-decoration:none");
         b.AddAttribute(4, Scope);
         b.OpenElement(5, "span");
