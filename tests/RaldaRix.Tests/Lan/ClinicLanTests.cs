@@ -2,7 +2,6 @@ using System.Net;
 using System.Security.Cryptography;
 using Microsoft.Extensions.Time.Testing;
 using RaldaRix.Core.Admin;
-using RaldaRix.Core.Billing;
 using RaldaRix.Core.Hce;
 using RaldaRix.Lan;
 using RaldaRix.Shared.Services;
@@ -31,7 +30,7 @@ public sealed class ClinicLanTests : IAsyncDisposable
         await flags.InitializeAsync();
         var clock = new FakeTimeProvider(new DateTimeOffset(2026, 6, 15, 14, 0, 0, TimeSpan.Zero));
         var lan = new ClinicLan(_host, new ClinicRecord(_host, clock), new ProfileStore(_host), new ClinicalAssist(_host),
-            new PlanService(new UnpaidBilling(), _host, clock, flags), TimeProvider.System, _protector,
+            new PlanService(new PlanTests.UnpaidBilling(), _host, clock, flags), TimeProvider.System, _protector,
             new LanServiceOptions { WebRoot = _host.DataDirectory, LoopbackOnly = true, Port = 0 });
         _lans.Add(lan);
         return lan;
@@ -95,16 +94,6 @@ public sealed class ClinicLanTests : IAsyncDisposable
         error = await Assert.ThrowsAsync<ClinicException>(() => unpaid.StartAsync(Admin));
         Assert.Equal(PlanService.ProNotice, error.Message);
         Assert.False(unpaid.Status.Running);
-    }
-
-    /// <summary>El servidor de planes de prueba: la lista de siempre, ninguna licencia.</summary>
-    private sealed class UnpaidBilling : IBillingSource
-    {
-        public Task<BillingConfig?> GetAsync(CancellationToken ct = default) => Task.FromResult<BillingConfig?>(BillingConfig.Defaults);
-        public Task<BillingConfig?> SaveAsync(BillingConfig config, AdminLogin login, CancellationToken ct = default) => Task.FromResult<BillingConfig?>(null);
-        public Task<IssueResult> IssueAsync(IssueRequest request, AdminLogin login, CancellationToken ct = default) => Task.FromResult(new IssueResult(null, "no"));
-        public Task<bool> AnnounceAsync(string subject, string code, CancellationToken ct = default) => Task.FromResult(false);
-        public Task<IssuedList?> ListIssuedAsync(AdminLogin login, CancellationToken ct = default) => Task.FromResult<IssuedList?>(null);
     }
 
     /// <summary>Las funciones del servidor: los planes a la venta o no.</summary>

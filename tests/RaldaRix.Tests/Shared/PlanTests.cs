@@ -14,7 +14,7 @@ public sealed class PlanTests : IDisposable
     public void Dispose() => _host.Dispose();
 
     /// <summary>El servidor de planes de prueba: responde la lista de siempre y no emite nada.</summary>
-    private sealed class UnpaidBilling : IBillingSource
+    internal sealed class UnpaidBilling : IBillingSource
     {
         public Task<BillingConfig?> GetAsync(CancellationToken ct = default) => Task.FromResult<BillingConfig?>(BillingConfig.Defaults);
         public Task<BillingConfig?> SaveAsync(BillingConfig config, AdminLogin login, CancellationToken ct = default) => Task.FromResult<BillingConfig?>(null);
