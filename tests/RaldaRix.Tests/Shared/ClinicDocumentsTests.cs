@@ -70,6 +70,28 @@ public sealed class ClinicDocumentsTests : ClinicTestBase
     }
 
     [Fact]
+    public async Task A_clinic_without_a_city_dates_its_documents_in_the_profile_city()
+    {
+        var store = _record.Store;
+        await store.SaveSettingsAsync(ClinicActor.Setup, new ClinicSettings { Name = "Consultorio San Martín", City = "" });
+        new ProfileStore(_host).Save(new Profile { City = "Huancayo" });
+        await SignInDoctorAsync();
+        var patient = await SavePatientAsync();
+        var e = await store.OpenEncounterAsync(_clinic.Actor, patient.Id, EncounterKind.Consulta);
+        e = await store.SaveEncounterAsync(_clinic.Actor, e with
+        {
+            Prescription = [new PrescriptionItem("Amoxicilina", "500 mg", "Cápsula", "21 cápsulas", "1 cápsula", "Cada 8 horas", "7 días", "Vía oral")],
+            Leave = new LeaveIndication(DateOnly.FromDateTime(DateTime.Today), DateOnly.FromDateTime(DateTime.Today.AddDays(2))),
+        });
+
+        var rx = (await _docs.EmitAsync(patient, e, prescription: true, sign: false)).Document;
+        var leave = (await _docs.EmitAsync(patient, e, prescription: false, sign: false)).Document;
+
+        Assert.Contains("Huancayo," + DateTime.Today.ToString("dd/MM/yyyy"), PdfText.Read((await store.ReadDocumentAsync(_clinic.Actor, rx.Id))!).Text);
+        Assert.Contains("Huancayo," + DateTime.Today.Day.ToString("00") + "de", PdfText.Read((await store.ReadDocumentAsync(_clinic.Actor, leave.Id))!).Text);
+    }
+
+    [Fact]
     public async Task An_incomplete_medicine_or_an_empty_prescription_stops_the_emission()
     {
         var e = new Encounter

@@ -44,6 +44,13 @@ public sealed class ClinicDocuments(
             ? new Establishment(s.Name, s.Ruc, s.Renipress, s.Address, s.Phone)
             : profiles.Current.ToEstablishment();
 
+    /// <summary>
+    /// Lugar del documento: la ciudad de la clínica; si no tiene, la del perfil
+    /// local; ninguno si ambas están vacías.
+    /// </summary>
+    private string? City => clinic.Settings.City is { Length: > 0 } c ? c
+        : profiles.Current.City is { Length: > 0 } p ? p : null;
+
     // ---------------- Construcción ----------------
 
     /// <summary>
@@ -64,7 +71,7 @@ public sealed class ClinicDocuments(
             Items = [.. e.Prescription],
             Instructions = e.PrescriptionNotes ?? e.Treatment,
             Attention = e.Kind == EncounterKind.Teleconsulta ? AttentionMode.Teleconsulta : null,
-            Place = clinic.Settings.City ?? profiles.Current.City,
+            Place = City,
         };
     }
 
@@ -88,7 +95,7 @@ public sealed class ClinicDocuments(
             DiagnosisText = dx?.Text,
             Observations = lv.Observations,
             Attention = e.Kind == EncounterKind.Teleconsulta ? AttentionMode.Teleconsulta : null,
-            Place = clinic.Settings.City ?? profiles.Current.City,
+            Place = City,
         };
     }
 
@@ -314,7 +321,7 @@ public sealed class ClinicDocuments(
             Patient = patient,
             Encounter = e,
             Professional = PrescriberFor(owner ?? clinic.User),
-            Place = clinic.Settings.City ?? profiles.Current.City,
+            Place = City,
             Design = await profiles.CurrentPdfDesignAsync(),
             PrintedBy = actor.DisplayName,
             PrintedAt = DateTime.Now,
