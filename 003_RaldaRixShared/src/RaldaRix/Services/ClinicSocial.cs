@@ -95,8 +95,7 @@ public sealed class ClinicTeleconsult : IDisposable
             var prescriber = _docs.PrescriberFor(user);
             var place = _docs.EstablishmentFor(_clinic.Settings);
             var office = string.Join(", ", new[] { place.Name, place.Address }.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s.Trim()));
-            var city = _clinic.Settings.City is { Length: > 0 } c ? c : _profiles.Current.City;
-            _next = new Session(encounterId, patientId, actor, store, p.DocumentType, p.DocumentNumber, prescriber, place, city.Length > 0 ? city : null);
+            _next = new Session(encounterId, patientId, actor, store, p.DocumentType, p.DocumentNumber, prescriber, place, _docs.PlaceFor(_clinic.Settings));
             var name = string.Join(' ', new[] { p.FirstNames, p.LastName1, p.LastName2 }.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s.Trim()));
             LinkPhone = PhoneNumbers.Normalize(p.Phone).E164;
             LinkPatientName = name;

@@ -45,11 +45,11 @@ public sealed class ClinicDocuments(
             : profiles.Current.ToEstablishment();
 
     /// <summary>
-    /// Lugar del documento: la ciudad de la clínica; si no tiene, la del perfil
-    /// local; ninguno si ambas están vacías.
+    /// Lugar de los documentos: la ciudad de la clínica; si no tiene, la del
+    /// perfil local; ninguno si ambas están vacías.
     /// </summary>
-    private string? City => clinic.Settings.City is { Length: > 0 } c ? c
-        : profiles.Current.City is { Length: > 0 } p ? p : null;
+    public string? PlaceFor(ClinicSettings s)
+        => s.City is { Length: > 0 } c ? c : profiles.Current.City is { Length: > 0 } p ? p : null;
 
     // ---------------- Construcción ----------------
 
@@ -71,7 +71,7 @@ public sealed class ClinicDocuments(
             Items = [.. e.Prescription],
             Instructions = e.PrescriptionNotes ?? e.Treatment,
             Attention = e.Kind == EncounterKind.Teleconsulta ? AttentionMode.Teleconsulta : null,
-            Place = City,
+            Place = PlaceFor(clinic.Settings),
         };
     }
 
@@ -95,7 +95,7 @@ public sealed class ClinicDocuments(
             DiagnosisText = dx?.Text,
             Observations = lv.Observations,
             Attention = e.Kind == EncounterKind.Teleconsulta ? AttentionMode.Teleconsulta : null,
-            Place = City,
+            Place = PlaceFor(clinic.Settings),
         };
     }
 
@@ -321,7 +321,7 @@ public sealed class ClinicDocuments(
             Patient = patient,
             Encounter = e,
             Professional = PrescriberFor(owner ?? clinic.User),
-            Place = City,
+            Place = PlaceFor(clinic.Settings),
             Design = await profiles.CurrentPdfDesignAsync(),
             PrintedBy = actor.DisplayName,
             PrintedAt = DateTime.Now,
