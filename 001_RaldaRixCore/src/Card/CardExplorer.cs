@@ -278,7 +278,7 @@ public static class CardExplorer
     {
         foreach (var entrada in Children(aodf))
         {
-            var (common, specific, _) = Split(entrada);
+            var (common, _, specific) = Split(entrada);
             var etiqueta = Utf8(common) ?? "PIN";
             if (specific.Count == 0) { yield return new CardPin(etiqueta, null) { AuthId = Octets(common) }; continue; }
             var enteros = specific.Where(x => x.Is(UniversalTagNumber.Integer)).Select(x => UInt(x.Content)).ToList();
