@@ -344,7 +344,7 @@ public sealed partial class DictationParser
     private static partial Regex ConcRx();
     [GeneratedRegex(@"^(?:de |en |a )?(\d+(?:\.\d+)?)\b(?! (?:veces|vez|horas?|h|dias?|semanas?|meses?)\b)")]
     private static partial Regex BareConcRx();
-    [GeneratedRegex(@"cada (\d+(?:\.\d+)?)\b(?: (horas?|h|hrs|hs)\b)?(?! (?:dias?|semanas?))")]
+    [GeneratedRegex(@"cada (\d+(?:\.\d+)?)\b(?: (horas?|h|hrs|hs)\b)?(?! (?:dias?|semanas?|mes|meses))")]
     private static partial Regex EveryHoursRx();
     [GeneratedRegex(@"(\d+) (?:veces|vez) (?:al|por|cada|en el) dia|(\d+) (?:veces|vez) diari")]
     private static partial Regex TimesPerDayRx();
