@@ -101,6 +101,7 @@ public class AgendaTests
         Assert.Equal(new ConsentReply(false, false), ConsentReply.Parse("acepto 123456", "123456"));
         Assert.Null(ConsentReply.Parse("ACEPTO 654321 3 4", "123456"));
         Assert.Null(ConsentReply.Parse("123456 3 4", "123456"));
+        Assert.Null(ConsentReply.Parse("No, no acepto 123456", "123456"));
     }
 
     [Fact]

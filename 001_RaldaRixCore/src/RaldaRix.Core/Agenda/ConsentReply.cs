@@ -27,6 +27,7 @@ public sealed record ConsentReply(bool Reminders, bool Documents)
         if (yes < 0) return null;
         var at = words.FindIndex(yes + 1, w => w == code.Trim());
         if (at < 0) return null;
+        if (Enumerable.Range(1, at - 1).Any(i => words[i] is "ACEPTO" or "SI" && words[i - 1] is "NO" or "NUNCA")) return null;
         var options = words.Skip(at + 1).ToList();
         return new ConsentReply(options.Contains(RemindersOption), options.Contains(DocumentsOption));
     }
