@@ -129,6 +129,10 @@ public sealed class ClinicStoreTests : IDisposable
 
         var log = await store.GetAccessLogAsync(ana, new AccessLogFilter(Kind: AccessKind.LoginFailed));
         Assert.Equal(5, log.Count);
+
+        // Desde otro equipo de la red, los PIN errados también bloquean.
+        for (var i = 0; i < 4; i++) Assert.Null(await store.SignInFromStationAsync(desk.Id, "0000", "Recepción"));
+        Assert.Equal(ClinicError.Locked, (await Assert.ThrowsAsync<ClinicException>(() => store.SignInFromStationAsync(desk.Id, "0000", "Recepción"))).Error);
     }
 
     [Fact]

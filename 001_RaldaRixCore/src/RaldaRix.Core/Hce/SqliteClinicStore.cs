@@ -381,10 +381,12 @@ public sealed class SqliteClinicStore : IClinicStore, IAsyncDisposable
         {
             if (!_users.TryGetValue(userId ?? "", out var user) || !user.Active) return null;
 
-            using var query = Query("SELECT pin_hash, locked_until FROM users WHERE id=$id", ("$id", user.Id));
+            using var query = Query("SELECT pin_hash, failures, locked_until, lock_streak FROM users WHERE id=$id", ("$id", user.Id));
             query.Read();
             var hash = query.IsDBNull(0) ? null : query.GetString(0);
-            DateTime? until = query.IsDBNull(1) ? null : ParseTime(query.GetString(1));
+            var failures = query.GetInt32(1);
+            DateTime? until = query.IsDBNull(2) ? null : ParseTime(query.GetString(2));
+            var steps = query.GetInt32(3);
             query.Close();
 
             if (hash is null)
@@ -402,10 +404,24 @@ public sealed class SqliteClinicStore : IClinicStore, IAsyncDisposable
 
             if (pin is not { Length: > 0 } || !VerifyPin(pin, hash))
             {
-                Append(ClinicActor.Of(user), AccessKind.LoginFailed, null, null, "PIN incorrecto · desde otro equipo de la red local: " + lugar);
+                failures++;
+                var locks = failures >= MaxFailures;
+                var minutes = LockMinutes[Math.Min(steps, LockMinutes.Length - 1)];
+                var span = minutes == 1 ? "1 minuto" : $"{minutes} minutos";
+                Exec("UPDATE users SET failures=$f, locked_until=$l, lock_streak=$s WHERE id=$id",
+                    ("$id", user.Id), ("$f", locks ? 0 : failures),
+                    ("$l", locks ? Iso(now.AddMinutes(minutes)) : null), ("$s", locks ? steps + 1 : steps));
+                Append(ClinicActor.Of(user), AccessKind.LoginFailed, null, null,
+                    (locks ? $"PIN incorrecto · bloqueado {span}" : "PIN incorrecto") + " · desde otro equipo de la red local: " + lugar);
+                if (locks)
+                    throw new ClinicException(
+                        minutes == 1 ? "Demasiados intentos. Espere un minuto." : $"Demasiados intentos. Espere {span}.",
+                        ClinicError.Locked);
                 return null;
             }
 
+            if (failures > 0 || until is not null || steps > 0)
+                Exec("UPDATE users SET failures=0, locked_until=NULL, lock_streak=0 WHERE id=$id", ("$id", user.Id));
             Append(ClinicActor.Of(user), AccessKind.Login, null, null, "Desde otro equipo de la red local: " + lugar);
             return user;
         });
