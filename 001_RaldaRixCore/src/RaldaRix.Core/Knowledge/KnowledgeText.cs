@@ -288,6 +288,6 @@ public static partial class KnowledgeText
     [GeneratedRegex(@"[ \t\u00A0]+")] private static partial Regex Spaces();
     // Tramos de administración —lo que el asistente nunca puede invitar a hacer—: cantidades
     // con unidad, intervalos (“cada 8 horas”, “c/8 h”) y “mg/kg”.
-    [GeneratedRegex(@"\b\d+(?:[.,]\d+)?\s*(?:mg|mcg|µg|ug|g|gr|ml|cc|ui|u\.i\.|meq|gotas?|tabletas?|comprimidos?|c[aá]psulas?|ampollas?)\b(?:\s*/\s*(?:kg|d[ií]a|dosis|ml|h))*|\bcada\s+\d+\s*(?:h|hs|horas?)\b|\b[cq]\s*/\s*\d+\s*h\b|\bmg\s*/\s*kg\b", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\b\d+(?:[.,]\d+)?\s*(?:mg|mcg|µg|ug|g|gr|ml|cc|ui|u\.i\.|meq|gotas?|tabletas?|comprimidos?|c[aá]psulas?|ampollas?)(?!\w)(?:\s*/\s*(?:kg|d[ií]a|dosis|ml|h))*|\bcada\s+\d+\s*(?:h|hs|horas?)\b|\b[cq]\s*/\s*\d+\s*h\b|\bmg\s*/\s*kg\b", RegexOptions.IgnoreCase)]
     private static partial Regex Dose();
 }
