@@ -150,10 +150,17 @@ public sealed class PdfVerifier
             if (Rfc3161TimestampToken.TryDecode(attr.Values[0].RawData,
                     out Rfc3161TimestampToken? token, out _))
             {
-                signedTime = token.TokenInfo.Timestamp.LocalDateTime;
-                if (!token.VerifySignatureForSignerInfo(signer, out _))
+                if (token.VerifySignatureForSignerInfo(signer, out X509Certificate2? tsaCert)
+                    && tsaCert != null
+                    && CheckChain(tsaCert,
+                        token.AsSignedCms().Certificates.Cast<X509Certificate2>().ToList(),
+                        token.TokenInfo.Timestamp.LocalDateTime).Provider != null)
                 {
-                    observations.Add("El sello de tiempo no corresponde a esta firma.");
+                    signedTime = token.TokenInfo.Timestamp.LocalDateTime;
+                }
+                else
+                {
+                    observations.Add("El sello de tiempo no corresponde a esta firma o su emisor no es de confianza.");
                 }
             }
             else
@@ -281,6 +288,8 @@ public sealed class PdfVerifier
         }
 
         // El "Proveedor de confianza" del reporte indica la entidad acreditadora de la cadena.
-        return (ok || provider != null ? provider : null, observations);
+        return (ok || (provider != null && chain.ChainStatus.All(s => s.Status is
+            X509ChainStatusFlags.UntrustedRoot or X509ChainStatusFlags.PartialChain))
+            ? provider : null, observations);
     }
 }
