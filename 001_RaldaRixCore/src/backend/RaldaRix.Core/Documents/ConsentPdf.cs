@@ -102,7 +102,7 @@ public static class ConsentPdf
     /// <summary>The 16-hex identifier in two groups of eight. An id that is not sixteen long is shown as it is.</summary>
     public static string Number(string id)
     {
-        string n = id.Trim().ToUpperInvariant();
+        string n = (id ?? "").Trim().ToUpperInvariant();
         return n.Length == 16 ? n[..8] + "-" + n[8..] : n;
     }
 
