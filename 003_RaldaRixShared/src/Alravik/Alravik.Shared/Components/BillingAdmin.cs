@@ -650,6 +650,7 @@ public class BillingAdmin : ComponentBase, IDisposable
     private void ToggleRevoked(string reference)
     {
         if (!_revoked.Remove(reference)) _revoked.Add(reference);
+        Recalculate();
         _saved = null; // lo que queda anulado se guarda con el botón de arriba
     }
 
