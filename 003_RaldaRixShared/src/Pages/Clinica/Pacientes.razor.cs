@@ -157,8 +157,11 @@ public class Pacientes : ComponentBase, IDisposable
         try { await Task.Delay(120, cts.Token); }
         catch (TaskCanceledException) { return; }
         var sw = Stopwatch.StartNew();
-        try { _hits = await Clinic.Store.SearchPatientsAsync(Clinic.Actor, _q, 40); }
-        catch (ClinicException) { _hits = Array.Empty<PatientSummary>(); }
+        IReadOnlyList<PatientSummary> hits;
+        try { hits = await Clinic.Store.SearchPatientsAsync(Clinic.Actor, _q, 40); }
+        catch (ClinicException) { hits = Array.Empty<PatientSummary>(); }
+        if (cts.IsCancellationRequested) return;
+        _hits = hits;
         _ms = sw.ElapsedMilliseconds;
     }
 

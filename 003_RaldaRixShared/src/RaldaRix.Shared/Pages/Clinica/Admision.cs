@@ -543,7 +543,9 @@ public class Admision : ComponentBase, IDisposable
         if (_q.Length == 0) { _hits = []; _searched = false; return; }
         try
         {
-            _hits = await Clinic.Store.SearchPatientsAsync(Clinic.Actor, _q);
+            var hits = await Clinic.Store.SearchPatientsAsync(Clinic.Actor, _q);
+            if (cts.IsCancellationRequested) return;
+            _hits = hits;
             _sel = 0;
             _searched = true;
         }

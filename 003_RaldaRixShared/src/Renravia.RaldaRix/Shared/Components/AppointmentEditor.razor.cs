@@ -619,7 +619,9 @@ public class AppointmentEditor : ComponentBase
 
         try
         {
-            _hits = await Hce.Store.SearchPatientsAsync(Hce.Actor, _q, 6, default);
+            var hits = await Hce.Store.SearchPatientsAsync(Hce.Actor, _q, 6, default);
+            if (cts.IsCancellationRequested) return;
+            _hits = hits;
         }
         catch (ClinicException)
         {
