@@ -668,6 +668,10 @@ public class ClinicDoki : ComponentBase, IAsyncDisposable
         {
             _q = question;
         }
+        if (_ready is null)
+        {
+            await CheckAsync(refresh: true);
+        }
     }
 
     private void Cancel() => _cts?.Cancel();
