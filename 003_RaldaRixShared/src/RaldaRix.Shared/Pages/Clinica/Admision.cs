@@ -690,7 +690,7 @@ public class Admision : ComponentBase, IDisposable
 
     private async Task Queue(bool attendNow = false, bool quick = false)
     {
-        if (_patient is null) return;
+        if (_patient is null || _busy) return;
         _busy = true;
         _error = null;
         try
