@@ -196,10 +196,15 @@ public partial class Atencion : ComponentBase, IDisposable
     private async Task PrintSheet()
     {
         if (_e is null || _p is null) { return; }
+        _error = null;
         _busy = true;
         try
         {
-            await SaveNow();
+            if (!await SaveNow())
+            {
+                _error ??= "Se están guardando los cambios. Pulse otra vez en un momento.";
+                return;
+            }
             var (doc, path) = await Docs.SaveSheetAsync(_p, _bg, _e);
             _docs = new[] { doc }.Concat(_docs).ToArray();
             if (path is not null) { await Host.OpenFileAsync(path); }
