@@ -22,6 +22,11 @@ public static class ClinicRecordMove
             || File.Exists(Path.Combine(target, DatabaseFile)))
             return false;
 
+        if (Directory.EnumerateFileSystemEntries(source).FirstOrDefault(e =>
+                Directory.Exists(Path.Combine(target, Path.GetFileName(e)))
+                || (Directory.Exists(e) && File.Exists(Path.Combine(target, Path.GetFileName(e))))) is { } taken)
+            throw new IOException($"la carpeta nueva ya tiene «{Path.GetFileName(taken)}»");
+
         Directory.CreateDirectory(target);
         foreach (var entry in Directory.EnumerateFileSystemEntries(source))
         {
