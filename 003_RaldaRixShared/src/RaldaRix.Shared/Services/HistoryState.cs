@@ -32,6 +32,7 @@ public sealed record HistoryItem
         HistoryDocKind.Descanso => "Descanso médico",
         HistoryDocKind.Teleconsulta => "Teleconsulta",
         HistoryDocKind.Consentimiento => "Consentimiento",
+        HistoryDocKind.Odontograma => "Odontograma",
         _ => "PDF firmado",
     };
     public string Icon => Kind switch
