@@ -62,8 +62,16 @@ public sealed class TeleconsultRecorder(TelehealthCall call, IHistoryStore histo
             var since = call.InCallSinceUtc ?? consent.ReceivedAtUtc;
             var minutes = Math.Max(0, (int)Math.Round((ended - since).TotalMinutes));
             var received = call.Files.Where(f => f.FromPatient && f.Bytes is not null).ToList();
-            foreach (var f in received) await File.WriteAllBytesAsync(Path.Combine(dir, Path.GetFileName(f.Name)), f.Bytes!);
             var consentFile = "consentimiento.json";
+            var stored = new List<string>();
+            var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { consentFile, SummaryFile };
+            foreach (var f in received)
+            {
+                var name = Path.GetFileName(f.Name);
+                for (var n = 1; !taken.Add(name); n++) name = $"{Path.GetFileNameWithoutExtension(f.Name)}_{n}{Path.GetExtension(f.Name)}";
+                stored.Add(name);
+                await File.WriteAllBytesAsync(Path.Combine(dir, name), f.Bytes!);
+            }
             await File.WriteAllTextAsync(Path.Combine(dir, consentFile), JsonSerializer.Serialize(consent, Json));
             var summary = new TeleconsultSummary
             {
@@ -74,7 +82,7 @@ public sealed class TeleconsultRecorder(TelehealthCall call, IHistoryStore histo
                 Consent = new TeleconsultConsent(consent.Id, consent.TextVersion, consent.TextSha256,
                     consent.Teleconsultation, consent.PersonalData, consent.Documents, consent.Reminders, consentFile),
                 Documents = _sent.Select(s => new TeleconsultDocument(s.Kind, s.VerificationId ?? "", s.File?.Name ?? "", s.At, s.File?.Size ?? 0)).ToList(),
-                FilesReceived = received.Select(f => new TeleconsultFile(f.Name, f.Mime, f.Size, f.AtUtc, Path.GetFileName(f.Name))).ToList(),
+                FilesReceived = received.Select((f, i) => new TeleconsultFile(f.Name, f.Mime, f.Size, f.AtUtc, stored[i])).ToList(),
                 ChatMessages = call.Chat.Count,
                 Notes = call.Notes.Trim().Length > 0,
                 Relay = call.Relay,
