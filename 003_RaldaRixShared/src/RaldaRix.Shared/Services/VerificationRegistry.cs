@@ -144,7 +144,8 @@ public sealed class VerificationRegistry(RegistryOptions options, IPlatformHost 
             if (_account is null || !await SendAsync(entry)) left.Add(entry);
         lock (_gate)
         {
-            _outbox = left;
+            _outbox.RemoveAll(e => pending.Contains(e) && !left.Contains(e));
+            left = [.. _outbox];
             Write(OutboxFile, _outbox);
         }
         Changed?.Invoke();
