@@ -626,6 +626,9 @@ public class AppointmentEditor : ComponentBase
         catch (ClinicException)
         {
             _hits = Array.Empty<PatientSummary>();
+            _searched = false;
+            _searchError = "No se pudo buscar al paciente. Intente de nuevo.";
+            return;
         }
         _searched = true;
     }

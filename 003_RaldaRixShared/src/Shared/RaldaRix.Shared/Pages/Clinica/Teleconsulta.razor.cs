@@ -454,8 +454,18 @@ public class Teleconsulta : ComponentBase, IDisposable
         try { await Task.Delay(150, cts.Token); }
         catch (TaskCanceledException) { return; }
         if (_q.Trim().Length < 2) { _hits = []; _searched = false; return; }
-        try { _hits = await Clinic.Store.SearchPatientsAsync(Clinic.Actor, _q, 12, CancellationToken.None); }
-        catch (ClinicException) { _hits = []; }
+        IReadOnlyList<PatientSummary> hits;
+        try { hits = await Clinic.Store.SearchPatientsAsync(Clinic.Actor, _q, 12, CancellationToken.None); }
+        catch (ClinicException)
+        {
+            _hits = [];
+            _searched = false;
+            _sayOk = false;
+            _say = "No se pudo buscar al paciente. Intente de nuevo.";
+            return;
+        }
+        if (cts.IsCancellationRequested) return;
+        _hits = hits;
         _searched = true;
     }
 
