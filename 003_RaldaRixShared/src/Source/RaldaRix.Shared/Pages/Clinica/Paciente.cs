@@ -384,6 +384,7 @@ public class Paciente : ComponentBase
             return;
         }
 
+        _p = null; _bg = new(); _encs = []; _docs = []; _error = null;
         try
         {
             _p = await Clinic.Store.GetPatientAsync(Clinic.Actor, PatientId);
