@@ -134,7 +134,7 @@ public sealed class WindowsPdfOcr : IPdfPageOcr, IDisposable
         // The rendered image is exactly this many pixels, aspect preserved, as an
         // uncompressed bitmap in memory. Word boxes come back in the same pixels.
         var size = page.Size;
-        var scale = 150 / 72.0;
+        var scale = RenderDpi / 72.0;
         // An oversized page is scaled down to the smaller of the recogniser's
         // ceiling and our own.
         var cap = Math.Min(MaxSidePixels, (int)OcrEngine.MaxImageDimension);
