@@ -411,17 +411,17 @@ public static class CardExplorer
     internal static byte[]? Inflate(byte[] bytes)
     {
         if (bytes.Length <= 10 || bytes[8] != 0x78 || (((bytes[8] << 8) | bytes[9]) % 31) != 0) return null;
-        int lo = BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(0, 4));
+        int rawSize = BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(0, 4));
         int csize = BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(4, 4));
-        if (lo <= 0 || lo > MaxCertificateSize) return null;
+        if (rawSize <= 0 || rawSize > MaxCertificateSize) return null;
         int n = bytes.Length - 8;
-        int lir = csize > 0 && csize <= n ? csize : n;
+        int readLength = csize > 0 && csize <= n ? csize : n;
         try
         {
-            using var z = new System.IO.Compression.ZLibStream(new MemoryStream(bytes, 8, lir), System.IO.Compression.CompressionMode.Decompress);
-            var outb = new byte[lo]; int p = 0, r;
+            using var z = new System.IO.Compression.ZLibStream(new MemoryStream(bytes, 8, readLength), System.IO.Compression.CompressionMode.Decompress);
+            var outb = new byte[rawSize]; int p = 0, r;
             while (p < outb.Length && (r = z.Read(outb, p, outb.Length - p)) > 0) p += r;
-            return p == lo ? outb : null;
+            return p == rawSize ? outb : null;
         }
         catch (System.IO.InvalidDataException) { return null; }
     }

@@ -390,10 +390,10 @@ public sealed partial class DictationParser
             if (stopped || isInstruction || !usesIt)
             {
                 // Clauses without dosing words become notes; after the last drug, everything that follows is.
-                var business = Slice(text, clause);
-                if (business.Length > 0)
+                var noteText = Slice(text, clause);
+                if (noteText.Length > 0)
                 {
-                    notes.Add(isLast ? business : $"{entry.Dci}: {business}");
+                    notes.Add(isLast ? noteText : $"{entry.Dci}: {noteText}");
                     if (isLast) stopped = true;
                 }
                 continue;
@@ -492,10 +492,10 @@ public sealed partial class DictationParser
             }
         }
         else if (Regex.IsMatch(all, @"\b(cada semana|semanal|semanalmente)\b")) { hoursBetween = 168; frequency = "Cada semana"; }
-        else if (Regex.Match(all, @"\b(despues|antes) de (?:cada comida|las comidas|las tres comidas)\b") is { Success: true } atNeeds)
+        else if (Regex.Match(all, @"\b(despues|antes) de (?:cada comida|las comidas|las tres comidas)\b") is { Success: true } withMeals)
         {
             hoursBetween = 8;
-            frequency = atNeeds.Groups[1].Value == "antes" ? "Antes de cada comida" : "Después de cada comida";
+            frequency = withMeals.Groups[1].Value == "antes" ? "Antes de cada comida" : "Después de cada comida";
         }
         else if (Regex.IsMatch(all, @"\b(antes de (salir|exponerse|la exposicion)|al salir)\b"))
             frequency = "Antes de exponerse al sol";

@@ -148,10 +148,10 @@ public static class AgendaLogic
                                                RaldaRix.Core.Telehealth.VideoConsentEvidence e,
                                                DateTime now)
     {
-        var signed = EnsureConsent(a).Consent!;
+        var consent = EnsureConsent(a).Consent!;
         var b = a with
         {
-            Consent = signed with
+            Consent = consent with
             {
                 Status = ConsentStatus.Recibido,
                 Method = ConsentMethod.Videollamada,
@@ -159,7 +159,7 @@ public static class AgendaLogic
                 Reply = e.ReplyLine(),
                 TextVersion = e.TextVersion,
                 RequestSha256 = e.TextSha256,
-                RequestedAt = signed.RequestedAt ?? now
+                RequestedAt = consent.RequestedAt ?? now
             },
             // El DNI dicho en la videollamada. Lo que ya estaba cargado manda.
             Dni = string.IsNullOrWhiteSpace(a.Dni) ? e.DocumentNumber : a.Dni
@@ -191,7 +191,7 @@ public static class AgendaLogic
     /// null en uno de los dos no cambia nada.</summary>
     public static Appointment SetOptIns(Appointment a, bool? reminders, bool? documents, DateTime now)
     {
-        var result = a with
+        return a with
         {
             RemindersOptIn = reminders ?? a.RemindersOptIn,
             RemindersOptInAt = reminders is null ? a.RemindersOptInAt
@@ -200,7 +200,6 @@ public static class AgendaLogic
             DocumentsOptInAt = documents is null ? a.DocumentsOptInAt
                              : documents == true ? (a.DocumentsOptIn ? a.DocumentsOptInAt : now) : null
         };
-        return result;
     }
 
     /// <summary>Un reprogramado no arranca desde cero: la revisión nueva es la que obliga a

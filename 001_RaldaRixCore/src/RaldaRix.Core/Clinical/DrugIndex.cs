@@ -314,10 +314,9 @@ public sealed class DrugIndex
         int max = SpanishText.MaxTypos(w.Length);
         if (max == 0 || _wordId.ContainsKey(w) || SpanishText.CommonWords.Contains(w)
             || isCommon != null && isCommon(w)) return null;
-        var result = _fuzzy.Nearest(w, max,
+        return _fuzzy.Nearest(w, max,
             candidate => (_wordKind[_wordId[candidate]] & 2) != 0 || _namesByFirst.ContainsKey(candidate),
             Frequency);
-        return result;
     }
 
     private int Frequency(string word) =>
@@ -366,7 +365,7 @@ public sealed class DrugIndex
             if (f is not null) { form ??= f; formWords.Add(w); continue; }
             words.Add(w);
         }
-        bool formRelaxed = false;             // the spelling pass added results
+        bool tolerant = false;             // the spelling pass added results
         if (words.Count == 0)
         {
             words.AddRange(formWords);
@@ -395,10 +394,10 @@ public sealed class DrugIndex
             int fuzzyNeed = Math.Max(1, (words.Count + 1) / 2);
             List<DrugHit> extra = Score(s, tokens2, fuzzyNeed, number, form, max, out _);
             var fresh = extra.Where(h => !seen.Contains(h.Product)).ToList();
-            formRelaxed = fresh.Count > 0;
+            tolerant = fresh.Count > 0;
             hits.AddRange(fresh);
         }
-        return new DrugSearch(hits.Take(max).ToList(), number, form, formRelaxed, sw.Elapsed);
+        return new DrugSearch(hits.Take(max).ToList(), number, form, tolerant, sw.Elapsed);
     }
 
     /// <summary>
@@ -413,9 +412,9 @@ public sealed class DrugIndex
     /// its singular, its plurals, the longer words it is a prefix of, and — with
     /// fuzzy — the words within its typo allowance.
     /// </summary>
-    private List<(int Product, float Q)> Expand(string w, bool fuzzy)
+    private List<(int WordId, float Q)> Expand(string w, bool fuzzy)
     {
-        var list = new List<(int Product, float Q)>();
+        var list = new List<(int WordId, float Q)>();
         if (_wordId.TryGetValue(w, out int id)) Better(id, 1f);
         string sg = SpanishText.Singular(w);
         if (sg != w && _wordId.TryGetValue(sg, out id)) Better(id, 0.95f);
@@ -439,7 +438,7 @@ public sealed class DrugIndex
         void Better(int id, float q)
         {
             for (int k = 0; k < list.Count; k++)
-                if (list[k].Product == id) { if (list[k].Q < q) list[k] = (id, q); return; }
+                if (list[k].WordId == id) { if (list[k].Q < q) list[k] = (id, q); return; }
             list.Add((id, q));
         }
     }
@@ -459,7 +458,7 @@ public sealed class DrugIndex
     /// allocates and hashes as little as possible.
     /// </para>
     /// </summary>
-    private List<DrugHit> Score(Scratch s, List<(int Product, float Q)>[] tokens,
+    private List<DrugHit> Score(Scratch s, List<(int WordId, float Q)>[] tokens,
         int need, string strength, string form, int keep, out int count)
     {
         var touched = s.Touched;
@@ -494,7 +493,7 @@ public sealed class DrugIndex
             string wantedForm = form is null ? null : SpanishText.Normalize(form);
             // The first query word, when it matched exactly, and the best weight
             // any Dci word reached.
-            int w0 = (tokens.Length > 0 && tokens[0].Count > 0 && tokens[0][0].Q >= 1f) ? tokens[0][0].Product : -1;
+            int w0 = (tokens.Length > 0 && tokens[0].Count > 0 && tokens[0][0].Q >= 1f) ? tokens[0][0].WordId : -1;
             float lambda0 = 0f;
             foreach (var (p, q) in qOf)
                 if ((_wordKind[p] & 2) != 0 && q > lambda0) lambda0 = q;

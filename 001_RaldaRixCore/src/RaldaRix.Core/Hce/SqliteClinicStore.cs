@@ -659,11 +659,10 @@ public sealed class SqliteClinicStore : IClinicStore, IAsyncDisposable
     public static bool HasRealAllergy(string? text)
     {
         var t = SpanishText.Normalize((text ?? "").Trim()).TrimEnd('.');
-        var negated = t.Length > 0
+        return t.Length > 0
             && t is not ("niega" or "no" or "ninguna" or "ninguno" or "no refiere" or "nega" or "nar" or "ram negativo" or "-")
             && !t.StartsWith("niega", StringComparison.Ordinal)
             && !t.StartsWith("no refiere", StringComparison.Ordinal);
-        return negated;
     }
 
     public Task<int> CountPatientsAsync(CancellationToken ct = default)
@@ -1004,8 +1003,8 @@ public sealed class SqliteClinicStore : IClinicStore, IAsyncDisposable
             if (content.Length == 0) throw new ClinicException("El archivo está vacío.", ClinicError.Invalid);
             if (content.Length > 50 * 1024 * 1024) throw new ClinicException("El archivo pasa de 50 MB.", ClinicError.Invalid);
             if (ReadPatient(document.PatientId) is null) throw new ClinicException("Ese paciente ya no existe.", ClinicError.NotFound);
-            if (document.EncounterId is { } ennounceId
-                && Scalar("SELECT patient_id FROM encounters WHERE id=$e", ("$e", ennounceId)) as string != document.PatientId)
+            if (document.EncounterId is { } encounterId
+                && Scalar("SELECT patient_id FROM encounters WHERE id=$e", ("$e", encounterId)) as string != document.PatientId)
                 throw new ClinicException("La atención no es de este paciente.", ClinicError.Invalid);
 
             var now = Now();

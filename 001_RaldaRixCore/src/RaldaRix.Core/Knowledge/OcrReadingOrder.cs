@@ -98,8 +98,8 @@ public static class OcrReadingOrder
         }
         var acompana = Math.Min(leftHalf.Max(l => l.Bottom), rightHalf.Max(l => l.Bottom))
              - Math.Max(leftHalf.Min(l => l.Top), rightHalf.Min(l => l.Top));
-        var mayor = Math.Min(leftHalf.Max(l => l.Bottom) - leftHalf.Min(l => l.Top),
+        var menor = Math.Min(leftHalf.Max(l => l.Bottom) - leftHalf.Min(l => l.Top),
                               rightHalf.Max(l => l.Bottom) - rightHalf.Min(l => l.Top));
-        return mayor > 0 && acompana >= mayor * 0.5 ? gapX : null;
+        return menor > 0 && acompana >= menor * 0.5 ? gapX : null;
     }
 }

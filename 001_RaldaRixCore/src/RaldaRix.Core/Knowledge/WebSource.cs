@@ -81,7 +81,7 @@ internal static partial class WebSource
             await using var raw = await response.Content.ReadAsStreamAsync(limit.Token);
             await using var body = response.Content.Headers.ContentEncoding.Contains("gzip")
                 ? new System.IO.Compression.GZipStream(raw, System.IO.Compression.CompressionMode.Decompress)
-                : (Stream)raw;
+                : raw;
             using var buffer = new MemoryStream();
             var chunk = new byte[81920];
             int read;
@@ -389,12 +389,12 @@ internal static partial class WebSource
 
         // Las secciones van separadas por una línea en blanco; una cabecera sin texto va pegada a la siguiente.
         var output = new StringBuilder();
-        var openFigure = false;
+        var headingWithoutBody = false;
         foreach (var (_, heading, body) in outline)
         {
             if (output.Length > 0)
             {
-                output.Append(openFigure ? "\n" : "\n\n");
+                output.Append(headingWithoutBody ? "\n" : "\n\n");
             }
             output.Append(heading);
             if (heading.Length > 0 && body.Length > 0)
@@ -402,7 +402,7 @@ internal static partial class WebSource
                 output.Append('\n');
             }
             output.Append(body);
-            openFigure = body.Length == 0;
+            headingWithoutBody = body.Length == 0;
         }
         return output.ToString().Trim();
     }

@@ -306,7 +306,7 @@ public static class DirectoryRules
 
         if (issues.Count > 0) return new ProfileCheck(null, issues);
 
-        var profile1 = new PublicProfile
+        return new ProfileCheck(new PublicProfile
         {
             Name = name,
             ProfessionId = profession.Id,
@@ -321,8 +321,7 @@ public static class DirectoryRules
             Hours = hours,
             Fee = fee,
             WhatsApp = whatsApp,
-        };
-        return new ProfileCheck(profile1, Array.Empty<string>());
+        }, Array.Empty<string>());
     }
 
     /// <summary>The same profession and the same registration number: one professional inscribed twice.</summary>
@@ -342,9 +341,9 @@ public static class DirectoryRules
     {
         string key = new((registration ?? "").Where(char.IsAsciiLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
         if (key.Length == 0) return "";
-        string trade = profession?.CollegeAcronym.ToUpperInvariant();
-        if (trade is { Length: > 0 } && key.Length > trade.Length && key.StartsWith(trade, StringComparison.Ordinal))
-            key = key[trade.Length..];
+        string acronym = profession?.CollegeAcronym.ToUpperInvariant();
+        if (acronym is { Length: > 0 } && key.Length > acronym.Length && key.StartsWith(acronym, StringComparison.Ordinal))
+            key = key[acronym.Length..];
         key = key.TrimStart('0');
         return key.Length == 0 ? "0" : key;
     }

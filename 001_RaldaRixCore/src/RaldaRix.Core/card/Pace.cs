@@ -110,15 +110,15 @@ public static class Pace
             last: false, expectTag: 0x82, step: "PACE paso 2 (mapeo)");
 
         ECPoint hIcc = DecodePoint(domain, mappedReply);
-        ECPoint mappedGenerator = hIcc.Multiply(ephemeral).Normalize();
-        if (mappedGenerator.IsInfinity)
+        ECPoint sharedPoint = hIcc.Multiply(ephemeral).Normalize();
+        if (sharedPoint.IsInfinity)
             throw new CardException("PACE: punto de mapeo inválido.");
 
-        ECPoint genNew = domain.G.Multiply(s).Add(mappedGenerator).Normalize();
+        ECPoint mappedGenerator = domain.G.Multiply(s).Add(sharedPoint).Normalize();
 
         // 4. Acuerdo de claves sobre G' --------------------------------------
         BigInteger privateB = RandomScalar(domain.N);
-        ECPoint pub = genNew.Multiply(privateB).Normalize();
+        ECPoint pub = mappedGenerator.Multiply(privateB).Normalize();
 
         byte[] keyReply = GeneralAuthenticate(
             t, Tlv.Encode(0x83, pub.GetEncoded(compressed: false)),

@@ -142,14 +142,14 @@ public sealed class DnieSigningKey : ISigningKey, IDisposable
             // indicada en la descripción del PIN o, si no la hay, a 12 bytes.
             if (resp.StatusWord == 0x6700)
             {
-                var pin0 = report.Pins.FirstOrDefault(p => p.Reference == pinRef);
-                var target = pin0?.StoredLength is { } stored && stored > pinBytes.Length && stored <= 64 ? stored : 12;
+                var pinInfo = report.Pins.FirstOrDefault(p => p.Reference == pinRef);
+                var target = pinInfo?.StoredLength is { } stored && stored > pinBytes.Length && stored <= 64 ? stored : 12;
                 if (pinBytes.Length < target)
                 {
                     padded = new byte[target];
-                    Array.Fill(padded, pin0?.PadChar ?? (byte)0xFF);
+                    Array.Fill(padded, pinInfo?.PadChar ?? (byte)0xFF);
                     pinBytes.CopyTo(padded, 0);
-                    log?.Invoke($"VERIFY 6700: se reintenta con el PIN rellenado a {target} bytes ({pin0?.PadChar ?? (byte)0xFF:X2}).");
+                    log?.Invoke($"VERIFY 6700: se reintenta con el PIN rellenado a {target} bytes ({pinInfo?.PadChar ?? (byte)0xFF:X2}).");
                     resp = sm.Transmit(new CommandApdu(0x00, 0x20, 0x00, (byte)pinRef, padded));
                 }
             }
@@ -249,10 +249,10 @@ public sealed class DnieSigningKey : ISigningKey, IDisposable
             foreach (var variant in DnieSigningKey.Variants(keyRef)) Add(variant);
         }
         // Claves sin referencia anunciada: se usa el último byte de su ruta.
-        foreach (var path in keyList.Where(k => k.KeyReference is null && k.Path is { Length: >= 2 })
+        foreach (var keyRef in keyList.Where(k => k.KeyReference is null && k.Path is { Length: >= 2 })
                  .Select(k => (int)k.Path![^1]).Distinct())
         {
-            foreach (var variant in DnieSigningKey.Variants(path)) Add(variant);
+            foreach (var variant in DnieSigningKey.Variants(keyRef)) Add(variant);
         }
         // Se cae a las referencias clásicas cuando el chip no anunció ninguna.
         if (keyList.All(k => k.KeyReference is null))

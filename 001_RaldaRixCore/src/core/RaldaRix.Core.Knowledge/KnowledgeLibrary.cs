@@ -96,8 +96,8 @@ public sealed class KnowledgeLibrary : IDisposable
             {
                 ct.ThrowIfCancellationRequested();
                 var chunks = doc.Sections is { } sections
-                    ? sections.SelectMany(s => KnowledgeText.Chunk(s.Text, size: 1400, overlap: 150).Select(c => (Page: (int?)s.Page, Text: c))).ToList()
-                    : KnowledgeText.Chunk(doc.Text, size: 1400, overlap: 150).Select(c => (doc.Page, Text: c)).ToList();
+                    ? sections.SelectMany(s => KnowledgeText.Chunk(s.Text).Select(c => (Page: (int?)s.Page, Text: c))).ToList()
+                    : KnowledgeText.Chunk(doc.Text).Select(c => (doc.Page, Text: c)).ToList();
                 if (chunks.Count == 0 || string.IsNullOrWhiteSpace(doc.Title)) continue;
 
                 var docId = Insert(tx, "INSERT INTO doc(source_id, title, url) VALUES ($s, $t, $u)",
@@ -225,8 +225,8 @@ public sealed class KnowledgeLibrary : IDisposable
 
                         if (byText)
                         {
-                            var (tokenHits, statementHits) = KnowledgeText.Overlap(question, read.GetString(4) + " " + text);
-                            if (!KnowledgeText.Enough(tokenHits, statementHits)) continue;
+                            var (shared, asked) = KnowledgeText.Overlap(question, read.GetString(4) + " " + text);
+                            if (!KnowledgeText.Enough(shared, asked)) continue;
                         }
 
                         if (list.Count > 0 && chars + text.Length > maxChars) continue;

@@ -155,21 +155,21 @@ public static partial class PdfKnowledge
     public static List<(int Page, string Text)> WithoutRunningLines(List<(int Page, string Text)> pages)
     {
         if (pages.Count < 5) return pages;
-        var casa = new Dictionary<string, int>(StringComparer.Ordinal);
+        var edgeCounts = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var (_, text) in pages)
         {
             var lines = text.Split('\n');
-            foreach (var pie in new[] { Key(lines[0]), Key(lines[^1]) }.Distinct())
-                casa[pie] = casa.GetValueOrDefault(pie) + 1;
+            foreach (var edge in new[] { Key(lines[0]), Key(lines[^1]) }.Distinct())
+                edgeCounts[edge] = edgeCounts.GetValueOrDefault(edge) + 1;
         }
-        var pie2 = casa.Where(kv => kv.Value >= pages.Count * 0.4).Select(kv => kv.Key).ToHashSet(StringComparer.Ordinal);
-        if (pie2.Count == 0) return pages;
+        var runningLines = edgeCounts.Where(kv => kv.Value >= pages.Count * 0.4).Select(kv => kv.Key).ToHashSet(StringComparer.Ordinal);
+        if (runningLines.Count == 0) return pages;
         var result = new List<(int Page, string Text)>(pages.Count);
         foreach (var (number, text) in pages)
         {
             var lines = text.Split('\n').ToList();
-            if (lines.Count > 1 && pie2.Contains(Key(lines[^1]))) lines.RemoveAt(lines.Count - 1);
-            if (lines.Count > 1 && pie2.Contains(Key(lines[0]))) lines.RemoveAt(0);
+            if (lines.Count > 1 && runningLines.Contains(Key(lines[^1]))) lines.RemoveAt(lines.Count - 1);
+            if (lines.Count > 1 && runningLines.Contains(Key(lines[0]))) lines.RemoveAt(0);
             result.Add((number, string.Join('\n', lines)));
         }
         return result;
