@@ -60,7 +60,7 @@ public sealed class SigningJobClient
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", link.Token);
         req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         using var res = await SendAsync(req, link.Origin, ct);
-        var body = await ReadLimitedAsync(res, 1_048_576, ct);   // los manifiestos son pequeños
+        var body = await ReadLimitedAsync(res, SigningJobParser.MaxJsonBytes, ct);   // los manifiestos son pequeños
         var text = Encoding.UTF8.GetString(body);
         var parsed = SigningJobParser.Parse(text, now, true);
         if (!parsed.Ok)

@@ -28,7 +28,7 @@ public sealed class SigningJobProcessor
             string verificationUrl = VerificationIds.Url(_verificationBaseUrl, verificationId);
             switch (d.Type)
             {
-                case "receta":
+                case JobDocumentTypes.Prescription:
                     {
                         Prescription rx = new()
                         {
@@ -53,7 +53,7 @@ public sealed class SigningJobProcessor
                                 ClinicalPdf.SignatureRect(isPrescription: true), 1, null)));
                         break;
                     }
-                case "descanso":
+                case JobDocumentTypes.SickLeave:
                     {
                         SickLeave cert = new()
                         {
@@ -75,7 +75,7 @@ public sealed class SigningJobProcessor
                                 ClinicalPdf.SignatureRect(isPrescription: false), 1, null)));
                         break;
                     }
-                case "pdf":
+                case JobDocumentTypes.Pdf:
                     {
                         if (externalPdf is null)
                             throw new IntegrationException($"Documento {d.DocumentId}: no se pudo obtener el PDF.");
@@ -104,15 +104,15 @@ public sealed class SigningJobProcessor
     {
         if (confirmation.JobId != job.JobId || confirmation.DocumentCount != docs.Count || docs.Count == 0)
             throw new IntegrationException("La confirmación no corresponde a este lote. No se firmó nada.");
-        Dictionary<string, byte[]> results = new(StringComparer.Ordinal);
-        List<JobDocumentResult> res = new(docs.Count);
+        Dictionary<string, byte[]> files = new(StringComparer.Ordinal);
+        List<JobDocumentResult> documents = new(docs.Count);
         foreach (PreparedDocument p in docs)
         {
             try
             {
                 byte[] signed = _engine.Sign(p.UnsignedPdf, key, p.Options);
-                results[p.FileName] = signed;
-                res.Add(new JobDocumentResult
+                files[p.FileName] = signed;
+                documents.Add(new JobDocumentResult
                 {
                     DocumentId = p.Source.DocumentId,
                     Status = "signed",
@@ -125,7 +125,7 @@ public sealed class SigningJobProcessor
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
-                res.Add(new JobDocumentResult { DocumentId = p.Source.DocumentId, Status = "failed", Error = ex.Message });
+                documents.Add(new JobDocumentResult { DocumentId = p.Source.DocumentId, Status = "failed", Error = ex.Message });
             }
         }
         X509Certificate2 cert = key.Certificate;
@@ -140,8 +140,8 @@ public sealed class SigningJobProcessor
                 NotAfter = new DateTimeOffset(cert.NotAfter),
             },
             CompletedAt = DateTimeOffset.Now,
-            Documents = res,
-        }, results);
+            Documents = documents,
+        }, files);
     }
     /// <summary>
     /// ¿El nombre del certificado corresponde al del prescriptor? Se ignoran títulos y palabras de una

@@ -69,7 +69,7 @@ public sealed class DirectoryBook
             Slug = DirectorySlug.Unique(DirectorySlug.From(profile.Name), s => Find(s) is not null),
             Profile = profile, State = ProfileState.Pending, OwnerHash = hash,
             CreatedAt = now, UpdatedAt = now,
-            ConsentAt = now, ConsentVersion = "directorio-2026-11",
+            ConsentAt = now, ConsentVersion = DirectoryTexts.ConsentVersion,
         };
         _entries.Add(entry);
         return DirectoryResult.Good(entry);
@@ -90,7 +90,7 @@ public sealed class DirectoryBook
         var updated = current with
         {
             Profile = profile, UpdatedAt = now,
-            ConsentAt = now, ConsentVersion = "directorio-2026-11",
+            ConsentAt = now, ConsentVersion = DirectoryTexts.ConsentVersion,
             VerifiedAt = changedIdentity ? null : current.VerifiedAt,
             State = changedIdentity && current.State == ProfileState.Published
                 ? ProfileState.Pending : current.State,

@@ -123,7 +123,7 @@ public static class DirectoryPages
         if (listing.VerifiedAt is { } verified)
         {
             body.Append($"<p class=\"verified\">{E(DirectoryTexts.VerifiedLine(verified))}</p>")
-                .Append($"<p class=\"small muted\">{E("Una persona de RaldaRix revisó la colegiatura de este profesional en la consulta pública de su colegio profesional o con su constancia de habilitación. Es lo único que RaldaRix revisó: los demás datos los declara el profesional.")}</p>");
+                .Append($"<p class=\"small muted\">{E(DirectoryTexts.VerifiedHelp)}</p>");
         }
 
         body.Append("<dl>");
@@ -150,10 +150,10 @@ public static class DirectoryPages
         if (WhatsAppBooking.Link(p.WhatsApp) is { } waLink)
         {
             body.Append($"<a class=\"btn primary wa\" href=\"{E(waLink)}\" target=\"_blank\" rel=\"noopener noreferrer\">Pedir cita por WhatsApp</a>")
-                .Append($"<p class=\"small muted\">{E("Al tocar el botón se abre WhatsApp con un mensaje ya escrito para el profesional. RaldaRix no recibe ni guarda sus datos.")}</p>");
+                .Append($"<p class=\"small muted\">{E(DirectoryTexts.NoPatientData)}</p>");
         }
 
-        body.Append($"<p class=\"small muted\">{E("Primera cita: el profesional evaluará si corresponde atenderlo por teleconsulta o en persona.")}</p>")
+        body.Append($"<p class=\"small muted\">{E(DirectoryTexts.FirstVisit)}</p>")
             .Append("</article>")
             .Append("<p class=\"back\"><a href=\"/profesionales\">Ver todos los profesionales</a></p>");
 
@@ -207,7 +207,7 @@ public static class DirectoryPages
         sb.Append("</head>\n<body>\n<header class=\"top\"><img src=\"/_content/RaldaRix.Shared/brand/raldarix-icono.svg\" alt=\"\" width=\"28\" height=\"28\" />")
           .Append("<a class=\"brand\" href=\"/profesionales\">RaldaRix <small>Profesionales</small></a></header>\n<main>\n")
           .Append(bodyHtml)
-          .Append($"\n</main>\n<footer class=\"foot\"><p class=\"notice\">{E("RaldaRix no presta el servicio médico. La atención la da el profesional. No es para emergencias.")}</p>")
+          .Append($"\n</main>\n<footer class=\"foot\"><p class=\"notice\">{E(DirectoryTexts.Disclaimer)}</p>")
           .Append($"<p class=\"small muted\">{E("Los datos de cada perfil los escribe y los autoriza el propio profesional. RaldaRix no recibe ni guarda datos de pacientes en este directorio.")}</p></footer>\n</body>\n</html>\n");
         return sb.ToString();
     }

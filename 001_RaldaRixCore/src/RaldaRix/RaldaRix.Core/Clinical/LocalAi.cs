@@ -429,7 +429,7 @@ public sealed partial class LocalAi
             new
             {
                 role = "user",
-                content = "Convierte el texto de un médico peruano en un dictado de receta claro, en una sola línea por medicamento, con este orden: nombre genérico, concentración, forma, dosis, frecuencia (cada N horas), duración (por N días). Antes de los medicamentos pon: paciente <nombre>, <edad> años, DNI <número>, diagnóstico <diagnóstico>, solo si aparecen. Al final: indicaciones: <texto>. No inventes ningún dato que no esté en el texto. Responde solo con el dictado.\n\nTexto: " + text,
+                content = RewriteSystem + "\n\nTexto: " + text,
             },
         ], temperature: 0, ct, maxTokens: 600, model: AskModel);
 

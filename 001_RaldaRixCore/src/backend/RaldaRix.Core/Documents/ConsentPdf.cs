@@ -67,7 +67,7 @@ public static class ConsentPdf
             Establishment = establishment,
             AcceptedAtLima = receivedUtc.ToOffset(Agenda.AgendaTime.PeruOffset).DateTime,
             Boxes = Boxes(true, true, documents, reminders),
-            TextVersion = "1.0-video",
+            TextVersion = VideoConsent.Version,
             Place = place,
             GeneratedAtLima = generatedAtLima,
         };
@@ -76,7 +76,7 @@ public static class ConsentPdf
     private static List<ConsentBox> Boxes(bool? teleconsultation, bool? personalData, bool? documents, bool? reminders)
     {
         bool?[] state = [teleconsultation, personalData, documents, reminders];
-        return VideoConsent.Items.Select((text, i) => new ConsentBox(text, state[i], i < 2)).ToList();
+        return VideoConsent.Items.Select((text, i) => new ConsentBox(text, state[i], i < VideoConsent.RequiredItems)).ToList();
     }
 
     // ------------------------------------------------------------------

@@ -68,7 +68,7 @@ public static class VideoConsent
         b.Append("- Puede pedir ver, corregir o borrar sus datos, o retirar sus autorizaciones, escribiendo al profesional.\n");
 
         b.Append('\n');
-        b.Append("(Texto versión 1.0-video)");
+        b.Append($"(Texto versión {Version})");
         return b.ToString();
     }
 
