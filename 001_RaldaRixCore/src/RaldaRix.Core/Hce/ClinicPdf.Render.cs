@@ -116,7 +116,7 @@ public static partial class ClinicPdf
             col.Item().PaddingTop(c.F(7)).Height(1.6f).Background(c.Accent);
         });
 
-    /// <summary>Identificación en la cabecera de las páginas siguientes (SH-14).</summary>
+    /// <summary>Identificación en la cabecera de las páginas siguientes.</summary>
     static void RunningHead(IContainer x, Cx c, Sheet s) =>
         x.BorderBottom(0.6f).BorderColor(c.Rule).PaddingBottom(4).Row(row =>
         {
@@ -496,7 +496,7 @@ public static partial class ClinicPdf
                     .PaddingRight(6);
         });
 
-    /// <summary>Constancia y firma: el papel es de la atención, no de una receta (HIS-03).</summary>
+    /// <summary>Constancia y firma: el papel es de la atención, no de una receta.</summary>
     static void Closing(IContainer x, Cx c, Sheet s) =>
         x.PaddingTop(c.F(9)).Row(r =>
         {

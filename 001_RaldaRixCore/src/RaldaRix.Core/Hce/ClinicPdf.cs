@@ -8,7 +8,7 @@ using QuestPDF.Fluent;
 namespace RaldaRix.Core.Hce;
 
 /// <summary>
-/// Papel membretado de la atención (HIS-01..HIS-05). Toma la misma cascada de
+/// Papel membretado de la atención. Toma la misma cascada de
 /// documentos clínicos — membrete, paleta, logo, formato de impresión, borrador,
 /// pie y metadatos —, pero sobre el formulario real: la hoja de atención llena
 /// y la historia clínica completa. Las recetas y las certificaciones salen por

@@ -3,7 +3,7 @@ namespace RaldaRix.Core.Agenda;
 using System.Security.Cryptography;
 
 /// <summary>
-/// The scheduling entity of the practice (historia R9.2): who, when, how and with whom, plus
+/// The scheduling entity of the practice: who, when, how and with whom, plus
 /// the logistical lifecycle and the progress of the messages announcing it. Immutable —
 /// every change is a new record with the result of the domain rules.
 /// <para>
@@ -36,7 +36,7 @@ public sealed record Appointment
     public AppointmentMode Mode { get; init; } = AppointmentMode.Consultorio;
     /// <summary>Office address; only for <see cref="AppointmentMode.Consultorio"/>.</summary>
     public string? Place { get; init; }
-    /// <summary>Teleconsultation call channel (R9.7).</summary>
+    /// <summary>Teleconsultation call channel.</summary>
     public CallChannel Call { get; init; } = CallChannel.WhatsApp;
     /// <summary>
     /// The call link: what the patient opens to join. It is the WhatsApp Video/Voice
@@ -49,19 +49,19 @@ public sealed record Appointment
     /// <see langword="null"/> if <see cref="Call"/> is WhatsApp or the room no longer exists.
     /// </summary>
     public VideoRoomRef? Room { get; init; }
-    /// <summary>Informed consent proof (R9.7); null while missing.</summary>
+    /// <summary>Informed consent proof; null while missing.</summary>
     public ConsentRecord? Consent { get; init; }
     /// <summary>
     /// Timestamp of explicit confirmation that the teleconsultation started without
-    /// accredited consent within the emergency exception (R9.7). Note: this does NOT
-    /// verify the documentary consent of the process (folder T2); only the explicit ruling
+    /// accredited consent within the emergency exception. Note: this does NOT
+    /// verify the documentary consent of the process; only the explicit ruling
     /// by the teleconsultation. Auditable; null if that exception was not used.
     /// </summary>
     public DateTime? EmergencyWithoutConsentAt { get; init; }
-    /// <summary>Explicit consent to receive reminders (R9.9).</summary>
+    /// <summary>Explicit consent to receive reminders.</summary>
     public bool RemindersOptIn { get; init; }
     public DateTime? RemindersOptInAt { get; init; }
-    /// <summary>Explicit consent to send documents via WhatsApp (R9.10).</summary>
+    /// <summary>Explicit consent to send documents via WhatsApp.</summary>
     public bool DocumentsOptIn { get; init; }
     public DateTime? DocumentsOptInAt { get; init; }
     /// <summary>Private note of the professional; never travels in the messages. For the partner: subject's identifier, record number, address…</summary>

@@ -1,7 +1,7 @@
 namespace RaldaRix.Core.Agenda;
 
 /// <summary>
-/// The identification a telemedicine appointment carries on a partner installation (R27 BAS06): the
+/// The identification a telemedicine appointment carries on a partner installation: the
 /// pair of identifiers of who the procedure is held for and who attends, together with the display
 /// data that let it be read and worked back without consulting anything else.
 /// <para>

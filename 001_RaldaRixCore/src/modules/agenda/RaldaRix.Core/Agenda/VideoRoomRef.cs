@@ -1,8 +1,8 @@
 namespace RaldaRix.Core.Agenda;
 
 /// <summary>
-/// The binding between an appointment and the RaldaRix video room that hosts its teleconsultation
-/// (historia R9.7): room identifier, host secret and times, alongside the link itself.
+/// The binding between an appointment and the RaldaRix video room that hosts its teleconsultation:
+/// room identifier, host secret and times, alongside the link itself.
 /// </summary>
 /// <param name="RoomId">Room identifier.</param>
 /// <param name="HostKey">Host secret: lets you enter as the doctor into the room on this install, and is what ends it.</param>
