@@ -12,7 +12,7 @@ public static partial class ClinicalPdf
     internal static partial class Art
     {
         /// <summary>Grupo SVG de trazas de circuito (cobre aqua, sin relleno) con su transformación.</summary>
-        public static string G2(string transform, string body)
+        public static string CircuitGroup(string transform, string body)
             => $"<g transform='{transform}' fill='none' stroke='#13B9D8' stroke-opacity='.55' stroke-width='.7' stroke-linecap='round' stroke-linejoin='round'>{body}</g>";
 
         /// <summary>Un segmento recto de (x1,y1) a (x2,y2).</summary>
@@ -21,7 +21,7 @@ public static partial class ClinicalPdf
     }
 
     /// <summary>Clásico: el paciente como renglones de formulario (nombre y documento; edad, sexo, H. C. y fecha).</summary>
-    private static void PatientEpic(IContainer x, Ctx c, Patient pt, DateTime issued)
+    private static void PatientClassic(IContainer x, Ctx c, Patient pt, DateTime issued)
         => PatientBox(x, c, pt, issued, []);
 
     private sealed partial class CircuitoKit
@@ -33,7 +33,7 @@ public static partial class ClinicalPdf
         private static string Bisturi(double w)
         {
             double k = w / 202;
-            return Art.G2($"scale({Art.N(k)})",
+            return Art.CircuitGroup($"scale({Art.N(k)})",
                 Art.Line(0, 9, 30, 9) + Art.Line(30, 9, 36, 3) + Art.Line(36, 3, 120, 3) + Art.Line(120, 3, 124, 7) + Art.Line(124, 7, 150, 7))
                 + $"<circle cx='{Art.N(150 * k)}' cy='{Art.N(7 * k)}' r='1.2' fill='none' stroke='#13B9D8' stroke-opacity='.7' stroke-width='.5'/>";
         }

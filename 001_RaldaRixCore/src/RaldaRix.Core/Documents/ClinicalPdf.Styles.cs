@@ -226,7 +226,7 @@ public static partial class ClinicalPdf
             case PdfStyle.Clasico:
                 x.Column(col =>
                 {
-                    col.Item().Element(e => PatientEpic(e, c, pt, issued));
+                    col.Item().Element(e => PatientClassic(e, c, pt, issued));
                 });
                 return;
             case PdfStyle.Moderno: // tinte suave
@@ -254,7 +254,7 @@ public static partial class ClinicalPdf
         {
             foreach (var (l, v, rel) in fields)
             {
-                r.RelativeItem((float)Math.Max(rel, 1f)).Column(col =>
+                r.RelativeItem(Math.Max(rel, 1f)).Column(col =>
                 {
                     AlignText(Apply(col.Item().Text(l), label), c.Ticket ? HA.Center : HA.Left);
                     AlignText(Apply(col.Item().PaddingTop(c.F(2)).Text(v), value), c.Ticket ? HA.Center : HA.Left);

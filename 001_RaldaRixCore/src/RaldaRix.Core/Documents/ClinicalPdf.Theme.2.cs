@@ -314,10 +314,10 @@ public static partial class ClinicalPdf
                     cell.CornerRadius(radius).PaddingVertical(c.F(7)).PaddingHorizontal(c.F(9))
                         .Column(col =>
                         {
-                            var lowLabel = total ? totalFg ?? White : c.P.Ink;
+                            var textColor = total ? totalFg ?? White : c.P.Ink;
                             Apply(col.Item().Text(label.ToUpper(Pe)), new Look(c.F(6.3f), 7,
-                                total ? lowLabel : labelColor ?? c.P.Muted, 0.14f));
-                            Apply(col.Item().PaddingTop(1).Text(value), new Look(c.F(13), 8, lowLabel));
+                                total ? textColor : labelColor ?? c.P.Muted, 0.14f));
+                            Apply(col.Item().PaddingTop(1).Text(value), new Look(c.F(13), 8, textColor));
                         });
                 }
             });
@@ -344,9 +344,9 @@ public static partial class ClinicalPdf
                     if (i > 0) cell = cell.BorderLeft(0.5f).BorderColor(line);
                     cell.Column(col =>
                     {
-                        var head6 = col.Item().BorderBottom(0.5f).BorderColor(line);
-                        if (head != null) head6 = head6.Background(head);
-                        Apply(head6.PaddingVertical(c.F(3)).AlignCenter().Text(label.ToUpper(Pe)),
+                        var headCell = col.Item().BorderBottom(0.5f).BorderColor(line);
+                        if (head != null) headCell = headCell.Background(head);
+                        Apply(headCell.PaddingVertical(c.F(3)).AlignCenter().Text(label.ToUpper(Pe)),
                             new Look(c.F(6.3f), 7, c.P.Muted, 0.2f));
                         Apply(col.Item().PaddingVertical(c.F(6)).AlignCenter().Text(value),
                             new Look(c.F(13), 7, total ? totalColor : c.P.Ink));

@@ -139,14 +139,14 @@ public static partial class ClinicalPdf
             Faint(Art.Cross(c.P.Accent, 2), .04), (.42f, .42f), 0);
 
         private static float LabelW(Ctx c) => c.Usable * .22f;
-        private static Look L(Ctx c) => new(c.F(6.5f), 8, c.P.Accent, .12f, true);
+        private static Look GridLabel(Ctx c) => new(c.F(6.5f), 8, c.P.Accent, .12f, true);
 
         // Fila de la grilla: etiqueta en versalitas a la izquierda y el valor a la derecha,
         // con un filete superior fuerte o fino.
         private void GridRow(IContainer x, Ctx c, string label, Action<IContainer> value, bool strong = false)
             => x.BorderTop(strong ? 1.2f : .5f).BorderColor(strong ? c.P.Ink : c.P.Hair).PaddingTop(c.F(4)).Row(r =>
             {
-                r.ConstantItem(LabelW(c)).Text(label.ToUpper(Pe)).Apply(L(c));
+                r.ConstantItem(LabelW(c)).Text(label.ToUpper(Pe)).Apply(GridLabel(c));
                 r.RelativeItem(1).Element(value);
             });
 
@@ -172,7 +172,7 @@ public static partial class ClinicalPdf
 
         public override void RxTitle(IContainer x, Ctx c) => x.BorderTop(1.2f).BorderColor(c.P.Ink).PaddingTop(c.F(4)).Row(r =>
         {
-            r.ConstantItem(LabelW(c)).Text("PRESCRIPCIÓN").Apply(L(c));
+            r.ConstantItem(LabelW(c)).Text("PRESCRIPCIÓN").Apply(GridLabel(c));
             r.RelativeItem(1);
         });
 

@@ -63,8 +63,8 @@ public static partial class ClinicalPdf
         {
             col.Item().Row(r =>
             {
-                var logo = c.F(50);
-                r.ConstantItem(logo + c.F(8)).Height(logo).Width(logo).Svg(Art.StethoHeart(c.P.Accent, 2.4));
+                var markSize = c.F(50);
+                r.ConstantItem(markSize + c.F(8)).Height(markSize).Width(markSize).Svg(Art.StethoHeart(c.P.Accent, 2.4));
                 r.RelativeItem().AlignMiddle().Column(t =>
                 {
                     Apply(t.Item().Text(d.Pr.FullName),

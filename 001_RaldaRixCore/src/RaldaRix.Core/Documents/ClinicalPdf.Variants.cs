@@ -11,13 +11,13 @@ public static partial class ClinicalPdf
     // blanco. Ticket: puntos equidistantes.
     private sealed class AuroraKit : ThemeKit
     {
-        private struct G
+        private struct OrbGradient
         {
-            public double O;
+            public double Opacity;
 
-            public string N(string id, string col, double op)
-                => $"<radialGradient id='{id}'><stop offset='0' stop-color='{col}' stop-opacity='{Art.N(op * O)}'/>" +
-                   $"<stop offset='.55' stop-color='{col}' stop-opacity='{Art.N(op * O * .35)}'/>" +
+            public string Radial(string id, string col, double op)
+                => $"<radialGradient id='{id}'><stop offset='0' stop-color='{col}' stop-opacity='{Art.N(op * Opacity)}'/>" +
+                   $"<stop offset='.55' stop-color='{col}' stop-opacity='{Art.N(op * Opacity * .35)}'/>" +
                    $"<stop offset='1' stop-color='{col}' stop-opacity='0'/></radialGradient>";
         }
 
@@ -25,8 +25,8 @@ public static partial class ClinicalPdf
             => PageSvg(l, (w, h) =>
             {
                 PdfPalette p = c.P;
-                var g = new G { O = c.Mono ? 0.55 : 1 };
-                return $"<defs>{g.N("g1", p.Accent, 0.34)}{g.N("g2", p.Shift, 0.36)}{g.N("g3", Third(c), 0.30)}</defs>" +
+                var g = new OrbGradient { Opacity = c.Mono ? 0.55 : 1 };
+                return $"<defs>{g.Radial("g1", p.Accent, 0.34)}{g.Radial("g2", p.Shift, 0.36)}{g.Radial("g3", Third(c), 0.30)}</defs>" +
                        $"<circle cx='{Art.N(w * 0.98)}' cy='{Art.N(-w * 0.04)}' r='{Art.N(w * 0.56)}' fill='url(#g1)'/>" +
                        $"<circle cx='{Art.N(w * 0.66)}' cy='{Art.N(-w * 0.10)}' r='{Art.N(w * 0.36)}' fill='url(#g2)'/>" +
                        $"<circle cx='{Art.N(w * 1.04)}' cy='{Art.N(w * 0.30)}' r='{Art.N(w * 0.30)}' fill='url(#g3)'/>" +
@@ -101,20 +101,20 @@ public static partial class ClinicalPdf
             {
                 // Trazas distribuidas por el borde real del trazado del
                 // bisturí, todas normalizadas a 202 unidades.
-                string s = Bisturi(w) + Art.G2($"translate({Art.N(w * 0.675)} 0) scale(.8 .8)",
+                string s = Bisturi(w) + Art.CircuitGroup($"translate({Art.N(w * 0.675)} 0) scale(.8 .8)",
                     Art.Line(9, 86, 80, 86)) +
-                    Art.G2($"translate({Art.N(w * 0.805)} 0) scale(1.08 .95)",
+                    Art.CircuitGroup($"translate({Art.N(w * 0.805)} 0) scale(1.08 .95)",
                         Art.Line(22, 95, 38, 95) + Art.Line(38, 95, 48, 95)) +
-                    Art.G2($"translate({Art.N(w * 0.395)} {Art.N(h * 0.018)}) scale(2.2)",
+                    Art.CircuitGroup($"translate({Art.N(w * 0.395)} {Art.N(h * 0.018)}) scale(2.2)",
                         Art.Line(6, 2, 0, 2) + Art.Line(0, 2, 2, 2) + Art.Line(13, 2, 15, 0) +
                         Art.Line(15, 0, 24, 0) + Art.Line(24, 0, 24, 22)) +
-                    Art.G2($"translate(0 {Art.N(h - (h * 0.022 + 50))}) scale(2.6)",
+                    Art.CircuitGroup($"translate(0 {Art.N(h - (h * 0.022 + 50))}) scale(2.6)",
                         Art.Line(2, 18, 24, 18) + Art.Line(24, 6, 30, 0) + Art.Line(30, 0, 50, 0)) +
-                    Art.G2($"translate({Art.N(w - 61)} {Art.N(h * 0.016)}) scale(2.2)",
+                    Art.CircuitGroup($"translate({Art.N(w - 61)} {Art.N(h * 0.016)}) scale(2.2)",
                         Art.Line(0, 2, 2, 0) + Art.Line(2, 0, 22, 0) + Art.Line(22, 0, 24, 2)) +
-                    Art.G2($"translate({Art.N(w - 12)} {Art.N(h * 0.016)}) scale(2.2)",
+                    Art.CircuitGroup($"translate({Art.N(w - 12)} {Art.N(h * 0.016)}) scale(2.2)",
                         Art.Line(2, 12, 2, 10) + Art.Line(2, 10, 0, 8) + Art.Line(0, 8, 0, 0)) +
-                    Art.G2($"translate({Art.N(w - 8)} {Art.N(h * 0.06)}) scale(2 2.2)",
+                    Art.CircuitGroup($"translate({Art.N(w - 8)} {Art.N(h * 0.06)}) scale(2 2.2)",
                         Art.Line(4, 24, 0, 24) + Art.Line(0, 24, 0, 0));
                 float nodeX = (float)(45f / 202 * w);
                 string nodes = $"<circle cx='{Art.N(nodeX)}' cy='{Art.N(h * .063 - 1.4)}' r='1.4' fill='{Aqua(c)}' stroke='#02222A' stroke-width='.4'/>" +
