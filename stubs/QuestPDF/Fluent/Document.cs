@@ -94,7 +94,7 @@ public sealed class Document : IDocument
 public sealed class PageDescriptor
 {
     const int MaxPages = 500;
-    float width = 595.28f, height = 841.89f, left, top, right, bottom;
+    float width = Helpers.PageSizes.A4.Width, height = Helpers.PageSizes.A4.Height, left, top, right, bottom;
     bool continuous;
     Color? color;
     TextStyle style = TextStyle.Empty;

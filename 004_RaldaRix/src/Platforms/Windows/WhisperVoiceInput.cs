@@ -333,7 +333,7 @@ public sealed class WhisperVoiceInput : IVoiceInput, IDisposable
         private readonly CancellationTokenRegistration _ctReg;
         private readonly TaskCompletionSource<string> _done = new(TaskCreationOptions.RunContinuationsAsynchronously);
         private readonly object _lock = new();
-        private byte[] _pcm = new byte[16000 * 2 * 10]; // PCM16 mono 16 kHz, buffer inicial de 10 s
+        private byte[] _pcm = new byte[SampleRate * 2 * 10]; // PCM16 mono 16 kHz, buffer inicial de 10 s
         private int _pcmLength;
         private double _noiseFloor = -1;
         private int _stopRequested;

@@ -126,8 +126,8 @@ public sealed class WindowsPdfOcr : IPdfPageOcr, IDisposable
         var document = await DocumentAsync(pdf, ct).ConfigureAwait(false);
         if (pageNumber < 1 || pageNumber > (long)document.PageCount) throw new ArgumentOutOfRangeException(nameof(pageNumber));
 
-        if (++_served > 400)
-            throw new InvalidOperationException($"More than {400} scanned pages asked of one file.");
+        if (++_served > PdfKnowledge.MaxOcrPages)
+            throw new InvalidOperationException($"More than {PdfKnowledge.MaxOcrPages} scanned pages asked of one file.");
 
         using var page = document.GetPage((uint)(pageNumber - 1));
 
