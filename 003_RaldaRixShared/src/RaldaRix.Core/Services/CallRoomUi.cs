@@ -98,7 +98,7 @@ public static class CallRoomUi
     /// <summary>Por qué no se puede enviar el archivo. Nulo si se puede.</summary>
     public static string? FileProblem(long size, string name, string mime)
         => size <= 0 ? "El archivo está vacío."
-         : size > 10 * 1024 * 1024 ? "El archivo pesa " + SizeLabel(size) + "; el máximo es 10 MB."
+         : size > TelehealthCall.MaxFileBytes ? "El archivo pesa " + SizeLabel(size) + "; el máximo es 10 MB."
          : !IsAllowedFile(name, mime) ? "Solo se pueden enviar fotos (JPG, PNG…) o PDF."
          : null;
 
@@ -132,7 +132,7 @@ public static class CallRoomUi
 
     /// <summary>Cuenta de caracteres sobre el tope, con espacio de miles.</summary>
     public static string NotesCounter(int length)
-        => $"{Group(length)} / {Group(20000)}";
+        => $"{Group(length)} / {Group(TelehealthCall.MaxNotesChars)}";
 
     /// <summary>Miles con espacio.</summary>
     static string Group(int n)

@@ -982,7 +982,7 @@ public class Descanso : ComponentBase, IDisposable
             b.AddAttribute(360, "type", "number");
             b.AddAttribute(361, "inputmode", "numeric");
             b.AddAttribute(362, "min", "1");
-            b.AddAttribute(363, "max", 365);
+            b.AddAttribute(363, "max", LeaveForm.MaxDays);
             b.AddAttribute(364, "value", F.Days?.ToString() ?? "");
             b.AddAttribute(365, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => Set(q, e.Value)));
             b.AddAttribute(366, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, e => OnKey(e, q)));
@@ -1001,7 +1001,7 @@ public class Descanso : ComponentBase, IDisposable
                 b.CloseElement();
             }
             b.CloseElement();
-            if (F.Days is >= 1 and <= 365)
+            if (F.Days is >= 1 and <= LeaveForm.MaxDays)
             {
                 b.OpenElement(376, "p");
                 b.AddAttribute(377, "class", "lv-range big");

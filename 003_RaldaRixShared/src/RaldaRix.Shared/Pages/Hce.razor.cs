@@ -216,7 +216,7 @@ public class Hce : ComponentBase, IDisposable
         builder.AddAttribute(118, "class", "hce-title");
         builder.AddContent(119, Flow.RequesterName);
         builder.AddContent(120, " pide firmar ");
-        builder.AddContent(121, Count(count));
+        builder.AddContent(121, CountLabel(count));
         builder.CloseElement();
 
         builder.OpenElement(122, "p");
@@ -417,7 +417,7 @@ public class Hce : ComponentBase, IDisposable
         builder.AddAttribute(258, "class", "hce-title");
         builder.AddContent(259, signed == 0
             ? "No se firmó ningún documento"
-            : Capital(Count(signed)) + " firmado" + (signed == 1 ? "" : "s"));
+            : Capital(CountLabel(signed)) + " firmado" + (signed == 1 ? "" : "s"));
         builder.CloseElement();
 
         if (Flow.Uploaded)
@@ -643,7 +643,7 @@ public class Hce : ComponentBase, IDisposable
         Nav.NavigateTo("inicio");
     }
 
-    private static string Count(int n) => n == 1 ? "1 documento" : $"{n} documentos";
+    private static string CountLabel(int n) => n == 1 ? "1 documento" : $"{n} documentos";
 
     private static string Capital(string s) =>
         s.Length == 0 ? s : char.ToUpperInvariant(s[0]) + s[1..];

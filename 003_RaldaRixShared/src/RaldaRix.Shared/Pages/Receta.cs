@@ -63,8 +63,8 @@ namespace RaldaRix.Shared.Pages
                         _webPdf = Handoff.Offer(name, signedBytes);
                     return Host.SaveOutputAsync(name, signedBytes);
                 });
-                var p2 = F.Patient;
-                var d2 = F.Doc;
+                var patient = F.Patient;
+                var doc = F.Doc;
                 var send = _sendToPatient && F.InCall && signedPdf != null;
                 if (send)
                     _delivery.Prepare(signedPdf!, signedName, true, VerificationIds.Url(p.VerificationBaseUrl, id), F.StartedAt, true, F.Method);
@@ -72,7 +72,7 @@ namespace RaldaRix.Shared.Pages
                 Done((id, outcome,
                     sw.ElapsedMilliseconds), signed: true,
                     reg);
-                await Record(HistoryDocKind.Receta, signed: true, p2, d2, id, outcome);
+                await Record(HistoryDocKind.Receta, signed: true, patient, doc, id, outcome);
                 if (send)
                     await _delivery.SendAsync(Tele, () => InvokeAsync(StateHasChanged));
             }
@@ -95,15 +95,15 @@ namespace RaldaRix.Shared.Pages
                 var name = $"Receta_{F.Doc.Trim()}_{DateTime.Now:yyyyMMdd-HHmm}_{id}.pdf";
                 var where = Host.CanSignLocally ? await Host.SaveOutputAsync(name, bytes) : name;
                 if (InBrowser) _webPdf = Handoff.Offer(name, bytes);
-                var p2 = F.Patient;
-                var d2 = F.Doc;
+                var patient = F.Patient;
+                var doc = F.Doc;
                 var send = _sendToPatient && F.InCall;
                 if (send)
                     _delivery.Prepare(bytes, name, true, null, F.StartedAt, false, F.Method);
                 Memory.Remember(F, DateTime.Now);
                 Done((id, where, sw.ElapsedMilliseconds), signed: false, null);
                 // También ésta queda en el registro.
-                await Record(HistoryDocKind.Receta, signed: false, p2, d2, id, where);
+                await Record(HistoryDocKind.Receta, signed: false, patient, doc, id, where);
                 if (send)
                     await _delivery.SendAsync(Tele, () => InvokeAsync(StateHasChanged));
             }

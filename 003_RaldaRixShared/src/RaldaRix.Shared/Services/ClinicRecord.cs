@@ -40,7 +40,7 @@ public sealed class ClinicRecord(IPlatformHost host, TimeProvider clock, IClinic
                         "No se pudo traer la historia clínica a su carpeta nueva (" + ex.Message + "). Cierre RaldaRix, vuelva a abrirlo y, si sigue igual, escríbanos: sus datos siguen intactos en la carpeta anterior.",
                         ClinicError.Invalid);
                 }
-                return _store = SqliteClinicStore.Open(DataFolder, clock, ClinicKeys.For(keys ?? new NoClinicKeyStore(), DataFolder, Path.Combine(DataFolder, "clinica.db")));
+                return _store = SqliteClinicStore.Open(DataFolder, clock, ClinicKeys.For(keys ?? new NoClinicKeyStore(), DataFolder, Path.Combine(DataFolder, SqliteClinicStore.DatabaseFile)));
             }
         }
     }

@@ -11,10 +11,10 @@ namespace RaldaRix.Shared.Services;
 /// </summary>
 public sealed class SupabaseCatalog : ICatalogSearch
 {
-    private RegistryOptions _o;
+    private RegistryOptions _options;
     public SupabaseCatalog(RegistryOptions options, HttpClient? http = null)
     {
-        _o = options;
+        _options = options;
         _http = http ?? SharedHttp;
     }
     private readonly HttpClient _http;
@@ -110,11 +110,11 @@ public sealed class SupabaseCatalog : ICatalogSearch
     private HttpRequestMessage Request(string fn, object args)
     {
         var req = new HttpRequestMessage(HttpMethod.Post,
-            _o.Url.TrimEnd('/') + "/rest/v1/rpc/" + fn)
+            _options.Url.TrimEnd('/') + "/rest/v1/rpc/" + fn)
         {
             Content = JsonContent.Create(args),
         };
-        req.Headers.Add("apikey", _o.PublishableKey); // anon/publishable only
+        req.Headers.Add("apikey", _options.PublishableKey); // anon/publishable only
         return req;
     }
 

@@ -657,7 +657,7 @@ public partial class CallDock : ComponentBase, ICallTransport, IAsyncDisposable
         b.AddAttribute(692, "id", "cd-notes-text");
         b.AddAttribute(693, "value", Call.Notes);
         b.AddAttribute(694, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnNotes));
-        b.AddAttribute(695, "maxlength", 20000);
+        b.AddAttribute(695, "maxlength", TelehealthCall.MaxNotesChars);
         b.AddAttribute(696, "placeholder", "Motivo de consulta, hallazgos, plan… Se guardan solos mientras escribe.");
         b.AddAttribute(697, "aria-describedby", "cd-notes-count");
         b.CloseElement();
@@ -1075,7 +1075,7 @@ public partial class CallDock : ComponentBase, ICallTransport, IAsyncDisposable
             {
                 b.OpenElement(653, "span");
                 b.AddAttribute(654, "class", "cd-file-btns");
-                if (file.IsImage && file.Size <= 4L * 1024 * 1024)
+                if (file.IsImage && file.Size <= CallRoomUi.MaxInlineImageBytes)
                 {
                     b.OpenElement(655, "button");
                     b.AddAttribute(656, "type", "button");
@@ -1428,7 +1428,7 @@ public partial class CallDock : ComponentBase, ICallTransport, IAsyncDisposable
     {
         // Se acota antes de guardarlo.
         string notes = e.Value?.ToString() ?? "";
-        Call.Notes = notes.Length > 20000 ? notes[..20000] : notes;
+        Call.Notes = notes.Length > TelehealthCall.MaxNotesChars ? notes[..TelehealthCall.MaxNotesChars] : notes;
     }
 
     /// <summary>
@@ -1481,7 +1481,7 @@ public partial class CallDock : ComponentBase, ICallTransport, IAsyncDisposable
         try
         {
             using var buffer = new MemoryStream();
-            await using (Stream stream = file.OpenReadStream(10L * 1024 * 1024))
+            await using (Stream stream = file.OpenReadStream(TelehealthCall.MaxFileBytes))
             {
                 await stream.CopyToAsync(buffer);
             }
@@ -1622,8 +1622,7 @@ public partial class CallDock : ComponentBase, ICallTransport, IAsyncDisposable
 
         try
         {
-            int pct = await _module.InvokeAsync<int>("zoomStep", dir);
-            _zoomPct = pct;
+            _zoomPct = await _module.InvokeAsync<int>("zoomStep", dir);
         }
         catch (Exception ex) when (ex is JSException or JSDisconnectedException or InvalidOperationException or TaskCanceledException) { }
     }
@@ -1795,7 +1794,7 @@ public partial class CallDock : ComponentBase, ICallTransport, IAsyncDisposable
 
     public async Task<CallQuota?> QuotaAsync(string subject)
     {
-        JsonElementReply reply = await (await ModuleAsync()).InvokeAsync<JsonElementReply>(
+        QuotaReply reply = await (await ModuleAsync()).InvokeAsync<QuotaReply>(
             "quota", _self, new { HubUrl = Options.HubUrl, Subject = subject });
         return reply.Ok ? reply.Quota : null;
     }
@@ -1873,7 +1872,7 @@ public partial class CallDock : ComponentBase, ICallTransport, IAsyncDisposable
     }
 
     /// <summary>La respuesta del módulo a la consulta de cupo.</summary>
-    public sealed record JsonElementReply(
+    public sealed record QuotaReply(
         [property: JsonPropertyName("ok")] bool Ok,
         [property: JsonPropertyName("quota")] CallQuota? Quota);
 }

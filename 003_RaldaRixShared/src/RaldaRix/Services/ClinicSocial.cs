@@ -26,8 +26,8 @@ public sealed class ClinicTeleconsult : IDisposable
     private readonly ProfileStore _profiles;
     private readonly TimeProvider _clock;
     /// <summary>La sesión en la que el profesional está HOY, frente a la pantalla.</summary>
-    private Session? _s;
-    /// <summary>La sesión preparada para la próxima llamada. Pasa a <see cref="_s"/> cuando la
+    private Session? _current;
+    /// <summary>La sesión preparada para la próxima llamada. Pasa a <see cref="_current"/> cuando la
     /// transmisión arranca de verdad — y solo si su atención es la de la sala del evento.</summary>
     private Session? _next;
     /// <summary>Del consentimiento a la nota van varias llamadas, y cualquiera puede tardar.
@@ -93,9 +93,9 @@ public sealed class ClinicTeleconsult : IDisposable
             encounterId ??= (await store.OpenEncounterAsync(actor, patientId, EncounterKind.Teleconsulta,
                 assignedTo: user.Roles.HasFlag(ClinicRole.Medico) ? user.Id : null)).Id;
             var prescriber = _docs.PrescriberFor(user);
-            var place = _docs.EstablishmentFor(_clinic.Settings);
-            var office = string.Join(", ", new[] { place.Name, place.Address }.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s.Trim()));
-            _next = new Session(encounterId, patientId, actor, store, p.DocumentType, p.DocumentNumber, prescriber, place, _docs.PlaceFor(_clinic.Settings));
+            var establishment = _docs.EstablishmentFor(_clinic.Settings);
+            var office = string.Join(", ", new[] { establishment.Name, establishment.Address }.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s.Trim()));
+            _next = new Session(encounterId, patientId, actor, store, p.DocumentType, p.DocumentNumber, prescriber, establishment, _docs.PlaceFor(_clinic.Settings));
             var name = string.Join(' ', new[] { p.FirstNames, p.LastName1, p.LastName2 }.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s.Trim()));
             LinkPhone = PhoneNumbers.Normalize(p.Phone).E164;
             LinkPatientName = name;
@@ -123,12 +123,12 @@ public sealed class ClinicTeleconsult : IDisposable
             // La transmisión arrancó: la sesión preparada pasa a ser la de hoy solo si es
             // la de la sala; si no, no hay sesión en curso.
             case "started":
-                _s = _call.Clinic is { } r && _next is { } n && n.EncounterId == r.EncounterId ? n : null;
+                _current = _call.Clinic is { } r && _next is { } n && n.EncounterId == r.EncounterId ? n : null;
                 _next = null;
                 break;
 
             // El consentimiento llegó: constancia — el acta — ANTES que todo lo demás.
-            case "consent" when _s is { } s && _call.Clinic is not null
+            case "consent" when _current is { } s && _call.Clinic is not null
                              && _call.Consent is { } evidence:
                 s.ConsentAtUtc ??= a.AtUtc;
                 Mismatch = MismatchOf(s.DocumentType, s.DocumentNumber, evidence);
@@ -137,28 +137,28 @@ public sealed class ClinicTeleconsult : IDisposable
                 Changed?.Invoke();
                 break;
 
-            case "file-received" when _s is { } s && _call.Clinic is not null && a.File is { Bytes: not null } file:
+            case "file-received" when _current is { } s && _call.Clinic is not null && a.File is { Bytes: not null } file:
                 // Documentos y análisis del paciente se guardan como tal en su historia.
                 Enqueue(() => SaveFileAsync(s, file));
                 break;
 
             // Lo que el profesional le mandó: la constancia de la nota.
-            case "document-sent" when _s is { } s && _call.Clinic is not null:
+            case "document-sent" when _current is { } s && _call.Clinic is not null:
                 s.Sent.Add(a.Text == "descanso" ? "descanso médico" : "receta"); break;
 
             // La bitácora escribe SOLA aunque nadie mire: es la historia de la sala.
-            case "event" when _s is { } s && _call.Clinic is not null && !string.IsNullOrEmpty(a.Text):
+            case "event" when _current is { } s && _call.Clinic is not null && !string.IsNullOrEmpty(a.Text):
                 s.Events.Add($"[{Lima(a.AtUtc):HH:mm:ss}] {a.Text}"); break;
 
             // El chat se documenta en la nota.
-            case "chat" when _s is { } s && _call.Clinic is not null && !string.IsNullOrEmpty(a.Text):
+            case "chat" when _current is { } s && _call.Clinic is not null && !string.IsNullOrEmpty(a.Text):
                 var last = _call.Chat.Count > 0 ? _call.Chat[^1] : null;
                 var same = last is not null && last.Text == a.Text && last.FromPatient;
                 s.Chat.Add($"[{Lima(a.AtUtc):HH:mm}] {(same ? "Paciente" : "Profesional")}: {a.Text.Replace("\r\n", "\n").Replace('\n', ' ')}");
                 break;
 
-            case "ended" when _s is { } s:
-                _s = null;
+            case "ended" when _current is { } s:
+                _current = null;
                 {
                     var notes = _call.Notes;
                     // La duración se mide desde que la pareja entró a la llamada, no desde el turno.
@@ -173,12 +173,12 @@ public sealed class ClinicTeleconsult : IDisposable
     /// cotejo: no tiene un número al que corresponder.</summary>
     public static string? MismatchOf(string? recordType, string? recordNumber, VideoConsentEvidence evidence)
     {
-        var wrote = (recordNumber ?? "").Trim().ToUpperInvariant();
-        if (wrote.Length == 0 || recordType == "SD") return null;
-        var shown = evidence.DocumentNumber.Trim().ToUpperInvariant();
-        return wrote == shown
+        var recorded = (recordNumber ?? "").Trim().ToUpperInvariant();
+        if (recorded.Length == 0 || recordType == "SD") return null;
+        var typed = evidence.DocumentNumber.Trim().ToUpperInvariant();
+        return recorded == typed
             ? null
-            : $"Ojo: en el consentimiento el paciente escribió {evidence.DocumentType} {shown}, y la historia abierta es de {recordType} {wrote}. Confirme con quién habla antes de seguir.";
+            : $"Ojo: en el consentimiento el paciente escribió {evidence.DocumentType} {typed}, y la historia abierta es de {recordType} {recorded}. Confirme con quién habla antes de seguir.";
     }
 
     /// <summary>El acta, como los demás documentos del expediente: se redacta con el perfil

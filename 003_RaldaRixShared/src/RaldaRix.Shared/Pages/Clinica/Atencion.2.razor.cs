@@ -142,7 +142,7 @@ public partial class Atencion : ComponentBase, IDisposable
                 Prescription = Rx.Where(r => !string.IsNullOrWhiteSpace(r.Dci)).Select(r => r.ToItem()).ToList(),
                 PrescriptionNotes = PrescriptionNotes,
                 Orders = Orders.ToList(),
-                Leave = LeaveOn ? new LeaveIndication(LeaveFrom, LeaveFrom.AddDays(Math.Clamp(LeaveDays, 1, 365) - 1),
+                Leave = LeaveOn ? new LeaveIndication(LeaveFrom, LeaveFrom.AddDays(Math.Clamp(LeaveDays, 1, LeaveForm.MaxDays) - 1),
                     string.IsNullOrWhiteSpace(LeaveNotes) ? null : LeaveNotes) : null,
                 NextVisit = NextVisit, Notes = Notes,
             };

@@ -18,9 +18,9 @@ public partial class Atencion
         if (_e is null || _p is null || _busy) return;
         _error = null; _notes[section] = null;
         if (e.FileCount == 0) return;
-        if (e.FileCount > 30)
+        if (e.FileCount > ClinicUploads.MaxFiles)
         {
-            _notes[section] = $"Son {e.FileCount} archivos: suba hasta 30 por vez.";
+            _notes[section] = $"Son {e.FileCount} archivos: suba hasta {ClinicUploads.MaxFiles} por vez.";
             return;
         }
         _busy = true;
@@ -28,9 +28,9 @@ public partial class Atencion
         var problems = new List<string>();
         try
         {
-            foreach (var file in e.GetMultipleFiles(30))
+            foreach (var file in e.GetMultipleFiles(ClinicUploads.MaxFiles))
             {
-                if (file.Size > 20L * 1024 * 1024)
+                if (file.Size > ClinicUploads.MaxBytes)
                 {
                     problems.Add(file.Name + ": pasa de 20 MB.");
                     continue;
@@ -38,7 +38,7 @@ public partial class Atencion
                 try
                 {
                     using var ms = new MemoryStream();
-                    await using var s = file.OpenReadStream(20L * 1024 * 1024);
+                    await using var s = file.OpenReadStream(ClinicUploads.MaxBytes);
                     await s.CopyToAsync(ms);
                     added.Add(await ClinicUploads.AddAsync(Clinic.Store, Clinic.Actor, _p.Id, _e.Id,
                         kind, file.Name, ms.ToArray(), section));
@@ -125,8 +125,8 @@ public partial class Atencion
                 // Los grupos abiertos al entrar.
                 ClinicUploads.InitialGroups(_e, _bg, _docs, CanWrite).CopyTo(_group, 0);
                 _quick = false; _activeSec = null;
-                _activeGroup = _group[1] ? 1 : _group[0] ? 0 : null;
-                if (_e.IsOpen && CanWrite && !_group[1]
+                _activeGroup = _group[ClinicUploads.GroupConsult] ? ClinicUploads.GroupConsult : _group[ClinicUploads.GroupPatient] ? ClinicUploads.GroupPatient : null;
+                if (_e.IsOpen && CanWrite && !_group[ClinicUploads.GroupConsult]
                     && Nav.Uri.Contains("rapida=1", StringComparison.Ordinal))
                     StartQuick();
             }
@@ -164,8 +164,8 @@ public partial class Atencion
             ? block
             : _f.Treatment.TrimEnd() + "\n\n" + block;
         // Se abren la sección de tratamiento y su grupo.
-        _fill[5] = true;
-        _group[1] = true;
+        _fill[ClinicUploads.Plan] = true;
+        _group[ClinicUploads.GroupConsult] = true;
         Changed();
     }
 
@@ -454,7 +454,7 @@ public partial class Atencion
             if (string.IsNullOrWhiteSpace(_f.Reason)
                 && _f.Diagnoses.Count == 0 && _docs.Any(d => d.Uploaded))
             {
-                _f.Reason = "Documentos adjuntos";
+                _f.Reason = ClinicUploads.DefaultReason;
                 _dirty = true;
             }
             if (!await SaveNow()) return;

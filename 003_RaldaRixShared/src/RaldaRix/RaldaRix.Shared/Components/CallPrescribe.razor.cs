@@ -195,7 +195,7 @@ public class CallPrescribe : ComponentBase, IDisposable
             PrescriptionNotes = string.IsNullOrWhiteSpace(_notes) ? null : _notes.Trim(),
             // Si el reposo de esta atención ya está hecho, la grabación no lo alcanza.
             Leave = Issued(PatientDocumentKind.Descanso) || !_leaveTouched ? _e.Leave
-                : new LeaveIndication(_leaveFrom, _leaveFrom.AddDays(Math.Clamp(_leaveDays, 1, 365) - 1),
+                : new LeaveIndication(_leaveFrom, _leaveFrom.AddDays(Math.Clamp(_leaveDays, 1, LeaveForm.MaxDays) - 1),
                     string.IsNullOrWhiteSpace(_leaveNotes) ? null : _leaveNotes.Trim()),
             };
 
@@ -496,7 +496,7 @@ public class CallPrescribe : ComponentBase, IDisposable
 
         b.OpenElement(21, "p");
         b.AddAttribute(22, "class", "small muted cp-wide");
-        b.AddContent(23, "Hasta el " + _leaveFrom.AddDays(Math.Clamp(_leaveDays, 1, 365) - 1).ToString("dd/MM/yyyy"));
+        b.AddContent(23, "Hasta el " + _leaveFrom.AddDays(Math.Clamp(_leaveDays, 1, LeaveForm.MaxDays) - 1).ToString("dd/MM/yyyy"));
         b.CloseElement();
 
         Field(b, 24, "field cp-wide", "Observaciones ", null, _leaveNotes, v => _leaveNotes = v);

@@ -49,7 +49,7 @@ public static class RxChoices
     /// </summary>
     public static IReadOnlyList<string> DoseOptions(string form)
     {
-        var options = Normal(form) switch
+        return Normal(form) switch
         {
             "jabon" => new List<string> { "Lavar el rostro", "Lavar el cuerpo", "Lavar la zona afectada", "1 aplicación" },
             "champu" => new List<string> { "Lavar el cabello", "Lavar el cuero cabelludo", "1 aplicación" },
@@ -71,7 +71,6 @@ public static class RxChoices
                 var unit => new List<string> { "1 " + unit, "2 " + Plural(unit) },
             },
         };
-        return options;
     }
 
     /// <summary>

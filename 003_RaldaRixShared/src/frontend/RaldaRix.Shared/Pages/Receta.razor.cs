@@ -25,7 +25,7 @@ public partial class Receta : ComponentBase, IDisposable
     private bool _tableOpen;
 
     // Nombre amistoso: solo el primer nombre, sin apellidos.
-    private static string MessageFirst(string name) =>
+    private static string FirstName(string name) =>
         RaldaRix.Core.Agenda.MessageTemplates.FirstName(name);
 
     private readonly PdfSignEngine _engine = new();
