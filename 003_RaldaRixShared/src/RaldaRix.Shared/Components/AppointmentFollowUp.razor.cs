@@ -131,8 +131,7 @@ public class AppointmentFollowUp : ComponentBase, System.IDisposable
     async Task Share(string path)
     {
         _say = null;
-        var shared = await Host.ShareFileAsync(path, Prescription ? "Receta" : "Descanso médico");
-        if (shared) return;
+        if (await Host.ShareFileAsync(path, Prescription ? "Receta" : "Descanso médico")) return;
         if (Host.CanRevealFolder)
         {
             await Host.RevealAsync(path);

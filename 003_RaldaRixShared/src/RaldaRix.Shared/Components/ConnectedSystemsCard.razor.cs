@@ -21,8 +21,7 @@ public partial class ConnectedSystemsCard
     {
         get
         {
-            var profile = Profiles.Current;
-            return profile.ConnectedSystems ??= [];
+            return Profiles.Current.ConnectedSystems ??= [];
         }
     }
 

@@ -287,7 +287,7 @@ public class DokiLibraryCard : ComponentBase, IDisposable
     private async Task AddPdf(InputFileChangeEventArgs e)
     {
         var file = e.File;
-        if (file.Size > 80L * 1024 * 1024)
+        if (file.Size > DokiLibrary.MaxPdfBytes)
         {
             Say($"El archivo pesa más de {80} MB. Divídalo o use una versión más liviana.", false);
             return;
@@ -300,7 +300,7 @@ public class DokiLibraryCard : ComponentBase, IDisposable
         try
         {
             using var buffer = new MemoryStream();
-            await using (var stream = file.OpenReadStream(80L * 1024 * 1024))
+            await using (var stream = file.OpenReadStream(DokiLibrary.MaxPdfBytes))
                 await stream.CopyToAsync(buffer);
 
             var last = DateTime.MinValue;

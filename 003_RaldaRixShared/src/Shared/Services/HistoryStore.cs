@@ -65,7 +65,7 @@ public sealed class DeviceHistoryStore : IHistoryStore
         // La anulación es un evento más del rastro; Fold la pliega sobre la
         // emisión por su VerificationId. Sin él no hay cómo amarrar la marca.
         if (item.VerificationId is { } vid)
-            _log.Add(new ActivityEntry(DateTime.Now, "Anulación", "", vid,
+            _log.Add(new ActivityEntry(DateTime.Now, HistoryLogic.AnnulKind, "", vid,
                 null, true, null) { Doc = item.Kind });
         return Task.CompletedTask;
     }

@@ -1416,13 +1416,13 @@ public class AgendaBoard : ComponentBase, IDisposable
         // El primer día que se ve (nunca antes de hoy) a las 9; si es hoy y ya pasaron
         // las 8, la próxima media hora, o mañana si ya es tarde.
         DateOnly day = _from > Today ? _from : Today;
-        TimeOnly minute = new(9, 0);
+        TimeOnly time = new(9, 0);
         if (day == Today && Now.Hour >= 8)
         {
             DateTime soon = Now.Date.AddHours(Now.Hour).AddMinutes(Now.Minute < 30 ? 30 : 60);
             if (soon.Date == Now.Date && soon.Hour < 21)
             {
-                minute = TimeOnly.FromDateTime(soon);
+                time = TimeOnly.FromDateTime(soon);
             }
             else
             {
@@ -1432,7 +1432,7 @@ public class AgendaBoard : ComponentBase, IDisposable
         _editing = null;
         _rescheduling = false;
         _tried = false;
-        _form = RaldaRix.Shared.Services.AppointmentForm.New(day, minute, Clinic ? HceAgenda.DefaultPlace() : Messenger.DefaultPlace());
+        _form = RaldaRix.Shared.Services.AppointmentForm.New(day, time, Clinic ? HceAgenda.DefaultPlace() : Messenger.DefaultPlace());
         if (Clinic)
         {
             _form.Clinic = HceAgenda.SideFor(HceAgenda.DefaultProfessional(_professionals), null);
@@ -1691,7 +1691,7 @@ public class AgendaBoard : ComponentBase, IDisposable
         }
         if (record == null)
         {
-            Say("Este paciente aún no está en la historia clínica. Regístrelo en Admisión (con su documento) y vuelva a la cita.");
+            Say(ClinicAgenda.NotRegistered);
             return;
         }
         Nav.NavigateTo("clinica/paciente/" + record.Id);

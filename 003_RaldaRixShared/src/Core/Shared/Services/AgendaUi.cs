@@ -9,17 +9,17 @@ namespace RaldaRix.Shared.Services;
 public static class AgendaUi
 {
     /// <summary>Concordancia en femenino o masculino para los rótulos de envío.</summary>
-    private static string G(MessageKind k) => k == MessageKind.Recordatorio ? "o" : "a";
+    private static string GenderEnding(MessageKind k) => k == MessageKind.Recordatorio ? "o" : "a";
 
     /// <summary>Lo que queda dicho de un aviso. Ninguno dice si el paciente lo leyó.</summary>
     public static string LogLine(ReminderEntry e)
     {
         string what = Appointment.KindLabel(e.Kind);
-        if (e.Channel == MessageChannel.Otro) return what + " dad" + G(e.Kind) + " por otro medio";
+        if (e.Channel == MessageChannel.Otro) return what + " dad" + GenderEnding(e.Kind) + " por otro medio";
         bool whatsApp = e.Channel == MessageChannel.WhatsApp;
         return e.DoneAt is null
-            ? $"{what} abiert{G(e.Kind)} en {(whatsApp ? "WhatsApp" : "su correo")}"
-            : $"{what} enviad{G(e.Kind)} por {(whatsApp ? "WhatsApp" : "correo")}";
+            ? $"{what} abiert{GenderEnding(e.Kind)} en {(whatsApp ? "WhatsApp" : "su correo")}"
+            : $"{what} enviad{GenderEnding(e.Kind)} por {(whatsApp ? "WhatsApp" : "correo")}";
     }
 
     /// <summary>Hora si es hoy, fecha y hora si es otro día.</summary>

@@ -115,8 +115,8 @@ public sealed class ClinicAgenda(ClinicSession clinic, IAgendaStore agenda, Clin
         if (!tele.CanStart) return (null, "La teleconsulta la inicia el profesional que atiende.");
         try
         {
-            if (await PatientOfAsync(a) is not { } text) return (null, NotRegistered);
-            return await tele.StartAsync(text.Id, null, agenda.Find(a.Id) ?? a);
+            if (await PatientOfAsync(a) is not { } patient) return (null, NotRegistered);
+            return await tele.StartAsync(patient.Id, null, agenda.Find(a.Id) ?? a);
         }
         catch (ClinicException e) { return (null, e.Message); }
         // una historia que no se puede leer cae como error, no como crash

@@ -771,8 +771,7 @@ public class DictationPanel : ComponentBase, IAsyncDisposable
         StateHasChanged();
         try
         {
-            var tidy = await Assist.Ai.NormalizeDictationAsync(_text);
-            _text = tidy;
+            _text = await Assist.Ai.NormalizeDictationAsync(_text);
             await ParseNow();
             _status = "Ordenado por la IA. Revise que no haya cambiado ningún dato.";
         }

@@ -500,7 +500,7 @@ public class Verificar : ComponentBase
     }
 
     private static string Lima(DateTimeOffset t) =>
-        $"{t.ToOffset(TimeSpan.FromHours(-5)):dd/MM/yyyy HH:mm} (hora de Perú)";
+        $"{t.ToOffset(Core.Agenda.AgendaTime.PeruOffset):dd/MM/yyyy HH:mm} (hora de Perú)";
 
     private async Task OnFile(InputFileChangeEventArgs e)
     {

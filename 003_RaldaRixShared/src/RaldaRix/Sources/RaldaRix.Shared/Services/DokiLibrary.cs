@@ -96,11 +96,11 @@ public sealed class DokiLibrary : IDisposable
     }
 
     // Guards the library, the running download and its stop.
-    private readonly object _open = new();
+    private readonly object _gate = new();
     private KnowledgeLibrary? _library;
     private bool _tried;
 
-    // Guarded by _open together with _library: the stop button is
+    // Guarded by _gate together with _library: the stop button is
     // pressed from a pane that does not wait for the download behind
     // it, so it takes the same lock the start does.
     private CancellationTokenSource? _stop;
@@ -182,7 +182,7 @@ public sealed class DokiLibrary : IDisposable
     {
         var offer = Offers.FirstOrDefault(o => o.Id == offerId);
         CancellationTokenSource stop;
-        lock (_open)
+        lock (_gate)
         {
             if (offer is null || Running is not null)
                 return false;
@@ -253,7 +253,7 @@ public sealed class DokiLibrary : IDisposable
                     $"No se pudo leer «{offer.Name}»: es posible que el sitio haya cambiado. La biblioteca quedó como estaba.", false);
             }
 
-            lock (_open)
+            lock (_gate)
             {
                 Running = null;
                 LastNotice = outcome;
@@ -273,7 +273,7 @@ public sealed class DokiLibrary : IDisposable
         // that has finished, failed, or been cancelled by the timer has
         // cleared _stop under this same lock, so once we hold it, any
         // non-null _stop belongs to the job the person is looking at.
-        lock (_open)
+        lock (_gate)
         {
             _stoppedByPerson = true;
             try { _stop?.Cancel(); }
@@ -291,7 +291,7 @@ public sealed class DokiLibrary : IDisposable
     public LibraryNotice? TakeNotice()
     {
         LibraryNotice? notice;
-        lock (_open)
+        lock (_gate)
         {
             notice = LastNotice;
             LastNotice = null;
@@ -354,7 +354,7 @@ public sealed class DokiLibrary : IDisposable
     /// </summary>
     private KnowledgeLibrary? Library()
     {
-        lock (_open)
+        lock (_gate)
         {
             if (_tried)
                 return _library;
@@ -399,7 +399,7 @@ public sealed class DokiLibrary : IDisposable
     public void Dispose()
     {
         Stop();
-        lock (_open)
+        lock (_gate)
         {
             _library?.Dispose();
             _library = null;

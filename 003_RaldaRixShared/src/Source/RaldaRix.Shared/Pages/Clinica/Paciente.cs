@@ -412,9 +412,9 @@ public class Paciente : ComponentBase
         try
         {
             var file = e.File;
-            if (file.Size > 20L * 1024 * 1024) { _error = "El archivo pasa de 20 MB."; return; }
+            if (file.Size > ClinicUploads.MaxBytes) { _error = "El archivo pasa de 20 MB."; return; }
             using var ms = new MemoryStream();
-            await file.OpenReadStream(20L * 1024 * 1024).CopyToAsync(ms);
+            await file.OpenReadStream(ClinicUploads.MaxBytes).CopyToAsync(ms);
             await ClinicUploads.AddAsync(Clinic.Store, Clinic.Actor, PatientId, null,
                 PatientDocumentKind.Resultado, file.Name, ms.ToArray());
             _docs = await Clinic.Store.ListDocumentsAsync(Clinic.Actor, PatientId);

@@ -925,10 +925,10 @@ public class DisenoPdf : ComponentBase, IDisposable
                 .Where(s => !_thumbs.ContainsKey(s)).ToList();
             if (missing.Count > 0)
             {
-                var design1 = design with { Paper = hoja };
+                var thumbDesign = design with { Paper = hoja };
                 // Cada miniatura se pinta en su propio hilo; se muestran todas juntas al terminar.
                 var results = await Task.WhenAll(missing.Select(s => Task.Run(() => (s,
-                    png: Core.Documents.ClinicalPdf.RenderPreviewPng(design1 with { Style = s }, rx,
+                    png: Core.Documents.ClinicalPdf.RenderPreviewPng(thumbDesign with { Style = s }, rx,
                         establishment: est, prescriber: doc)), ct)));
                 ct.ThrowIfCancellationRequested();
                 foreach (var (s, png) in results)
