@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.Components.Web;
 namespace RaldaRix.Shared.Components;
 
 /// <summary>
-/// Primer uso de la HCE (C70): unos pocos campos para tener un establecimiento y un
+/// Primer uso de la HCE: unos pocos campos para tener un establecimiento y un
 /// Administración, y — si ya se usaba la HCE en otra computadora — restaurar su
 /// respaldo.
 /// </summary>
@@ -365,7 +365,7 @@ public class ClinicSetup : ComponentBase
         }
 
         // PIN vacío: la computadora es para una sola persona y pedir un PIN sería
-        // trabajo innecesario (C70 §2). Al abrirse, se entra como Administración.
+        // trabajo innecesario. Al abrirse, se entra como Administración.
         var pin = string.IsNullOrWhiteSpace(_pin) ? null : _pin.Trim();
         if (pin is not null && pin != (_pin2 ?? "").Trim())
         {

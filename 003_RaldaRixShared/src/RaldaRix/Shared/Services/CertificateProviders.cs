@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 namespace RaldaRix.Shared.Services;
 
 /// <summary>
-/// The plain-words rules of certificate selection (RUC-039 §7.3): who issued a
+/// The plain-words rules of certificate selection: who issued a
 /// certificate, what it is FOR, and how to read it in one line. Pure functions of the
 /// certificate and a <see cref="ProviderDirectory"/>.
 /// </summary>

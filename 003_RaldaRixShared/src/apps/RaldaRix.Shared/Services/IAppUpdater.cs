@@ -3,7 +3,7 @@ using System.Threading;
 namespace RaldaRix.Shared.Services;
 
 /// <summary>
-/// §38 sin fricción en la <b>cara instalada</b> (web en proceso propio): comprueba si hay
+/// Sin fricción en la <b>cara instalada</b> (web en proceso propio): comprueba si hay
 /// versión nueva, la baja, instala y <b>reinicia sola</b> — o, donde el sistema lo gobierna,
 /// <b>orienta</b> al usuario (una tienda se actualiza sola, no hay nada útil que hacer
 /// donde este no pone nada). Las caras reales viven en plataforma.

@@ -1,7 +1,7 @@
 namespace RaldaRix.Shared.Services;
 
 /// <summary>
-/// El enlace de entrada (Fase D): lo que el <b>sistema</b> entrega cuando algo abre
+/// El enlace de entrada: lo que el <b>sistema</b> entrega cuando algo abre
 /// <c>raldarix:...</c> — en Windows, la línea de comandos del proceso; en macOS, la
 /// apertura del documento (eso lo cablea la plataforma). <b>En
 /// Shared para que la validación sea una sola y se pruebe sin plataforma</b>: una CLI decide

@@ -3,7 +3,7 @@ using System.Threading;
 namespace RaldaRix.Shared.Services;
 
 /// <summary>
-/// §60(f) Un solo servicio: lo entregan la cola de activación (plataforma,
+/// Un solo servicio: lo entregan la cola de activación (plataforma,
 /// <c>ActivationRouter</c>) o la cara web (la caja), sin singleton de la plataforma.
 /// La caja: cualquier hilo → cualquier hilo; el suscriptor habla <i>siempre</i> desde
 /// el subproceso de la UI.

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 namespace RaldaRix.Shared.Services;
 
 /// <summary>
-/// §56 Arranque de la IA local: sin host que la instale ni la prenda (web, macOS/Linux,
+/// Arranque de la IA local: sin host que la instale ni la prenda (web, macOS/Linux,
 /// y el Windows que aún nace sin este motor). Los botones de Práctica/Configuración
 /// se apagan solos mientras <see cref="CanManage"/> sea falso.
 /// </summary>

@@ -11,7 +11,7 @@ namespace RaldaRix.Shared.Services;
 public sealed record VoiceOption(string Id, string Name, string Language);
 
 /// <summary>
-/// §59(1) La voz de Escuchar (Practice). <b>Device-side</b> (la misma vía de la
+/// La voz de Escuchar (Practice). <b>Device-side</b> (la misma vía de la
 /// dictación): los textos sensibles (resultados + interpretación) no salen del dispositivo
 /// para esto. Compromiso de llamada (<c>IsSupported</c> +
 /// <c>EngineName</c>, para el nombre del motor en el crédito). <b>Empty case</b> = no hay

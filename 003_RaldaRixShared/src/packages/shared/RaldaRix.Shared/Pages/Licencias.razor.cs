@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Components.Web;
 namespace RaldaRix.Shared.Pages;
 
 /// <summary>
-/// Avisos de las licencias de terceros (LEG-1). Lee la lista y los textos de las licencias que
+/// Avisos de las licencias de terceros. Lee la lista y los textos de las licencias que
 /// van en <see cref="ThirdPartyNotices"/>, así que cambiar una versión o un aviso en ese archivo lo deja
 /// reflejado aquí sin tocar esta página. La ruta <c>/licencias</c> no lleva pedido de autenticación:
 /// ahí sólo hay texto público.
