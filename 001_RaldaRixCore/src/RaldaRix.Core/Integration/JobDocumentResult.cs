@@ -1,12 +1,17 @@
+using System;
 using System.Text.Json.Serialization;
 
 namespace RaldaRix.Core.Integration;
 
-public static class JobDocumentTypes
+/// Resultado de firma de un documento dentro del manifiesto de retorno.
+public sealed record JobDocumentResult
 {
-    public const string Prescription = "receta";
-    public const string SickLeave = "descanso";
-    public const string Pdf = "pdf";
-    public static readonly string[] All = [Prescription, SickLeave, Pdf];
-    public static readonly string[] RegistryKinds = [Prescription, SickLeave, "documento"];
+    public string DocumentId { get; init; } = "";
+    public string Status { get; init; } = "";
+    public string? VerificationId { get; init; }
+    public string? VerificationUrl { get; init; }
+    public string? Sha256 { get; init; }
+    public string? FileName { get; init; }
+    public DateTimeOffset? SignedAt { get; init; }
+    public string? Error { get; init; }
 }
