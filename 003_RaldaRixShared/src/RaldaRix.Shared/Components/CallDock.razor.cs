@@ -1794,7 +1794,7 @@ public partial class CallDock : ComponentBase, ICallTransport, IAsyncDisposable
 
     public async Task<CallQuota?> QuotaAsync(string subject)
     {
-        QuotaReply reply = await (await ModuleAsync()).InvokeAsync<QuotaReply>(
+        JsonElementReply reply = await (await ModuleAsync()).InvokeAsync<JsonElementReply>(
             "quota", _self, new { HubUrl = Options.HubUrl, Subject = subject });
         return reply.Ok ? reply.Quota : null;
     }
@@ -1872,7 +1872,7 @@ public partial class CallDock : ComponentBase, ICallTransport, IAsyncDisposable
     }
 
     /// <summary>La respuesta del módulo a la consulta de cupo.</summary>
-    public sealed record QuotaReply(
+    public sealed record JsonElementReply(
         [property: JsonPropertyName("ok")] bool Ok,
         [property: JsonPropertyName("quota")] CallQuota? Quota);
 }
