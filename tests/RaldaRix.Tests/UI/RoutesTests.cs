@@ -2,6 +2,7 @@ using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using RaldaRix.Shared;
+using RaldaRix.Shared.Components;
 
 namespace RaldaRix.Tests.UI;
 
@@ -19,5 +20,8 @@ public sealed class RoutesTests : UiContext
             Assert.Contains("vf-stage", cut.Markup);          // la página /verificar
             Assert.Contains("blazor-error-ui", cut.Markup);   // dentro de MainLayout
         });
+
+        // En la web, el aviso de la clínica lleva a la receta con «Hacer una receta aquí».
+        Assert.Equal("receta", Render<ClinicWebNotice>().Find("a.btn.ghost").GetAttribute("href"));
     }
 }

@@ -37,7 +37,7 @@ public class ClinicWebNotice : Microsoft.AspNetCore.Components.ComponentBase
         builder.AddMarkupContent(21, "\r\n        ");
         builder.OpenElement(22, "a");
         builder.AddAttribute(23, "class", "btn ghost");
-        builder.AddAttribute(24, "href");
+        builder.AddAttribute(24, "href", "receta");
         builder.OpenComponent<Icon>(25);
         builder.AddComponentParameter(26, "Name", "rx");
         builder.CloseComponent();
