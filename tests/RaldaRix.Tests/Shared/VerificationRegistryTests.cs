@@ -13,11 +13,15 @@ public sealed class VerificationRegistryTests : IDisposable
     public async Task A_signed_document_waits_in_the_queue_while_offline_is_published_later_and_anyone_verifies_it()
     {
         var online = false;
+        var expired = false;
         string? stored = null;
+        Reply Renew() { expired = false; return Reply.Json("{\"access_token\":\"t2\",\"refresh_token\":\"r2\"}"); }
         using var server = new LoopbackServer(seen => (seen.Method, seen.PathAndQuery) switch
         {
             ("POST", "/auth/v1/token?grant_type=password") => seen.Body.Contains("\"clave-1\"")
-                ? Reply.Json("{\"access_token\":\"t1\"}") : Reply.Json("{}", 400),
+                ? Reply.Json("{\"access_token\":\"t1\",\"refresh_token\":\"r1\"}") : Reply.Json("{}", 400),
+            ("POST", "/auth/v1/token?grant_type=refresh_token") when seen.Body.Contains("\"r1\"") => Renew(),
+            ("POST", "/rest/v1/documentos") when expired => Reply.Json("{}", 401),
             ("POST", "/rest/v1/documentos") when online => Reply.Json((stored = seen.Body), 201),
             ("POST", "/rest/v1/documentos") => Reply.Json("{}", 503),
             ("GET", _) => Reply.Json(stored is null ? "[]" : "[" + stored + "]"),
@@ -45,5 +49,8 @@ public sealed class VerificationRegistryTests : IDisposable
         var found = await registry.VerifyAsync("ab12c-de34f");
         Assert.Equal("ANA TORRES", found.Record?.SignerName);
         Assert.Equal("Receta médica", found.Record?.KindLabel);
+
+        expired = true;   // el token de acceso vence; la sesión se renueva con su refresh_token
+        Assert.Equal(PublishOutcome.Registered, await registry.PublishAsync(entry with { Id = "AB12C-DE34G" }));
     }
 }

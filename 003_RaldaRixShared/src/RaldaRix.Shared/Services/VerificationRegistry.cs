@@ -99,7 +99,7 @@ public sealed class VerificationRegistry(RegistryOptions options, IPlatformHost 
     private Account? _account;
     private List<RegistryEntry> _outbox = [];
 
-    private sealed record Account(string Email, string AccessToken);
+    private sealed record Account(string Email, string AccessToken, string? RefreshToken = null);
 
     public event Action? Changed;
 
@@ -159,9 +159,8 @@ public sealed class VerificationRegistry(RegistryOptions options, IPlatformHost 
         if (!options.IsConfigured || _account is null) return false;
         try
         {
-            using var req = Request(HttpMethod.Patch, $"rest/v1/{Table}?id=eq.{Uri.EscapeDataString(id)}", _account.AccessToken,
+            using var res = await SendSignedAsync(HttpMethod.Patch, $"rest/v1/{Table}?id=eq.{Uri.EscapeDataString(id)}",
                 new { status, statusAt = DateTimeOffset.UtcNow, reason });
-            using var res = await _http.SendAsync(req);
             return res.IsSuccessStatusCode;
         }
         catch (Exception ex) when (IsNetwork(ex)) { return false; }
@@ -211,7 +210,7 @@ public sealed class VerificationRegistry(RegistryOptions options, IPlatformHost 
             using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync());
             if (!doc.RootElement.TryGetProperty("access_token", out var token))
                 return new(true, "Revise su correo para confirmar la cuenta y luego entre.");
-            _account = new Account(email.Trim(), token.GetString() ?? "");
+            _account = new Account(email.Trim(), token.GetString() ?? "", RefreshTokenOf(doc));
             Write(SessionFile, _account);
             Changed?.Invoke();
             return new(true, "Registro conectado.");
@@ -223,12 +222,41 @@ public sealed class VerificationRegistry(RegistryOptions options, IPlatformHost 
     {
         try
         {
-            using var req = Request(HttpMethod.Post, $"rest/v1/{Table}", _account!.AccessToken, entry);
-            using var res = await _http.SendAsync(req);
+            using var res = await SendSignedAsync(HttpMethod.Post, $"rest/v1/{Table}", entry);
             return res.IsSuccessStatusCode || res.StatusCode == HttpStatusCode.Conflict;   // ya estaba
         }
         catch (Exception ex) when (IsNetwork(ex)) { return false; }
     }
+
+    /// <summary>Envía con la sesión; si el registro la da por vencida, la renueva con su refresh_token y envía otra vez.</summary>
+    private async Task<HttpResponseMessage> SendSignedAsync(HttpMethod method, string path, object body)
+    {
+        using (var req = Request(method, path, _account!.AccessToken, body))
+        {
+            var res = await _http.SendAsync(req);
+            if (res.StatusCode != HttpStatusCode.Unauthorized || !await RefreshAsync()) return res;
+            res.Dispose();
+        }
+        using var again = Request(method, path, _account!.AccessToken, body);
+        return await _http.SendAsync(again);
+    }
+
+    /// <summary>Pide al registro un token nuevo con el refresh_token de la sesión y lo guarda; falso si no lo dio.</summary>
+    private async Task<bool> RefreshAsync()
+    {
+        if (_account is not { RefreshToken: { } refresh } account) return false;
+        using var req = Request(HttpMethod.Post, "auth/v1/token?grant_type=refresh_token", null, new { refresh_token = refresh });
+        using var res = await _http.SendAsync(req);
+        if (!res.IsSuccessStatusCode) return false;
+        using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync());
+        if (!doc.RootElement.TryGetProperty("access_token", out var token)) return false;
+        _account = account with { AccessToken = token.GetString() ?? "", RefreshToken = RefreshTokenOf(doc) ?? refresh };
+        Write(SessionFile, _account);
+        return true;
+    }
+
+    private static string? RefreshTokenOf(JsonDocument doc) =>
+        doc.RootElement.TryGetProperty("refresh_token", out var refresh) ? refresh.GetString() : null;
 
     private HttpRequestMessage Request(HttpMethod method, string path, string? token, object? body)
     {
